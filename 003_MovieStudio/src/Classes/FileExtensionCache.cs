@@ -1,0 +1,62 @@
+using MovieStudio.Interop;
+
+using System;
+using System.Windows.Controls;
+using Common.Classes;
+using Logger = Common.Logging.Classes.LogfileManager;
+using System.Collections.Generic;
+using PeruInterop = Peru.Interop;
+using Common;
+using Common.Logging.Classes;
+using Common.Interop;
+using Common.UI;
+using Peru;
+using System.Windows;
+
+namespace MovieStudio.Classes {
+    public class FileExtensionCache {
+        private static object m_instanceLock = new object();
+        private static FileExtensionCache m_instance;
+        public static FileExtensionCache Instance {
+            get {
+                // Concurrent first calls still create exactly one instance.
+                lock ( m_instanceLock ) {
+                    if ( m_instance == null ) {
+                        m_instance = new FileExtensionCache();
+                    }
+
+                    return m_instance;
+                }
+            }
+        }
+
+        private Dictionary<Filetypes, List<string>> m_mapFileExtensions = new Dictionary<Filetypes, List<string>>();
+
+        private FileExtensionCache() { }
+
+        /// <summary>
+        /// Extensions are lower-cased once and cached per type, and callers get the cached list
+        /// itself. A null result is not cached, so the next call asks again.
+        /// </summary>
+        public List<string> GetExtensions( Filetypes type ) {
+            if ( m_mapFileExtensions.ContainsKey( type ) ) {
+                return m_mapFileExtensions[ type ];
+            } else {
+                // request it
+                using ( FileExtensions pad = Moviestudio.Instance.GetFileExtensions( type ) ) {
+                    if ( pad != null ) {
+                        List<string> listPad = new List<string>();
+                        foreach ( string ext in pad ) {
+                            listPad.Add( ext.ToLower() );
+                        }
+
+                        m_mapFileExtensions[ type ] = listPad;
+                        return listPad;
+                    }
+                }
+            }
+
+            return null;
+        }
+    }
+}

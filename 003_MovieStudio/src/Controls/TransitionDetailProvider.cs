@@ -1,0 +1,94 @@
+using System.Collections.Generic;
+using Peru;
+using MovieStudio.Classes;
+
+using MovieStudio.Interop.EffectXml;
+
+
+namespace MovieStudio.Controls
+{
+	/// <summary>
+	/// Transition Detail Provider.
+	/// Reads all effect XML files found in PrimaryFolder and SecondaryFolder.
+	/// Can be used to query any useful information for transition filter effects.
+	/// </summary>
+	public class TransitionDetailProvider
+	{
+		private class DataElement
+		{
+			public string TextId { get; set;}
+			public string DefaultText { get; set; }
+			public Uri IconUIri96 { get; set; }
+
+			public DataElement() { }
+		};
+
+		public TransitionDetailProvider()
+		{
+			m_aEffects = new Dictionary<Uri, DataElement>();
+		}
+
+		~TransitionDetailProvider()
+		{
+			m_aEffects = null;
+		}
+
+		public void Init(Uri EffectsPrimaryFolder, Uri EffectsSecondaryFolder)
+		{
+			// Init may be called again. Entries from an earlier scan are dropped first.
+			m_aEffects.Clear();
+
+			using (EffectManager xEffectManager = EffectManager.CreateInstance())
+			{
+				// If no manager is created or the scan fails, the map stays empty.
+				// GetLocalizedName then returns "" and GetIconUri96 returns null for every uri.
+				if (xEffectManager != null && xEffectManager.ScanPathes(EffectsPrimaryFolder, EffectsSecondaryFolder))
+				{
+					for (int i = 0; i < xEffectManager.GetTransitionCount(); ++i)
+					{
+						using (EffectXml xEffectXml = xEffectManager.GetTransition(i))
+						{
+							DataElement handler = new DataElement();
+							handler.TextId = xEffectXml.GetTextID();
+							handler.DefaultText = xEffectXml.GetDefaultText();
+							handler.IconUIri96 = xEffectXml.GetIconURIForSize(96);
+							// Dictionary.Add throws ArgumentException if two transitions share the
+							// same relative URI.
+							m_aEffects.Add(xEffectXml.GetEffectUriRelative(), handler);
+						}
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// An unknown uri yields an empty string, not null. A null uri makes TryGetValue throw
+		/// ArgumentNullException.
+		/// </summary>
+		public string GetLocalizedName(Uri uri)
+		{
+			DataElement handler;
+			m_aEffects.TryGetValue(uri, out handler);
+			if (handler == null)
+			{
+				return "";
+			}
+
+			return Ash_Lang2.AshLangManager.GetLocalString(handler.TextId, handler.DefaultText);
+		}
+
+		public Uri GetIconUri96(Uri uri)
+		{
+			DataElement handler;
+			m_aEffects.TryGetValue(uri, out handler);
+			if (handler == null)
+			{
+				return null;
+			}
+
+			return handler.IconUIri96;
+		}
+
+		private Dictionary<Uri, DataElement> m_aEffects = new Dictionary<Uri, DataElement>();
+	}
+}

@@ -1,0 +1,20 @@
+namespace MovieStudio.Interfaces
+{
+   /// <summary>
+   /// Cursor skip targets; the Frame values step back or forward by 1 or 15 frames.
+   /// </summary>
+   public enum SkipPositions
+   {
+      Skip2Start,
+      Skip2End,
+
+      Skip2VideoItem_Next,
+      Skip2VideoItem_Prev,
+
+      Skip2Frame_Prev1,
+      Skip2Frame_Next1,
+
+      Skip2Frame_Prev15,
+      Skip2Frame_Next15,
+   }
+}

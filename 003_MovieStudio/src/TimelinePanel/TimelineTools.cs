@@ -1,0 +1,929 @@
+#region Using directives
+
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Collections;
+using System.Collections.Generic;
+using System.Windows.Media.Animation;
+using System.Windows.Data;
+using System.Linq;
+using Ash_Lang2.Interop;
+using Peru;
+using MovieStudio.Classes;
+using MovieStudio.Services;
+using System.Windows.Interactivity;
+using MovieStudio.Interop.ItemData;
+using MovieStudio.Dialogs;
+using MovieStudio.Interfaces;
+
+#endregion
+
+
+namespace MovieStudio.TimelinePanel
+{
+	#region TimelineUtils
+
+	public class TimelineUtils
+	{
+		public static Storyboard createBlinkingStoryBoard()
+		{
+			Storyboard sb = new Storyboard();
+			
+			DependencyProperty[] propertyChain = new DependencyProperty[]
+			{
+				UIElement.OpacityProperty
+			};
+			
+			DoubleAnimationUsingKeyFrames daukf = new DoubleAnimationUsingKeyFrames();
+			PropertyPath propertyPath = new PropertyPath("(0)", propertyChain);
+			Storyboard.SetTargetProperty(daukf,  propertyPath);
+			
+			// Fades opacity from 1 to 0.2 over one second, then back, repeating for ever.
+			EasingDoubleKeyFrame kf1 = new EasingDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(0)));
+			EasingDoubleKeyFrame kf2 = new EasingDoubleKeyFrame(0.2, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(1000)));
+			daukf.KeyFrames.Add( kf1 );
+			daukf.KeyFrames.Add( kf2 );
+			daukf.RepeatBehavior = RepeatBehavior.Forever;
+			daukf.AutoReverse = true;
+			
+			sb.Children.Add( daukf );
+			
+			return sb;
+		}
+		
+		public static double ScreenToTime(double fScreenPos, double fScaleFactor)
+		{
+			return  fScreenPos / fScaleFactor;
+		}
+		
+		public static double TimeToScreenPos(double fTime, double fScaleFactor)
+		{
+			return  fTime * fScaleFactor;
+		}
+
+		public static bool IsItemResultsOk(InnerItems.ItemResults result)
+		{
+			return result == InnerItems.ItemResults.ir_ok || result == InnerItems.ItemResults.ir_replaced;
+		}
+
+		public static void HandleTimelinePanelMessage(Window parent, InnerItems.ItemResults result)
+		{
+			// Without a running WPF application, no dialog can be shown.
+			if (Application.Current == null )
+			{
+				return;
+			}
+			
+			switch( result )
+			{
+				case InnerItems.ItemResults.ir_replaced:
+				{
+					// Shown only until the user ticks the ignore box, which stores 1 under that
+					// setting key.
+					if (MainWindow.Instance.LoadInt(GlobalDefines.REG_HIDE_DIALOG_TIMELINE_ITEM_REPLACED, 0) == 0)
+					{
+						string sCaption = Lang._( "MovieStudio.Panelmessage.Replaced.Caption", "Item replaced" );
+						string sMessage = Lang._( "MovieStudio.Panelmessage.Replaced.Message", "The inserted item was replaced by an existing one." );
+						MessageDialog dlg = new MessageDialog();
+						dlg.ShowIgnoreCheckbox();
+						dlg.HandleShowModal( null, sMessage, sCaption, MessageBoxButton.OK, MessageBoxImage.Asterisk );
+						if (dlg.IsIgnoredChecked)
+						{
+							MainWindow.Instance.StoreInt(GlobalDefines.REG_HIDE_DIALOG_TIMELINE_ITEM_REPLACED, 1);
+							return;
+						}
+					}
+				}
+                break;
+			
+				case InnerItems.ItemResults.ir_not_allowed:
+				{
+					string sCaption = Lang._( "MovieStudio.Panelmessage.NotAllowed.Caption", "Insert not possible" );
+   	   	   	   	   	string sMessage = Lang._( "MovieStudio.Panelmessage.NotAllowed.Message", "The item can't be inserted at the selected position." );
+                    MessageDialog.Show( sMessage, sCaption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				}
+				return;
+
+				case InnerItems.ItemResults.ir_not_supported:
+				{
+					string sCaption = Lang._( "MovieStudio.Panelmessage.InvalidItem.Caption", "Item not supported" );
+					string sMessage = Lang._( "MovieStudio.Panelmessage.InvalidItem.Message", "The item is not supported." );
+                    MessageDialog.Show( sMessage, sCaption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				}
+				return;
+
+				case InnerItems.ItemResults.ir_additional_items_deleted:
+				{
+					string sCaption = Lang._( "MovieStudio.Panelmessage.MoreDeleted.Caption", "Items removed" );
+					string sMessage = Lang._( "MovieStudio.Panelmessage.MoreDeleted.Message", "Some items were not needed anymore in the timeline and were removed automatically." );
+                    MessageDialog.Show(sMessage, sCaption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				}
+				break;
+			}
+		}
+
+		public static ITimelineItem GetItemFromListObject(object listObject)
+		{
+			ITimelineItem curitem = listObject as ITimelineItem;
+			if (null != curitem)
+			{
+				return curitem;
+			}
+					
+			StoryboardPanel.InnerItems.StoryboardListItem timelineitem = listObject as StoryboardPanel.InnerItems.StoryboardListItem;
+			if (null != timelineitem)
+			{
+				return timelineitem.Item;
+			}
+					
+			ContentControl contentItem = listObject as ContentControl;
+			if ( null != contentItem && contentItem.Content != null && contentItem.Content is ITimelineItem )
+			{
+				return contentItem.Content as ITimelineItem;
+			}
+			
+			return null;
+		}
+		
+		public static ItemData GetItemDataFromListObject(object listObject)
+		{
+			// if item is an itemdata -> shotcut
+			ItemData itemData = listObject as ItemData;
+			// Casts to ItemData so the type's own equality operator is used for the null check, if
+			// it defines one.
+			if (itemData != (ItemData)null)
+			{
+				return itemData;
+			}
+
+			return GetItemFromListObject(listObject)?.Data;
+		}
+
+		public static int FindItemIndexByUniqueId(long nUniqueId, IList aTimelineItemList)
+		{
+			if (null == aTimelineItemList || aTimelineItemList.Count <= 0)
+			{
+				return -1;
+			}
+						
+			int nItems = aTimelineItemList.Count;
+			for (int i=0; i<nItems; i++)
+			{
+				ItemData curdata = GetItemDataFromListObject(aTimelineItemList[i]);
+				if (curdata != (ItemData)null && curdata.UniqueId == nUniqueId)
+				{
+					return i;
+				}
+			}
+			
+			return -1;
+		}
+
+		public static List<ItemData> GetReferenceItemsByUniqueId(long nUniqueID, IList aTimelineItemList)
+		{
+		    List<ItemData> referencedItems = new List<ItemData>();
+          	  
+          	if (nUniqueID > 0)
+			{
+	            // Iterates in reverse, so the result is in descending list order. An id of 0 or
+	            // below always gives an empty list.
+	            for (int i = aTimelineItemList.Count - 1; i >= 0; i--)
+	            {
+	                ItemData curdata = GetItemDataFromListObject(aTimelineItemList[i]);
+	                if (curdata != (ItemData)null && curdata.IsReferenceItem())
+	                {
+	        	        IReferenceItemData refdata = (IReferenceItemData)curdata;
+
+	                    if (refdata.ReferenceId == nUniqueID)
+	                    {
+	                        referencedItems.Add(curdata);
+	                    }
+	                }
+	            }
+            }
+			
+			return referencedItems;
+		}
+		
+		/// <summary>
+		/// Returns false for a transition placed at the very start or end of the list. Otherwise it
+		/// returns true and lists neighbouring transitions that must be removed, so two transitions
+		/// never end up side by side. With bExcludeItemUniqueId set, the item does not count as its
+		/// own neighbour when it is being moved. Items that are not transitions always pass.
+		/// </summary>
+		public static bool IsNewItemAllowedDetail(ITimelineItem item, IList aTimelineItemList, int nIndex, bool bExcludeItemUniqueId, out List<ItemData> ItemsToDelete)
+		{
+			ItemsToDelete = new List<ItemData>();
+										
+			TransitionItemData itemData = item.Data as TransitionItemData;
+			if (itemData != (TransitionItemData)null)
+			{
+				if (nIndex <= 0 || nIndex >= aTimelineItemList.Count)
+				{
+					return false;
+				}
+			
+				ItemData leftitem = GetItemDataFromListObject(aTimelineItemList[nIndex-1]);
+				if (null != leftitem && leftitem is TransitionItemData)
+				{
+					if (!bExcludeItemUniqueId || item.UniqueId != leftitem.UniqueId)
+					{
+						ItemsToDelete.Add(leftitem);
+					}
+				}
+			
+				// Always true after the range check above.
+				if (nIndex < aTimelineItemList.Count)
+				{
+					ItemData rightitem = GetItemDataFromListObject(aTimelineItemList[nIndex]);
+					if (null != rightitem && rightitem is TransitionItemData)
+					{
+						if (!bExcludeItemUniqueId || item.UniqueId != rightitem.UniqueId)
+						{
+							ItemsToDelete.Add(rightitem);
+						}
+					}
+				}
+			}
+			
+			return true;
+		}
+		
+		public static bool IsValidReferenceItemDropPosition(double fTimestamp, IList aTimelineItemList)
+		{
+			for (int i=0; i<aTimelineItemList.Count; i++)
+			{
+				ITimelineItem curItem = GetItemFromListObject(aTimelineItemList[i]);
+				// Only items carrying the Video filter bit count as targets. Both ends of the
+				// range are inclusive.
+				if (curItem != null && ((int)curItem.FilterValue & (int)ItemFilter.Video) > 0 && fTimestamp >= curItem.Data.StartTime && fTimestamp <= curItem.Data.EndTime)
+				{
+					return true;
+				}
+			}
+			
+			// not found
+			return false;
+		}
+
+		/// <summary>
+		/// Scans left from nIndex. It is true if a video, picture or theme background comes before
+		/// any other transition. Reaching the list start counts as false.
+		/// </summary>
+		static bool IsVideoOrPictureAfterLastTransitionOrStart(int nIndex, IList aItemList)
+		{
+			while (nIndex > 0)
+			{
+				nIndex--;
+				ItemData curdata = GetItemDataFromListObject(aItemList[nIndex]);
+				if (curdata != (ItemData)null)
+				{
+					if (curdata.IsVideoPictureOrThemeBackgroundItem())
+					{
+						return true;
+					}
+					if (curdata.IsTransitionItem())
+					{
+						return false;
+					}
+				}
+			}
+			return false;
+		}
+		
+		/// <summary>
+		/// Mirror of the left scan: it looks right until the list end.
+		/// </summary>
+		static bool IsVideoOrPictureBeforeNextTransitionOrEnd(int nIndex, IList aItemList)
+		{
+			while (nIndex < aItemList.Count-1)
+			{
+				nIndex++;
+				ItemData curdata = GetItemDataFromListObject(aItemList[nIndex]);
+				if (curdata != (ItemData)null)
+				{
+					if (curdata.IsVideoPictureOrThemeBackgroundItem())
+					{
+						return true;
+					}
+					if (curdata.IsTransitionItem())
+					{
+						return false;
+					}
+				}
+			}
+			return false;
+		}
+		
+		/// <summary>
+		/// A transition is valid only when media lies on both sides of it before the next
+		/// transition. Non-transitions and null data pass, and out-of-range indexes fail.
+		/// </summary>
+		public static bool IsActualItemAllowedDetail(int nIndex, IList aItemList)
+		{
+			if (nIndex < 0 || nIndex >= aItemList.Count)
+			{
+				return false;
+			}
+			
+			// Get itemdata from listObject
+			ItemData itemData = GetItemDataFromListObject(aItemList[nIndex]);
+			TransitionItemData transItemData = itemData as TransitionItemData;
+			if (transItemData == (TransitionItemData)null)
+			{
+				return true;
+			}
+			
+			// are there enough before and after the transition
+			if (!IsVideoOrPictureAfterLastTransitionOrStart(nIndex, aItemList) || !IsVideoOrPictureBeforeNextTransitionOrEnd(nIndex, aItemList))
+			{
+				return false;
+			}
+			
+			return true;
+		}
+		
+		public static List<ItemData> CreateItemDataListFromTimeLineItems(IList aItemList)
+		{
+			List<ItemData> aTimelineItemDataList = new List<ItemData>();
+			if (null == aItemList || aItemList.Count <= 0)
+			{
+				return aTimelineItemDataList;
+			}
+			
+			for (int i=0; i<aItemList.Count; i++)
+			{
+				ItemData curdata = GetItemDataFromListObject(aItemList[i]);
+				if (curdata != (ItemData)null)
+				{
+					aTimelineItemDataList.Add(curdata);
+				}
+			}
+			
+			return aTimelineItemDataList;
+		}
+		
+		public static bool CommandNeedsSingleItemSelection(MainCommands command)
+		{
+			switch (command)
+			{
+			case MainCommands.itemsplitting:
+			case MainCommands.itemstartend:
+			case MainCommands.itemedittext:
+			case MainCommands.itemnormalize:
+			case MainCommands.itemaddeffect:
+				return true;
+			}
+			
+			return false;
+		}
+		
+		public static bool CommandNeedsCursorInsideItem(MainCommands command)
+		{
+			return command == MainCommands.itemSplitAtCurrentPosition;
+		}
+
+		/// <summary>
+		/// Sorts by start time from newest to oldest. Equal times return 1, never 0, so this
+		/// comparer is not symmetric and the order of ties is not defined.
+		/// </summary>
+		public static int DescItemTimeComparer(ITimelineItem i1, ITimelineItem i2)
+		{
+			if (i1.Data.StartTime > i2.Data.StartTime)
+			{
+				return -1;
+			}
+			return  1;
+		}
+
+		/// <summary>
+		/// Sort order: data items come before null ones, and start times are compared with the
+		/// double tolerance of utils.IsDoubleEqual.
+		/// </summary>
+		public static int AscItemDataTimeComparer(object o1, object o2)
+		{
+			if (o1==o2)
+			{
+				return 0;
+			}
+
+			ItemData data1 = ConvertTimelineItemToType<ItemData>(o1);
+			ItemData data2 = ConvertTimelineItemToType<ItemData>(o2);
+
+			if (data1 == (ItemData)null || data2 == (ItemData)null)
+			{
+				if (data1 != (ItemData)null)
+				{
+					return -1;
+				}
+				else if (data2 != (ItemData)null)
+				{
+					return 1;
+				}
+				
+				return 0;
+			}
+			
+			if (utils.IsDoubleEqual(data1.StartTime, data2.StartTime))
+			{
+				return 0;
+			}
+			else if (data1.StartTime < data2.StartTime)
+			{
+				return -1;
+			}
+			
+			return 1;
+		}
+
+		public static bool IsSameSelectionType(ItemData item1, ItemData item2)
+		{
+			if (item1 == (ItemData)null && item2 == (ItemData)null )
+			{
+				return true;
+			}
+			else if (item1 == (ItemData)null || item2 == (ItemData)null )
+			{
+				return false;
+			}
+			
+			bool ref1 = item1.IsReferenceItem();
+			bool ref2 = item2.IsReferenceItem();
+			
+			return ref1 == ref2;
+		} 
+				
+
+		public static bool IsSameSelectionType(ITimelineItem item1, ITimelineItem item2)
+		{
+			if (item1 == null && item2 == null )
+			{
+				return true;
+			}
+			else if (item1 == null || item2 == null )
+			{
+				return false;
+			}
+			
+			bool ref1 = item1.Data.IsReferenceItem();
+			bool ref2 = item2.Data.IsReferenceItem();
+			
+			return ref1 == ref2;
+		} 
+				
+		public static void MovePropertiesFromItemToItem(ItemData fromItem, ItemData toItem)
+		{
+			if ( fromItem == (ItemData)null || toItem == (ItemData)null )
+			{
+				return;
+			}
+			
+			toItem.StartTime = fromItem.StartTime;
+			toItem.Duration = fromItem.Duration;
+			
+			VideoItemData fromVItem = fromItem as VideoItemData;
+			VideoItemData toVItem = toItem as VideoItemData;
+			if (fromVItem != (VideoItemData)null)
+			{
+				// This assumes toItem is also video whenever fromItem is. Otherwise toVItem is
+				// null and this throws.
+				toVItem.VideoStartTime = fromVItem.VideoStartTime;
+			}
+		}
+		
+		public static void ResetDragScrollWaitCounter(ref int nDragScrollWaitCounter)
+		{
+			nDragScrollWaitCounter = GlobalDefines.DRAG_WAIT_COUNTER_LIMIT;
+		}
+
+		public static void HandleDragScrolling(DragEventArgs e, ScrollViewer scrollviewer, ref int nDragScrollWaitCounter)
+		{
+			if (e == null || scrollviewer == null)
+			{
+				return;
+			}
+
+			Point ItemPos = e.GetPosition(scrollviewer);
+
+			// right
+			if (ItemPos.X > scrollviewer.ActualWidth - GlobalDefines.DRAG_SCROLL_OFFSET && ItemPos.X < scrollviewer.ActualWidth && ItemPos.Y >= 0 && ItemPos.Y <= scrollviewer.ActualHeight)
+			{
+				if (nDragScrollWaitCounter == GlobalDefines.DRAG_WAIT_COUNTER_LIMIT)
+				{
+					nDragScrollWaitCounter = 0;
+					
+					if (scrollviewer.ComputedHorizontalScrollBarVisibility == Visibility.Visible)
+					{
+						scrollviewer.ScrollToHorizontalOffset(scrollviewer.HorizontalOffset + 50);
+					}
+				}
+				else
+				{
+					nDragScrollWaitCounter++;
+				}
+			}
+			else if (ItemPos.X < GlobalDefines.DRAG_SCROLL_OFFSET && ItemPos.X >= 0 && ItemPos.Y >= 0 && ItemPos.Y <= scrollviewer.ActualHeight) // left
+			{
+				if (nDragScrollWaitCounter == GlobalDefines.DRAG_WAIT_COUNTER_LIMIT)
+				{
+					nDragScrollWaitCounter = 0;
+					
+					if (scrollviewer.ComputedHorizontalScrollBarVisibility == Visibility.Visible)
+					{
+						// Clamped so the offset never goes negative.
+						scrollviewer.ScrollToHorizontalOffset(Math.Max(0.0f, scrollviewer.HorizontalOffset - 50));
+					}
+				}
+				else
+				{
+					nDragScrollWaitCounter++;
+				}
+			}
+		}
+
+		public static List<double> CreateSortedTimestampListFromTimelineItems(IList aTimelineItemList, bool addStartTimes, bool addEndTimes, bool removeTransitions)
+		{
+			List<double> aTimestampList = new List<double>();
+			
+			if (null == aTimelineItemList || aTimelineItemList.Count <= 0)
+			{
+				return aTimestampList;
+			}
+						
+			for (int i=0; i<aTimelineItemList.Count; i++)
+			{
+				ItemData curdata = GetItemDataFromListObject(aTimelineItemList[i]);
+				// Reference items never add jump positions.
+				if (curdata != (ItemData)null && !curdata.IsReferenceItem())
+				{
+					if (removeTransitions && curdata.IsTransitionItem())
+					{
+						continue;
+					}
+
+					// Contains uses exact double equality, so times that differ only by rounding
+					// both stay in the list.
+					if (addStartTimes && !aTimestampList.Contains(curdata.StartTime))
+					{
+						aTimestampList.Add(curdata.StartTime);
+					}
+					
+					if (addEndTimes && !aTimestampList.Contains(curdata.EndTime))
+					{
+						aTimestampList.Add(curdata.EndTime);
+					}
+				}
+			}
+			
+			// sort
+			aTimestampList.Sort();
+			
+			return aTimestampList;
+		}
+
+
+		public static double FindTimestampForSkipPosition(Interfaces.SkipPositions skipPos, double fCursorPosition, double fDefaultTimeStamp, IList aTimelineItemList)
+		{
+			switch ( skipPos )
+			{
+				case Interfaces.SkipPositions.Skip2Start: 
+				case Interfaces.SkipPositions.Skip2VideoItem_Next: 
+				case Interfaces.SkipPositions.Skip2VideoItem_Prev: 
+				break;
+
+				default:
+				return fDefaultTimeStamp;
+			}
+
+			double ret = fDefaultTimeStamp;
+
+			// get timestamps
+			List<double> aTimestampList = CreateSortedTimestampListFromTimelineItems(aTimelineItemList, true, skipPos != Interfaces.SkipPositions.Skip2Start, false);
+			
+			if (skipPos == Interfaces.SkipPositions.Skip2Start)
+			{
+				if (aTimestampList.Count > 0)
+				{
+					ret = aTimestampList[0];
+				}
+			}
+			else if (skipPos == Interfaces.SkipPositions.Skip2VideoItem_Next)
+			{
+				foreach (double aTimestamp in aTimestampList)
+				{
+					double nTimestamp = aTimestamp;
+					if (nTimestamp > fCursorPosition)
+					{
+						ret = nTimestamp;
+						break;
+					}
+				}
+			}
+			else if (skipPos == Interfaces.SkipPositions.Skip2VideoItem_Prev)
+			{
+				// The list is sorted, so the last timestamp strictly before the cursor wins. If
+				// there is none, the default is kept.
+				foreach (double aTimestamp in aTimestampList)
+				{
+					double nTimestamp = aTimestamp;
+					if (nTimestamp < fCursorPosition)
+					{
+						ret = nTimestamp;
+					}
+
+					if (nTimestamp >= fCursorPosition)
+					{
+						break;
+					}
+				}
+			}
+			
+			return ret;
+		}
+
+		public static T ConvertTimelineItemToType<T>(Object item) where T : class
+		{
+			if (item == null)
+			{
+				return null;
+			}
+			
+			if (item is T)
+			{
+				return item as T;
+			}
+			
+			ITimelineItem titem = item as ITimelineItem;
+			if (titem == null)
+			{
+				return null;
+			}
+
+			// Converts through the wrapped data. It may build a new visual item instead of
+			// returning the existing one.
+			return ConvertTimelineItemToType<T>(titem.Data, titem.EnableActionControls);
+		}
+
+		public static T ConvertTimelineItemToType<T>(ItemData data, bool bEnableActionControls) where T : class
+		{
+			if (typeof(T) == typeof(ItemData))
+			{
+				return data as T;
+			}
+			
+			// For these view types a fresh item is created through the factory each time.
+			if (typeof(T) == typeof(TimelineBaseItem))
+			{
+				return TimelineItemFactory.CreateItemFromItemData(data, bEnableActionControls) as T;
+			}
+				
+			if (typeof(T) == typeof(StoryboardPanel.StoryboardBaseItem))
+			{
+				return StoryboardPanel.StoryboardItemFactory.CreateItemFromItemData(data, bEnableActionControls) as T;
+			}
+			
+			return null;
+		}
+		
+		public class ReplaceItem
+		{
+			public ItemData OldItem;
+			public List<ItemData> NewItems;
+			
+			public ReplaceItem(ItemData baseItem)
+			{
+				OldItem  = baseItem;
+				NewItems = new List<ItemData>();
+			}
+			
+			/// <summary>
+			/// Moves every reference item pointing at OldItem onto the piece of NewItems that
+			/// covers the same content, and recomputes its StartTime. NewItems must be filled
+			/// first.
+			/// </summary>
+			public void ChangeReferenceItemsFromOldToNewItems(IList aTimelineItemList)
+			{
+				if (OldItem == (ItemData)null || null == aTimelineItemList || aTimelineItemList.Count <= 0 )
+				{
+					// invalid
+					return;
+				}
+				
+		        // get reference to separated item
+		        List<ItemData> referencedItems = GetReferenceItemsByUniqueId(OldItem.UniqueId, aTimelineItemList);
+		        if (referencedItems == null || referencedItems.Count < 1)
+		        {
+		            return;
+		        }
+
+				VideoItemData videoItem = OldItem as VideoItemData;
+				if (videoItem != (VideoItemData)null)
+				{
+	    	        for (int x = 0; x < referencedItems.Count; x++)
+    	    	    {
+			            // Offset of the reference inside the source clip's media: its distance
+			            // from the clip start plus the clip's VideoStartTime. Example: clip at 10
+			            // s with VideoStartTime 4 s, reference at 13 s, gives media position 7 s.
+			            double posInTarget = referencedItems[x].StartTime - videoItem.StartTime + videoItem.VideoStartTime;
+
+						// Find the video item at the reference position and change the reference id
+						int nTargetIndex = NewItems.Count - 1;
+						// Walks backwards and keeps the lowest video piece whose VideoEndTime is
+						// not before the media position; it stops at the first piece that ends
+						// earlier. This assumes NewItems are ordered by media time.
+						for (int i = NewItems.Count - 1; i >= 0; i--)
+						{
+							VideoItemData curvItem = NewItems[i] as VideoItemData;
+							if (curvItem != (VideoItemData)null)
+							{
+								if (curvItem.VideoEndTime < posInTarget)
+								{
+									break;
+								}
+
+								nTargetIndex = i;
+							}
+						}
+
+    	    	        IReferenceItemData refdata = (IReferenceItemData)referencedItems[x];
+			            // NewItems must not be empty here, or the index is -1 and this throws.
+			            refdata.ReferenceId = NewItems[nTargetIndex].UniqueId;
+
+						// check if the item was splitted, than we need to set the actual videotime
+						VideoItemData vItem = NewItems[nTargetIndex] as VideoItemData;
+						if (vItem != (VideoItemData)null)
+						{
+							// Clamps the media position into the chosen piece's media range and
+							// makes it relative to that piece's start. Example: piece covering 5
+							// to 9 s of media with position 7 s gives 2 s into the piece.
+							posInTarget = Math.Max( Math.Min( posInTarget, vItem.VideoEndTime), vItem.VideoStartTime);
+							posInTarget -= vItem.VideoStartTime;
+						}
+
+			            referencedItems[x].StartTime = NewItems[nTargetIndex].StartTime + posInTarget;
+		            }
+		            
+		            return;
+		        }
+		        
+  	            for (int x = 0; x < referencedItems.Count; x++)
+   	    	    {
+		            // For clips that are not video, the position is taken on the timeline and
+		            // walked through the pieces by their durations.
+		            double posInTarget = referencedItems[x].StartTime - OldItem.StartTime;
+
+					// find position in new item list
+					int nTargetIndex = 0;
+					for (int i=0;i<NewItems.Count; i++)
+					{
+						double itemDur = NewItems[i].Duration;
+						
+						// The position lands in the first piece whose duration it does not reach.
+						// Example: durations 3 and 4 with position 5 give index 1 and offset 2. If
+						// it passes every piece, the index stays 0 while the offset keeps the
+						// whole remainder.
+						if (posInTarget - itemDur < 0)
+						{
+							nTargetIndex = i;
+							break;
+						}
+						
+						posInTarget = posInTarget - itemDur;
+					}
+
+   	    	        IReferenceItemData refdata = (IReferenceItemData)referencedItems[x];
+		            refdata.ReferenceId = NewItems[nTargetIndex].UniqueId;
+		            referencedItems[x].StartTime = NewItems[nTargetIndex].StartTime + posInTarget;
+	            }
+			}
+		}
+	}
+	#endregion
+
+
+
+	#region ItemActionMousePopup
+	public class ItemActionMenuItem : MenuItem
+	{
+		protected bool m_bNeedsCursorInsideItem;
+
+		public ItemActionMenuItem(MainCommands mainCommand, TimelineBaseItem parentItem)
+		{
+			m_mainCommand = mainCommand;
+
+			Style = (Style)Application.Current.FindResource( "MenuItemStyle" );
+			
+			switch (mainCommand)
+    		{
+		    	case MainCommands.itemsplitting:
+				    this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_cut_mark.png", true) };
+		      	break;
+
+		    	case MainCommands.itemstartend:
+				    this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_cut_beginend.png", true) };
+				break;
+		    	
+        		case MainCommands.itemSplitAtCurrentPosition:
+				    this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_cut_mark.png", true) };
+			        m_bNeedsCursorInsideItem = true;
+				break;
+
+		    	case MainCommands.itemaddeffect:
+					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_video_effects.png", true) };
+		    	break;
+
+		    	case MainCommands.itemdelete:
+					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_delete.png", true) };
+		    	break;
+		    	
+		    	case MainCommands.itemKenBurns:
+					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_kenburns.png", true) };
+				break;
+				
+		    	case MainCommands.itemDurationDlg:
+					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_duration.png", true) };
+				break;
+				
+				default:
+				// Only the commands listed above can be shown in the item context menu. Any other
+				// command fails here, before Header is set.
+				throw new ArgumentException("MainCommand not allowed");
+    		}
+			
+			Header = GlobalDefines.GetItemActionCommandString(m_mainCommand);
+
+			if (null == parentItem)
+			{
+				throw new ArgumentNullException("Missing parent timeline base item");
+			}
+			// Held weakly so the menu item does not keep the timeline item alive. Clicks after it
+			// has been collected do nothing.
+			m_parentItem = new WeakReference(parentItem);
+			Click += new RoutedEventHandler(ItemClicked);
+
+			// binding	
+        	if( m_bNeedsCursorInsideItem )
+        	{
+		    	Binding binding = new Binding("IsCursorInsideItem");
+        	    binding.Source = parentItem;
+	    	    SetBinding(MenuItem.IsEnabledProperty, binding);
+        	}
+		}
+		
+		~ItemActionMenuItem()
+		{
+        	if( m_bNeedsCursorInsideItem )
+        	{
+        	    // The finalizer runs on the finalizer thread, so clearing a binding has to be
+        	    // posted to the element's Dispatcher.
+        	    this.Dispatcher.BeginInvoke(new Action<ItemActionMenuItem>((_itm) => BindingOperations.ClearBinding(_itm, MenuItem.IsEnabledProperty)), new object[] { this });
+			}
+			
+			m_bNeedsCursorInsideItem = false;
+			
+			if (m_parentItem != null)
+			{
+				Click -= new RoutedEventHandler(ItemClicked);
+			}
+			
+			m_parentItem = null;
+		}
+
+        public MainCommands ActionCommand
+		{
+      		get 
+        	{
+            	return m_mainCommand;
+			}
+    	}
+
+        public bool NeedsCursorInsideItem
+		{
+      		get 
+      	    {
+            	return m_bNeedsCursorInsideItem;
+			}
+    	}
+
+		private void ItemClicked(object sender, RoutedEventArgs e)
+		{
+			if (m_parentItem != null)
+			{
+				TimelineBaseItem parentItem = m_parentItem.Target as TimelineBaseItem;
+				if (parentItem != null)
+				{
+					parentItem.HandleItemActionClickFromContextMenu( this );
+				}
+			}
+
+			e.Handled = true;
+		}
+
+		private MainCommands m_mainCommand;
+
+		private WeakReference m_parentItem;
+	}
+	
+	#endregion
+}
