@@ -13,6 +13,7 @@ using Common.Logging.Classes;
 using Common.Logging.Interfaces;
 using System.Diagnostics;
 using Peru;
+using String = System.String;
 using System.ComponentModel;
 using System.Security.Permissions;
 using System.Reflection;
@@ -294,12 +295,15 @@ namespace Common
         {
             //reinit log handler we moved it here since now we want to autoremove old logfiles etc
             string sModuleName = Util.GetFilenameFromUri(Peru.System.GetMainExecutableFile());
-            // Uses the executable file name as module name and INFO level; LogFolderOverridePath
-            // must be set before OnStartup to take effect.
-            Common.Logging.Classes.LogfileManager.Instance.Initialize(sModuleName, "", Common.Logging.Interfaces.LogLevel.INFO, LogFolderOverridePath); 
+            // Uses the executable file name as module name and INFO level unless
+            // LogLevelOverrideForRelease is set; both overrides must be set before OnStartup
+            // (e.g. in BeforeStartup) to take effect.
+            Common.Logging.Classes.LogfileManager.Instance.Initialize(sModuleName, "", LogLevelOverrideForRelease ?? Common.Logging.Interfaces.LogLevel.INFO, LogFolderOverridePath); 
         }
 
         public string LogFolderOverridePath { get; set; }
+
+        public LogLevel? LogLevelOverrideForRelease { get; set; }
 
         /// <summary>
         /// The checks run in order codecs, temp folder, taskbar, then BeforeStartup; any failure

@@ -1,5 +1,4 @@
 using System.Windows;
-using Common.Wizard.Delegates;
 
 namespace Common
 {

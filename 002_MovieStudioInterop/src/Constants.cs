@@ -12,6 +12,8 @@ namespace MovieStudio.Interop
         /// </summary>
         public enum MoviestudioCallResult : Int32
         {
+            /// <summary>another instance is running (OnBeforeStartup)</summary>
+            Err_Reboot = -3,
             MS_PARAMETERS = -2,
             MS_ERROR = -1,
             MS_OK = 0
@@ -89,6 +91,19 @@ namespace MovieStudio.Interop
                      + ((nBlue  & 0xffffff  ) << 16)
                      + ((nGreen & 0xffff    ) <<  8)
                      + ((nRed   & 0xff      )      );
+            }
+
+            /// <summary>
+            /// Packed ARGB layout, from the highest byte down: alpha, red, green, blue.
+            /// </summary>
+            public static System.Windows.Media.Color ConvertFromARGB(uint nColor)
+            {
+                return Color.FromArgb((byte)(nColor >> 24), (byte)(nColor >> 16), (byte)(nColor >> 8), (byte)nColor);
+            }
+
+            public static uint ConvertToARGB(Color color)
+            {
+                return ((uint)color.A << 24) | ((uint)color.R << 16) | ((uint)color.G << 8) | (uint)color.B;
             }
         }
     }

@@ -113,7 +113,22 @@ namespace MovieStudio.Interop
         ftAudio,
         ftPicture,
         ftMainThemes,
-        fThemeItems
+        fThemeItems,
+        fFilters = 7
     };
+
+    /// <summary>
+    /// Powers of two, so types combine as bit flags. For example, tt_Transition | tt_Audio = 17.
+    /// </summary>
+    public enum ThemeTypes
+    {
+        tt_Transition = 1,
+        tt_TextOverlay = 2,
+        tt_IntrosCredits = 4,
+        tt_VideoEffects = 8,
+        tt_Audio = 16,
+        tt_overlay = 32,
+        tt_sticker = 64,
+    }
     #endregion
 }

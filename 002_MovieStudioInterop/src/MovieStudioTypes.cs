@@ -4,20 +4,6 @@ using System.Runtime.InteropServices;
 namespace MovieStudio.Interop
 {
     /// <summary>
-    /// Powers of two, so types combine as bit flags. For example, tt_Transition | tt_Audio = 17.
-    /// </summary>
-    public enum ThemeTypes
-    {
-        tt_Transition = 1,
-        tt_TextOverlay = 2,
-        tt_IntrosCredits = 4,
-        tt_VideoEffects = 8,
-        tt_Audio = 16,
-        tt_overlay = 32,
-        tt_sticker = 64,
-    }
-
-    /// <summary>
     /// This enum takes over the index numbers of the filetypes vector
     /// </summary>
     public enum Filetypes

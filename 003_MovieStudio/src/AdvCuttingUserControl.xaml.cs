@@ -230,7 +230,6 @@ namespace MovieStudio
             {
                 // PlayPause is not acted on here. The skip actions move by frames, the same as the
                 // arrow keys.
-                case PlaySkipControl.ClickActions.None:
                 case PlaySkipControl.ClickActions.PlayPause:
                     return;
                 case PlaySkipControl.ClickActions.Skip1_Backward:

@@ -12,10 +12,7 @@ using Ash_Lang2;
 using Ash_Lang2.Interop;
 using Common.Logging.Interfaces;
 using System.Drawing;
-using Codeman = Common.Utils.CodeMan;
 
-using Common.Utils.FileWatch;
-using Common.Profile;
 
 using Ash_Inet;
 using Common.Logging.Classes;
@@ -78,7 +75,7 @@ namespace MovieStudio
             ItemPreviewResolver.Instance.Deinit();
             ItemPreviewResolver.InstancePriority.Deinit();
 
-            ThemeXml.ThemeManager.DeInit();
+            Interop.ThemeXml.ThemeManager.DeInit();
             Moviestudio.Instance.Deinit();
             base.OnExit(e);
         }
@@ -123,7 +120,7 @@ namespace MovieStudio
                 Utils.ReopenOtherInstance();
             }
 
-            if( oStartupResult != Constants.MoviestudioCallResult.OK )
+            if( oStartupResult != Constants.MoviestudioCallResult.MS_OK )
             {
                 Log.Warning("BeforeStartup error: " + oStartupResult.ToString());
                 return false;
@@ -194,7 +191,7 @@ namespace MovieStudio
             // the driver are only logged and do not stop startup.
             if (nVersion >= 10 && wmfLoaded)
             {
-                if (Moviestudio.Instance.NvEncSupport == Constants.MovieStudioNvEncSupport.ReportedIssues)
+                if (Moviestudio.Instance.NvEncSupport == Constants.MovieStudioNvEncSupport.ES_ERROR_INITIALIZE)
                 {
                     Log.Warning("NVEnc support disabled (driver error)");
                 }
@@ -237,7 +234,7 @@ namespace MovieStudio
 
             //ensure the themes are loaded
             this.SplashProgress = 0.55;
-            ThemeXml.ThemeManager.Get(
+            Interop.ThemeXml.ThemeManager.Get(
                 this.ThemesPrimaryUri,
                 this.ThemesSecondaryUri);
             this.SplashProgress = 0.65;
@@ -354,7 +351,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.EffectsPrimary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_EffectsPrimary);
             }
         }
 
@@ -362,7 +359,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.EffectsSecondary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_EffectsSecondary);
             }
         }
 
@@ -370,7 +367,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.ThemesPrimary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary);
             }
         }
 
@@ -378,7 +375,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.ThemesSecondary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_ThemesSecondary);
             }
         }
 
@@ -386,7 +383,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.AnimationsPrimary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_AnimationsPrimary);
             }
         }
 
@@ -394,7 +391,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.AnimationsSecondary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_AnimationsSecondary);
             }
         }
 
@@ -402,7 +399,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.StickersPrimary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_StickersPrimary);
             }
         }
 
@@ -410,7 +407,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.StickersSecondary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_StickersSecondary);
             }
         }
 
@@ -418,7 +415,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.AmfAudioEffectsPrimary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_AmfAudioEffectPrimary);
             }
         }
 
@@ -426,7 +423,7 @@ namespace MovieStudio
         {
             get
             {
-                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.AmfAudioEffectsSecondary);
+                return Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_AmfAudioEffectSecondary);
             }
         }
 

@@ -6,8 +6,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using MovieStudio.Classes;
 using MovieStudio.Controls;
-using MovieStudio.Converters;
-using MovieStudio.Player;
 using MovieStudio.TimelinePanel;
 using MovieStudio.TimelinePanel.Events;
 

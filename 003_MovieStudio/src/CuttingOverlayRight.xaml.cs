@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using MovieStudio.Classes;
 using MovieStudio.Controls;
-using MovieStudio.Converters;
-using MovieStudio.Player;
 using MovieStudio.TimelinePanel;
 using MovieStudio.TimelinePanel.Events;
 

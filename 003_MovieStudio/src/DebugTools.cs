@@ -65,7 +65,7 @@ namespace MovieStudio
             data.URI = new Peru.Uri("file:///c:/temp/bla.jpg");
             data.Duration = 5;
 
-            KenBurnsDialog dlg = new KenBurnsDialog("");
+            KenBurnsDialog dlg = new KenBurnsDialog();
             dlg.executeDialog(null, data, false);
 
             data.Dispose();
@@ -126,8 +126,8 @@ namespace MovieStudio
         private static void createThemeThumbnails()
         {
             ThemeManager manager = ThemeManager.Get(
-                Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.Themes),
-                Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.Effects));
+                Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary),
+                Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_EffectsPrimary));
 
             manager.ClearCache();
 
@@ -143,7 +143,7 @@ namespace MovieStudio
                     System.GC.Collect();
                     System.GC.WaitForPendingFinalizers();
 
-                    if (!bHandled && item.ThemeType == ThemeItem.ThemeTypeEnum.Standard)
+                    if (!bHandled && item.ThemeType == ThemeItem.ThemeTypeEnum.tt_background)
                     {
                         bHandled = true;
                         BitmapSource source = createBitmapFromThemeBackground(item, false);
@@ -158,11 +158,11 @@ namespace MovieStudio
                     BitmapSource thumb = null;
                     switch (item.ThemeType)
                     {
-                        case ThemeItem.ThemeTypeEnum.Standard:
+                        case ThemeItem.ThemeTypeEnum.tt_background:
                             thumb = createBitmapFromThemeBackground(item, true);
                             break;
-                        case ThemeItem.ThemeTypeEnum.Subtitle:
-                        case ThemeItem.ThemeTypeEnum.Titles:
+                        case ThemeItem.ThemeTypeEnum.tt_subtitle:
+                        case ThemeItem.ThemeTypeEnum.tt_overlay:
                             thumb = createBitmapFromThemeSubtitle(item);
                             break;
                     }

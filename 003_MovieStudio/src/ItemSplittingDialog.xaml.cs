@@ -75,7 +75,7 @@ namespace MovieStudio
             {
                 // A preview that cannot load the clip is logged and ends the call before any
                 // bridge or event handler is attached, so nothing needs releasing.
-                VideoPreview.Init(MovieItemData.URI, MainWindow.Instance.GetPreviewSkinPathUri(), MainWindow.Instance.GetEffectsBaseFolder());
+                VideoPreview.Init(MovieItemData.URI, MainWindow.Instance.GetPreviewSkinPathUri(), MainWindow.Instance.GetEffectsPrimaryFolder(), MainWindow.Instance.GetEffectsSecondaryFolder());
             }
             catch (Exception exc)
             {

@@ -27,7 +27,8 @@ namespace MovieStudio
             ConvertFiles,
             LoadLastProject,
             CreateStoryboardMovie,
-            CreateStoryboardMovieEx
+            CreateStoryboardMovieEx,
+            GoToPage
         };
 
         public MainMenuControl()
@@ -71,7 +72,7 @@ namespace MovieStudio
                     strMessage         = strMessage.Replace("%APPNAME%",        Codeman.ApplicationName);
                     strMessage         = strMessage.Replace("%XRES%",           GlobalDefines.MinimumDisplayWidth.ToString());
                     strMessage         = strMessage.Replace("%YRES%",           GlobalDefines.MinimumDisplayHeight.ToString());
-                    strMessage         = strMessage.Replace("%DPISCALE%",       SystemInformation.GetMonitorDPI(0).ToString());
+                    strMessage         = strMessage.Replace("%DPISCALE%",       SystemInformation.GetMontiorDPI(0).ToString());
                     MessageDialog.Show(strMessage, strCaption, MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }

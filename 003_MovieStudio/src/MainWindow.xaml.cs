@@ -22,11 +22,9 @@ using Ash_Lang2.Interop;
 using Common;
 using Common.Logging.Classes;
 using Common.Logging.Interfaces;
-using Common.Media;
 using LangID2.Interop;
 using MovieStudio.Classes;
 using MovieStudio.Controls;
-using MovieStudio.Controls.TimelineControls;
 using MovieStudio.Dialogs;
 using MovieStudio.Interfaces;
 using MovieStudio.Interop;
@@ -40,7 +38,7 @@ namespace MovieStudio
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : ChromelessShortCutWindow
+    public partial class MainWindow : Classes.ChromelessShortCutWindow
     {
         #region Members
 
@@ -253,7 +251,7 @@ namespace MovieStudio
             {
                 // Trigger abort of processes when trying to close the program
                 MessageBoxResult result = MessageBoxResult.Yes;
-                if (utils.ApplicationOnExitAction == GlobalDefines.OnExitActions.None)
+                if (utils.ApplicationOnExitAction == AshApplication.ExitOptions.JustExit)
                     result = MessageDialog.Show(Lang._("Moviestudio.MainWindow.Warning.UnsavedChangesLoss", "Do you really want to abort the process?\nAny unsaved data will be lost."), Codeman.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Question);
 
                 if (result != MessageBoxResult.Yes)
@@ -329,7 +327,7 @@ namespace MovieStudio
         public void ShowCudaLogo()
         {
             // The CUDA logo is shown only when NvEnc support is CUDA. Hiding runs unconditionally.
-            if (Moviestudio.Instance.NvEncSupport == Constants.MovieStudioNvEncSupport.MovieStudioNvEncSupport_Cuda)
+            if (Moviestudio.Instance.NvEncSupport == Constants.MovieStudioNvEncSupport.ES_TRUE)
             {
                 cudaLogoBorder.Visibility = Visibility.Visible;
                 
@@ -673,7 +671,9 @@ namespace MovieStudio
             // m_bShownHandled keeps them from running a second time.
             Dispatcher.BeginInvoke(new Action(() =>
               {
-                  bool bShowCrashDialogAgain = false;
+                  // App.OnExit deletes the autosave file, so one found here was left by a
+                  // session that did not end normally: offer to restore it.
+                  bool bShowCrashDialogAgain = true;
                   if (!m_bShownHandled)
                   {
 
@@ -1113,12 +1113,12 @@ namespace MovieStudio
         /// compared with every requested type's cached list. Effect and theme types accept only a
         /// case-insensitive ".xml". Projects and empty arrays always return false.
         /// </summary>
-        public bool GuessCanHandleFile(Uri uri, Filetypes[] filetype)
+        public bool GuessCanHandleFile(Uri uri, params Filetypes[] filetype)
         {
             //check extensions
             string sExtension = Pathes.GetFileExtension(uri);
 
-            if (filetype.Contains(Filetypes.MS_FT_MEDIA) || filetype.Contains(Filetypes.MS_FT_VIDEO) || filetype.Contains(Filetypes.MS_FT_AUDIO))
+            if (filetype.Contains(Filetypes.ftPicture) || filetype.Contains(Filetypes.ftMovie) || filetype.Contains(Filetypes.ftAudio))
             {
                 foreach (Filetypes item in filetype)
                 {
@@ -1129,14 +1129,10 @@ namespace MovieStudio
                             return true;
                 }
             }
-            else if (filetype.Contains(Filetypes.MS_FT_EFFECT) || filetype.Contains(Filetypes.MS_FT_THEME) || filetype.Contains(Filetypes.MS_FT_EFFECTS))
+            else if (filetype.Contains(Filetypes.ftEffects) || filetype.Contains(Filetypes.ftMainThemes) || filetype.Contains(Filetypes.fFilters))
             {
                 if (String.Compare(sExtension, ".xml", true) == 0)
                     return true;
-            }
-            else if (filetype.Contains(Filetypes.MS_FT_PROJECT))
-            {
-                //project cannot be "possible"
             }
 
             return false;
@@ -1812,7 +1808,7 @@ namespace MovieStudio
 
             log.Info("Calling help: " + sHelpTopic);
 
-            Moviestudio.Instance.ShowHelp(hwnd, AshLangManager.CurrentLanguage.FullID, sHelpTopic, Moviestudio.MS_HelpMode.MS_HelpMode_Normal);
+            Moviestudio.Instance.ShowHelp(hwnd, AshLangManager.CurrentLanguage.FullID, sHelpTopic, Moviestudio.MS_HelpMode.MS_HM_online);
 
             Focus();
         }

@@ -231,21 +231,21 @@ namespace MovieStudio
 
             m_TransitionListBox = new DragDropThemesListBox(TransitionListbox,
                 new ThemesEffectsOverlayParser(),
-                ThemeTypes.tt_MenuTransition);
+                ThemeTypes.tt_Transition);
             m_TransitionListBox.OnSendingItem +=
                 new ItemTransferHandler(
                     m_timelinePanel.AddItemAtNearestCursorPosition);
 
             m_TextListBox = new DragDropThemesListBox(TextListbox, 
                 new ThemesEffectsOverlayParser(),
-                ThemeTypes.tt_ThemeText);
+                ThemeTypes.tt_TextOverlay);
             m_TextListBox.OnSendingItem +=
                 new ItemTransferHandler(
                     m_timelinePanel.AddItemAtNearestCursorPosition);
 
             m_IntrosCreditsListBox = new DragDropThemesListBox(TextIntrosCreditsListbox, 
                 new ThemesEffectsOverlayParser(),
-                ThemeTypes.tt_ThemeTextIntroCredits);
+                ThemeTypes.tt_IntrosCredits);
             m_IntrosCreditsListBox.OnSendingItem +=
                 new ItemTransferHandler(
                     m_timelinePanel.AddItemAtNearestCursorPosition);
@@ -253,28 +253,28 @@ namespace MovieStudio
 
             m_EffectListBox = new DragDropThemesListBox(EffectListbox, 
                 new ThemesEffectsOverlayParser(),
-                ThemeTypes.tt_MenuEffect);
+                ThemeTypes.tt_VideoEffects);
             m_EffectListBox.OnSendingItem +=
                 new ItemTransferHandler(
                     m_timelinePanel.AddItemAtNearestCursorPosition);
 
             m_AudioListBox = new DragDropThemesListBox(AudioListbox,
                 new ThemesEffectsOverlayParser(),
-                ThemeTypes.tt_ThemeMusic);
+                ThemeTypes.tt_Audio);
             m_AudioListBox.OnSendingItem +=
                 new ItemTransferHandler(
                     m_timelinePanel.AddItemAtNearestCursorPosition);
 
             m_AnimationListBox = new DragDropThemesListBox(AnimationListbox,
                 new ThemesEffectsOverlayParser(),
-                ThemeTypes.tt_ThemeAnimation);
+                ThemeTypes.tt_overlay);
             m_AnimationListBox.OnSendingItem +=
                 new ItemTransferHandler(
                 m_timelinePanel.AddItemAtNearestCursorPosition);
 
             m_StickerListBox = new DragDropThemesListBox(StickerListbox,
                 new ThemesEffectsOverlayParser(),
-                ThemeTypes.tt_ThemeSticker);
+                ThemeTypes.tt_sticker);
             m_StickerListBox.OnSendingItem +=
                 new ItemTransferHandler(
                     m_timelinePanel.AddItemAtNearestCursorPosition);
@@ -581,7 +581,7 @@ namespace MovieStudio
         }
 
 
-        public string GetThemeDisplayNameFromThemeItemDataSubtitle(ThemeItemDataSubtitle themeItem)
+        public string GetThemeDisplayNameFromThemeItemDataSubtitle(MovieStudio.Interop.ItemData.ThemeItemDataSubtitle themeItem)
         {
             Peru.Uri URI = themeItem.URI;
             // A relative URI is resolved against the primary themes folder first. Only if no file
@@ -1019,8 +1019,8 @@ namespace MovieStudio
             MovieStudio.Interop.ItemData.PictureItemData copiedItem =
                 (MovieStudio.Interop.ItemData.PictureItemData)slideShowItem.Clone(true);
 
-            MovieStudio.Dialogs.KenBurnsDialog dialog = new MovieStudio.Dialogs.KenBurnsDialog(
-                GlobalDefines.HelpIDKenBurnsDialog + m_sPostHelpTopicString);
+            MovieStudio.Dialogs.KenBurnsDialog dialog = new MovieStudio.Dialogs.KenBurnsDialog() {
+                HelpTopic = GlobalDefines.HelpIDKenBurnsDialog + m_sPostHelpTopicString };
             if (dialog.executeDialog(MainWindow.Instance, copiedItem,
                 MainWindow.Instance.Settings.Is169) == true)
             {
@@ -1132,6 +1132,24 @@ namespace MovieStudio
 
         private void doNormalizeAudioOnMediaListboxItem(MovieStudio.Interop.ItemData.ItemData item)
         {
+            // Same workers as NormalizeItem; the library item has no display element, so each gets
+            // its own data context around the item.
+            MovieStudio.Interop.ItemData.VideoItemData video_item = item as MovieStudio.Interop.ItemData.VideoItemData;
+            if (video_item != null)
+            {
+                VideoItemDataDataContext videoStateBasedUserData = new VideoItemDataDataContext();
+                videoStateBasedUserData.VideoItemData = video_item;
+                ItemPreviewResolver.InstancePriority.EnqueueItem(
+                    new VideoItemDataNormalizeWorker(videoStateBasedUserData), ItemPreviewResolver.ItemTypes.rt_UserMedia);
+            }
+            MovieStudio.Interop.ItemData.AudioItemData audio_item = item as MovieStudio.Interop.ItemData.AudioItemData;
+            if (audio_item != null)
+            {
+                AudioItemDataDataContext audioStateBasedUserData = new AudioItemDataDataContext();
+                audioStateBasedUserData.AudioItemData = audio_item;
+                ItemPreviewResolver.InstancePriority.EnqueueItem(
+                    new AudioItemDataNormalizeWorker(audioStateBasedUserData), ItemPreviewResolver.ItemTypes.rt_UserMedia);
+            }
         }
 
         /// <summary>
@@ -2004,7 +2022,7 @@ namespace MovieStudio
         {
             // Ignored while the bridge disallows skipping. The buttons map to the same frame steps
             // as the arrow keys.
-            if (e.ClickAction == PlaySkipControl.ClickActions.None || m_bSkippingAllowed == false)
+            if (m_bSkippingAllowed == false)
                 return;
 
             switch (e.ClickAction)
@@ -2069,7 +2087,7 @@ namespace MovieStudio
 
             // Filter entries appear in this order: audio, pictures, video.
             Filetypes[] filetypeOder = {
-                Filetypes.ft_audio, Filetypes.ft_pictures, Filetypes.ft_video};
+                Filetypes.ftAudio, Filetypes.ftPicture, Filetypes.ftMovie};
 
             ofd.Filter = utils.GetFilterStringForFileTypes(filetypeOder);
             ofd.FilterIndex = 0;

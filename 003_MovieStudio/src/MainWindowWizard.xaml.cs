@@ -8,21 +8,11 @@ using System.Windows.Threading;
 using Common.Wizard;
 using MovieStudio.Interfaces;
 using MovieStudio.Interop.ItemData;
-using MovieStudio.Classes.TimelinesData;
-using MovieStudio.Interop.Setting;
-using MovieStudio.Common.Classes;
 using System.Windows.Controls.Primitives;
-using MovieStudio.Common;
-using MovieStudio.DataContext;
-using WPF.JoshSmith.ServiceProviders.UI;
-using MovieStudio.Views;
 using MovieStudio.Controls;
-using MovieStudio.Classes.Commands;
 using FreeImageAPI;
-using Amf2.Mediainfo.Interop;
 using Common.Logging.Interfaces;
 using Common.Logging.Classes;
-using MovieStudio.Controls.TimelineControls;
 using MovieStudio.TimelineControls.Classes;
 using Peru;
 using MovieStudio.Dialogs;
@@ -204,12 +194,12 @@ namespace MovieStudio
             SelectEncodeQualityPage selectEncodeQualityPage = new SelectEncodeQualityPage(m_outputPageData, title.Data, GlobalDefines.HelpIDSelectQualityPage + GlobalDefines.HelpIDPostfixMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(m_TimelineMode));
 
             SelectOutputFilePage selectOutputFilePage = new SelectOutputFilePage(m_outputPageData, title.Data, GlobalDefines.HelpIDSelectOutputFilePage + GlobalDefines.HelpIDPostfixMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(m_TimelineMode));
-            m_EncoderProgressPage = new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_mainWindowUserControl, GlobalDefines.HelpIDEncoderProgressPage + GlobalDefines.HelpIDPostfixMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(m_TimelineMode));
+            m_EncoderProgressPage = new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_mainWindowUserControl);
             // From drive selection the wizard goes straight to encoding, bypassing the quality and
             // output file pages.
             driveSelectionPage.Next = m_EncoderProgressPage;
 
-            FinishedOutputPage finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, m_wizard, m_mainWindowUserControl, "", GlobalDefines.HelpIDFinishedEncoderPage + GlobalDefines.HelpIDPostfixMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(m_TimelineMode));
+            FinishedOutputPage finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, m_wizard, m_mainWindowUserControl, "");
 
 
             // Register the pages with the wizard and register their sequence

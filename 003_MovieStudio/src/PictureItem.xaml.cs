@@ -13,7 +13,6 @@ using MovieStudio.Interop.ItemData;
 using System.Windows.Threading;
 using Common.Logging.Interfaces;
 using Common.Logging.Classes;
-using MovieStudio.Controls.TimelineControls;
 using MovieStudio.TimelineControls.Classes;
 using Peru;
 

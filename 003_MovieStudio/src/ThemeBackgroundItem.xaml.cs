@@ -65,9 +65,9 @@ namespace MovieStudio
                     Peru.Uri relativetUri = uri;
                     // A relative URI is tried against the themes folder first and falls back to
                     // the effects folder only when no file exists there.
-                    uri = new Peru.Uri(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.THEMES_ONLY), relativetUri);
+                    uri = new Peru.Uri(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary), relativetUri);
                     if (!Peru.System.FileExists(uri))
-                        uri = new Peru.Uri(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.EFFECTS_ONLY), relativetUri);
+                        uri = new Peru.Uri(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.MS_TUT_EffectsPrimary), relativetUri);
                 }
 
                 try

@@ -30,7 +30,7 @@ namespace MovieStudio
 
             m_themeItem = themeItem;
 
-            m_bIsAudioEffect = m_themeItem.ThemeType == Interop.ThemeXml.ThemeItem.ThemeTypeEnum.AUDIO_EFFECTS;
+            m_bIsAudioEffect = m_themeItem.ThemeType == Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_audioeffect;
 
             m_data.ReferenceId = -1; // unknown
             m_data.StartTime = 0;
@@ -40,10 +40,10 @@ namespace MovieStudio
             // The URI is stored relative to the themes folder when the item sits directly in it,
             // otherwise relative to the effects folder; the data constructor resolves relative
             // URIs in that same order.
-            if (TimelineControls.Classes.ItemDataFactory.isDirectChild(themeItem.ThemeItemURI.ToString(), Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.THEMES_ONLY).ToString()))
-                adjustedUri.MakeRelative(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.THEMES_ONLY));
+            if (TimelineControls.Classes.ItemDataFactory.isDirectChild(themeItem.ThemeItemURI.ToString(), Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary).ToString()))
+                adjustedUri.MakeRelative(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary));
             else
-                adjustedUri.MakeRelative(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.EFFECTS_ONLY));
+                adjustedUri.MakeRelative(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.MS_TUT_EffectsPrimary));
 
             m_data.URI = adjustedUri;
 
@@ -112,9 +112,9 @@ namespace MovieStudio
                 {
                     // Relative uri...
                     Peru.Uri relativetUri = uri;
-                    uri = new Peru.Uri(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.THEMES_ONLY), relativetUri);
+                    uri = new Peru.Uri(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary), relativetUri);
                     if (!Peru.System.FileExists(uri))
-                        uri = new Peru.Uri(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.EFFECTS_ONLY), relativetUri);
+                        uri = new Peru.Uri(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.MS_TUT_EffectsPrimary), relativetUri);
                 }
 
                 try
@@ -125,7 +125,7 @@ namespace MovieStudio
 
                         m_themeItem = themeItem;
 
-                        m_bIsAudioEffect = m_themeItem.ThemeType == Interop.ThemeXml.ThemeItem.ThemeTypeEnum.AUDIO_EFFECTS;
+                        m_bIsAudioEffect = m_themeItem.ThemeType == Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_audioeffect;
                 
                         m_data.IsAudioEffect = m_bIsAudioEffect;
                     

@@ -218,7 +218,7 @@ namespace MovieStudio
         {
             if (Preview != null)
             {
-                return Preview.QueryDoubleAttribute(Interop.VideoPreview.VideoPreview.Attribute.PlaybackTime);
+                return Preview.QueryDoubleAttribute(Interop.VideoPreview.VideoPreview.Attribute.pa_PlayTime);
             }
             return 0;
         }
@@ -296,7 +296,7 @@ namespace MovieStudio
                 {
                     return false;
                 }
-                return Preview.QueryBoolAttribute(Interop.VideoPreview.VideoPreview.Attribute.IsStopped);
+                return Preview.QueryBoolAttribute(Interop.VideoPreview.VideoPreview.Attribute.pa_isStopped);
             }
         }
 
@@ -308,7 +308,7 @@ namespace MovieStudio
                 {
                     return false;
                 }
-                return Preview.QueryBoolAttribute(Interop.VideoPreview.VideoPreview.Attribute.IsPaused);
+                return Preview.QueryBoolAttribute(Interop.VideoPreview.VideoPreview.Attribute.pa_isPaused);
             }
         }
 
@@ -320,7 +320,7 @@ namespace MovieStudio
                 {
                     return false;
                 }
-                return Preview.QueryBoolAttribute(Interop.VideoPreview.VideoPreview.Attribute.IsPlaying);
+                return Preview.QueryBoolAttribute(Interop.VideoPreview.VideoPreview.Attribute.pa_isPlaying);
             }
         }
 

@@ -12,7 +12,6 @@ using System.Threading;
 using System.Linq;
 using Common.Logging.Interfaces;
 using Common.Logging.Classes;
-using Peru;
 
 #endregion
 
@@ -364,7 +363,7 @@ public partial class VideoPreviewEx : System.Windows.Controls.UserControl, Movie
 	{
 		// Stop removes this timer and raises OnPlayerStopped, so polling ends once playback is
 		// found stopped.
-		if (Preview != null && Preview.QueryBoolAttribute(MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.vpa_Stopped)) {
+		if (Preview != null && Preview.QueryBoolAttribute(MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.pa_isStopped)) {
 			this.Stop ();
 		}
 	}
@@ -402,7 +401,7 @@ public partial class VideoPreviewEx : System.Windows.Controls.UserControl, Movie
 			if (Preview == null)
 				return false;
 
-			return Preview.QueryBoolAttribute (MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.vpa_Stopped);
+			return Preview.QueryBoolAttribute (MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.pa_isStopped);
 		}
 	}
 
@@ -411,7 +410,7 @@ public partial class VideoPreviewEx : System.Windows.Controls.UserControl, Movie
 			if (Preview == null)
 				return false;
 
-			return Preview.QueryBoolAttribute (MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.vpa_Paused);
+			return Preview.QueryBoolAttribute (MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.pa_isPaused);
 		}
 	}
 
@@ -420,7 +419,7 @@ public partial class VideoPreviewEx : System.Windows.Controls.UserControl, Movie
 			if (Preview == null)
 				return false;
 
-			return Preview.QueryBoolAttribute (MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.vpa_Playing);
+			return Preview.QueryBoolAttribute (MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.pa_isPlaying);
 		}
 	}
 
@@ -444,7 +443,7 @@ public partial class VideoPreviewEx : System.Windows.Controls.UserControl, Movie
 	public double GetPlayTime ()
 	{
 		if (Preview != null) {
-			return Preview.QueryDoubleAttribute (MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.vpa_CurrentPlayTime);
+			return Preview.QueryDoubleAttribute (MovieStudio.Interop.VideoPreview.VideoPreview.Attribute.pa_PlayTime);
 		}
 
 		return 0;

@@ -12,6 +12,7 @@ using System.Drawing;
 using System.Windows.Media.Imaging;
 using Peru;
 using Uri = Peru.Uri;
+using String = System.String;
 
 namespace Common.FilesystemTreeview
 {

@@ -31,6 +31,12 @@ namespace MovieStudio.Interop.EffectXml
 
         [DllImport("moviestudio_shared.dll", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
         private static extern IntPtr moviestudio_CEffectManager_getTransition(IntPtr instance, int nTransitionNumber);
+
+        [DllImport(Constants.DllName, CallingConvention = CallingConvention.StdCall)]
+        unsafe private static extern Constants.MoviestudioCallResult moviestudio_CEffectManager_scanPath(
+            IntPtr instance,
+            [MarshalAs(UnmanagedType.LPWStr)] string pURI
+        );
         #endregion
 
 
@@ -53,6 +59,17 @@ namespace MovieStudio.Interop.EffectXml
         private EffectManager(IntPtr _instance) : base(_instance)
         { }
 
+
+        /// <summary>
+        /// Any result other than MS_OK gives false, including MS_ERROR and MS_PARAMETERS.
+        /// </summary>
+        public bool ScanPath(Peru.Uri uri)
+        {
+            unsafe
+            {
+                return moviestudio_CEffectManager_scanPath(Instance, uri.ToString()) == Constants.MoviestudioCallResult.MS_OK;
+            }
+        }
 
         public bool ScanPathes(Peru.Uri primaryUri, Peru.Uri secondaryUri)
         {

@@ -133,6 +133,16 @@ namespace MovieStudio.Interop.ItemData
             }
         }
 
+        /// <summary>
+        /// Row within the item's track, set by the timeline layout; kept on the managed side only.
+        /// </summary>
+        public int SubTrack { get; set; }
+
+        /// <summary>
+        /// Base of the 100000 block Utils.correctSortOrder gives the item; -1 until first set.
+        /// </summary>
+        public int HelperSortIndex { get; set; } = -1;
+
         protected virtual void UpdateEndTime()
         {
             unsafe
@@ -212,7 +222,7 @@ namespace MovieStudio.Interop.ItemData
         /// <summary>
         /// other must not be null. The native side decides the ordering.
         /// </summary>
-        public int Compare(ItemData other)
+        public virtual int Compare(ItemData other)
         {
             return XmlSerializable.Compare(this, other);
         }

@@ -31,7 +31,9 @@ namespace MovieStudio.Interop.ItemData
         public enum FontEffect
         {
             None = 0,
-            FadeInOut = 1
+            FadeInOut = 1,
+            Glow = 2,
+            boxed = 3
         }
 
         #region dll imports

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Constants;
 using Peru;
 
 namespace MovieStudio.Interop.ItemData {

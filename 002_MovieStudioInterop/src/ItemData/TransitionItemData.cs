@@ -1,4 +1,3 @@
-using Constants;
 using MovieStudio.Interop;
 using System;
 using System.Runtime.InteropServices;

@@ -1,7 +1,7 @@
 using MovieStudio.Interop;
 using System;
 using System.Runtime.InteropServices;
-using Constants;
+using static MovieStudio.Interop.Constants;
 
 namespace MovieStudio.Interop.ItemData {
 	/// <summary>

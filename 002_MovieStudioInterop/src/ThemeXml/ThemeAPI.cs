@@ -5,7 +5,7 @@ using System.Text;
 
 using System.Runtime.InteropServices;
 
-using MovieStudio.Interop.Constants;
+using static MovieStudio.Interop.Constants;
 
 using Ash_Lang2;
 

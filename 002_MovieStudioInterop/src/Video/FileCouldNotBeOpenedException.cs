@@ -1,5 +1,5 @@
 using System;
-using Amf2_Mediainfo.Interop;
+using MovieStudio.Interop.MediaInfo;
 using Peru;
 
 namespace MovieStudio.Interop.Video

@@ -85,6 +85,7 @@ namespace MovieStudio.Adav
 
             // Any nonzero stored value enables extended drive search.
             Adav2.Interop.ADAV.Init(Moviestudio.Instance.LoadInt(GlobalDefines.REG_EXTENDED_DRIVE_SEARCH, 0) != 0);
+            m_bIsInitialized = true;
         }
 
         public void UpdateDrives()
@@ -120,6 +121,22 @@ namespace MovieStudio.Adav
         {
             return new Adav2.Interop.Types.MediumType[] { Adav2.Interop.Types.MediumType.BD_R, Adav2.Interop.Types.MediumType.BD_RE};
 
+        }
+
+        private static Adav2.Interop.Types.MediumType[] GetBurnDVDTypes()
+        {
+            // DVD output also accepts the CD types in this list.
+            return new Adav2.Interop.Types.MediumType[] {
+                Adav2.Interop.Types.MediumType.CD_R,
+                Adav2.Interop.Types.MediumType.CD_RE,
+                Adav2.Interop.Types.MediumType.DVD_MINUS_R,
+                Adav2.Interop.Types.MediumType.DVD_PLUS_RW,
+                Adav2.Interop.Types.MediumType.DVD_MINUS_R_DL,
+                Adav2.Interop.Types.MediumType.DVD_MINUS_RW,
+                Adav2.Interop.Types.MediumType.DVD_PLUS_R,
+                Adav2.Interop.Types.MediumType.DVD_PLUS_RW_DL,
+                Adav2.Interop.Types.MediumType.DVD_RAM,
+            };
         }
 
         /// <summary>

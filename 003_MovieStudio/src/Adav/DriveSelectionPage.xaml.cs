@@ -21,13 +21,12 @@ using MovieStudio.Adav.classes;
 using MovieStudio.Interop;
 using MovieStudio.Classes;
 
-using MovieStudio.Helpers;
 using MovieStudio.Output.Classes;
 using System.Windows.Threading;
 using MovieStudio.Dialogs;
 using MovieStudio.Adav.controls;
 using MovieStudio.Controls;
-using MovieStudio.Controls.WizardTitle;
+using static MovieStudio.Controls.WizardTitle;
 
 using Peru;
 
@@ -226,10 +225,11 @@ namespace MovieStudio.Adav
         /// </summary>
         public override void OnEnter(bool nextPage)
         {
+            base.OnEnter(nextPage);
             Moviestudio.Instance.StartCancelAutoplay();
 
             // Only the DVD subtype counts as DVD; every other media format is checked as Blu-ray.
-            bool bDvdProject = (m_outputPageData.SelectedMediaFormat.MediaFormatSubType == Profile.MediaFormat.MediaFormatSubTypeEnum.DVD);
+            bool bDvdProject = (m_outputPageData.SelectedMediaFormat.MediaFormatSubType == Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.msf_burnDVD);
             this.m_DriveListView.UpdateDrives(bDvdProject);
             // Live drive-change notifications stay on only while this page is shown.
             this.m_DriveListView.SetDriveChangedCallbackActive(true);

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using MovieStudio.Interop.ItemData;
-using MovieStudio.Interop.GUIClasses.FileLocation;
-using MovieStudio.Interop.GUIClasses.RenderFormats;
 using Common.Logging.Interfaces;
 using Common.Logging.Classes;
 

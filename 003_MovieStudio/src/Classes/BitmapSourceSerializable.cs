@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
-using MovieStudio.Interop.TimeObjects;
 
 
 

@@ -14,11 +14,6 @@ using Common.Logging.Classes;
 using Common;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
-using Common.Interop;
-using Common.UI.Views;
-using Common.Classes;
-using Common.Config;
-using Common.UI;
 
 namespace MovieStudio.Classes {
     /// <summary>

@@ -11,6 +11,21 @@ namespace MovieStudio.Classes {
         public ChromelessShortCutWindow() { }
 
         /// <summary>
+        /// Forms with a description text; the description is not kept.
+        /// </summary>
+        protected bool AddShortCut( System.Windows.Input.KeyGesture gesture, string sCommand, string sDescription ) {
+            return AddShortCut( this, gesture, sCommand, sDescription, null );
+        }
+
+        protected bool AddShortCut( object regForObject, System.Windows.Input.KeyGesture gesture, string sCommand, string sDescription ) {
+            return AddShortCut( regForObject, gesture, sCommand, sDescription, null );
+        }
+
+        public bool AddShortCut( object regForObject, System.Windows.Input.KeyGesture gesture, string sCommand, string sDescription, ShortCutHandler callback ) {
+            return AddShortCut( regForObject, gesture, sCommand, callback );
+        }
+
+        /// <summary>
         /// Only "Help" is handled, and only when a topic is set. Returning false leaves every other
         /// command unhandled here.
         /// </summary>

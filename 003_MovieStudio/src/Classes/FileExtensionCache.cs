@@ -2,14 +2,9 @@ using MovieStudio.Interop;
 
 using System;
 using System.Windows.Controls;
-using Common.Classes;
-using Logger = Common.Logging.Classes.LogfileManager;
 using System.Collections.Generic;
-using PeruInterop = Peru.Interop;
 using Common;
 using Common.Logging.Classes;
-using Common.Interop;
-using Common.UI;
 using Peru;
 using System.Windows;
 

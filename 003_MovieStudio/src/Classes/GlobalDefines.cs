@@ -228,6 +228,8 @@ namespace MovieStudio.Classes
         public static readonly string HelpIDFinishedConvertPage = "ms_help_finished_convert_page";
         public static readonly string HelpIDCutCommercialsPage = "ms_help_cut_commercials_page";
         public static readonly string HelpIDSavePictureDialog = "ms_help_save_picture_dialog";
+        public static readonly string HelpIDServiceMenuDialog = @"ms_help_service_menu_dialog";
+        public static readonly string HelpIDItemSplittingDialog = @"ms_help_splitting_dialog";
 
         /// <summary>
         /// Any mode other than tm_Storyboard gets the "_expert" help variant, including modes added
@@ -235,7 +237,7 @@ namespace MovieStudio.Classes
         /// </summary>
         public static string TimelineModeToHelpTopicPostfix(TimelineModes mode)
         {
-            if (mode == TimelineModes.tm_Storyboard)
+            if (mode == TimelineModes.TimelineMode_Storyboard)
                 return "_storyboard";
             else
                 return "_expert";

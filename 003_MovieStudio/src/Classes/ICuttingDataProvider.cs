@@ -1,7 +1,7 @@
 namespace MovieStudio.Classes
 {
    using MovieStudio.Interop.ItemData;
-   using MovieStudio.TimelinePanel.AdvCuttingTimelinePanel;
+   using static MovieStudio.TimelinePanel.AdvCuttingTimelinePanel;
 
    /// <summary>
    /// Supplies the player time range and the list of cuts; GetCut takes an index from 0 to

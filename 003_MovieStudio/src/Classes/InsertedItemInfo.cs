@@ -1,7 +1,6 @@
 using MovieStudio.Classes.AccordionItems;
 using MovieStudio.Controls;
 using MovieStudio.Interop.ItemData;
-using Peru.Interop;
 
 namespace MovieStudio.Classes
 {

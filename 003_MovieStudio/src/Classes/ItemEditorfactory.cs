@@ -1,9 +1,6 @@
 using MovieStudio.Classes.AccordionItems;
 using MovieStudio.Controls;
 using MovieStudio.Interop.ItemData;
-using Peru.Interop;
-using Peru.Interop.VideoEffects;
-using VideoPreviewEx;
 
 namespace MovieStudio.Classes
 {
@@ -19,18 +16,18 @@ namespace MovieStudio.Classes
             // itself.
             if (item as TextItemData != null && Mode == VideoPreviewEx.VideoEditorMode.vem_Normal)
             {
-                return new TextItemEditControl(item.Clone(), listener) { ViewMode = TextItemEditControl.ViewModes.AllExceptDuration};
+                return new TextItemEditControl(item.Clone(false), listener) { ViewMode = TextItemEditControl.ViewModes.AllExceptDuration};
             }
 
             ThemeItemDataSubtitleWithText themeSubtitleItem = item as ThemeItemDataSubtitleWithText;
             if (themeSubtitleItem != null && Mode == VideoPreviewEx.VideoEditorMode.vem_Normal)
             {
-                return new TextItemEditControl(themeSubtitleItem.Clone(), listener) { ViewMode = TextItemEditControl.ViewModes.AllExceptDuration};
+                return new TextItemEditControl(themeSubtitleItem.Clone(false), listener) { ViewMode = TextItemEditControl.ViewModes.AllExceptDuration};
             }
             ThemeItemDataBackgroundWithText themeBackgroundItem = item as ThemeItemDataBackgroundWithText;
             if (themeBackgroundItem != null && Mode == VideoPreviewEx.VideoEditorMode.vem_Normal)
             {
-                return new TextItemEditControl(themeBackgroundItem.Clone(), listener) { ViewMode = TextItemEditControl.ViewModes.AllExceptDuration};
+                return new TextItemEditControl(themeBackgroundItem.Clone(false), listener) { ViewMode = TextItemEditControl.ViewModes.AllExceptDuration};
             }
 
             // Audio items and video items both get the audio effects editor in vem_AudioEffects.

@@ -1,16 +1,9 @@
 using Common;
 using Common.Logging.Classes;
 using Common.Logging.Interfaces;
-using Common.Mediainfo.Classes;
-using Common.Tasking;
-using Common.UI.Loading;
-using Common.UI.WPF;
-using Common.VideoLib;
 using FreeImageAPI;
 using LangID2.Interop;
-using MovieStudio.Data;
 using MovieStudio.Interop;
-using MovieStudio.MovieStudioCore;
 using Peru;
 using System;
 using System.Collections.Concurrent;

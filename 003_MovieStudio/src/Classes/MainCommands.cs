@@ -35,6 +35,19 @@ namespace MovieStudio.Classes
       itemSplitAtCurrentPosition = 130,
       itemKenBurns = 132,
       itemDurationDlg = 136,
+      itemrename = 137,
+      itemcutcommercials = 138,
+      itemeditvideoeffects = 139,
+      itemchangetransitiondlg = 140,
+      itemchangepicturedlg = 141,
+      itemeditcoloreffect = 142,
+      itemeditsharpeneffect = 143,
+      itemeditaudioeffect = 144,
+      itemeditsubtitle = 145,
+      itemmultiplecuttingtool = 146,
+      itemNormalizeAudio = 147,
+      itemchangeVideoClipImportDurationDlg = 148,
+      itemDuplicate = 149,
 
       /// <summary>
       /// Debug commands start at 2^30 (1073741824) so they stay clear of the normal command range.
@@ -43,5 +56,6 @@ namespace MovieStudio.Classes
       Debug_CreateTextThumbnails = 1073741825,
       Debug_TestMassiveClicksToPreview = 1073741826,
       Debug_TestKenBurnsDialog = 1073741827,
+      Debug_TestMultipleCuttingDialog = 1073741828,
    }
 }

@@ -375,7 +375,7 @@ namespace MovieStudio.Classes
 
                         // With no usable explicit gap, CutItems mode makes the item's own span the
                         // gap, e.g. an item at 10 lasting 5 gives 10..15.
-                        if (gap == null || gap.GapMode == GapCreationMode.GapCreationMode_Undefined)
+                        if (gap == null || gap.GapMode == GapCreationMode.GapCreationMode_MakeNoGap)
                         {
                             GapCreationMode gapmode = aInsertedItemsInfo[item.UniqueId].GapMode;
                             if (gapmode == GapCreationMode.GapCreationMode_CutItems)
@@ -611,7 +611,7 @@ namespace MovieStudio.Classes
             {
                 // A clone for which no index is found is dropped: it is neither inserted into data
                 // nor recorded.
-                int insert_pos = utils.FindBestFittingIndexToAddItemAtTimestamp(data, item_to_insert.UniqueId, item_to_insert.StartTime, MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.ThemePosition_Undefined).bestFitIndex;
+                int insert_pos = utils.FindBestFittingIndexToAddItemAtTimestamp(data, item_to_insert.UniqueId, item_to_insert.StartTime, MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.tp_none).bestFitIndex;
                 if (insert_pos >= 0)
                 {
                     // The clone is recorded and added to the reference map so overlays can link to

@@ -136,7 +136,7 @@ namespace MovieStudio.Classes
             if (VideoEncoderCallback == null) return true;
 
             // The initialization report carries plugin names and no picture.
-            if (progress.ProgressType == VideoEncoderProgress.ProgressTypeEnum.ProgressType_EncoderInitialized)
+            if (progress.ProgressType == VideoEncoderProgress.ProgressTypeEnum.SetPluginNames)
             {
                 m_sVideoFormatName = progress.VideoPluginName;
                 m_sAudioFormatName = progress.AudioPluginName;

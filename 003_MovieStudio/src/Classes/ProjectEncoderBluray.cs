@@ -70,9 +70,9 @@ namespace MovieStudio.Classes
                     // layout and smaller ones the 25 GB layout. With no drive or no disc,
                     // m_mediaSize keeps the enum's default value.
                     if (m_selectedDrive.Disc.CapacityBytes > 35L * 1073741824)
-                        m_mediaSize = VideoEncoder.BlurayMediaSize.BMS_50;
+                        m_mediaSize = VideoEncoder.BlurayMediaSize.ms_50gb;
                     else
-						m_mediaSize = VideoEncoder.BlurayMediaSize.BMS_25;
+						m_mediaSize = VideoEncoder.BlurayMediaSize.ms_25gb;
 				}
 			}
 
@@ -82,7 +82,7 @@ namespace MovieStudio.Classes
             // PAL is recognised only by an exact frame period of 1/25 s. Any other rate, such as
             // 1001/30000, counts as non-PAL.
             m_bIsPal = (data.FrameRateNum == 1 && data.FrameRateDen == 25);
-            m_bIs1080 = data.SelectedMediaFormatProfile.Profile.ProfileType == MovieStudio.Interop.Profile.Profile.ProfileTypeEnum.PT_1080;
+            m_bIs1080 = data.SelectedMediaFormatProfile.Profile.ProfileType == MovieStudio.Interop.Profile.Profile.ProfileTypeEnum.pt_hd1080;
 
 			Peru.Uri uri_temp = MovieStudio.Interop.Moviestudio.Instance.TempBaseURI;
 			// The temp folder is created here at construction, before StartEncoder is ever called.
@@ -156,7 +156,7 @@ namespace MovieStudio.Classes
 				null,
 				null,
 				m_bIsPal,
-			    m_bIs1080,
+			    !m_bIs1080,
 				m_mediaSize);
             log.Info("ProjectEncoderBluray: End encoding: " + succeeded_encoding.ToString());
 

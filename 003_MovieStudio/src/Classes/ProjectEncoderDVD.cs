@@ -67,15 +67,15 @@ namespace MovieStudio.Classes
 				{
 					long nDiscCap = m_selectedDrive.Disc.CapacityBytes;
 
-                    // Above 5 GiB maps to 9GB, above 2 GiB to 4GB, and anything else to 1GB. A
-                    // 4.7e9-byte disc, about 4.38 GiB, gets DMS_4GB. With no drive or disc the
+                    // Above 5 GiB maps to DVD_8, above 2 GiB to DVD_4, and anything else to MiniDVD. A
+                    // 4.7e9-byte disc, about 4.38 GiB, gets DVD_4. With no drive or disc the
                     // enum default stays.
                     if (nDiscCap > 5L * 1024 * 1024 * 1024) // nDiscCap > 5GB
-						m_mediaSize = VideoEncoder.DVDMediaSize.DMS_9GB;
+						m_mediaSize = VideoEncoder.DVDMediaSize.DVD_8;
                     else if (nDiscCap > 2L * 1024 * 1024 * 1024) // nDiscCap > 2GB
-						m_mediaSize = VideoEncoder.DVDMediaSize.DMS_4GB;
+						m_mediaSize = VideoEncoder.DVDMediaSize.DVD_4;
 					else
-						m_mediaSize = VideoEncoder.DVDMediaSize.DMS_1GB;
+						m_mediaSize = VideoEncoder.DVDMediaSize.MiniDVD;
 				}
 			}
 

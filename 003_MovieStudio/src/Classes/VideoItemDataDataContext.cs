@@ -8,7 +8,7 @@ using MovieStudio.Interop.ItemData;
 using Ash_Lang2.Interop;
 using MovieStudio.Properties;
 
-using Amf2_Mediainfo.Interop.Stream;
+using static Amf2_Mediainfo.Interop.Stream;
 
 namespace MovieStudio.Classes
 {

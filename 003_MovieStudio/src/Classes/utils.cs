@@ -202,7 +202,7 @@ namespace MovieStudio.Classes
 			try
 			{
 				// NOTE: we dont need to check if the item is audible as the error will be reported upon import or performing
-				if(!MainWindow.Instance.GuessCanHandleFile(uri, new MovieStudio.Interop.Filetypes[]{MovieStudio.Interop.Filetypes.Movies, MovieStudio.Interop.Filetypes.MusicAndSounds}))
+				if(!MainWindow.Instance.GuessCanHandleFile(uri, new MovieStudio.Interop.Filetypes[]{MovieStudio.Interop.Filetypes.ftMovie, MovieStudio.Interop.Filetypes.ftAudio}))
 					return true;
 
 				using(Amf2_Mediainfo.Interop.MediaFile mediaInfo = MediaInfoManager.GetMediaFileInfo(uri))
@@ -394,7 +394,7 @@ namespace MovieStudio.Classes
 				{
 					System.Windows.Media.Imaging.BitmapImage image = new System.Windows.Media.Imaging.BitmapImage();
 					image.BeginInit();
-					string assame = System.Reflection.Assembly.GetExecutingAssembly().FullName;
+					string assame = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
 					// sResourceName is appended directly after ";component", so it must start with
 					// "/", as in "/Images/a.png".
 					image.UriSource = new Uri("pack://application:,,,/" + assame + ";component" + sResourceName);
@@ -579,6 +579,85 @@ namespace MovieStudio.Classes
 				Common.Logging.Classes.LogfileManager.Instance.GetCurrentClassLogger().Error("utils::LoadImageWithWindows -> Exception:\n" + ex.ToString());
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// Overload for callers that do not need the original image size.
+		/// </summary>
+		public static System.Windows.Media.Imaging.BitmapSource LoadImageWithFreeImage(Peru.Uri uri, bool scaleImage = true)
+		{
+			int nUnused = 0, nUnused2 = 0;
+			return LoadImageWithFreeImage(uri, scaleImage, ref nUnused, ref nUnused2);
+		}
+
+		/// <summary>
+		/// Loads any image FreeImage reads and returns a frozen Bgra32 bitmap at 96 DPI. The
+		/// original size is written to nRealWidth and nRealHeight before scaling. Every failure is
+		/// rethrown wrapped, with the URI text as its message.
+		/// </summary>
+		public static System.Windows.Media.Imaging.BitmapSource LoadImageWithFreeImage(Peru.Uri uri, bool scaleImage, ref int nRealWidth, ref int nRealHeight)
+		{
+			//! FreeImage needs object creation locked, else it fails...
+			lock (m_FreeImageLock)
+			{
+				System.Windows.Media.Imaging.BitmapSource result = null;
+				try
+				{
+					 if (uri == null )
+						 throw new Exception("LoadImageWithFreeImage - uri is null");
+
+					 string sUri = Peru.Pathes.UriToNativePath(uri);
+
+					 FreeImageAPI.FreeImageBitmap bmp = new FreeImageAPI.FreeImageBitmap(sUri);
+					 if (bmp == null)
+						 throw new Exception("LoadImageWithFreeImage - FreeImageBitmap is null");
+
+					 using (bmp)
+					 {
+						 nRealWidth = bmp.Width;
+						 nRealHeight = bmp.Height;
+
+						 if (scaleImage)
+						 {
+							 // Scales to the timeline item height while keeping the aspect ratio.
+							 // For example, a 4000x3000 image with a target height of 100 gives a
+							 // factor of 30 and a width of 133.
+							 double fScaleFactor = nRealHeight/(double)GlobalDefines.timeline_imageitem_height_double;
+							 bmp.Rescale(new System.Drawing.Size((int)(bmp.Width / fScaleFactor), (int)(GlobalDefines.timeline_imageitem_height_double)), FreeImageAPI.FREE_IMAGE_FILTER.FILTER_BICUBIC);
+						 }
+
+
+						 using (System.Drawing.Bitmap bitmap = bmp.ToBitmap())
+						 {
+							 // Locking the bits as 32bpp ARGB gives the same byte order as WPF
+							 // Bgra32, so the rows can be copied directly.
+							 System.Drawing.Imaging.BitmapData data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+							 System.Windows.Media.Imaging.WriteableBitmap source = new System.Windows.Media.Imaging.WriteableBitmap(data.Width, data.Height, 96.0, 96.0, System.Windows.Media.PixelFormats.Bgra32, null);
+							 source.Lock();
+							 source.WritePixels(new Int32Rect(0, 0, data.Width, data.Height), data.Scan0, data.Stride * data.Height, data.Stride, 0, 0);
+							 source.Unlock();
+							 bitmap.UnlockBits(data);
+							 data = null;
+							 if (source.CanFreeze)
+								 source.Freeze();
+							 result = source;
+						 }
+					 }
+				}
+				catch( Exception e)
+				{
+					result = null;
+					if (uri != null)
+						throw new Exception(uri.ToString(), e);
+					else
+						throw new Exception("uri is null", e);
+				}
+				// Forces collection inside the lock so the finalizers of the released native
+				// bitmaps run before the next load starts.
+				GC.Collect();
+				GC.WaitForPendingFinalizers();
+				return result;
+			}
 		}
 
 		/// <summary>
@@ -1030,7 +1109,7 @@ namespace MovieStudio.Classes
 							return new fittingResultInternal(i, dataIndex.UniqueId, -1, -1); // special case when the item has been dragged over itself
 						else
 						{
-							if (preferedInsertPosition == MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.BeforeTimecode)
+							if (preferedInsertPosition == MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.tp_begin)
 							{
 								// This is the item's midpoint on the timeline. Example: start 10,
 								// duration 6 gives 13. A drop at 12.5 inserts before the item and
@@ -1050,7 +1129,7 @@ namespace MovieStudio.Classes
 										return new fittingResultInternal(nNextMoveBackgroundItemId, -1, -1, -1);
 								}
 							}
-							else if (preferedInsertPosition == MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.AfterTimecode)
+							else if (preferedInsertPosition == MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.tp_end)
 							{
                                 return new fittingResultInternal(i, dataIndex.UniqueId, i, dataIndex.UniqueId);
 							}
@@ -1097,6 +1176,36 @@ namespace MovieStudio.Classes
 			return new fittingResultInternal(data.Count, -1, -1, -1);
 		}
 
+
+		/// <summary>
+		/// Insertion index that keeps the list ordered by StartTime. bInsertBeforeOnSameStartTime
+		/// places the new item before items with an equal start time. An empty list gives 0, a
+		/// negative time gives -1, and a time after all items gives Count.
+		/// </summary>
+		public static int FindIndexToAddItemAtTimestamp(List<MovieStudio.Interop.ItemData.ItemData> data, double fTimestamp, bool bInsertBeforeOnSameStartTime)
+		{
+			int nMaxIndex = data.Count - 1;
+			int targetIndex = 0;
+
+			if (fTimestamp < 0.0)
+				return -1;
+
+			for (int i = 0; i <= nMaxIndex; i++)
+			{
+				if ((bInsertBeforeOnSameStartTime && (data[i].StartTime >= fTimestamp)) ||
+					 (data[i].StartTime > fTimestamp))
+				{
+					targetIndex = i;
+					break;
+				}
+				else if( i==nMaxIndex)
+				{
+					targetIndex = nMaxIndex +1;
+				}
+
+			}
+			return targetIndex;
+		}
 
 		/// <summary>
 		/// String.CompareTo is culture-sensitive and case-sensitive. A null uri or scheme gives
@@ -1224,21 +1333,21 @@ namespace MovieStudio.Classes
 			// NOTE: did we have to take care of localization? might be, as they are displayed in a browser...?
 			switch (filetype)
 			{
-				case MovieStudio.Interop.Filetypes.Movies:
+				case MovieStudio.Interop.Filetypes.ftMovie:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.FileType.Movie", "Movies");
-				case MovieStudio.Interop.Filetypes.BackgroundEffects:
+				case MovieStudio.Interop.Filetypes.ftEffects:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.FileType.Effects", "Effects");
-				case MovieStudio.Interop.Filetypes.VideoOverlays:
+				case MovieStudio.Interop.Filetypes.ftOverlays:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.FileType.Overlays", "Overlays");
-				case MovieStudio.Interop.Filetypes.MusicAndSounds:
+				case MovieStudio.Interop.Filetypes.ftAudio:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.FileType.Audio", "Audio");
-				case MovieStudio.Interop.Filetypes.Pictures:
+				case MovieStudio.Interop.Filetypes.ftPicture:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.FileType.Picture", "Pictures");
-				case MovieStudio.Interop.Filetypes.ThemeBackgrounds:
+				case MovieStudio.Interop.Filetypes.ftMainThemes:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.FileType.MainThemes", "Themes");
-				case MovieStudio.Interop.Filetypes.ThemeItem:
+				case MovieStudio.Interop.Filetypes.fThemeItems:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.FileType.ThemeItems", "Themes");
-				case MovieStudio.Interop.Filetypes.Filters:
+				case MovieStudio.Interop.Filetypes.fFilters:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.FileType.Filters", "Filters");
 
 				default:
@@ -1250,45 +1359,45 @@ namespace MovieStudio.Classes
 		{
 			switch (preset)
 			{
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Custom:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_custom:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.custom", "Custom");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Linear:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_linear:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.linear", "No effect");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.IncreaseBass:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_increasebass:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.increasebass", "Increase bass");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.DecreaseBass:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_decreasebass:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.decreasebass", "Decrease bass");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.IncreaseHeights:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_increaseheights:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.increaseheights", "Increase heights");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.DecreaseHeights:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_decreaseheights:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.decreaseheigths", "Decrease heights");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Loudness:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_loudness:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.loudness", "Loudness");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Acoustic:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_acoustic:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.acousting", "Acoustic");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Dance:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_dance:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.dance", "Dance");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Electronic:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_electronic:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.electronic", "Electronic");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Singing:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_singing:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.singing", "Singing");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Hall:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_hall:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.hall", "Hall");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.HipHop:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_hiphop:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.hiphop", "HipHop");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Jazz:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_jazz:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.jazz", "Jazz");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Classic:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_classic:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.classic", "Classic");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Latin:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_latin:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.latin", "Latin");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Pop:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_pop:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.pop", "Pop");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.RNB:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_rnb:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.rnb", "R'n'B");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Rock:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_rock:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.rock", "Rock");
-				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Voice:
+				case MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_voice:
 					return Ash_Lang2.Interop.Lang._("MovieStudio.utils.Equalizer.voice", "Voice");
 				default:
 					return preset.ToString();

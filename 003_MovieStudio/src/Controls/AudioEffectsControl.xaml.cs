@@ -362,7 +362,7 @@ namespace MovieStudio.Controls
                     {
                         MovieStudio.Interop.ItemData.AudioEqualizerEffect effekt = (MovieStudio.Interop.ItemData.AudioEqualizerEffect)effect;
                         MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum preset = effekt.Preset;
-                        if (preset != MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Unknown)
+                        if (preset != MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_custom)
                         {
                             m_DummyEffekt.Preset = preset;
                         }
@@ -395,7 +395,7 @@ namespace MovieStudio.Controls
                     {
                         MovieStudio.Interop.ItemData.AudioEqualizerEffect effekt = (MovieStudio.Interop.ItemData.AudioEqualizerEffect)effect;
                         MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum preset = effekt.Preset;
-                        if (preset != MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.Unknown)
+                        if (preset != MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_custom)
                         {
                             m_DummyEffekt.Preset = preset;
                         }

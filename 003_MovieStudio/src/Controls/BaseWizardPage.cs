@@ -53,7 +53,7 @@ namespace MovieStudio.Controls
             return nextPage;
         }
 
-        [PageTransitionOverride(PageTransitionOverride.TransitionTypeEnum.NextIn)]
+        [PageTransitionOverride(PageTransitionOverride.TransitionTypeEnum.FadeInNextPage)]
         public Storyboard NextIn
         {
             get
@@ -64,7 +64,7 @@ namespace MovieStudio.Controls
             }
         }
 
-        [PageTransitionOverride(PageTransitionOverride.TransitionTypeEnum.PrevIn)]
+        [PageTransitionOverride(PageTransitionOverride.TransitionTypeEnum.FadeInPrevPage)]
         public Storyboard PrevIn
         {
             get
@@ -76,7 +76,7 @@ namespace MovieStudio.Controls
         /// <summary>
         /// Leaving forward and leaving backward use the same storyboard.
         /// </summary>
-        [PageTransitionOverride(PageTransitionOverride.TransitionTypeEnum.NextOut)]
+        [PageTransitionOverride(PageTransitionOverride.TransitionTypeEnum.FadeOutNextPage)]
         public Storyboard NextOut
         {
             get
@@ -85,7 +85,7 @@ namespace MovieStudio.Controls
             }
         }
 
-        [PageTransitionOverride(PageTransitionOverride.TransitionTypeEnum.PrevOut)]
+        [PageTransitionOverride(PageTransitionOverride.TransitionTypeEnum.FadeOutPrevPage)]
         public Storyboard PrevOut
         {
             get
@@ -94,7 +94,7 @@ namespace MovieStudio.Controls
             }
         }
 
-        [PageButtonCaptionOverride(PageButtonCaptionOverride.PageButtonTypeEnum.Next)]
+        [PageButtonCaptionOverride(PageButtonCaptionOverride.PageButtonTypeEnum.ButtonNext)]
         public string NextButtonText
         {
             get
@@ -113,7 +113,7 @@ namespace MovieStudio.Controls
             }
         }
 
-        [PageButtonCaptionOverride(PageButtonCaptionOverride.PageButtonTypeEnum.Previous)]
+        [PageButtonCaptionOverride(PageButtonCaptionOverride.PageButtonTypeEnum.ButtonPrev)]
         public string PrevButtonText
         {
             get

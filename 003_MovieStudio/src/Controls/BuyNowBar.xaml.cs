@@ -102,7 +102,7 @@ namespace MovieStudio.Controls
         private void BuyNowButtonClick(object sender, RoutedEventArgs e)
         {
             IxveNoManager.OpenWebTargetInBrowser2("buynow", "x-pos=buynow_bottom_bar");
-            IxveNo2.ainet_ProcessMenuItem(MainWindow.Instance.IxveNoInteropWindow.EnsureHandle(), 23);
+            IxveNo2.ainet_ProcessMenuItem(MainWindow.Instance.AshInetInteropWindow.EnsureHandle(), 23);
 
             // The purchase may have changed the registration, so the bar re-checks and may
             // collapse itself.

@@ -27,7 +27,7 @@ namespace MovieStudio.Controls
         /// </summary>
         void ClickOverlay_Loaded(object sender, RoutedEventArgs e)
         {
-            m_AccordionListbox = utils.FindParentItem<AccordionListbox>(this);
+            m_AccordionListbox = utils.FindParentItem<AccordionListbox>(this, null);
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace MovieStudio.Controls
                 DependencyObject obj = sender as DependencyObject;
                 if (obj != null)
                 {
-                    ListBoxItem item = utils.FindParentItem<ListBoxItem>(obj);
+                    ListBoxItem item = utils.FindParentItem<ListBoxItem>(obj, null);
                     if (item != null)
                     {
                         m_AccordionListbox.HandleClickItemEvent(item);

@@ -3,7 +3,6 @@ using System.Windows;
 using System.ComponentModel;
 using System.Windows.Controls;
 using MovieStudio.Classes.AccordionItems;
-using MovieStudio.Pages;
 using Peru;
 
 namespace MovieStudio.Controls

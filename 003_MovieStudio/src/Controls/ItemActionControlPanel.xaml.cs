@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using System.Windows.Input;
-using MovieStudio.Classes.Actions;
 using MovieStudio.Classes.AccordionItems;
 using MovieStudio.Classes.TransferItems;
 

@@ -10,6 +10,6 @@ namespace MovieStudio.Controls
    public interface ItemEditControlListener
    {
       void EndEdit (bool bEditOk);
-      void ItemChanged ();
+      void ItemChanged (bool bForceNewItemDatas);
    }
 }

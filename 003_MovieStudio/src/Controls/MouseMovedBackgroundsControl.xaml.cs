@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 using MovieStudio.Classes;
-using MovieStudio.ViewModel;
 
 
 namespace MovieStudio.Controls

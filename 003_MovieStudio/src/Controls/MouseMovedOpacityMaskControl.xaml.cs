@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 
 using MovieStudio.Classes;
-using MovieStudio.ViewModel;
 
 
 namespace MovieStudio.Controls

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Ash_Inet;
-using Ash_Inet.Ash_Inet2;
+using static Ash_Inet.Ash_Inet2;
 using MovieStudio.Interop;
 using MovieStudio.Interop.ItemData;
 using MovieStudio.Classes;

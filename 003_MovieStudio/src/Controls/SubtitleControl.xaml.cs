@@ -42,7 +42,7 @@ namespace MovieStudio.Controls
         /// <summary>
         /// The item must be a VideoItemData; any other type makes the cast throw.
         /// </summary>
-        public SubtitleControl(ItemData item, ItemEditControl.ItemEditControlListener listener)
+        public SubtitleControl(ItemData item, ItemEditControlListener listener)
             : base(item, listener)
         {
             m_bBlockUpdate = false;

@@ -642,7 +642,7 @@ namespace MovieStudio.Controls
                 {
                     m_FontFamilies = Common.FontUtil.GetAvailableFontFamilies();
 
-                    ThemeManager themeManager = ThemeManager.Get(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.UserThemes), Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.UserTransitions));
+                    ThemeManager themeManager = ThemeManager.Get(Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary), Interop.Moviestudio.Instance.GetThemeOrEffectURI(Interop.Moviestudio.ThemesUriType.MS_TUT_ThemesSecondary));
 
                     if (themeManager != null)
                     {

@@ -6,7 +6,6 @@ using MovieStudio.Classes;
 using Common.Logging;
 using System.ComponentModel;
 using System;
-using Microsoft.Expression.Shapes;
 using Microsoft.Win32;
 
 namespace MovieStudio.Controls

@@ -8,7 +8,6 @@ using Common.Logging;
 using Common.Logging.Interfaces;
 using Common.Logging.Classes;
 using MovieStudio.Classes;
-using MovieStudio.Interop.Project;
 using MovieStudio.Interop.ItemData;
 
 namespace MovieStudio.Controls

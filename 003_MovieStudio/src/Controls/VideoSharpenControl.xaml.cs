@@ -5,13 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MovieStudio.Classes;
 using MovieStudio.Interop.ItemData;
-using MovieStudio.Interop.MediaProcessing;
-using MovieStudio.Interop.GUIClasses.FileLocation;
-using MovieStudio.Interop.Configuration;
 using Peru;
-using MovieStudio.Interop.GUIClasses.RenderFormats;
-using MovieStudio.Interop.GUIClasses.Encoding;
-using MovieStudio.Interop.GUIClasses.MenuProject;
 
 namespace MovieStudio.Controls
 {

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MovieStudio.Classes;
 using Common;
-using Common.Wizard.Delegates;
+using static Common.Wizard.Delegates;
 
 namespace MovieStudio.Controls
 {

@@ -38,14 +38,14 @@ namespace MovieStudio.Controls
         /// </summary>
         private void ActionOverlay_Loaded(object sender, RoutedEventArgs e)
         {
-            m_AccordionListbox  = utils.FindParentItem<AccordionListbox>(this);
+            m_AccordionListbox  = utils.FindParentItem<AccordionListbox>(this, null);
             
             if (m_AccordionListbox != null)
             {
                 DependencyObject obj = sender as DependencyObject;
                 if (obj != null)
                 {                  
-                    m_ListBoxItem = utils.FindParentItem<ListBoxItem>(obj);
+                    m_ListBoxItem = utils.FindParentItem<ListBoxItem>(obj, null);
 
                     if (m_ListBoxItem != null)
                     {

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MovieStudio.Adav.classes;
 using MovieStudio.Controls;
-using MovieStudio.Controls.WizardTitle;
 using MovieStudio.Convert.Classes;
 using MovieStudio.Interfaces;
 using MovieStudio.Interop.ItemData;
@@ -79,7 +78,7 @@ namespace MovieStudio.Convert
             selectOutputFilePage.OnlyOutputFolder = true;
 
             m_ConverterProgressPage = new ConverterProgressPage(m_data, m_outputPageData, wizard, m_inputFilesPage, GlobalDefines.HelpIDConvertProgressPage + GlobalDefines.HelpIDPostfixTConvertWizard);
-            FinishedOutputPage finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, wizard, m_inputFilesPage, string.Empty, GlobalDefines.HelpIDFinishedConvertPage + GlobalDefines.HelpIDPostfixTConvertWizard);
+            FinishedOutputPage finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, wizard, m_inputFilesPage, string.Empty);
             finishedPage.ShowOpenProjectButton(false);
 
             // Page chain. The progress and finished pages get no Prev link.
@@ -236,8 +235,8 @@ namespace MovieStudio.Convert
                 }
             }
 
-            // Only SaveAs clears the unsaved flag. Other save types leave it unchanged.
-            if (projectSaveType == ProjectSaveType.SaveAs)
+            // Only a save the user started clears the unsaved flag. Other save types leave it unchanged.
+            if (projectSaveType == ProjectSaveType.st_InitiatedByUser)
             {
                 m_bHasUnsavedChanges = false;
             }

@@ -275,7 +275,7 @@ namespace MovieStudio.Convert {
 
 		private bool encoder_VideoEncoderCallback(VideoEncoder encoder, VideoEncoderProgress progress) {
 			ConverterVideoEncoder videoEncoder = (ConverterVideoEncoder)encoder;
-			if (progress.ProgressType.Equals(VideoEncoderProgress.ProgressTypeEnum.Open))
+			if (progress.ProgressType.Equals(VideoEncoderProgress.ProgressTypeEnum.SetPluginNames))
 			{
 				m_sVideoPluginName = progress.VideoPluginName;
 				m_sAudioPluginName = progress.AudioPluginName;
@@ -508,7 +508,7 @@ namespace MovieStudio.Convert {
 			// RunWorkerCompleted.
 			utils.ApplicationOnExitAction = (shutDownCheckbox.IsChecked == true) ?
 				AshApplication.ExitOptions.Shutdown :
-				AshApplication.ExitOptions.Nothing;
+				AshApplication.ExitOptions.JustExit;
 		}
 
 		public bool AbortButtonEnabled {

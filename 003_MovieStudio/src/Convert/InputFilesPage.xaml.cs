@@ -25,21 +25,16 @@ using Ash_Lang2.Interop;
 
 using Common;
 using Common.FilesystemTreeview;
-using Common.Chronometry;
 using Common.Logging.Interfaces;
 using Common.Logging.Classes;
 using MovieStudio.Classes;
 using MovieStudio.Classes.TransferItems;
 using MovieStudio.Controls;
-using MovieStudio.Controls.WizardTitle;
-using MovieStudio.Configuration;
+using static MovieStudio.Controls.WizardTitle;
 using MovieStudio.Interop;
-using MovieStudio.Office.Classes;
-using Microsoft.Windows.Controls;
 
 using MovieStudio.Convert.Classes;
 using MovieStudio.Classes.AccordionItems;
-using MovieStudio.Classes.Treeview_FileList_EventBridgeAll;
 using MovieStudio.Classes.AccordionListbox;
 using MovieStudio.Output;
 using MovieStudio.Output.Classes;
@@ -139,7 +134,7 @@ namespace MovieStudio.Convert {
                 this.destfilesListBox.DataContext = m_data;
 
                 // create file treeview
-                m_FileListBox = new DragDropFileListbox(this.sourcefileslistbox, new SimpleDirParser(), new Filetypes[] { Filetypes.FILETYPES_VIDEO }, 
+                m_FileListBox = new DragDropFileListbox(this.sourcefileslistbox, new SimpleDirParser(), new Filetypes[] { Filetypes.ftMovie }, 
                     GlobalDefines.PREVIEWITEMTYPE_VIDEO, GlobalDefines.REG_LASTFOLDER_VIDEOITEMTREEVIEW_THEMES);
 
                 // create event bridge
@@ -495,12 +490,12 @@ namespace MovieStudio.Convert {
             }
 
             // use video filter here, depending on pictures allowed
-            Filetypes[] filterTypes = new Filetypes[] { Filetypes.FILETYPES_VIDEO };
+            Filetypes[] filterTypes = new Filetypes[] { Filetypes.ftMovie };
 
             // Pictures are only offered when this page allows them; AddURI and CheckStartDragging
             // apply the same rule.
             if (m_bPicturesAllowed) {
-                filterTypes = new Filetypes[] { Filetypes.FILETYPES_VIDEO, Filetypes.FILETYPES_PICTURES };
+                filterTypes = new Filetypes[] { Filetypes.ftMovie, Filetypes.ftPicture };
             }
             dlgOpenFile.Filter = utils.GetFilterStringForFileTypes(filterTypes);
             dlgOpenFile.FilterIndex = 0;
@@ -608,10 +603,10 @@ namespace MovieStudio.Convert {
         /// </returns>
         public int AddURI(Uri uri) {
             // use video filter here, depending on pictures allowed
-            Filetypes[] filterTypes = new Filetypes[] { Filetypes.FILETYPES_VIDEO };
+            Filetypes[] filterTypes = new Filetypes[] { Filetypes.ftMovie };
 
             if (m_bPicturesAllowed) {
-                filterTypes = new Filetypes[] { Filetypes.FILETYPES_VIDEO, Filetypes.FILETYPES_PICTURES };
+                filterTypes = new Filetypes[] { Filetypes.ftMovie, Filetypes.ftPicture };
             }
 
             if (MainWindow.Instance.GuessCanHandleFile(uri, filterTypes)) {
@@ -813,10 +808,10 @@ namespace MovieStudio.Convert {
                     // assuming that all files within a list are from the same type, picketing some file from the list
                     Uri uri = Pathes.NativePathToUri(files[0]);
 
-                    Filetypes[] filterTypes = new Filetypes[] { Filetypes.FILETYPES_VIDEO };
+                    Filetypes[] filterTypes = new Filetypes[] { Filetypes.ftMovie };
 
                     if (m_bPicturesAllowed) {
-                        filterTypes = new Filetypes[] { Filetypes.FILETYPES_VIDEO, Filetypes.FILETYPES_PICTURES };
+                        filterTypes = new Filetypes[] { Filetypes.ftMovie, Filetypes.ftPicture };
                     }
                     
                     if (MainWindow.Instance.GuessCanHandleFile(uri, filterTypes)) {

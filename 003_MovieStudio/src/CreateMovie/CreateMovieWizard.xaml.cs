@@ -20,7 +20,6 @@ using Common.Logging.Interfaces;
 using MovieStudio.Output.Classes;
 using MovieStudio.Convert;
 using Common.Wizard;
-using Infralution.Localization.Wpf;
 using MovieStudio.Controls;
 using MovieStudio.Convert.Classes;
 using MovieStudio.Dialogs;
@@ -160,17 +159,13 @@ namespace MovieStudio.CreateMovie
 #pragma warning restore 168
 
 			m_EncoderProgressPage =
-                new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_MainWindowUserControl,
-				GlobalDefines.HelpIDEncoderProgressPage +
-				GlobalDefines.HelpIDPostfixThemedMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(mode));
+                new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_MainWindowUserControl);
 
             // output page
 			FinishedOutputPage finishedOutputPage = new FinishedOutputPage(m_outputPageData,
 													 m_burningData,
 													 m_wizard,
-													 m_MainWindowUserControl, "",
-													 GlobalDefines.HelpIDFinishedEncoderPage +
-													 GlobalDefines.HelpIDPostfixThemedMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(mode));
+													 m_MainWindowUserControl, "");
 
 
 
@@ -255,7 +250,7 @@ namespace MovieStudio.CreateMovie
 
 		#region public properties
 
-		public MovieStudio.CreateMovie.MainWindowUserControl MainWindowUserControl
+		public MovieStudio.MainWindowUserControl MainWindowUserControl
 		{
 			get { return m_MainWindowUserControl; }
 		}
@@ -357,14 +352,12 @@ namespace MovieStudio.CreateMovie
 				{
                     switch (themeItem.ThemeType)
                     {
-                        case ThemeItem.ThemeTypeEnum.ThemeItem_Video_In:
-                        case ThemeItem.ThemeTypeEnum.ThemeItem_Video_MiddleOut:
+                        case ThemeItem.ThemeTypeEnum.tt_background:
                             themeItem.IgnoreDefaultDestructorWarnings = true;
                             videoTmp.Add(themeItem);
                             break;
 
-                        case ThemeItem.ThemeTypeEnum.ThemeItem_Audio:
-                        case ThemeItem.ThemeTypeEnum.ThemeItem_MiddleAudio:
+                        case ThemeItem.ThemeTypeEnum.tt_backgroundmusic:
                             themeItem.IgnoreDefaultDestructorWarnings = true;
                             musicTmp.Add(themeItem);
                             break;
@@ -413,7 +406,7 @@ namespace MovieStudio.CreateMovie
 					{
 						// A file the main window can handle as a picture becomes a picture item.
 						// Anything else becomes a video item with its trim values.
-						if (!MainWindow.Instance.GuessCanHandleFile(currentItem.Uri, Filetypes.MDT_Picture))
+						if (!MainWindow.Instance.GuessCanHandleFile(currentItem.Uri, new Filetypes[] { Filetypes.ftPicture }))
 						{
 							VideoItemData item = new VideoItemData();
 							item.Init( currentItem.Uri, currentItem.VideoSourceDuration, currentItem.VideoStartTime, currentItem.Duration );
@@ -585,13 +578,13 @@ namespace MovieStudio.CreateMovie
 
 							foreach (ThemeItem item in xml)
 							{
-								if (item.ThemeType == ThemeItem.ThemeTypeEnum.ThemeItem_Picture)
+								if (item.ThemeType == ThemeItem.ThemeTypeEnum.tt_background)
 								{
-									if (item.ThemePosition == ThemeItem.ThemePositionEnum.ThemeItemPosition_First)
+									if (item.ThemePosition == ThemeItem.ThemePositionEnum.tp_begin)
 									{
 										m_ThemePageData.StartThemeData = new ThemeBackgroundItem(item);
 									}
-									else if (item.ThemePosition == ThemeItem.ThemePositionEnum.ThemeItemPosition_Last)
+									else if (item.ThemePosition == ThemeItem.ThemePositionEnum.tp_end)
 									{
 										m_ThemePageData.EndThemeData = new ThemeBackgroundItem(item);
 									}

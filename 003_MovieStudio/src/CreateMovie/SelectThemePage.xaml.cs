@@ -5,9 +5,7 @@ using MovieStudio.CreateMovie.Classes;
 using MovieStudio.Dialogs;
 using MovieStudio.Interfaces;
 using MovieStudio.Interop.ItemData;
-using MovieStudio.CreateMovie.Custom;
 using MovieStudio.Interop;
-using MovieStudio.Interop.Config;
 using MovieStudio.Interop.ThemeXml;
 using MovieStudio.Interop.EffectXml;
 using MovieStudio.Interop.MediaInfo;
@@ -15,7 +13,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Ash_Lang2.Interop;
-using MovieStudio.Controls.WizardTitle;
+using static MovieStudio.Controls.WizardTitle;
 using MovieStudio.Classes;
 using MovieStudio.Controls;
 using MovieStudio.Classes.AccordionListbox;
@@ -66,7 +64,7 @@ namespace MovieStudio.CreateMovie
         void SelectThemePage_Loaded(object sender, RoutedEventArgs e)
         {
             // create main listbox
-            m_ThemesMainItemsListBox = new MainThemeItemFileListbox(ThemesMainListbox, null, new ThemesEffectsOverlayParser(), new[] { Filetypes.FT_THEME }, GlobalDefines.PREVIEWITEMTYPE_MAINTHEME);
+            m_ThemesMainItemsListBox = new MainThemeItemFileListbox(ThemesMainListbox, null, new ThemesEffectsOverlayParser(), new[] { Filetypes.ftMainThemes }, GlobalDefines.PREVIEWITEMTYPE_MAINTHEME);
             m_ThemesMainItemsListBox.OnItemSelected += new MainThemeItemFileListbox.ItemSelectedHandler(m_ThemesMainItemsListBox_OnItemSelected);
 
             // add theme folders
@@ -407,13 +405,13 @@ namespace MovieStudio.CreateMovie
 
             foreach (ThemeItem item in theme)
             {
-                if (item.ThemeType == ThemeItem.ThemeTypeEnum.ThemeTypeBackground)
+                if (item.ThemeType == ThemeItem.ThemeTypeEnum.tt_background)
                 {
-                    if (item.ThemePosition == ThemeItem.ThemePositionEnum.First)
+                    if (item.ThemePosition == ThemeItem.ThemePositionEnum.tp_begin)
                     {
                         m_startThemeData = createNewThemeItemWithPreviousValues(item, oldIntroItem);
                     }
-                    else if (item.ThemePosition == ThemeItem.ThemePositionEnum.Last)
+                    else if (item.ThemePosition == ThemeItem.ThemePositionEnum.tp_end)
                     {
                         m_endThemeData = createNewThemeItemWithPreviousValues(item, oldOutroItem);
                     }

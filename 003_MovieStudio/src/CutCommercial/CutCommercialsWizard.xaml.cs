@@ -16,7 +16,7 @@ using MovieStudio.Dialogs;
 using MovieStudio.Interfaces;
 using MovieStudio.Output;
 using MovieStudio.Output.Classes;
-using Common.Wizard.Delegates;
+using static Common.Wizard.Delegates;
 using Common;
 using MovieStudio.Interop.ItemData;
 using Peru;
@@ -98,9 +98,9 @@ namespace MovieStudio.CutCommercial
             driveSelectionPage.Prev = selectEncodeFormatPage;
             var selectEncodeQualityPage = new SelectEncodeQualityPage(m_outputPageData, title.Data, GlobalDefines.HelpIDSelectQualityPage + GlobalDefines.HelpIDPostfixTCutCommercialsWizard);
             var selectOutputFilePage = new SelectOutputFilePage(m_outputPageData, title.Data, GlobalDefines.HelpIDSelectOutputFilePage + GlobalDefines.HelpIDPostfixTCutCommercialsWizard);
-            m_EncoderProgressPage = new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_cutCommercialsPage, GlobalDefines.HelpIDEncoderProgressPage + GlobalDefines.HelpIDPostfixTCutCommercialsWizard);
+            m_EncoderProgressPage = new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_cutCommercialsPage);
             driveSelectionPage.Next = m_EncoderProgressPage;
-            var finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, m_wizard, m_cutCommercialsPage, "", GlobalDefines.HelpIDFinishedEncoderPage + GlobalDefines.HelpIDPostfixTCutCommercialsWizard);
+            var finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, m_wizard, m_cutCommercialsPage, "");
 
             // link pages
             selectInputFilePage.Next = m_cutCommercialsPage;                                    

@@ -10,11 +10,9 @@ namespace MovieStudio.CutCommercial
     using Common.Wizard;
     using Common.Wizard.Interfaces;
     using Controls;
-    using Editing;
     using Interfaces;
     using Interop.ItemData;
     using Peru;
-    using Preview;
     using Properties;
     using System.Windows;
     using System.Windows.Input;
@@ -59,7 +57,7 @@ namespace MovieStudio.CutCommercial
         public override BaseWizardPage CleanUp()
         {
             // need to do this inside GUI thread to prevent null reference exception inside TimelineScrollViewer
-            this.Dispatcher.BeginInvoke(new System.Action(() =>
+            this.Dispatcher.BeginInvoke(new global::System.Action(() =>
               {
                   // A new EventHandler for the same target and method compares equal, so this
                   // removes the handler added in the constructor.
@@ -486,7 +484,7 @@ namespace MovieStudio.CutCommercial
         public void NotifyProjectSave(Interfaces.ProjectSaveType projectSaveType)
         {
             // Only a normal save clears the dirty flag. Other save types leave it set.
-            if (projectSaveType == ProjectSaveType.SAVE_NORMAL)
+            if (projectSaveType == ProjectSaveType.st_InitiatedByUser)
                 m_bHasUnsavedData = false;
         }
 
@@ -513,7 +511,7 @@ namespace MovieStudio.CutCommercial
             }
         }
 
-        [PageButtonCaptionOverride(PageButtonCaptionOverride.PageButtonTypeEnum.Next)]
+        [PageButtonCaptionOverride(PageButtonCaptionOverride.PageButtonTypeEnum.ButtonNext)]
         public string NextButtonOverrideText
         {
             get

@@ -15,7 +15,7 @@ using MovieStudio.Classes.AccordionItems;
 using MovieStudio.Classes.AccordionListbox;
 using MovieStudio.Classes.TransferItems;
 using MovieStudio.Controls;
-using MovieStudio.Controls.WizardTitle;
+using static MovieStudio.Controls.WizardTitle;
 using MovieStudio.Dialogs;
 using MovieStudio.Interop;
 using MovieStudio.Output.Classes;
@@ -95,7 +95,7 @@ namespace MovieStudio.CutCommercial
             // folder is restored.
             if( !m_bHandlersRegistered )
             {
-				m_FileListBox = new DragDropFileListbox( filelistbox, new SimpleDirParser(), new Filetypes[] { Filetypes.VIDEO }, GlobalDefines.PREVIEWITEMTYPE_VIDEO, GlobalDefines.REG_LASTFOLDER_VIDEOITEMTREEVIEW_CUTCOMMERCIALS );
+				m_FileListBox = new DragDropFileListbox( filelistbox, new SimpleDirParser(), new Filetypes[] { Filetypes.ftMovie }, GlobalDefines.PREVIEWITEMTYPE_VIDEO, GlobalDefines.REG_LASTFOLDER_VIDEOITEMTREEVIEW_CUTCOMMERCIALS );
 				m_VideoItemsbridge = new Treeview_FileList_EventBridge( m_FileListBox );
 				m_FolderTreeControl = new FolderTreeControl( treeview, m_VideoItemsbridge, Peru.System.UserFilesFolderTypes.VIDEOS );
 
@@ -274,7 +274,7 @@ namespace MovieStudio.CutCommercial
 				{
 					Uri sourceFilename = Pathes.NativePathToUri( result[ 0 ] );
 
-					if( MainWindow.Instance.GuessCanHandleFile( sourceFilename, new Filetypes[] { Filetypes.VIDEO } ) )
+					if( MainWindow.Instance.GuessCanHandleFile( sourceFilename, new Filetypes[] { Filetypes.ftMovie } ) )
 					{
 						return true;
 					}

@@ -266,6 +266,24 @@ namespace MovieStudio.Dialogs
             return dialog.HandleShowModal(owner, messageBoxText, caption, button, icon, defaultResult);
         }
 
+        /// <summary>
+        /// Shows the dialog with the "don't show again" box unless the setting sKey says hidden;
+        /// then ignoredResult is returned without asking. Same encoding as SettingsDialog: -2 (the
+        /// default) shows, -1 hides; ticking the box stores -1.
+        /// </summary>
+        public static MessageBoxResult ShowIfNotIgnored(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, string sKey, MessageBoxResult ignoredResult)
+        {
+            if (MainWindow.Instance.LoadInt(sKey, -2) >= -1)
+                return ignoredResult;
+
+            MessageDialog dialog = new MessageDialog();
+            dialog.ShowIgnoreCheckbox();
+            MessageBoxResult result = dialog.HandleShowModal(MainWindow.Instance, messageBoxText, caption, button, icon);
+            if (dialog.IsIgnoredChecked)
+                MainWindow.Instance.StoreInt(sKey, -1);
+            return result;
+        }
+
         public bool IsIgnoredChecked { get; set; }
 
         public void ShowIgnoreCheckbox()

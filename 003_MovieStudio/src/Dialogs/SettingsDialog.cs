@@ -77,7 +77,7 @@ namespace MovieStudio.Dialogs
             wizardtitle.Data.Description = Lang._(
                 "MovieStudio.Settingsdialog.Description",
                 "You can set common %PROGRAMNAME% settings in this dialog.")
-                .Replace("%PROGRAMNAME%", global::Codeman.ApplicationName);
+                .Replace("%PROGRAMNAME%", Codeman.ApplicationName);
         }
 
         /// <summary>
@@ -575,7 +575,7 @@ namespace MovieStudio.Dialogs
                     "MovieStudio.App.Settings.IntelMediaSettingsChanged.Message",
                     "You've %ENABLED_OR_DISABLED% the %HARDWARE% support.\nThese changes only take effect after you restart %APPNAME%");
                 sMsg = sMsg.Replace("%HARDWARE%", getIntelMediaNvEncCaption());
-                sMsg = sMsg.Replace("%APPNAME%", global::Codeman.ApplicationName);
+                sMsg = sMsg.Replace("%APPNAME%", Codeman.ApplicationName);
                 if (IntelMediaNvEncEnabled == true)
                     sMsg = sMsg.Replace("%ENABLED_OR_DISABLED%", Lang._(
                         "MovieStudio.App.Enabled",

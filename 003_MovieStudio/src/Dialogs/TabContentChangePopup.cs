@@ -12,7 +12,6 @@ using MovieStudio.Classes.AccordionListbox;
 using MovieStudio.Classes.TransferItems;
 using MovieStudio.Interop.ItemData;
 using Peru;
-using Xceed.Wpf.Toolkit.Core.Input;
 using MovieStudio.Controls;
 
 namespace MovieStudio.Dialogs
@@ -149,7 +148,7 @@ namespace MovieStudio.Dialogs
             if (m_TabContentListBox == null)
             {
                 m_TabContentParser = new ThemesEffectsOverlayParser();
-                m_TabContentListBox = new DragDropThemesListBox(TabContentListbox, m_TabContentParser, Interop.ThemeTypes.LTT_Transitions);
+                m_TabContentListBox = new DragDropThemesListBox(TabContentListbox, m_TabContentParser, Interop.ThemeTypes.tt_Transition);
                 // Handlers are attached before StartParsing so no event raised during parsing is
                 // missed.
                 m_TabContentListBox.OnFileListFilled += m_FileListBox_OnListFilled;

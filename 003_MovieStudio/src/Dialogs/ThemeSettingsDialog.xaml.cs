@@ -3,7 +3,6 @@ using Ash_Lang2.Interop;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Common.Wizard.Delegates;
 using MovieStudio.Interop.ItemData;
 using MovieStudio.Controls;
 using System;

@@ -164,7 +164,7 @@ namespace MovieStudio.Dialogs
         {
             Closing += KenBurnsDialog_Closing;
 
-            Preview.Init(MainWindow.Instance.GetPreviewSkinPathUri(), MainWindow.Instance.GetEffectsBaseFolder(), null, false);
+            Preview.Init(MainWindow.Instance.GetPreviewSkinPathUri(), MainWindow.Instance.GetEffectsPrimaryFolder(), MainWindow.Instance.GetEffectsSecondaryFolder(), null, false);
 
             Preview.LoopContent = true;
 

@@ -20,7 +20,7 @@ namespace MovieStudio.Interfaces
       /// <summary>
       /// The module hands its items and stored values back to the caller to be saved.
       /// </summary>
-      void SaveProject (out List<ItemData> aItemDatas, out ValueStore valueStore);
+      void SaveProject (out List<ItemData> aItemDatas, ValueStore valueStore, ProjectSaveType projectSaveType);
       void HandleMainCommand (MainCommands command);
 
       bool HasUnsavedChanges ();
@@ -28,5 +28,16 @@ namespace MovieStudio.Interfaces
       string CurrentHelpTopic { get; }
 
       void CleanUp ();
+   }
+
+   /// <summary>
+   /// Why a project is saved or loaded; MainWindow picks the target file and the stored key from it.
+   /// </summary>
+   public enum ProjectSaveType
+   {
+      st_InitiatedByUser,
+      st_AutoStore,
+      st_LastProjectStore,
+      st_SwitchToExpertMode
    }
 }

@@ -1,11 +1,9 @@
 namespace MovieStudio.Interfaces
 {
    using MovieStudio.Classes;
-   using MovieStudio.Class.Managers;
    using MovieStudio.Interop.ItemData;
    using MovieStudio.TimelinePanel;
    using MovieStudio.TimelinePanel.Events;
-   using MovieStudio.TimelinePanel.ItemFactory;
    using System.Collections.Generic;
    using System.Windows;
    using System.Windows.Controls;

@@ -27,6 +27,9 @@ namespace MovieStudio.Interfaces
       /// Overlapping items are ordered by this value when the topmost item is looked up.
       /// </summary>
       int zOrder { get; }
+      int SortIndex { get; }
+      int SubTrack { get; }
+      TimelineItemType Type { get; }
 
       ItemActionControl GetActualItemActionControl (MouseEventArgs e);
       MainCommands GetDoubleclickCommand ();

@@ -18,12 +18,14 @@ namespace MovieStudio.Interfaces
       event EventHandler<ItemActionEventArgs> OnItemAction;
       event EventHandler OnItemsChanged;
       event EventHandler<OnUpdateEventArgs> OnUpdateChanged;
+      event EventHandler<UriItemDroppedEventArgs> OnUriItemDropped;
 
       /// <summary>
       /// With bCreateGap set, room is made at the insertion point for the new item.
       /// </summary>
       void AddItem (ItemData itemData, bool bCreateGap);
       void AddItemAtNearestCursorPosition (TransferObject ddo);
+      void AddTrack ();
       /// <summary>
       /// Each BeginUpdate must be paired with a call to EndUpdate.
       /// </summary>
@@ -38,6 +40,7 @@ namespace MovieStudio.Interfaces
       /// Returns the selected items that have the same type as the ItemData given as a sample.
       /// </summary>
       List<ItemData> GetSelectedItemsOfSameType (ItemData ItemType);
+      List<ItemData> GetTimeLineItemsAtTimeRange (double fTimestamp, double fDistance);
       double GetTotalDuration ();
       /// <summary>
       /// bResetToAutoScale also returns the zoom to its automatic scale.

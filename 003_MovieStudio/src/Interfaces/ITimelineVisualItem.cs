@@ -6,6 +6,5 @@ namespace MovieStudio.Interfaces
    /// </summary>
    public interface ITimelineVisualItem
    {
-      bool DisplayResizers { set; }
    }
 }

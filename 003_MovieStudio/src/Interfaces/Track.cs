@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MovieStudio.Interop.DBWrapper;
 using System.Windows;
 
 using MovieStudio.Classes;

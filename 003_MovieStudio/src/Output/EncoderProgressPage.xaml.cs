@@ -10,7 +10,6 @@ using System.Windows.Media.Imaging;
 using MovieStudio.Output.Classes;
 using Ash_Lang2.Interop;
 using MovieStudio.Dialogs;
-using Moviestudio2_Setup;
 using MovieStudio.Classes;
 using MovieStudio.Interfaces;
 using System.Windows.Shell;
@@ -92,7 +91,7 @@ namespace MovieStudio.Output
         {
             get
             {
-                return GlobalDefines.HelpIDOutputWizardProgressPage;
+                return GlobalDefines.HelpIDEncoderProgressPage;
             }
         }
 
@@ -270,7 +269,7 @@ namespace MovieStudio.Output
                             // because it is wrapped in this method because of UI thread handling
                             OnLeave(true);
 
-                            MainWindow.Instance.CloseApp();
+                            MainWindow.Instance.CloseApp("encoding done - shutdown activated");
                         }
                         else
                         {
@@ -440,8 +439,8 @@ namespace MovieStudio.Output
             // anything else (unchecked or indeterminate) exit only.
             MovieStudio.Classes.utils.ApplicationOnExitAction =
                 (this.shutDownCheckbox.IsChecked == true) ?
-                Common.AshApplication.ExitOptions.ExitAndPowerOff :
-                Common.AshApplication.ExitOptions.ExitOnly;
+                Common.AshApplication.ExitOptions.PowerOff :
+                Common.AshApplication.ExitOptions.JustExit;
         }
     }
 }

@@ -127,7 +127,7 @@ namespace MovieStudio.Output
         {
             get
             {
-                return GlobalDefines.HelpIDFinishedOutputPage;
+                return GlobalDefines.HelpIDFinishedEncoderPage;
             }
         }
 
@@ -140,8 +140,8 @@ namespace MovieStudio.Output
 
             // For these disc formats no single file is produced, so only the folder button can
             // apply, and only when saving to a target was chosen.
-            if (m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.DVD_AV2HOST ||
-                m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.Blueray_AV2HOST)
+            if (m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.msf_burnDVD ||
+                m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.msf_burnBluray)
             {
                 ShowOpenProjectButton(false);
                 ShowOpenFolderButton(m_burningData.IsSaveToTargetChecked);
@@ -211,8 +211,8 @@ namespace MovieStudio.Output
         // open target folder in windows explorer
         private void OpenTargetFolder_Click(object sender, RoutedEventArgs e)
         {
-            if (m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.DVD_AV2HOST ||
-                m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.Blueray_AV2HOST)
+            if (m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.msf_burnDVD ||
+                m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.msf_burnBluray)
             {
                 // Disc formats store a native path, so it is converted to a URI for the existence
                 // check but launched natively.

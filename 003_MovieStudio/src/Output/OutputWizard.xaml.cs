@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Common;
 using Common.Wizard;
-using Common.Wizard.Delegates;
+using static Common.Wizard.Delegates;
 using MovieStudio.Controls;
 using MovieStudio.Output.Classes;
 
@@ -56,14 +56,14 @@ namespace MovieStudio.Output
             }
 
 
-            SelectMediaFormatPage selectMediaFormatPage = new SelectMediaFormatPage(data, title.Data, navControl, null);
+            SelectMediaFormatPage selectMediaFormatPage = new SelectMediaFormatPage(data, title.Data, navControl, null, MovieStudio.Classes.GlobalDefines.HelpIDSelectFormatPage);
             // With a single format there is no choice to make, so it is preselected.
             if (data.MediaFormatList.Count == 1)
             {
                 data.SelectedMediaFormat = data.MediaFormatList[0];
             }
-            SelectEncodeQualityPage selectEncodeQuality = new SelectEncodeQualityPage(data, title.Data);
-            SelectOutputFilePage outputFile = new SelectOutputFilePage(data, title.Data);
+            SelectEncodeQualityPage selectEncodeQuality = new SelectEncodeQualityPage(data, title.Data, MovieStudio.Classes.GlobalDefines.HelpIDSelectQualityPage);
+            SelectOutputFilePage outputFile = new SelectOutputFilePage(data, title.Data, MovieStudio.Classes.GlobalDefines.HelpIDSelectOutputFilePage);
             // Progress and finished pages get no return page and an empty BurningData, so abort
             // navigation relies on that null target.
             EncoderProgressPage outputProgress = new EncoderProgressPage(data, null, wizard, null);
@@ -99,7 +99,7 @@ namespace MovieStudio.Output
 
         void wizard_HelpClick(object sender, string sHelpTopic)
         {
-            MainWindow.Instance.ShowHelp(sHelpTopic);
+            MainWindow.Instance.ShowHelp(IntPtr.Zero, sHelpTopic);
         }
     }
 }

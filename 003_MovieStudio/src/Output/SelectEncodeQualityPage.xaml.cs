@@ -81,7 +81,7 @@ namespace MovieStudio.Output
         {
             get
             {
-                return estimatedFileSizeGrid.Visibility == Visibility.Visible;
+                return multiQualityDisplayGridA.Visibility == Visibility.Visible;
             }
             set
             {

@@ -193,14 +193,14 @@ namespace MovieStudio.Output
         {
             get
             {
-                // Only DVD and CD formats route through the drive selection page. Every other
+                // Only DVD and Blu-ray formats route through the drive selection page. Every other
                 // subtype goes to base.Next.
                 if (m_DriveSelectionPage != null && m_data.SelectedMediaFormat != null)
                 {
                     switch (m_data.SelectedMediaFormat.MediaFormatSubType)
                     {
-                        case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.DVD:
-                        case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.CD:
+                        case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.msf_burnDVD:
+                        case MovieStudio.Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.msf_burnBluray:
                             return m_DriveSelectionPage;
                         default:
                             break;

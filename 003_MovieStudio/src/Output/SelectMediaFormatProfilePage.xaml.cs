@@ -73,7 +73,7 @@ namespace MovieStudio.Output
 
     public override string HelpTopic
     {
-      get { return GlobalDefines.HelpIDOutputWizardSelectFormatProfilePage; }
+      get { return GlobalDefines.HelpIDSelectFormatPage; }
     }
 
     public Common.IWizardPage SelectEncodeQualityPage { get; set; }
@@ -85,7 +85,7 @@ namespace MovieStudio.Output
       {
         // Only Blu-ray skips to drive selection here; DVD goes on to the quality page. The setter
         // ignores assignments, so Next depends only on the selection.
-        if (m_data.SelectedMediaFormat != null && m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.DISCFORMAT_BD)
+        if (m_data.SelectedMediaFormat != null && m_data.SelectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.msf_burnBluray)
         {
           return DriveSelectionPage;
         }

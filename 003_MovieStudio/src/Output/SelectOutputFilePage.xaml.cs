@@ -1,4 +1,3 @@
-using Ash_Inet2.Interop;
 using Ash_Lang2.Interop;
 
 using Common.FilesystemTreeview;
@@ -75,7 +74,7 @@ namespace MovieStudio.Output
         // extension because the format can change on an earlier page.
         m_directoryParser = new FileExtensionDirParser(m_data.SelectedMediaFormatProfile.Profile.Extension, false);
         m_FileListBoxVideo = new FileListBox(VideofilesListbox, m_directoryParser,
-                                  new Interop.Filetypes[] { MovieStudio.Interop.Filetypes.filetypes_video },
+                                  new Interop.Filetypes[] { MovieStudio.Interop.Filetypes.ftMovie },
                                   GlobalDefines.PREVIEWITEMTYPE_VIDEO,
                                   GlobalDefines.REG_LASTFOLDER_OUTPUTTREEVIEW, false);
          
@@ -180,7 +179,7 @@ namespace MovieStudio.Output
           //  In the shortcut view mode all Uris are relative.
           //  Try to convert the relative URI to a valid file-URI.
           //
-          using (Peru.FileSystemWin32 fsm = new Peru.FileSystemWin32())
+          using (Peru.FileSystems.FileSystemWin32 fsm = new Peru.FileSystems.FileSystemWin32())
           {
             selectedFile = fsm.ToFileUri(selectedFile);
           }
@@ -191,7 +190,7 @@ namespace MovieStudio.Output
         }
 
         string sFilename = utils.GetFilename(selectedFile.Filename,
-                                             m_data.SelectedMediaFormatProfile.Profile.Extension);
+                                             m_data.SelectedMediaFormatProfile.Profile.Extension, 0);
         // An empty result keeps the current file name.
         if ((sFilename != null) && (sFilename.Length > 0))
         {
@@ -252,7 +251,7 @@ namespace MovieStudio.Output
           //
           //  Try to get full file uri now.
           //
-          using (Peru.FileSystemWin32 fsm = new Peru.FileSystemWin32())
+          using (Peru.FileSystems.FileSystemWin32 fsm = new Peru.FileSystems.FileSystemWin32())
           {
             m_data.TargetDirectoryURI = fsm.ToFileUri(uri);
             bFileUriValid = true;
@@ -323,7 +322,7 @@ namespace MovieStudio.Output
         // Full output path is the target folder plus the file name with the profile extension, as
         // GetFilename produces it.
         Peru.Uri outputFile = new Peru.Uri(m_data.TargetDirectoryURI,
-            new Peru.Uri(utils.GetFilename(m_data.Filename, m_data.SelectedMediaFormatProfile.Profile.Extension)));
+            new Peru.Uri(utils.GetFilename(m_data.Filename, m_data.SelectedMediaFormatProfile.Profile.Extension, 0)));
 
         if (!Interop.Moviestudio.Instance.WriteInDirectoryAllowed(outputFile))
         {
@@ -461,7 +460,7 @@ namespace MovieStudio.Output
     /// <summary>
     /// Replaces the Next button caption on this page.
     /// </summary>
-    [Common.Wizard.PageButtonCaptionOverride(Common.Wizard.PageButtonCaptionOverride.PageButtonTypeEnum.PageButtonTypeNext)]
+    [Common.Wizard.PageButtonCaptionOverride(Common.Wizard.PageButtonCaptionOverride.PageButtonTypeEnum.ButtonNext)]
     public string NextButtonOverrideText
     {
       get

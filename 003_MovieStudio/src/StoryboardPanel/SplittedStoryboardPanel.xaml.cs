@@ -17,7 +17,6 @@ using System.Windows.Documents;
 using System.Windows.Data;
 using Common.Logging.Interfaces;
 using Common.Logging.Classes;
-using Microsoft.Expression.Interactivity.Core;
 using MovieStudio.Classes;
 using MovieStudio.Interfaces;
 using MovieStudio.TimelinePanel.Events;
@@ -1721,7 +1720,7 @@ namespace MovieStudio.StoryboardPanel
                 foreach (string sFilename in sc)
                 {
                     Peru.Uri objUri = Pathes.NativePathToUri(sFilename);
-                    if (MainWindow.Instance.GuessCanHandleFile(objUri, MovieStudio.Interop.Filetypes.Video, MovieStudio.Interop.Filetypes.Audio, MovieStudio.Interop.Filetypes.Picture))
+                    if (MainWindow.Instance.GuessCanHandleFile(objUri, MovieStudio.Interop.Filetypes.ftMovie, MovieStudio.Interop.Filetypes.ftAudio, MovieStudio.Interop.Filetypes.ftPicture))
                     {
                         bHasMediaFiles = true;
                         break;
@@ -1908,7 +1907,7 @@ namespace MovieStudio.StoryboardPanel
             if (bIsSnapOffsetFound) return true;
 
             /* search ref items in ref lane */
-            IEnumerable<TimelineBaseItem> list2 = InnerReferenceItemsPanel.GetItemsAtXRange(fReferencePos, GlobalDefines.SNAP_DELTA, TimelineFilterValues.FilterReferenceItemData);
+            IEnumerable<ITimelineItem> list2 = InnerReferenceItemsPanel.GetItemsAtXRange(fReferencePos, GlobalDefines.SNAP_DELTA, TimelineFilterValues.FilterReferenceItemData);
             foreach (TimelineBaseItem timelineReferenceItem in list2)
             {
                 /* check left border */

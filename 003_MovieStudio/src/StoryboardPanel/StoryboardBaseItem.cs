@@ -9,7 +9,6 @@ using MovieStudio.Classes;
 using MovieStudio.TimelinePanel;
 using System.Windows.Media.Animation;
 using System.Windows.Controls.Primitives;
-using Amf2_Mediainfo;
 
 namespace MovieStudio.StoryboardPanel
 {
@@ -266,56 +265,56 @@ namespace MovieStudio.StoryboardPanel
             MovieStudio.Interop.ItemData.AudioItemData audioItemData = item as MovieStudio.Interop.ItemData.AudioItemData;
             if (audioItemData != null)
             {
-                MusicItem musicItem = new MovieStudio.TimelineControls.MusicItem(audioItemData);
+                MusicItem musicItem = new MovieStudio.MusicItem(audioItemData);
                 return new StoryboardBaseItem(musicItem, musicItem.Data);
             }
 
             MovieStudio.Interop.ItemData.PictureItemData pictureItemData = item as MovieStudio.Interop.ItemData.PictureItemData;
             if (pictureItemData != null)
             {
-                PictureItem pictureItem = new MovieStudio.TimelineControls.PictureItem(pictureItemData);
+                PictureItem pictureItem = new MovieStudio.PictureItem(pictureItemData);
                 return new StoryboardBaseItem(pictureItem, pictureItem.Data);
             }
 
             MovieStudio.Interop.ItemData.VideoEffectItemData videoEffectItemData = item as MovieStudio.Interop.ItemData.VideoEffectItemData;
             if (videoEffectItemData != null)
             {
-                VideoEffectsItem videoEffectItem = new MovieStudio.TimelineControls.VideoEffectsItem(videoEffectItemData);
+                VideoEffectsItem videoEffectItem = new MovieStudio.VideoEffectsItem(videoEffectItemData);
                 return new StoryboardBaseItem(videoEffectItem, videoEffectItem.Data);
             }
 
             MovieStudio.Interop.ItemData.TextItemData textItemData = item as MovieStudio.Interop.ItemData.TextItemData;
             if (textItemData != null)
             {
-                TextItem textItem = new MovieStudio.TimelineControls.TextItem(textItemData);
+                TextItem textItem = new MovieStudio.TextItem(textItemData);
                 return new StoryboardBaseItem(textItem, textItem.Data);
             }
 
             MovieStudio.Interop.ItemData.TransitionItemData transitionItemData = item as MovieStudio.Interop.ItemData.TransitionItemData;
             if (transitionItemData != null)
             {
-                TransitionItem transitionItem = new MovieStudio.TimelineControls.TransitionItem(transitionItemData);
+                TransitionItem transitionItem = new MovieStudio.TransitionItem(transitionItemData);
                 return new StoryboardBaseItem(transitionItem, transitionItem.Data);
             }
 
             MovieStudio.Interop.ItemData.ThemeItemDataBackground themeItemData1 = item as MovieStudio.Interop.ItemData.ThemeItemDataBackground;
             if (themeItemData1 != null)
             {
-                MovieStudio.TimelineControls.ThemeBackgroundItem backgrounditem = new ThemeBackgroundItem(themeItemData1);
+                MovieStudio.ThemeBackgroundItem backgrounditem = new ThemeBackgroundItem(themeItemData1);
                 return new StoryboardBaseItem(backgrounditem, backgrounditem.Data);
             }
 
             MovieStudio.Interop.ItemData.ThemeItemDataMusic themeItemData2 = item as MovieStudio.Interop.ItemData.ThemeItemDataMusic;
             if (themeItemData2 != null)
             {
-                MovieStudio.TimelineControls.ThemeMusicItem musicItem = new ThemeMusicItem(themeItemData2);
+                MovieStudio.ThemeMusicItem musicItem = new ThemeMusicItem(themeItemData2);
                 return new StoryboardBaseItem(musicItem, musicItem.Data);
             }
 
             MovieStudio.Interop.ItemData.ThemeItemDataSubtitle themeItemData3 = item as MovieStudio.Interop.ItemData.ThemeItemDataSubtitle;
             if (themeItemData3 != null)
             {
-                MovieStudio.TimelineControls.ThemeSubtitleItem subtitleItem = new MovieStudio.TimelineControls.ThemeSubtitleItem(themeItemData3);
+                MovieStudio.ThemeSubtitleItem subtitleItem = new MovieStudio.ThemeSubtitleItem(themeItemData3);
                 return new StoryboardBaseItem(subtitleItem, subtitleItem.Data);
             }
 
@@ -332,7 +331,7 @@ namespace MovieStudio.StoryboardPanel
         {
             try
             {
-                if (MainWindow.Instance.GuessCanHandleFile(uri, MovieStudio.Interop.Filetypes.Video))
+                if (MainWindow.Instance.GuessCanHandleFile(uri, MovieStudio.Interop.Filetypes.ftMovie))
                 {
                     // The source is opened on the calling thread. Its duration is read before the
                     // dispatcher call and passed in as an argument, and the source is disposed
@@ -362,7 +361,7 @@ namespace MovieStudio.StoryboardPanel
 
                 }
 
-                if (MainWindow.Instance.GuessCanHandleFile(uri, MovieStudio.Interop.Filetypes.Audio))
+                if (MainWindow.Instance.GuessCanHandleFile(uri, MovieStudio.Interop.Filetypes.ftAudio))
                 {
                     using (MovieStudio.Interop.Audio.AudioSource source = new MovieStudio.Interop.Audio.AudioSource(uri))
                     {
@@ -371,7 +370,7 @@ namespace MovieStudio.StoryboardPanel
 
                         return Application.Current.Dispatcher.Invoke(new Func<Peru.Uri, double, StoryboardBaseItem>((_uri, _duration) =>
                          {
-                             TimelineControls.MusicItem item = new MovieStudio.TimelineControls.MusicItem();
+                             MusicItem item = new MovieStudio.MusicItem();
                              item.setAudioUri(_uri, _duration); 
 
                              return new StoryboardBaseItem(item, item.Data);
@@ -379,14 +378,14 @@ namespace MovieStudio.StoryboardPanel
                     }
                 }
 
-                if (MainWindow.Instance.GuessCanHandleFile(uri, MovieStudio.Interop.Filetypes.Picture))
+                if (MainWindow.Instance.GuessCanHandleFile(uri, MovieStudio.Interop.Filetypes.ftPicture))
                 {
                     if (Application.Current == null)
                         return null;
 
                     return Application.Current.Dispatcher.Invoke(new Func<Peru.Uri, StoryboardBaseItem>((_uri) =>
                     {
-                        TimelineControls.PictureItem item = new MovieStudio.TimelineControls.PictureItem(_uri, MainWindow.Instance.DefaultPictureItemLength);
+                        PictureItem item = new MovieStudio.PictureItem(_uri, MainWindow.Instance.DefaultPictureItemLength);
                         return new StoryboardBaseItem(item, item.Data);
                     }), uri) as StoryboardBaseItem;
                 }
@@ -458,7 +457,7 @@ namespace MovieStudio.StoryboardPanel
                 if (audioitem != null)
                 {
 
-                    TimelineControls.MusicItem audioItem = new TimelineControls.MusicItem();
+                    MusicItem audioItem = new MusicItem();
                     audioItem.setAudioUri(audioitem.audioUri, audioitem.audioDuration);
 
                     if (Application.Current == null)
@@ -475,7 +474,7 @@ namespace MovieStudio.StoryboardPanel
                 if (picitem != null)
                 {
 
-                    TimelineControls.PictureItem pictureItem = new TimelineControls.PictureItem(picitem.pictureUri, picitem.pictureDuration);
+                    PictureItem pictureItem = new PictureItem(picitem.pictureUri, picitem.pictureDuration);
                  
 
                     // The transferred picture duration is always replaced with the application's
@@ -504,9 +503,9 @@ namespace MovieStudio.StoryboardPanel
                     // remaining checks.
                     switch (theme.Item.ThemeType)
                     {
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.backgroundtheme:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_background:
                             {
-                                MovieStudio.TimelineControls.ThemeBackgroundItem item = new ThemeBackgroundItem(theme.Item);
+                                MovieStudio.ThemeBackgroundItem item = new ThemeBackgroundItem(theme.Item);
 
                                 if (Application.Current == null)
                                     return null;
@@ -516,10 +515,10 @@ namespace MovieStudio.StoryboardPanel
                                 return sitem;
                             }
 
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.backgroundmusic:
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.soundtrack:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_backgroundmusic:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_audioeffect:
                             {
-                                MovieStudio.TimelineControls.ThemeMusicItem item = new ThemeMusicItem(theme.Item);
+                                MovieStudio.ThemeMusicItem item = new ThemeMusicItem(theme.Item);
 
                                 if (Application.Current == null)
                                     return null;
@@ -528,11 +527,9 @@ namespace MovieStudio.StoryboardPanel
                                 log.Info("transferred item is thememusicitem.");
                                 return sitem;
                             }
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.anfang_credits:
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.dvdmenu_subtitle:
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ending_credits:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_subtitle:
                             {
-                                MovieStudio.TimelineControls.ThemeSubtitleItem item = new ThemeSubtitleItem(theme.Item);
+                                MovieStudio.ThemeSubtitleItem item = new ThemeSubtitleItem(theme.Item);
 
                                 if (Application.Current == null)
                                     return null;
@@ -554,9 +551,9 @@ namespace MovieStudio.StoryboardPanel
                 {
                     // Only the Transition effect type becomes a transition item. Every other
                     // effect type becomes a video effect item.
-                    if (effectitem.effectXml.GetEffectType == MovieStudio.Interop.EffectXml.EffectXml.EffectType.Transition)
+                    if (effectitem.effectXml.GetEffectType == MovieStudio.Interop.EffectXml.EffectXml.EffectType.et_transition)
                     {
-                        TimelineControls.TransitionItem transitionItem = new MovieStudio.TimelineControls.TransitionItem(effectitem.Duration, effectitem.effectXml);
+                        TransitionItem transitionItem = new MovieStudio.TransitionItem(effectitem.Duration, effectitem.effectXml);
                         if (Application.Current == null)
                             return null;
 
@@ -566,7 +563,7 @@ namespace MovieStudio.StoryboardPanel
                     }
                     else
                     {
-                        TimelineControls.VideoEffectsItem videoEffectItem = new MovieStudio.TimelineControls.VideoEffectsItem(effectitem.Duration, effectitem.effectXml);
+                        VideoEffectsItem videoEffectItem = new MovieStudio.VideoEffectsItem(effectitem.Duration, effectitem.effectXml);
                         if (Application.Current == null)
                             return null;
 
@@ -582,7 +579,7 @@ namespace MovieStudio.StoryboardPanel
                 if (overlay != null)
                 {
 
-                    TimelineControls.TextItem motionText = new TimelineControls.TextItem(overlay.Text, overlay.Duration);
+                    TextItem motionText = new TextItem(overlay.Text, overlay.Duration);
 
                     String strUri;
                     double dSize;

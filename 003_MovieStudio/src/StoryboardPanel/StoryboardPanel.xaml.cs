@@ -9,9 +9,6 @@ using MovieStudio.Interop.ItemData;
 using MovieStudio.StoryboardPanel;
 using MovieStudio.TimelinePanel;
 using MovieStudio.TimelinePanel.Events;
-using MovieStudio.TimelinePanel.Mementos;
-using MovieStudio.Trim;
-using MovieStudio.TrimUndo;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,10 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using MovieStudio.TimelinePanel.Undo_Redo;
-using MovieStudio.TimelinePanel.Utils;
-using MovieStudio.TimelinePanel.TimelineUtils;
-using MovieStudio.TimelinePanel.TimelineItems;
 
 
 
@@ -268,7 +261,7 @@ namespace MovieStudio.StoryboardPanel
             Point ptOverStoryboardTimeline = new Point();
             ITimelineItem relevantTimeLineItem = null;
             SplittedStoryboardPanel.MouseEventPosition posStoryboardTimeline =
-                storyboardTimeline.GetEventPositionForPoint(e.GetPosition(storyboardTimeline), out ptOverStoryboardTimeline);
+                storyboardTimeline.GetEventPositionForPoint(e.GetPosition(storyboardTimeline), ref ptOverStoryboardTimeline);
 
             if (!m_bInCursorEditing)
             {
@@ -285,7 +278,7 @@ namespace MovieStudio.StoryboardPanel
                 }
 
                 // handle normal mouse click
-                else if (posStoryboardTimeline != SplittedStoryboardPanel.MouseEventPosition.MouseEventPosition_OutsidePanel && relevantTimeLineItem == null)  //do further checking for visualisation panel / timeline
+                else if (posStoryboardTimeline != SplittedStoryboardPanel.MouseEventPosition.MouseEventPosition_Outside && relevantTimeLineItem == null)  //do further checking for visualisation panel / timeline
                 {
                     //Set Cursor Position, no item found
                     SetCursorPosition(storyboardTimeline.ScreenToTime(ptOverStoryboardTimeline.X, false), true);
@@ -296,7 +289,7 @@ namespace MovieStudio.StoryboardPanel
             // handle cursor edit useraction
             else
             {
-                if (posStoryboardTimeline != SplittedStoryboardPanel.MouseEventPosition.MouseEventPosition_OutsidePanel)
+                if (posStoryboardTimeline != SplittedStoryboardPanel.MouseEventPosition.MouseEventPosition_Outside)
                 {
                     bool bOverTimePanel = posStoryboardTimeline == SplittedStoryboardPanel.MouseEventPosition.MouseEventPosition_OverTimePanel;
                     relevantTimeLineItem = storyboardTimeline.GetTopMostItemAtXPos(ptOverStoryboardTimeline.X, !bOverTimePanel, TimelineFilterValues.FilterBaseItem);
@@ -410,7 +403,7 @@ namespace MovieStudio.StoryboardPanel
             }
         }
 
-        public void ReplaceItem(ReplaceItem replaceItem, bool bReorganizeItems)
+        public void ReplaceItem(TimelineUtils.ReplaceItem replaceItem, bool bReorganizeItems)
         {
             storyboardTimeline.ReplaceItem(replaceItem, bReorganizeItems);
 
@@ -535,7 +528,7 @@ namespace MovieStudio.StoryboardPanel
         {
             Point ptOverTimeline = new Point();
 
-            if (storyboardTimeline.GetEventPositionForPoint(ptOverStoryboardTimeline, out ptOverTimeline) == SplittedStoryboardPanel.MouseEventPosition.MouseEventPosition_OutsidePanel)
+            if (storyboardTimeline.GetEventPositionForPoint(ptOverStoryboardTimeline, ref ptOverTimeline) == SplittedStoryboardPanel.MouseEventPosition.MouseEventPosition_Outside)
             {
                 return false;
             }

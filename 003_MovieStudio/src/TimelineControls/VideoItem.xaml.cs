@@ -13,8 +13,6 @@ using Common.Logging.Classes;
 using MovieStudio.Classes;
 using System.Runtime.CompilerServices;
 using MovieStudio.Interop.ItemData;
-using Peru.Classes;
-using And = Adav2.Interop.And;
 
 
 namespace MovieStudio.TimelineControls

@@ -123,4 +123,128 @@ namespace MovieStudio.TimelinePanel
             return GlobalDefines.GetItemActionCommandString(m_command);
         }
     }
+
+	#region ItemActionMousePopup
+	public class ItemActionMenuItem : MenuItem
+	{
+		protected bool m_bNeedsCursorInsideItem;
+
+		public ItemActionMenuItem(MainCommands mainCommand, TimelineBaseItem parentItem)
+		{
+			m_mainCommand = mainCommand;
+
+			Style = (Style)Application.Current.FindResource( "MenuItemStyle" );
+			
+			switch (mainCommand)
+    		{
+		    	case MainCommands.itemsplitting:
+				    this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_cut_mark.png", true) };
+		      	break;
+
+		    	case MainCommands.itemstartend:
+				    this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_cut_beginend.png", true) };
+				break;
+		    	
+        		case MainCommands.itemSplitAtCurrentPosition:
+				    this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_cut_mark.png", true) };
+			        m_bNeedsCursorInsideItem = true;
+				break;
+
+		    	case MainCommands.itemaddeffect:
+					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_video_effects.png", true) };
+		    	break;
+
+		    	case MainCommands.itemdelete:
+					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_delete.png", true) };
+		    	break;
+		    	
+		    	case MainCommands.itemKenBurns:
+					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_kenburns.png", true) };
+				break;
+				
+		    	case MainCommands.itemDurationDlg:
+					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_duration.png", true) };
+				break;
+				
+				default:
+				// Only the commands listed above can be shown in the item context menu. Any other
+				// command fails here, before Header is set.
+				throw new ArgumentException("MainCommand not allowed");
+    		}
+			
+			Header = GlobalDefines.GetItemActionCommandString(m_mainCommand);
+
+			if (null == parentItem)
+			{
+				throw new ArgumentNullException("Missing parent timeline base item");
+			}
+			// Held weakly so the menu item does not keep the timeline item alive. Clicks after it
+			// has been collected do nothing.
+			m_parentItem = new WeakReference(parentItem);
+			Click += new RoutedEventHandler(ItemClicked);
+
+			// binding	
+        	if( m_bNeedsCursorInsideItem )
+        	{
+		    	Binding binding = new Binding("IsCursorInsideItem");
+        	    binding.Source = parentItem;
+	    	    SetBinding(MenuItem.IsEnabledProperty, binding);
+        	}
+		}
+		
+		~ItemActionMenuItem()
+		{
+        	if( m_bNeedsCursorInsideItem )
+        	{
+        	    // The finalizer runs on the finalizer thread, so clearing a binding has to be
+        	    // posted to the element's Dispatcher.
+        	    this.Dispatcher.BeginInvoke(new Action<ItemActionMenuItem>((_itm) => BindingOperations.ClearBinding(_itm, MenuItem.IsEnabledProperty)), new object[] { this });
+			}
+			
+			m_bNeedsCursorInsideItem = false;
+			
+			if (m_parentItem != null)
+			{
+				Click -= new RoutedEventHandler(ItemClicked);
+			}
+			
+			m_parentItem = null;
+		}
+
+        public MainCommands ActionCommand
+		{
+      		get 
+        	{
+            	return m_mainCommand;
+			}
+    	}
+
+        public bool NeedsCursorInsideItem
+		{
+      		get 
+      	    {
+            	return m_bNeedsCursorInsideItem;
+			}
+    	}
+
+		private void ItemClicked(object sender, RoutedEventArgs e)
+		{
+			if (m_parentItem != null)
+			{
+				TimelineBaseItem parentItem = m_parentItem.Target as TimelineBaseItem;
+				if (parentItem != null)
+				{
+					parentItem.HandleItemActionClickFromContextMenu( this );
+				}
+			}
+
+			e.Handled = true;
+		}
+
+		private MainCommands m_mainCommand;
+
+		private WeakReference m_parentItem;
+	}
+	
+	#endregion
 }

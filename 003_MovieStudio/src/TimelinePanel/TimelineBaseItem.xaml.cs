@@ -108,7 +108,7 @@ namespace MovieStudio.TimelinePanel
             {
                 this.m_nZorder = 800;
                 this.m_nFilterValue |= TimelineFilterValues.FilterReferenceItemData;
-                this.m_nFilterValue |= TimelineFilterValues.FilterReferenceAutoAdjustToParent;
+                this.m_nFilterValue |= TimelineFilterValues.FilterAutoLengthToReferenceItem;
                 this.m_bFloatingItemAction = true;
                 this.ItemType = TimelineItemType.VideoEffects;
             }

@@ -4,13 +4,10 @@ namespace MovieStudio.TimelinePanel
    using MovieStudio.Classes.ItemProcessor;
    using MovieStudio.Classes.TransferItems;
    using MovieStudio.Controls;
-   using MovieStudio.Controls.MediaElementEx;
    using MovieStudio.Interfaces;
    using MovieStudio.Interop.ItemData;
-   using MovieStudio.Resources;
    using MovieStudio.TimelinePanel.Events;
    using MovieStudio.TimelinePanel.InnerItems;
-   using MovieStudio.TimelinePanel.ItemFactory;
    using System;
    using System.Diagnostics.CodeAnalysis;
    using System.Windows;

@@ -4,7 +4,6 @@ using MovieStudio.Interop;
 using MovieStudio.Interop.Audio;
 using MovieStudio.Interop.EffectXml;
 using MovieStudio.Interop.ItemData;
-using MovieStudio.Interop.SourcesAndTracks;
 using MovieStudio.Interop.Video;
 using MovieStudio.TimelineControls;
 using Peru;
@@ -135,7 +134,7 @@ namespace MovieStudio.TimelinePanel
             {
                 // The checks run as video, then audio, then picture. A file guessed to fit several
                 // types becomes the first one. A file that fits none returns null.
-                if (MainWindow.Instance.GuessCanHandleFile(uri, Filetypes.video))
+                if (MainWindow.Instance.GuessCanHandleFile(uri, new Filetypes[] { Filetypes.ftMovie }))
                 {
                     using (var videoSource = new VideoSource(uri, false))
                     {
@@ -167,7 +166,7 @@ namespace MovieStudio.TimelinePanel
                     }
                 }
 
-                if (MainWindow.Instance.GuessCanHandleFile(uri, Filetypes.audio))
+                if (MainWindow.Instance.GuessCanHandleFile(uri, new Filetypes[] { Filetypes.ftAudio }))
                 {
                     using (var audioSource = new AudioSource(uri))
                     {
@@ -187,7 +186,7 @@ namespace MovieStudio.TimelinePanel
                     }
                 }
 
-                if (MainWindow.Instance.GuessCanHandleFile(uri, Filetypes.picture))
+                if (MainWindow.Instance.GuessCanHandleFile(uri, new Filetypes[] { Filetypes.ftPicture }))
                 {
                     if (System.Windows.Application.Current != null)
                     {
@@ -313,7 +312,7 @@ namespace MovieStudio.TimelinePanel
                     // type checks then fail, and the method throws at the end.
                     switch (tito2.Item.ThemeType)
                     {
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.background:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_background:
                             {
                                 ThemeBackgroundItem bItem = new ThemeBackgroundItem(tito2.Item);
                                 if (System.Windows.Application.Current != null)
@@ -324,9 +323,9 @@ namespace MovieStudio.TimelinePanel
                                 }
                                 return null;
                             }
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.music:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_audioeffect:
                         // Both music theme types produce the same kind of item.
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.background_music:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_backgroundmusic:
                             {
                                 ThemeMusicItem mItem = new ThemeMusicItem(tito2.Item);
                                 if (System.Windows.Application.Current != null)
@@ -337,10 +336,10 @@ namespace MovieStudio.TimelinePanel
                                 }
                                 return null;
                             }
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.subtitle:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_subtitle:
                         // All three subtitle theme types produce the same subtitle item.
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.subtitle_robocut:
-                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.subtitle2:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_overlay:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_sticker:
                             {
                                 ThemeSubtitleItem sItem = new ThemeSubtitleItem(tito2.Item);
                                 if (System.Windows.Application.Current != null)
@@ -361,7 +360,7 @@ namespace MovieStudio.TimelinePanel
                 if (eito != null)
                 {
                     // Anything that is not a transition is treated as a filter effect.
-                    if (eito.effectXml.GetEffectType == EffectXml.EffectType.transition)
+                    if (eito.effectXml.GetEffectType == EffectXml.EffectType.et_transition)
                     {
                         TransitionItem tItem = new TransitionItem(eito.Duration, eito.effectXml);
                         if (System.Windows.Application.Current != null)

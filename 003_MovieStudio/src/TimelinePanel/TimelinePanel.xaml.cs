@@ -14,7 +14,6 @@ using MovieStudio.Interop.ItemData;
 using MovieStudio.Interfaces;
 
 using MovieStudio.Classes;
-using MovieStudio.Classes.Undo;
 using System.Windows.Media.Animation;
 using MovieStudio.TimelinePanel.Events;
 using MovieStudio.Classes.TransferItems;
@@ -473,7 +472,7 @@ namespace MovieStudio.TimelinePanel
 
         public bool IsMouseNearCursorPos(System.Windows.Point ptOverStoryboardTimeline, ref double fCursorXPosition)
         {
-            if (multipleTrackTimeline.GetEventPositionForPoint(ptOverStoryboardTimeline).m_MouseEventPosition == MultipleTrackTimelinePanel.MouseEventPosition.MouseEventPosition_CannotDecide)
+            if (multipleTrackTimeline.GetEventPositionForPoint(ptOverStoryboardTimeline).m_MouseEventPosition == MultipleTrackTimelinePanel.MouseEventPosition.MouseEventPosition_Outside)
             {
                 return false;
             }
@@ -568,7 +567,7 @@ namespace MovieStudio.TimelinePanel
                     multipleTrackTimeline.ForceSingleItemSelection(realTopMostItem, true);
                     SetCursorPosition(multipleTrackTimeline.ScreenPosToTime(eventPos.m_MousePosOnPanelOrTrack.X, Scale, true), true);
                 }
-                else if((eventPos.m_MouseEventPosition != MultipleTrackTimelinePanel.MouseEventPosition.MouseEventPosition_CannotDecide && realTopMostItem == null ))
+                else if((eventPos.m_MouseEventPosition != MultipleTrackTimelinePanel.MouseEventPosition.MouseEventPosition_Outside && realTopMostItem == null ))
                 {                    
                     SetCursorPosition(multipleTrackTimeline.ScreenPosToTime(eventPos.m_MousePosOnPanelOrTrack.X, Scale, false), true);
                 }
@@ -576,7 +575,7 @@ namespace MovieStudio.TimelinePanel
            else // cursor editing
            {
                // This ends a cursor drag and notifies listeners once with the final position.
-               if (eventPos.m_MouseEventPosition != MultipleTrackTimelinePanel.MouseEventPosition.MouseEventPosition_CannotDecide)
+               if (eventPos.m_MouseEventPosition != MultipleTrackTimelinePanel.MouseEventPosition.MouseEventPosition_Outside)
                {
                     // mouse is over timeline
                     bool bIsOverTimePanel = (eventPos.m_MouseEventPosition == MultipleTrackTimelinePanel.MouseEventPosition.MouseEventPosition_OverTimePanel);
@@ -619,7 +618,7 @@ namespace MovieStudio.TimelinePanel
 
             // find out where the track/panel position the mouse-button has pressed down
             MultipleTrackTimelinePanel.MousePosition eventPos = multipleTrackTimeline.GetEventPositionForPoint(e.GetPosition(this.multipleTrackTimeline));
-            if (eventPos.m_MouseEventPosition != MultipleTrackTimelinePanel.MouseEventPosition.MouseEventPosition_CannotDecide)
+            if (eventPos.m_MouseEventPosition != MultipleTrackTimelinePanel.MouseEventPosition.MouseEventPosition_Outside)
             {
                 m_CurrentActionDragDropPanel = multipleTrackTimeline.GetTrackByTrackIndex(eventPos.m_nTrackIndex);
             }

@@ -11,7 +11,6 @@ using System.Linq;
 using Ash_Lang2.Interop;
 using Peru;
 using MovieStudio.Classes;
-using MovieStudio.Services;
 using System.Windows.Interactivity;
 using MovieStudio.Interop.ItemData;
 using MovieStudio.Dialogs;
@@ -180,6 +179,36 @@ namespace MovieStudio.TimelinePanel
 			return -1;
 		}
 
+		/// <summary>
+		/// Gibt den ersten Index des TimeLineItems mit der übergeben UniqueId in der im übernommen Liste im Kontext
+		/// der Timeline oder -1, falls nicht gefunden, zurück
+		/// </summary>
+		/// <param name="nUniqueId">Die zu suchende UniqueId</param>
+		/// <param name="aTimelineItemList">Die Liste mit den Items</param>
+		/// <param name="nStartIndex">Der zu beginnende Index</param>
+		/// <returns>Der erste Index des TimeLineItems mit der übergeben UniqueId in der im übernommen Liste im Kontext
+		/// der Timeline oder -1, falls nicht gefunden</returns>
+		public static int FindItemIndexByUniqueId(long nUniqueId, IList aTimelineItemList, int nStartIndex)
+		{
+			// check parameters
+			if (aTimelineItemList == null || aTimelineItemList.Count <= 0)
+				return -1;
+
+			// nStartIndex is inclusive. Entries without ItemData are skipped.
+			int nCount = aTimelineItemList.Count;
+			// we have more than 0 Items in the list
+			for (int i = nStartIndex; i < nCount; i++)
+			{
+				ItemData itemData = TimelineUtils.GetItemDataFromListObject(aTimelineItemList[i]);
+				if (itemData != null && itemData.UniqueId == nUniqueId)
+				{
+					return i;
+				}
+			}
+
+			return -1;
+		}
+
 		public static List<ItemData> GetReferenceItemsByUniqueId(long nUniqueID, IList aTimelineItemList)
 		{
 		    List<ItemData> referencedItems = new List<ItemData>();
@@ -191,7 +220,7 @@ namespace MovieStudio.TimelinePanel
 	            for (int i = aTimelineItemList.Count - 1; i >= 0; i--)
 	            {
 	                ItemData curdata = GetItemDataFromListObject(aTimelineItemList[i]);
-	                if (curdata != (ItemData)null && curdata.IsReferenceItem())
+	                if (curdata != (ItemData)null && utils.IsReferenceItem(curdata))
 	                {
 	        	        IReferenceItemData refdata = (IReferenceItemData)curdata;
 
@@ -257,7 +286,7 @@ namespace MovieStudio.TimelinePanel
 				ITimelineItem curItem = GetItemFromListObject(aTimelineItemList[i]);
 				// Only items carrying the Video filter bit count as targets. Both ends of the
 				// range are inclusive.
-				if (curItem != null && ((int)curItem.FilterValue & (int)ItemFilter.Video) > 0 && fTimestamp >= curItem.Data.StartTime && fTimestamp <= curItem.Data.EndTime)
+				if (curItem != null && ((int)curItem.FilterValue & (int)TimelineFilterValues.FilterChainedVideoPictureItemData) > 0 && fTimestamp >= curItem.Data.StartTime && fTimestamp <= curItem.Data.EndTime)
 				{
 					return true;
 				}
@@ -265,6 +294,90 @@ namespace MovieStudio.TimelinePanel
 			
 			// not found
 			return false;
+		}
+
+		private const int REFERENCE_PARENT_FILTER_FLAG = 2;
+
+		/// <summary>
+		/// Prüft ob beim Draggen eines ReferenceItems über die Timeline an der richtigen Stelle abgelegt wird. an diesen stehen
+		/// müssen Images, Video oder Hintergrundthemes
+		/// </summary>
+		/// <param name="Data">ReferenceItem welches sich im Draggen befindet</param>
+		/// <param name="fTimestamp">Timecode an welcher das Item sich gerade befindet</param>
+		/// <param name="aTimelineItemList">Liste der Timelineitems an denen das Item sich befindet</param>
+		/// <returns>true, wenn am aktuellen Timecode ein Item vorhanden ist mit diesem es verknüpft werden kann, sonst false</returns>
+		public static bool IsValidReferenceItemDropPosition(ItemData Data, double fTimestamp, IList aTimelineItemList, double fTotalDuration)
+		{
+			// The reference needs at least this much room before the end of the timeline. Themes
+			// with a positive MinimumDuration require that instead of 0.1. Example: with total 30
+			// and the default 0.1, a drop at 29.95 is rejected because 29.95 + 0.1 > 30.
+			double min_duration = 0.1;
+			if (Data != null)
+			{
+				ThemeItemData theme = Data as ThemeItemData;
+				if (theme != null && theme.MinimumDuration > 0.0)
+					min_duration = theme.MinimumDuration;
+			}
+			// A total duration of zero or less skips this room check.
+			if (fTotalDuration > 0.0 && fTimestamp + min_duration > fTotalDuration)
+				return false;
+
+			// durch alle Items gehen und überprüfen ob Cursor auf diesem Item
+			for (int i = 0; i < aTimelineItemList.Count; i++)
+			{
+				// Only items carrying REFERENCE_PARENT_FILTER_FLAG in FilterValue can be parents.
+				// Here both ends are inclusive, unlike BindReferenceItemToBestParent, so a drop
+				// exactly on an item's EndTime still counts.
+				ITimelineItem current_item = GetItemFromListObject(aTimelineItemList[i]);
+				if (current_item == null)
+					continue;
+
+				// es ist kein Referenceitem auf dem Cursor und somit gültig?
+				// das Prüfbereich des Items geht von StartTime bis EndTime
+				if (((int)current_item.FilterValue & REFERENCE_PARENT_FILTER_FLAG) > 0 && fTimestamp >= current_item.Data.StartTime && fTimestamp <= current_item.Data.EndTime)
+					return true;
+			}
+
+			// auf dem Cursor konnte kein gültiges Referenceitem gefunden werden
+			return false;
+		}
+
+		/// <summary>
+		/// verbindet ein ReferenceItem mit dem zugrundeliegendem (visuellem) Item
+		/// </summary>
+		/// <param name="referenceItem">das ReferenceItem, was gebunden werden soll</param>
+		/// <param name="aTimelineItemList">alle anderen Items, von denen eines als Parent des ReferenceItems benutzt werden soll</param>
+		public static void BindReferenceItemToBestParent(TimelineBaseItem referenceItem, IList aTimelineItemList)
+		{
+			// Items whose data is not an IReferenceItemData are left untouched.
+			IReferenceItemData referenceItemData = referenceItem.Data as IReferenceItemData;
+			if (referenceItemData == null)
+				return;
+
+			for (int i = 0; i < aTimelineItemList.Count; i++)
+			{
+				ITimelineItem currentItem = GetItemFromListObject(aTimelineItemList[i]);
+				if (currentItem == null)
+					continue;
+
+				if (utils.IsVideoPictureOrThemeBackgroundItem(currentItem.Data))
+				{
+					// The parent span is half-open [StartTime, EndTime). A reference starting
+					// exactly at a boundary binds to the item that begins there, not the one that
+					// ends there. The first matching item in list order wins.
+					if (utils.CompareABiggerEqualB(referenceItem.Data.StartTime, currentItem.Data.StartTime) &&
+						utils.CompareASmallerB(referenceItem.Data.StartTime, currentItem.Data.EndTime))
+					{
+						// The reference is snapped to cover the whole parent item. If no visual
+						// item contains its start, it keeps its old ReferenceId and times.
+						referenceItemData.ReferenceId = currentItem.UniqueId;
+						referenceItem.Data.StartTime = currentItem.Data.StartTime;
+						referenceItem.Data.Duration = currentItem.Data.Duration;
+
+						return;
+					}
+				}
+			}
 		}
 
 		/// <summary>
@@ -279,11 +392,11 @@ namespace MovieStudio.TimelinePanel
 				ItemData curdata = GetItemDataFromListObject(aItemList[nIndex]);
 				if (curdata != (ItemData)null)
 				{
-					if (curdata.IsVideoPictureOrThemeBackgroundItem())
+					if (utils.IsVideoPictureOrThemeBackgroundItem(curdata))
 					{
 						return true;
 					}
-					if (curdata.IsTransitionItem())
+					if (utils.IsTransitionItem(curdata))
 					{
 						return false;
 					}
@@ -303,11 +416,11 @@ namespace MovieStudio.TimelinePanel
 				ItemData curdata = GetItemDataFromListObject(aItemList[nIndex]);
 				if (curdata != (ItemData)null)
 				{
-					if (curdata.IsVideoPictureOrThemeBackgroundItem())
+					if (utils.IsVideoPictureOrThemeBackgroundItem(curdata))
 					{
 						return true;
 					}
-					if (curdata.IsTransitionItem())
+					if (utils.IsTransitionItem(curdata))
 					{
 						return false;
 					}
@@ -437,6 +550,49 @@ namespace MovieStudio.TimelinePanel
 			return 1;
 		}
 
+		/// <summary>
+		/// searches for the begin or end of the first (if any) 200ms long gap in a list of timeline items considering only video and theme items. returns 0.1 if the timeline is empty =<0
+		/// regards all relevant items and sorts them AFTER populating the list (Range: from first to last relevant item)
+		/// </summary>
+		/// <param name="timelineItems">relevant list of timeline items</param>
+		/// <returns>-1 if none was found, or begin/end time of the first gap</returns>
+		public static double GetFirst200msGapInRelevantItemList(List<ItemData> timelineItems)
+		{
+			//result variables
+			List<ItemData> filteredItems = new List<ItemData>();
+
+			//Range: from first Item to last Item
+			foreach(ItemData a in timelineItems)
+			{
+				if(utils.IsVideoPictureOrThemeBackgroundItem(a))
+				{
+					filteredItems.Add(a);
+				}
+			}
+			// With no video, picture or theme background items, 0.1 is returned instead of -1.
+			if (filteredItems.Count < 1)
+				return 0.1;
+
+			// Sorted by start, then end, so gaps are found in time order. If the first visual item
+			// starts later than 0.2, its StartTime is returned as the end of the leading gap.
+			filteredItems.Sort(AscItemDataTimeComparer);
+
+			//all right, first check the special case: gap between timeline-start and first item?
+			if (filteredItems[0].StartTime > 0.2)
+				return filteredItems[0].StartTime;
+
+			for (int i = 0; i < filteredItems.Count - 1; i ++)
+			{
+				// Only gaps strictly wider than 0.2 count. Worked example: [0,4] then [4.5,9]
+				// leaves a 0.5 gap, and 4 + 0.1 = 4.1 is returned, a point just inside the gap.
+				if (filteredItems[i + 1].StartTime - filteredItems[i].EndTime > 0.2)
+					return filteredItems[i].EndTime + 0.1;
+			}
+
+			//no 200ms gap found at all, return -1 == invalid
+			return -1;
+		}
+
 		public static bool IsSameSelectionType(ItemData item1, ItemData item2)
 		{
 			if (item1 == (ItemData)null && item2 == (ItemData)null )
@@ -448,8 +604,8 @@ namespace MovieStudio.TimelinePanel
 				return false;
 			}
 			
-			bool ref1 = item1.IsReferenceItem();
-			bool ref2 = item2.IsReferenceItem();
+			bool ref1 = utils.IsReferenceItem(item1);
+			bool ref2 = utils.IsReferenceItem(item2);
 			
 			return ref1 == ref2;
 		} 
@@ -466,8 +622,8 @@ namespace MovieStudio.TimelinePanel
 				return false;
 			}
 			
-			bool ref1 = item1.Data.IsReferenceItem();
-			bool ref2 = item2.Data.IsReferenceItem();
+			bool ref1 = utils.IsReferenceItem(item1.Data);
+			bool ref2 = utils.IsReferenceItem(item2.Data);
 			
 			return ref1 == ref2;
 		} 
@@ -555,9 +711,9 @@ namespace MovieStudio.TimelinePanel
 			{
 				ItemData curdata = GetItemDataFromListObject(aTimelineItemList[i]);
 				// Reference items never add jump positions.
-				if (curdata != (ItemData)null && !curdata.IsReferenceItem())
+				if (curdata != (ItemData)null && !utils.IsReferenceItem(curdata))
 				{
-					if (removeTransitions && curdata.IsTransitionItem())
+					if (removeTransitions && utils.IsTransitionItem(curdata))
 					{
 						continue;
 					}
@@ -803,127 +959,4 @@ namespace MovieStudio.TimelinePanel
 
 
 
-	#region ItemActionMousePopup
-	public class ItemActionMenuItem : MenuItem
-	{
-		protected bool m_bNeedsCursorInsideItem;
-
-		public ItemActionMenuItem(MainCommands mainCommand, TimelineBaseItem parentItem)
-		{
-			m_mainCommand = mainCommand;
-
-			Style = (Style)Application.Current.FindResource( "MenuItemStyle" );
-			
-			switch (mainCommand)
-    		{
-		    	case MainCommands.itemsplitting:
-				    this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_cut_mark.png", true) };
-		      	break;
-
-		    	case MainCommands.itemstartend:
-				    this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_cut_beginend.png", true) };
-				break;
-		    	
-        		case MainCommands.itemSplitAtCurrentPosition:
-				    this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_cut_mark.png", true) };
-			        m_bNeedsCursorInsideItem = true;
-				break;
-
-		    	case MainCommands.itemaddeffect:
-					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_video_effects.png", true) };
-		    	break;
-
-		    	case MainCommands.itemdelete:
-					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_delete.png", true) };
-		    	break;
-		    	
-		    	case MainCommands.itemKenBurns:
-					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_kenburns.png", true) };
-				break;
-				
-		    	case MainCommands.itemDurationDlg:
-					this.Icon = new Image { Source =  utils.getImageSourceFromResourceFile("/Resources/icon_action_duration.png", true) };
-				break;
-				
-				default:
-				// Only the commands listed above can be shown in the item context menu. Any other
-				// command fails here, before Header is set.
-				throw new ArgumentException("MainCommand not allowed");
-    		}
-			
-			Header = GlobalDefines.GetItemActionCommandString(m_mainCommand);
-
-			if (null == parentItem)
-			{
-				throw new ArgumentNullException("Missing parent timeline base item");
-			}
-			// Held weakly so the menu item does not keep the timeline item alive. Clicks after it
-			// has been collected do nothing.
-			m_parentItem = new WeakReference(parentItem);
-			Click += new RoutedEventHandler(ItemClicked);
-
-			// binding	
-        	if( m_bNeedsCursorInsideItem )
-        	{
-		    	Binding binding = new Binding("IsCursorInsideItem");
-        	    binding.Source = parentItem;
-	    	    SetBinding(MenuItem.IsEnabledProperty, binding);
-        	}
-		}
-		
-		~ItemActionMenuItem()
-		{
-        	if( m_bNeedsCursorInsideItem )
-        	{
-        	    // The finalizer runs on the finalizer thread, so clearing a binding has to be
-        	    // posted to the element's Dispatcher.
-        	    this.Dispatcher.BeginInvoke(new Action<ItemActionMenuItem>((_itm) => BindingOperations.ClearBinding(_itm, MenuItem.IsEnabledProperty)), new object[] { this });
-			}
-			
-			m_bNeedsCursorInsideItem = false;
-			
-			if (m_parentItem != null)
-			{
-				Click -= new RoutedEventHandler(ItemClicked);
-			}
-			
-			m_parentItem = null;
-		}
-
-        public MainCommands ActionCommand
-		{
-      		get 
-        	{
-            	return m_mainCommand;
-			}
-    	}
-
-        public bool NeedsCursorInsideItem
-		{
-      		get 
-      	    {
-            	return m_bNeedsCursorInsideItem;
-			}
-    	}
-
-		private void ItemClicked(object sender, RoutedEventArgs e)
-		{
-			if (m_parentItem != null)
-			{
-				TimelineBaseItem parentItem = m_parentItem.Target as TimelineBaseItem;
-				if (parentItem != null)
-				{
-					parentItem.HandleItemActionClickFromContextMenu( this );
-				}
-			}
-
-			e.Handled = true;
-		}
-
-		private MainCommands m_mainCommand;
-
-		private WeakReference m_parentItem;
-	}
-	
-	#endregion
 }

@@ -9,11 +9,7 @@ using Xceed.Wpf.Toolkit;
 using MovieStudio.Classes;
 using MovieStudio.TimelinePanel;
 using MovieStudio.TimelinePanel.InnerItems;
-using MovieStudio.LanguageResources;
 
-using dm.Lang;
-using dm.Lang.Ex;
-using dm.Image.Ex;
 
 namespace MovieStudio.TimelinePanel
 {

@@ -190,6 +190,7 @@ namespace Common.Logging.Classes
                         l.MinLogLevel = Peru.Log.LogLevel.LEVEL_INFO;
                         break;
                     case LogLevel.DEBUG:
+                    case LogLevel.Trace:
                         l.MinLogLevel = Peru.Log.LogLevel.LEVEL_DEBUG;
                         break;
                 }

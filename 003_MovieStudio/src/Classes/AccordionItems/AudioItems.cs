@@ -5,9 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
 using Peru;
-using Peru.TimeLine;
 using Common;
-using Peru.ViewModels;
 using Microsoft.Win32;
 using System.Windows.Media.Animation;
 
@@ -183,8 +181,8 @@ namespace MovieStudio.Classes.AccordionItems
             m_sSubLabel = mainThemeXml.DefaultText;
             m_sTextForSearch = m_sLabel.ToLower() + " " + m_sSubLabel.ToLower();
 
-            if ((m_ThemeItem.ThemeType != MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ThemeTypeAudioBackgroundMusic) &&
-                (m_ThemeItem.ThemeType != MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ThemeTypeAudioEffect))
+            if ((m_ThemeItem.ThemeType != MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_backgroundmusic) &&
+                (m_ThemeItem.ThemeType != MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_audioeffect))
             {
                 string sFragment = m_ThemeItem.ThemeItemURI.Fragment;
                 Peru.Uri URI_previewImage = new Peru.Uri(m_ThemeItem.ThemeItemURI.ParentFolderURI, new Peru.Uri(sFragment + ".png"));
@@ -224,11 +222,11 @@ namespace MovieStudio.Classes.AccordionItems
 
         public bool IsBackgroundMusicItem
         {
-            get { return m_ThemeItem.ThemeType == MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ThemeTypeAudioBackgroundMusic; }
+            get { return m_ThemeItem.ThemeType == MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_backgroundmusic; }
         }
         public bool IsAudioEffectItem
         {
-            get { return m_ThemeItem.ThemeType == MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ThemeTypeAudioEffect; }
+            get { return m_ThemeItem.ThemeType == MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_audioeffect; }
         }
         public bool IsAnyMusicTypeItem
         {
@@ -486,25 +484,25 @@ namespace MovieStudio.Classes.AccordionItems
         {
             switch (m_ThemeItem.ThemeType)
             {
-                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ThemeTypeIntro_or_Credit:
-                    if (m_ThemeItem.ThemePosition == MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.ThemePositionStart)
+                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_background:
+                    if (m_ThemeItem.ThemePosition == MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.tp_begin)
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Intros];
                     else
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Credits];
                     break;
-                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ThemeTypeSubtitle:
-                    if (m_ThemeItem.ThemeSubTitleType == MovieStudio.Interop.ThemeXml.ThemeItem.ThemeSubtitleTypeEnum.ThemeSubtitleTypeFullscreen)
+                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_subtitle:
+                    if (m_ThemeItem.ThemeSubTitleType == MovieStudio.Interop.ThemeXml.ThemeItem.ThemeSubtitleTypeEnum.tst_FullScreen)
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Fullscreen];
                     else
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Subtitle];
                     break;
-                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ThemeTypeTransition:
+                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_overlay:
                     m_bIsItemVisible = true;
                     break;
-                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ThemeTypeAudioEffect:
+                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_audioeffect:
                     m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Audio_Effects];
                     break;
-                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.ThemeTypeAudioBackgroundMusic:
+                case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_backgroundmusic:
                     m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Audio_Background];
                     break;
                 default:

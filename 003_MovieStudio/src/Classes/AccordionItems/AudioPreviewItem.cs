@@ -12,16 +12,14 @@ using Common.Logging.Classes;
 using Common.Logging.Interfaces;
 
 using Peru;
-using Ash_Inet2.Interop;
 using Ash_Lang2.Interop;
 
 using MovieStudio.Interop;
 using MovieStudio.Interop.Audio;
-using MovieStudio.Interop.Image;
 using MovieStudio.Interop.Video;
 
 using Amf2_Mediainfo.Interop;
-using Amf2_Mediainfo.Interop.Stream;
+using static Amf2_Mediainfo.Interop.Stream;
 
 
 namespace MovieStudio.Classes.AccordionItems

@@ -6,7 +6,7 @@ using Common.Logging.Interfaces;
 using Common.Logging.Classes;
 
 using Amf2_Mediainfo.Interop;
-using Amf2_Mediainfo.Interop.Stream;
+using static Amf2_Mediainfo.Interop.Stream;
 using MovieStudio.Interop.Video;
 
 namespace MovieStudio.Classes.AccordionItems

@@ -88,9 +88,9 @@ namespace MovieStudio.Classes.AccordionItems
 			// These are the file kinds passed to MainWindow.GuessCanHandleFile.
 			m_AllowedFiletypes = new Filetypes[3]
 			{
-				Filetypes.movieFileList,
-				Filetypes.audioFileList,
-				Filetypes.imageFileList
+				Filetypes.ftMovie,
+				Filetypes.ftAudio,
+				Filetypes.ftPicture
 			};
 			m_AllowedThemetypes = allowedThemetype;
 			m_bIsDragging = false;
@@ -424,20 +424,20 @@ namespace MovieStudio.Classes.AccordionItems
 		{
 			switch (themeType)
 			{
-			case ThemeXml.ThemeItem.ThemeTypeEnum.themeMediaItem:
+			case ThemeXml.ThemeItem.ThemeTypeEnum.tt_background:
 				// A theme type is accepted when masking the allowed types with its flag leaves a
 				// value above noThemes.
-				return (m_AllowedThemetypes & ThemeTypes.mediaThemes) > ThemeTypes.noThemes;
-			case ThemeXml.ThemeItem.ThemeTypeEnum.themeEffectItem:
-				return (m_AllowedThemetypes & ThemeTypes.effectThemes) > ThemeTypes.noThemes;
-			case ThemeXml.ThemeItem.ThemeTypeEnum.themeBackgroundItem:
-				return (m_AllowedThemetypes & ThemeTypes.backgroundThemes) > ThemeTypes.noThemes;
-			case ThemeXml.ThemeItem.ThemeTypeEnum.themeOverlayItem:
-				return (m_AllowedThemetypes & ThemeTypes.overlayThemes) > ThemeTypes.noThemes;
-			case ThemeXml.ThemeItem.ThemeTypeEnum.themeAudioEffectItem:
-				return (m_AllowedThemetypes & ThemeTypes.backgroundThemes) > ThemeTypes.noThemes;
-			case ThemeXml.ThemeItem.ThemeTypeEnum.themeAnimatedOverlayItem:
-				return (m_AllowedThemetypes & ThemeTypes.animatedOverlayThemes) > ThemeTypes.noThemes;
+				return (m_AllowedThemetypes & ThemeTypes.tt_IntrosCredits) > 0;
+			case ThemeXml.ThemeItem.ThemeTypeEnum.tt_subtitle:
+				return (m_AllowedThemetypes & ThemeTypes.tt_TextOverlay) > 0;
+			case ThemeXml.ThemeItem.ThemeTypeEnum.tt_backgroundmusic:
+				return (m_AllowedThemetypes & ThemeTypes.tt_Audio) > 0;
+			case ThemeXml.ThemeItem.ThemeTypeEnum.tt_overlay:
+				return (m_AllowedThemetypes & ThemeTypes.tt_overlay) > 0;
+			case ThemeXml.ThemeItem.ThemeTypeEnum.tt_audioeffect:
+				return (m_AllowedThemetypes & ThemeTypes.tt_Audio) > 0;
+			case ThemeXml.ThemeItem.ThemeTypeEnum.tt_sticker:
+				return (m_AllowedThemetypes & ThemeTypes.tt_sticker) > 0;
 			default:
 				return false;
 			}
@@ -603,11 +603,11 @@ namespace MovieStudio.Classes.AccordionItems
 			{
 				// A sub-item's theme type selects which preview item type is created. Any
 				// constructor failure is logged and yields null.
-				obj = ((subThemeItem.ThemeType == ThemeXml.ThemeItem.ThemeTypeEnum.themeAudioEffectItem)
+				obj = ((subThemeItem.ThemeType == ThemeXml.ThemeItem.ThemeTypeEnum.tt_audioeffect)
 					? Activator.CreateInstance(GlobalDefines.PREVIEWITEMTYPE_THEMEAUDIOEFFECTITEM, subThemeItem, mainThemeXml)
-					: ((subThemeItem.ThemeType == ThemeXml.ThemeItem.ThemeTypeEnum.themeBackgroundItem)
+					: ((subThemeItem.ThemeType == ThemeXml.ThemeItem.ThemeTypeEnum.tt_backgroundmusic)
 						? Activator.CreateInstance(GlobalDefines.PREVIEWITEMTYPE_THEMEAUDIOBACKGROUNDITEM, subThemeItem, mainThemeXml)
-						: ((subThemeItem.ThemeType == ThemeXml.ThemeItem.ThemeTypeEnum.themeOverlayItem || subThemeItem.ThemeType == ThemeXml.ThemeItem.ThemeTypeEnum.themeAnimatedOverlayItem)
+						: ((subThemeItem.ThemeType == ThemeXml.ThemeItem.ThemeTypeEnum.tt_overlay || subThemeItem.ThemeType == ThemeXml.ThemeItem.ThemeTypeEnum.tt_sticker)
 							? Activator.CreateInstance(GlobalDefines.PREVIEWITEMTYPE_THEMEANIMATIONOVERLAYITEM, subThemeItem, mainThemeXml)
 							: Activator.CreateInstance(GlobalDefines.PREVIEWITEMTYPE_THEMESUBITEM, subThemeItem, mainThemeXml))));
 			}
@@ -624,15 +624,15 @@ namespace MovieStudio.Classes.AccordionItems
 			object obj = null;
 			try
 			{
-				if (xml.GetEffectType == EffectXml.EffectXml.EffectType.overlay)
+				if (xml.GetEffectType == EffectXml.EffectXml.EffectType.et_transition)
 				{
 					obj = Activator.CreateInstance(GlobalDefines.PREVIEWITEMTYPE_EFFECT, xml);
 				}
-				else if (m_AllowedThemetypes == ThemeTypes.effectThemes)
+				else if (m_AllowedThemetypes == ThemeTypes.tt_TextOverlay)
 				{
 					obj = Activator.CreateInstance(GlobalDefines.PREVIEWITEMTYPE_OVERLAY, xml);
 				}
-				else if (m_AllowedThemetypes == ThemeTypes.mediaThemes)
+				else if (m_AllowedThemetypes == ThemeTypes.tt_IntrosCredits)
 				{
 					obj = Activator.CreateInstance(GlobalDefines.PREVIEWITEMTYPE_OVERLAY, xml);
 				}
@@ -678,6 +678,9 @@ namespace MovieStudio.Classes.AccordionItems
 
 		private void DoManualFilter()
 		{
+			PreviewItemFilter filter = new PreviewItemFilter();
+			filter.FilterCaption = m_sInitialFilter;
+			OnFilterChanged(this, new FilterChangedEventArgs(filter));
 		}
 
 		public virtual void Dispose()

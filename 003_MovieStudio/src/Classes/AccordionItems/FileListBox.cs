@@ -13,7 +13,6 @@ using MovieStudio.Classes.AccordionListbox;
 using MovieStudio.Classes.TransferItems;
 using MovieStudio.Interop;
 using Peru;
-using Peru.Interop;
 
 namespace MovieStudio.Classes.AccordionItems
 {
@@ -21,6 +20,8 @@ namespace MovieStudio.Classes.AccordionItems
     /// Operations the rest of the program uses to point the list at folders and receive transferred
     /// items.
     /// </summary>
+    public delegate void ItemTransferHandler(TransferObject ddo);
+
     public interface IFileListBox : IDisposable{
         bool SetCurrentFolderUri(Peru.Uri uri);
         void addUriPair(Peru.Uri primaryUri, Peru.Uri secondaryUri, ThemesEffectsOverlayParser.ParserType type);
@@ -84,6 +85,11 @@ namespace MovieStudio.Classes.AccordionItems
         public delegate void OnFileListEmptyChangedHandler(bool bListIsEmpty);
 
         public delegate void OnFileListFilledHandler();
+
+        public IDirParser DirParser
+        {
+            get { return m_DirParser; }
+        }
 
         public FileListBox(AccordionListbox.AccordionListbox listBox, IDirParser parser,
             Filetypes[] allowedFiletypes, Type previewItemtype, string sLastFolderKey, bool bDoAutoSelectFirstFile = true)
@@ -411,6 +417,85 @@ namespace MovieStudio.Classes.AccordionItems
                 createdObject = null;
             }
             return createdObject as IUriBasedPreviewItem;
+        }
+
+        private IEffectXmlBasedPreviewItem createEffectXmlBasedPreviewItem(MovieStudio.Interop.EffectXml.EffectXml xml)
+        {
+            object o = null;
+            try
+            {
+                o = Activator.CreateInstance(m_PrimaryPreviewItemType, new object[] { xml });
+            }
+            catch (Exception exc)
+            {
+                LOG.Exception(exc);
+                o = null;
+            }
+            return o as IEffectXmlBasedPreviewItem;
+        }
+
+        private OverlayPreviewItem createOverlayPreviewItem(OverlayPreviewItem.OverlayType type)
+        {
+            object o = null;
+            try
+            {
+                o = Activator.CreateInstance(m_PrimaryPreviewItemType, new object[] { type });
+            }
+            catch (Exception exc)
+            {
+                LOG.Exception(exc);
+                o = null;
+            }
+            return o as OverlayPreviewItem;
+        }
+
+        public void AddEffectXmlbasedItem(MovieStudio.Interop.EffectXml.EffectXml xml, System.ComponentModel.BackgroundWorker worker)
+        {
+            try
+            {
+                IEffectXmlBasedPreviewItem item = createEffectXmlBasedPreviewItem(xml);
+                if (worker.CancellationPending)
+                    return;
+
+                m_ListBox.Dispatcher.BeginInvoke(DispatcherPriority.Background, new System.Action(() =>
+                {
+                    if (m_bDisposed || m_ListBoxItems == null || m_ListBox == null || worker.CancellationPending)
+                        return;
+
+                    item.PropertyChanged += this.previewItem_PropertyChanged;
+                    handleBeforeAddItem();
+                    m_ListBoxItems.Add(item);
+
+                    if (m_bDoAutoSelectFirstFile)
+                        if (m_ListBox.Items.Count == 1)
+                            SelectItem(0, true);
+                }
+                ));
+            }
+            catch (Exception exc)
+            {
+                LOG.Exception(exc);
+            }
+        }
+
+        public void AddOverlaybasedItem(OverlayPreviewItem.OverlayType type)
+        {
+            try
+            {
+                OverlayPreviewItem item = createOverlayPreviewItem(type);
+
+                item.PropertyChanged += this.previewItem_PropertyChanged;
+                handleBeforeAddItem();
+                m_ListBoxItems.Add(item);
+
+                if (m_bDoAutoSelectFirstFile)
+                    if (m_ListBox.Items.Count == 1)
+                        SelectItem(0, true);
+            }
+            catch (Exception exc)
+            {
+                LOG.Exception(exc);
+            }
         }
 
         public void OnParserCompleted()

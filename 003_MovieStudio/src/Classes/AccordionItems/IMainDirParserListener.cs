@@ -20,5 +20,6 @@ namespace MovieStudio.Classes.AccordionItems
       void OnFileCreated(Uri newUri);
       void AddEffectXmlbasedItem(EffectXml xml, BackgroundWorker w);
       void AddOverlaybasedItem(OverlayPreviewItem.OverlayType type);
+      void OnParserCompleted();
    }
 }

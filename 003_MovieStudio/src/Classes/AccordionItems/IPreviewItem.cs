@@ -19,5 +19,9 @@ namespace MovieStudio.Classes.AccordionItems
       /// Stops any background thumbnail or load work that is still running for this item.
       /// </summary>
       void CancelPendingThreads();
+
+      PreviewItemType getItemType { get; }
+      void UpdateFilter(PreviewItemFilter filter);
+      void AddContextMenuEntry(MainCommands command);
    }
 }

@@ -17,5 +17,6 @@ namespace MovieStudio.Classes.AccordionItems
       /// </summary>
       void EnsureItemInitialized ();
       bool Error { get; }
+      string ErrorMessage { get; }
    }
 }

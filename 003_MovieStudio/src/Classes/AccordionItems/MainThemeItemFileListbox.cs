@@ -1,4 +1,3 @@
-using Common.Tools;
 using MovieStudio.Classes.AccordionListbox;
 using MovieStudio.Interop;
 using MovieStudio.Interop.EffectXml;

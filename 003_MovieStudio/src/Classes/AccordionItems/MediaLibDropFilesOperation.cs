@@ -2,17 +2,14 @@ using System.Collections.Specialized;
 using System.Windows.Threading;
 using System.Windows;
 using System.Collections.Generic;
-using MovieStudio.Classes.pages;
 using System.Threading;
 using System;
 using MovieStudio.Classes;
 using System.Windows.Controls;
 using MovieStudio.Interop;
 using Peru;
-using Common.Tools;
 using Common.Logging.Classes;
 using Common.Logging.Interfaces;
-using Peru.Interop;
 
 namespace MovieStudio.Classes.AccordionItems
 {

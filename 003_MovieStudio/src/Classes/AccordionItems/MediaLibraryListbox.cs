@@ -10,23 +10,19 @@ using Common.Logging.Classes;
 using Common.Logging.Interfaces;
 using Microsoft.Win32;
 using MovieStudio.Interop.ItemData;
-using Ash_Inet2.Interop;
 using Ash_Lang2.Interop;
 using MovieStudio.Interfaces;
 using Peru;
-using Common.Mime;
 using MovieStudio.TimelinePanel.Events;
 using MovieStudio.Classes.TransferItems;
 using MovieStudio.Interop;
 using Adav2.Interop;
 using System.ComponentModel;
 using MovieStudio.Dialogs;
-using ui = MovieStudio.UserInterfaceDefines;
 using MovieStudio.Controls;
 using MovieStudio.Classes.AccordionListbox;
 using System.Windows.Threading;
 using Xceed.Wpf.Toolkit;
-using MovieStudio.Modules;
 
 namespace MovieStudio.Classes.AccordionItems
 {
@@ -392,9 +388,9 @@ namespace MovieStudio.Classes.AccordionItems
         {
           Peru.Uri fileUri = Peru.Pathes.NativePathToUri(file);
           if (MainWindow.Instance.GuessCanHandleFile(fileUri,
-                                                     Filetypes.ft_video,
-                                                     Filetypes.ft_picture,
-                                                     Filetypes.ft_audio))
+                                                     Filetypes.ftMovie,
+                                                     Filetypes.ftPicture,
+                                                     Filetypes.ftAudio))
           {
             bFileDrop = true;
             break;
@@ -507,10 +503,10 @@ namespace MovieStudio.Classes.AccordionItems
         if( itemType == MediaItemType.it_autodetect || itemType == MediaItemType.it_unknown )
         {
           bIsVideo = MainWindow.Instance.GuessCanHandleFile(uri,
-                                                            Filetypes.ft_video,
-                                                            Filetypes.ft_picture);
+                                                            Filetypes.ftMovie,
+                                                            Filetypes.ftPicture);
           bIsAudio = MainWindow.Instance.GuessCanHandleFile(uri,
-                                                            Filetypes.ft_audio);
+                                                            Filetypes.ftAudio);
         }
         else
         {

@@ -9,7 +9,6 @@ using MovieStudio.Classes.AccordionListbox;
 using MovieStudio.Classes.TransferItems;
 using MovieStudio.Controls;
 using MovieStudio.Dialogs;
-using Common.ExtensionMethods;
 using Common.Logging.Classes;
 using Common.Logging.Interfaces;
 using Ash_Lang2.Interop;

@@ -203,8 +203,8 @@ namespace MovieStudio.Classes.AccordionItems
 
             Peru.Uri themeItemUri = null;
             // Audio items have no preview image and keep a null URI.
-            if (m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_Audio_Background
-                && m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_Audio_Effect)
+            if (m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_backgroundmusic
+                && m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_audioeffect)
             {
 
                 string id = m_ThemeItem.ThemeItemURI.Fragment;
@@ -236,7 +236,7 @@ namespace MovieStudio.Classes.AccordionItems
         {
             get
             {
-                return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_Audio_Background;
+                return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_backgroundmusic;
             }
         }
 
@@ -244,7 +244,7 @@ namespace MovieStudio.Classes.AccordionItems
         {
             get
             {
-                return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_Audio_Effect;
+                return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_audioeffect;
             }
         }
 
@@ -459,13 +459,13 @@ namespace MovieStudio.Classes.AccordionItems
             {
                 default:
                 // Unknown types and tt_None always pass the type stage.
-                case ThemeItem.ThemeTypeEnum.tt_None:
+                case ThemeItem.ThemeTypeEnum.tt_unknown:
                     m_bIsItemVisible = true;
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Graphical_Overlay:
+                case ThemeItem.ThemeTypeEnum.tt_background:
                     // Overlays at the start position count as intros, all other positions as
                     // credits.
-                    if (m_ThemeItem.ThemePosition == ThemeItem.ThemePositionEnum.tp_Start)
+                    if (m_ThemeItem.ThemePosition == ThemeItem.ThemePositionEnum.tp_begin)
                     {
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Intros];
                     }
@@ -474,9 +474,9 @@ namespace MovieStudio.Classes.AccordionItems
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Credits];
                     }
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Subtitle:
+                case ThemeItem.ThemeTypeEnum.tt_subtitle:
                     // Animated subtitles are filed under fullscreen, all others under subtitle.
-                    if (m_ThemeItem.ThemeSubTitleType == ThemeItem.ThemeSubtitleTypeEnum.ts_Animated)
+                    if (m_ThemeItem.ThemeSubTitleType == ThemeItem.ThemeSubtitleTypeEnum.tst_FullScreen)
                     {
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Fullscreen];
                     }
@@ -485,13 +485,13 @@ namespace MovieStudio.Classes.AccordionItems
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Subtitle];
                     }
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Replacement_Image:
+                case ThemeItem.ThemeTypeEnum.tt_overlay:
                     m_bIsItemVisible = true;
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Audio_Effect:
+                case ThemeItem.ThemeTypeEnum.tt_audioeffect:
                     m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Audio_Effects];
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Audio_Background:
+                case ThemeItem.ThemeTypeEnum.tt_backgroundmusic:
                     m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Audio_Background];
                     break;
             }

@@ -48,8 +48,8 @@ namespace MovieStudio.Classes.AccordionItems
             m_sTextForSearch = m_sThemeItemName.ToLower() + " " + m_sMainThemeName.ToLower();
 
             Peru.Uri themeItemUri = null;
-            if (m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_Audio_Background
-                && m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_Audio_Effect)
+            if (m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_backgroundmusic
+                && m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_audioeffect)
             {
                 string id = m_ThemeItem.ThemeItemURI.Fragment;
                 themeItemUri = new Peru.Uri(m_ThemeItem.ThemeItemURI.ParentFolderURI, new Peru.Uri(id+".png"));
@@ -79,7 +79,7 @@ namespace MovieStudio.Classes.AccordionItems
         {
             get
             {
-                return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_Audio_Background;
+                return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_backgroundmusic;
             }
         }
 
@@ -87,7 +87,7 @@ namespace MovieStudio.Classes.AccordionItems
         {
             get
             {
-                return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_Audio_Effect;
+                return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_audioeffect;
             }
         }
 
@@ -288,13 +288,13 @@ namespace MovieStudio.Classes.AccordionItems
             switch (m_ThemeItem.ThemeType)
             {
                 default:
-                case ThemeItem.ThemeTypeEnum.tt_None:
+                case ThemeItem.ThemeTypeEnum.tt_unknown:
                     m_bIsItemVisible = true;
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Graphical_Overlay:
+                case ThemeItem.ThemeTypeEnum.tt_background:
                     // Overlays at the start position count as intros, all other positions as
                     // credits.
-                    if (m_ThemeItem.ThemePosition == ThemeItem.ThemePositionEnum.tp_Start)
+                    if (m_ThemeItem.ThemePosition == ThemeItem.ThemePositionEnum.tp_begin)
                     {
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Intros];
                     }
@@ -303,8 +303,8 @@ namespace MovieStudio.Classes.AccordionItems
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Credits];
                     }
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Subtitle:
-                    if (m_ThemeItem.ThemeSubTitleType == ThemeItem.ThemeSubtitleTypeEnum.ts_Animated)
+                case ThemeItem.ThemeTypeEnum.tt_subtitle:
+                    if (m_ThemeItem.ThemeSubTitleType == ThemeItem.ThemeSubtitleTypeEnum.tst_FullScreen)
                     {
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Fullscreen];
                     }
@@ -313,13 +313,13 @@ namespace MovieStudio.Classes.AccordionItems
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Subtitle];
                     }
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Replacement_Image:
+                case ThemeItem.ThemeTypeEnum.tt_overlay:
                     m_bIsItemVisible = true;
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Audio_Effect:
+                case ThemeItem.ThemeTypeEnum.tt_audioeffect:
                     m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Audio_Effects];
                     break;
-                case ThemeItem.ThemeTypeEnum.tt_Audio_Background:
+                case ThemeItem.ThemeTypeEnum.tt_backgroundmusic:
                     m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Audio_Background];
                     break;
             }

@@ -4,20 +4,15 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using Amf2;
 
 using Ash = Ash_Lang2;
 using MovieStudio.Interop.ThemeXml;
-using MovieStudio.Interop.MetaXml;
 
-using LanguageIDs;
 
 using Peru;
 
 using Common;
 
-using Ade = Adav2.Data.Enumeration;
-using Adv = Adav2.Data.Video;
 
 namespace MovieStudio.Classes.AccordionItems
 {
@@ -72,8 +67,8 @@ namespace MovieStudio.Classes.AccordionItems
 			Peru.Uri URIFromThumb = null;
 			// Background music and audio effect items get no thumbnail URI, so their worker
 			// receives null.
-			if (m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.ttt_BackgroundMusic
-				&& m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.ttt_AudioFX)
+			if (m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_backgroundmusic
+				&& m_ThemeItem.ThemeType != ThemeItem.ThemeTypeEnum.tt_audioeffect)
 			{
 				// The thumbnail is a PNG beside the item, named after the URI fragment; fragment
 				// "intro" gives "intro.png" in the parent folder.
@@ -113,13 +108,13 @@ namespace MovieStudio.Classes.AccordionItems
 
 		public bool IsBackgroundMusicItem
 		{
-			get { return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.ttt_BackgroundMusic; }
+			get { return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_backgroundmusic; }
 		}
 
 
 		public bool IsAudioEffectItem
 		{
-			get { return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.ttt_AudioFX; }
+			get { return m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_audioeffect; }
 		}
 
 		public bool IsAnyMusicTypeItem
@@ -260,7 +255,7 @@ namespace MovieStudio.Classes.AccordionItems
 			{
 				// Movie items show the theme name as the label and the item name as the sub-label.
 				// Every other type packs both into a two-line label.
-				if (m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.ttt_Movie)
+				if (m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_background)
 					return m_sMainThemeName;
 
 				return m_sMainThemeName + "\n" + m_sThemeItemName;
@@ -271,7 +266,7 @@ namespace MovieStudio.Classes.AccordionItems
 		{
 			get
 			{
-				if (m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.ttt_Movie)
+				if (m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_background)
 					return m_sThemeItemName;
 
 				return "";
@@ -342,8 +337,8 @@ namespace MovieStudio.Classes.AccordionItems
 		{
 			switch (m_ThemeItem.ThemeType)
 			{
-				case ThemeItem.ThemeTypeEnum.ttt_Movie:
-					if (m_ThemeItem.ThemePosition == ThemeItem.ThemePositionEnum.tp_IntroStyle)
+				case ThemeItem.ThemeTypeEnum.tt_background:
+					if (m_ThemeItem.ThemePosition == ThemeItem.ThemePositionEnum.tp_begin)
 					{
 						m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Intros];
 					}
@@ -352,7 +347,7 @@ namespace MovieStudio.Classes.AccordionItems
 						m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Credits];
 					}
 					break;
-				case ThemeItem.ThemeTypeEnum.ttt_Subtitle:
+				case ThemeItem.ThemeTypeEnum.tt_subtitle:
 					if (m_ThemeItem.ThemeSubTitleType == ThemeItem.ThemeSubtitleTypeEnum.tst_FullScreen)
 					{
 						m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Fullscreen];
@@ -362,13 +357,13 @@ namespace MovieStudio.Classes.AccordionItems
 						m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Subtitle];
 					}
 					break;
-				case ThemeItem.ThemeTypeEnum.ttt_Text:
+				case ThemeItem.ThemeTypeEnum.tt_overlay:
 					m_bIsItemVisible = true;
 					break;
-				case ThemeItem.ThemeTypeEnum.ttt_AudioFX:
+				case ThemeItem.ThemeTypeEnum.tt_audioeffect:
 					m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Audio_Effects];
 					break;
-				case ThemeItem.ThemeTypeEnum.ttt_BackgroundMusic:
+				case ThemeItem.ThemeTypeEnum.tt_backgroundmusic:
 					m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Audio_Background];
 					break;
 				default:

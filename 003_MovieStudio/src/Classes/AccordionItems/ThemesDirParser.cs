@@ -156,7 +156,7 @@ namespace MovieStudio.Classes.AccordionItems
 
 			// When no ThemeManager is found for the folder, nothing is added and the list stays
 			// cleared.
-			ThemeManager ThemeManager = ThemeManager.Get(url);
+			ThemeManager ThemeManager = ThemeManager.Get(url, null);
 			if (ThemeManager != null)
 			{
 				// Themes are passed on in index order, from 0 to ThemeCount - 1.

@@ -3,23 +3,15 @@ using System.Collections.Generic;
 using System.ComponentModel;
 
 using Ash = Ash_Lang2;
-using ImE = MovieStudio.Interop.Effect.Image;
-using ImO = MovieStudio.Interop.Overlay.Image;
 using EfXml = MovieStudio.Interop.EffectXml;
-using OvXml = MovieStudio.Interop.OverlayXml;
 using ThXml = MovieStudio.Interop.ThemeXml;
-using MetaXml = MovieStudio.Interop.MetaXml;
-using Amf2;
 
 using Common;
 
 using Peru;
 using Uri = Peru.Uri;
 
-using LanguageIDs;
 
-using Ade = Adav2.Data.Enumeration;
-using Adv = Adav2.Data.Video;
 
 namespace MovieStudio.Classes.AccordionItems
 {

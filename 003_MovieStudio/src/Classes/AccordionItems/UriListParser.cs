@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 
 using Ash = Ash_Lang2;
-using Amf2;
 
 using Common;
 
 using Peru;
 using Uri = Peru.Uri;
 
-using Ade = Adav2.Data.Enumeration;
-using Adv = Adav2.Data.Video;
 
 using EfXml = MovieStudio.Interop.EffectXml;
 using ThXml = MovieStudio.Interop.ThemeXml;

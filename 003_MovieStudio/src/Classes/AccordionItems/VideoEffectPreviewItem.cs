@@ -6,15 +6,12 @@ using System.Windows;
 using Ash = Ash_Lang2;
 using EfXml = MovieStudio.Interop.EffectXml;
 
-using Amf2;
 
 using Common;
 
 using Peru;
 using Uri = Peru.Uri;
 
-using Ade = Adav2.Data.Enumeration;
-using Adv = Adav2.Data.Video;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 

@@ -6,10 +6,8 @@ using FreeImageAPI;
 using Amf2_Mediainfo.Interop;
 using Ash_Lang2.Interop;
 using Common;
-using Common.Classes;
 using MovieStudio.Interop;
 using MovieStudio.Interop.Video;
-using Peru.Interop;
 
 namespace MovieStudio.Classes.AccordionItems
 {
@@ -116,7 +114,7 @@ namespace MovieStudio.Classes.AccordionItems
 			m_bError = false;
 			m_sErrorMessage = "";
 			// initialize preview image
-			if (MainWindow.Instance.GuessCanHandleFile(uri, Filetypes.ft_image))
+			if (MainWindow.Instance.GuessCanHandleFile(uri, Filetypes.ftPicture))
 			{
 				m_bIsPicture = true;
 				m_worker = new PicturePreviewItemWorker(this);

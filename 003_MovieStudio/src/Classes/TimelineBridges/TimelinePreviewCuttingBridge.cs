@@ -1,10 +1,8 @@
 using Ash_Lang2.Interop;
-using MovieStudio.Classes.ExportItems;
 using MovieStudio.Controls;
 using MovieStudio.Interop.ItemData;
 using MovieStudio.TimelinePanel;
 using MovieStudio.TimelinePanel.Events;
-using Peru.Interop;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -144,7 +142,7 @@ namespace MovieStudio.Classes.TimelineBridges
 		{
 			switch (e.ClickAction)
 			{
-				case PlaySkipControl.ClickActions.PlayClick:
+				case PlaySkipControl.ClickActions.PlayPause:
 					if (m_Preview != null)
 					{
 						if (m_Preview.IsPlaying)

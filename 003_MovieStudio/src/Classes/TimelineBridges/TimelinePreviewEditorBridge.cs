@@ -217,7 +217,7 @@ namespace MovieStudio.Classes.TimelineBridges
         void m_playSkipCtrl_OnClicked(object sender, PlaySkipControl.OnClickedEventArgs e)
         {
             // Only the play/pause action is handled here; it toggles between stopped and playing.
-            if (e.ClickAction != PlaySkipControl.ClickActions.cl_Play)
+            if (e.ClickAction != PlaySkipControl.ClickActions.PlayPause)
             {
                 return;
             }

@@ -11,13 +11,13 @@ namespace MovieStudio.Classes.TransferItems
             m_EffectXml = EffectXml;
 
             // Only transitions get a length; -1 means no default duration.
-            m_fDuration = (m_EffectXml.GetEffectType == EffectXml.EffectType.et_Transition)
+            m_fDuration = (m_EffectXml.GetEffectType == EffectXml.EffectType.et_transition)
                         ?   MainWindow.Instance.DefaultTransitionItemLength
                         :   -1.0; //	default
 
             // A transition is both a transition and chained, which gives the value 4|1 = 5; every
             // other effect floats.
-            m_nFilterValue	= (m_EffectXml.GetEffectType == EffectXml.EffectType.et_Transition)
+            m_nFilterValue	= (m_EffectXml.GetEffectType == EffectXml.EffectType.et_transition)
                             ?   TransferObject.FilterTransitionTransferredObject | TransferObject.FilterChainedTransferredObject
                             :   TransferObject.FilterFloatingTransferredObject;
         }

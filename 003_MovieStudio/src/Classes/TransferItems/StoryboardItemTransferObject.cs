@@ -15,7 +15,7 @@ namespace MovieStudio.Classes.TransferItems
             
             // Rebuilds the flags from the item. The ++ adds 1, which is the chained flag, when the
             // source item is floating.
-            if ((m_DraggedObject.FilterValue & TransferObject.FilterFloatingTransferredObject) > 0)
+            if (((int)m_DraggedObject.FilterValue & TransferObject.FilterFloatingTransferredObject) > 0)
             {
                 m_nFilterValue++;
             }
@@ -27,7 +27,7 @@ namespace MovieStudio.Classes.TransferItems
 
             // A source item with the transition flag also gets the floating flag (2). Adding with
             // += can double-count a bit that is already set.
-            if ((m_DraggedObject.FilterValue & TransferObject.FilterTransitionTransferredObject) > 0)
+            if (((int)m_DraggedObject.FilterValue & TransferObject.FilterTransitionTransferredObject) > 0)
             {
                 m_nFilterValue += TransferObject.FilterFloatingTransferredObject;
             }

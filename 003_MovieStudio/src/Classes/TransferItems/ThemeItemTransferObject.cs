@@ -10,8 +10,8 @@ namespace MovieStudio.Classes.TransferItems
             m_ThemeItem = item;
             switch (m_ThemeItem.ThemeType)
             {
-                // Only picture transitions are chained; every other theme type floats.
-                case ThemeItem.ThemeTypeEnum.TransitionForPicture:
+                // Only theme backgrounds are chained; every other theme type floats.
+                case ThemeItem.ThemeTypeEnum.tt_background:
                     m_nFilterValue = TransferObject.FilterChainedTransferredObject;
                     break;
 

@@ -15,7 +15,7 @@ namespace MovieStudio.Classes.TransferItems
             
             // The same mapping as the storyboard version: floating on the source adds 1 (chained),
             // transition on the source adds 2 (floating).
-            if ((m_DraggedObject.FilterValue & TransferObject.FilterFloatingTransferredObject) > 0)
+            if (((int)m_DraggedObject.FilterValue & TransferObject.FilterFloatingTransferredObject) > 0)
             {
                 m_nFilterValue++;
             }
@@ -26,7 +26,7 @@ namespace MovieStudio.Classes.TransferItems
                 m_nFilterValue += TransferObject.FilterTransitionTransferredObject;
             }
 
-            if ((m_DraggedObject.FilterValue & TransferObject.FilterTransitionTransferredObject) > 0)
+            if (((int)m_DraggedObject.FilterValue & TransferObject.FilterTransitionTransferredObject) > 0)
             {
                 m_nFilterValue += TransferObject.FilterFloatingTransferredObject;
             }

@@ -1,7 +1,5 @@
 using System;
-using Peru.Interop;
 using MovieStudio.Classes.AccordionItems;
-using MovieStudio.Classes.ExportItems;
 using MovieStudio.TimelinePanel;
 using MovieStudio.StoryboardPanel;
 using MovieStudio.Classes;

@@ -1,8 +1,6 @@
 #region using
 
 using System;
-using MovieStudio.Interop.Utilities;
-using Peru.Interop;
 
 #endregion
 

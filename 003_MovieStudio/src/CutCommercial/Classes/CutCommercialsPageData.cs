@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using MovieStudio.TimelinePanel;
-using MovieStudio.TimelinePanel.AdvCuttingTimelinePanel;
+using static MovieStudio.TimelinePanel.AdvCuttingTimelinePanel;
 
 namespace MovieStudio.CutCommercial.Classes
 {

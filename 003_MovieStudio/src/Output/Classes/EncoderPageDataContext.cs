@@ -3,11 +3,9 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Media;
 
-using Ash_Inet2.Interop;
 using Ash_Lang2.Interop;
 
 using MovieStudio.Classes;
-using MovieStudio.CustomControls;
 using MovieStudio.Dialogs;
 using MovieStudio.Interop;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 
 using MovieStudio.Classes;
-using MovieStudio.CustomControls;
 using MovieStudio.Dialogs;
 using MovieStudio.Interop;
 using MovieStudio.Output;
@@ -13,12 +12,12 @@ namespace MovieStudio.Output.Classes
   {
     private static bool isDvdProject(OutputPageData data)
     {
-      return data.SelectedMediaFormat.MediaFormatSubType == Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.MediaFormatSubTypeDVD;
+      return data.SelectedMediaFormat.MediaFormatSubType == Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.msf_burnDVD;
     }
 
     private static bool isBlurayProject(OutputPageData data)
     {
-      return data.SelectedMediaFormat.MediaFormatSubType == Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.MediaFormatSubTypeBluray;
+      return data.SelectedMediaFormat.MediaFormatSubType == Interop.Profile.MediaFormat.MediaFormatSubTypeEnum.msf_burnBluray;
     }
 
     /// <summary>

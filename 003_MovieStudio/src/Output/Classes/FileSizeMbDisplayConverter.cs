@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Data;
 
 using MovieStudio.Classes;
-using MovieStudio.CustomControls;
 using MovieStudio.Dialogs;
 using MovieStudio.Interop;
 

@@ -6,9 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.ComponentModel;
 using Microsoft.Win32;
-using Ash.Classes;
 using Common;
-using Common.Interfaces;
 using MovieStudio.Classes;
 using MovieStudio.Interop.Profile;
 using MovieStudio.Interop.StillPreview;
@@ -154,8 +152,8 @@ namespace MovieStudio.Output.Classes
         return;
       if( m_selectedMediaFormat != null )
       {
-        if( m_selectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.BurnFormatNtsc
-          || m_selectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.BurnFormatPal )
+        if( m_selectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.msf_burnDVD
+          || m_selectedMediaFormat.MediaFormatSubType == MediaFormat.MediaFormatSubTypeEnum.msf_burnBluray )
           return;
       }
 
@@ -237,8 +235,8 @@ namespace MovieStudio.Output.Classes
       {
         foreach( MediaFormat mf in mediaFormats )
         {
-          if( m_bDisplayBurningOutputs || (mf.MediaFormatSubType != MediaFormat.MediaFormatSubTypeEnum.BurnFormatNtsc
-          && mf.MediaFormatSubType != MediaFormat.MediaFormatSubTypeEnum.BurnFormatPal)
+          if( m_bDisplayBurningOutputs || (mf.MediaFormatSubType != MediaFormat.MediaFormatSubTypeEnum.msf_burnDVD
+          && mf.MediaFormatSubType != MediaFormat.MediaFormatSubTypeEnum.msf_burnBluray)
           )
           {
             mf.IgnoreDefaultDestructorWarnings = true;
@@ -380,7 +378,7 @@ namespace MovieStudio.Output.Classes
 
         try
         {
-          if( MainWindow.Instance.GuessCanHandleFile( targetFile, new Filetypes[] { Filetypes.Video } ) )
+          if( MainWindow.Instance.GuessCanHandleFile( targetFile, new Filetypes[] { Filetypes.ftMovie } ) )
           {
             using( VideoSource _source = new VideoSource( targetFile, false ) )
             {
@@ -414,7 +412,7 @@ namespace MovieStudio.Output.Classes
               _source.Close();
             }
           }
-          else if( MainWindow.Instance.GuessCanHandleFile( targetFile, new Filetypes[] { Filetypes.Still } ) )
+          else if( MainWindow.Instance.GuessCanHandleFile( targetFile, new Filetypes[] { Filetypes.ftPicture } ) )
           {
             // Stills are scaled to the timeline image item height, not the 600-pixel preview
             // width.

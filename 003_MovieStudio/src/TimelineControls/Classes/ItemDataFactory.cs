@@ -67,13 +67,13 @@ namespace MovieStudio.TimelineControls.Classes
 			Peru.Uri uri = themeItem.ThemeItemURI;
 			// The URI is made relative to the general theme directory when it lies under it,
 			// otherwise to the user directory.
-			if (isDirectChild(uri.ToString(), Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.TypeGeneral).ToString()))
+			if (isDirectChild(uri.ToString(), Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary).ToString()))
 			{
-				uri.MakeRelative(Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.TypeGeneral));
+				uri.MakeRelative(Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary));
 			}
 			else
 			{
-				uri.MakeRelative(Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.TypeUser));
+				uri.MakeRelative(Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_ThemesSecondary));
 			}
 
 			dataItem.URI = uri;
@@ -116,13 +116,13 @@ namespace MovieStudio.TimelineControls.Classes
 			dataItem.MinimumDuration = themeItem.MinimumDuration;
 			
 			Peru.Uri uri = themeItem.ThemeItemURI;
-			if (isDirectChild(uri.ToString(), Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.TypeGeneral).ToString()))
+			if (isDirectChild(uri.ToString(), Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary).ToString()))
 			{
-				uri.MakeRelative(Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.TypeGeneral));
+				uri.MakeRelative(Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_ThemesPrimary));
 			}
 			else
 			{
-				uri.MakeRelative(Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.TypeUser));
+				uri.MakeRelative(Moviestudio.Instance.GetThemeOrEffectURI(Moviestudio.ThemesUriType.MS_TUT_ThemesSecondary));
 			}
 
 			dataItem.URI = uri;

@@ -3,7 +3,6 @@ using MovieStudio.Classes;
 using System.Windows.Media.Imaging;
 using Common.Logging.Classes;
 using Common.Logging.Interfaces;
-using Peru.Classes;
 
 namespace MovieStudio.TimelineControls.Classes
 {

@@ -4,7 +4,6 @@ using Common.Logging.Interfaces;
 using MovieStudio.Classes;
 using MovieStudio.Interop.Video;
 using Peru;
-using Peru.Interop;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

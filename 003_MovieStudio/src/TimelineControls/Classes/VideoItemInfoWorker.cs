@@ -3,7 +3,6 @@ using Common.Logging.Classes;
 using Common.Logging.Interfaces;
 using MovieStudio.Classes;
 using Peru;
-using Peru.Interop;
 using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;

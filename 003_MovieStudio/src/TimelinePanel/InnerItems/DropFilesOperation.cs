@@ -8,12 +8,8 @@ using System.Windows.Threading;
 
 using MovieStudio;
 using MovieStudio.Classes;
-using MovieStudio.Panels;
 using MovieStudio.Interfaces;
 
-using dm.Timeline;
-using dm.Timeline.Ex;
-using dm.Timeline.Ex.Interfaces;
 
 using Common.Logging.Interfaces;
 using Common.Logging.Classes;

@@ -18,7 +18,6 @@ using MovieStudio.Classes.TransferItems;
 using System.Windows.Media.Animation;
 using Common.Logging.Interfaces;
 using MovieStudio.Interop.ThemeXml;
-using MovieStudio.ToolPanel.Properties;
 using MovieStudio.Classes;
 
 namespace MovieStudio.TimelinePanel.InnerItems
@@ -183,7 +182,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
             foreach (var itmOuter in replaceItem.NewItems)
             {
                 // New items that cannot be found among the children after the replace are skipped.
-                int nReplacedPos = FindChildIndexByUniqueId(itmOuter.UniqueId, true);
+                int nReplacedPos = FindChildIndexByUniqueId(itmOuter.UniqueId, true, 0);
                 if (nReplacedPos >= 0)
                 {
                     var itm = (TimelineBaseItem)InternalChildren[nReplacedPos];
@@ -683,7 +682,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                 if (e.Data.GetDataPresent(TransferObject.DraggingId))
                 {
                     TransferObject ddo = (TransferObject)e.Data.GetData(TransferObject.DraggingId);
-                    if ((ddo.FilterValue & TimelineFilterValues.FilterChainedItemData) > 0)
+                    if ((ddo.FilterValue & TransferObject.FilterChainedTransferredObject) > 0)
                     {
                         // Transitions are positioned only by slot search (with hover preview). The
                         // drag counts as valid only when a slot time is found.
@@ -703,7 +702,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                         }
 
                         // calculate "fit best" with neighbouring things
-                        if ((ddo.FilterValue & TimelineFilterValues.FilterVideoPictureOrThemeBackgroundItemData) > 0)
+                        if (ddo.FilterValue == TransferObject.FilterChainedTransferredObject)
                         {
                             // m_CurrentDragObject is set by InitializeDragAdorner for every
                             // TransferObject drag that started here, so its id excludes the
@@ -711,7 +710,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                             fSnappedScreenOffset = CalcBestFitX(adornerPosition.X, m_CurrentDragObject.UniqueId);
                         }
 
-                        if((ddo.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
+                        if((ddo.FilterValue & TransferObject.FilterFloatingTransferredObject) > 0)
                         {
                             // can a reference item be possibly dropped at this position?
                             double nStartTime = m_TimeConverter.ScreenPosToTime(
@@ -804,7 +803,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                     // get old item index  (because of "draggedOverItem" is always
                     // depending on the overlapping item, where to insert, +1 or +0
                     // check for valid postitions: same track, after and before the drop item
-                    int nMoveFromIndex = FindChildIndexByUniqueId(item.Data.UniqueId, true);
+                    int nMoveFromIndex = FindChildIndexByUniqueId(item.Data.UniqueId, true, 0);
                     // Default when no subtrack is hit: the item goes back to where it was.
                     int nMoveToIndex = nMoveFromIndex;   // it is where it is dropped
                     int subTrack = GetBestTrackFittingPosition(MouseDropPosition, item.Type, m_Scrollviewer.VerticalOffset).m_nSubTrackId;
@@ -831,7 +830,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                                 }
                             }
 
-                            nMoveToIndex = FindChildIndexByUniqueId(nLastUniqueId, true);
+                            nMoveToIndex = FindChildIndexByUniqueId(nLastUniqueId, true, 0);
                         }
                         else
                         {
@@ -850,7 +849,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                             if (trackItems.Count > 0)
                             {
                                 trackItems.Sort(TimelineUtils.DescItemTimeComparer);
-                                nMoveToIndex = FindChildIndexByUniqueId(trackItems[trackItems.Count - 1].UniqueId, true) + 1;
+                                nMoveToIndex = FindChildIndexByUniqueId(trackItems[trackItems.Count - 1].UniqueId, true, 0) + 1;
                             }
                             else
                             {
@@ -866,7 +865,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                                 if (trackItems.Count > 0)
                                 {
                                     trackItems.Sort(TimelineUtils.DescItemTimeComparer);
-                                    nMoveToIndex = FindChildIndexByUniqueId(trackItems[0].UniqueId, true) + 1;
+                                    nMoveToIndex = FindChildIndexByUniqueId(trackItems[0].UniqueId, true, 0) + 1;
                                 }
                             }
                         }
@@ -927,7 +926,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
             // at 4.
             if (bIsInternalDrop)
             {
-                nMoveIndex = FindChildIndexByUniqueId(item.Data.UniqueId, true);
+                nMoveIndex = FindChildIndexByUniqueId(item.Data.UniqueId, true, 0);
                 if((nMoveIndex != -1) && (nInsertIndex <= nMoveIndex))
                 {
                     nMoveIndex++;
@@ -1111,7 +1110,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                     longop.IsInternalDragDrop = true;
 
                     // add dragged object
-                    longop.AddItems(GetSelectedItems(true));
+                    longop.AddItems(GetSelectedItems(true), false);
                     if (!longop.IsUniqueIdInItemList(m_CurrentDragObject.Data.UniqueId))
                     {
                         longop.AddItem((ITimelineItem)(m_CurrentDragObject.Clone()), true);
@@ -1240,7 +1239,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
             }
 
             return DoDropItem(item, dropOperation.IsInternalDragDrop, dropOperation.GapMode,
-                dropOperation.AreItemsJustAddedFromExtern, false, ThemeItem.ThemePositionEnum.POSITION_OVERLAY, MouseDropPosition);
+                dropOperation.AreItemsJustAddedFromExtern, false, ThemeItem.ThemePositionEnum.tp_none, MouseDropPosition);
         }
 
         private void OnDrop_DropFilesOperation_OnFinished(LongOperation operation)
@@ -1339,7 +1338,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                 {
                     // Audio-gutter items record the gap under their own id. Chained items that
                     // shrank record it starting at the end of the next chained item with content.
-                    if ((m_CuttingObject.FilterValue & TimelineFilterValues.FilterAudioGutterItemData) > 0)
+                    if ((m_CuttingObject.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
                     {
                         m_aInsertedItemsInfo[m_CuttingObject.UniqueId] =
                             new InsertedItemInfo(m_CuttingObject.UniqueId, CreatedGap, false);
@@ -1350,7 +1349,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                         // the item have to be after the last gutter item, but before the reference items start
                         List<ItemData> children = TimelineUtils.CreateItemDataListFromTimeLineItems(base.Children);
                         int chainedItemIndex = base.Children.IndexOf(m_CuttingObject);
-                        int nextElementWithContent = MovieStudio.Classes.utils.GetNextChainedItemIndex(children, chainedItemIndex);
+                        int nextElementWithContent = MovieStudio.Classes.utils.GetNextChainedItemIndex(children, chainedItemIndex, false);
                         if (nextElementWithContent >= 0)
                         {
                             var nextItem = (TimelineBaseItem)base.Children[nextElementWithContent];
@@ -1379,7 +1378,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                     if (m_ActualItemCommandAction == null)
                     {
                         MainCommands doubleClickCommand = m_ItemsAtMousePos[0].GetDoubleclickCommand();
-                        if (doubleClickCommand != MainCommands.AmfAcp_Command_None)
+                        if (doubleClickCommand != MainCommands.none)
                         {
                             m_CuttingObject = null;
                             m_CurrentDragObject = null;
@@ -1905,7 +1904,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                             if (m_ActualItemCommandAction == null)
                             {
                                 MainCommands doubleClickCommand = m_ItemsAtMousePos[0].GetDoubleclickCommand();
-                                if (doubleClickCommand != MainCommands.AmfAcp_Command_None)
+                                if (doubleClickCommand != MainCommands.none)
                                 {
                                     m_CuttingObject = null;
                                     m_CurrentDragObject = null;
@@ -2164,13 +2163,13 @@ namespace MovieStudio.TimelinePanel.InnerItems
                 int pointerIndex = base.Children.IndexOf(item);
                 double fTimeAvailable = -1;
                 
-                int nActualIndex = MovieStudio.Classes.utils.GetPrevChainedItemIndex(children, pointerIndex);
+                int nActualIndex = MovieStudio.Classes.utils.GetPrevChainedItemIndex(children, pointerIndex, false);
                 if(nActualIndex >= 0)
                 {
                     fTimeAvailable = (children[nActualIndex].Duration / 2);
                 }
 
-                nActualIndex = MovieStudio.Classes.utils.GetNextChainedItemIndex(children, pointerIndex);
+                nActualIndex = MovieStudio.Classes.utils.GetNextChainedItemIndex(children, pointerIndex, false);
                 if(nActualIndex >= 0)
                 {
                     ItemData nextItem = children[nActualIndex];
@@ -2452,7 +2451,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
             if (ddo != null)
             {
                 // The started flag is true for everything except chained items.
-                OnDragDropState?.Invoke(this, new DragDropStartedEventArgs(SortIndex, (ddo.FilterValue & TimelineFilterValues.FilterChainedItemData) == 0));
+                OnDragDropState?.Invoke(this, new DragDropStartedEventArgs(SortIndex, (ddo.FilterValue & TransferObject.FilterChainedTransferredObject) == 0));
                 // create adorner for drawing things into
                 Point startPoint = e.GetPosition(this);
                 return InitializeDragAdorner(startPoint, ddo);
@@ -2474,13 +2473,13 @@ namespace MovieStudio.TimelinePanel.InnerItems
                     // want to show the adorner with the disallowed state!
                     Peru.Uri uri = Peru.Pathes.NativePathToUri(file);
 
-                    if (MainWindow.Instance.GuessCanHandleFile(uri, new Interop.Filetypes[] { Interop.Filetypes.Filetypes_Video, Interop.Filetypes.Filetypes_Picture }))
+                    if (MainWindow.Instance.GuessCanHandleFile(uri, new Interop.Filetypes[] { Interop.Filetypes.ftMovie, Interop.Filetypes.ftPicture }))
                     {
                         isAllowed = true;
                         needsBestFittingChecks = true;
                         break;
                     }
-                    else if (MainWindow.Instance.GuessCanHandleFile(uri, new Interop.Filetypes[] { Interop.Filetypes.Filetypes_Audio }))
+                    else if (MainWindow.Instance.GuessCanHandleFile(uri, new Interop.Filetypes[] { Interop.Filetypes.ftAudio }))
                     {
                         isAllowed = true;
                         break;
@@ -2607,7 +2606,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
             if (OnDragDropState != null)
             {
                 // The started flag is true only for reference items.
-                OnDragDropState(this, new DragDropStartedEventArgs(SortIndex, ((ddo.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)));
+                OnDragDropState(this, new DragDropStartedEventArgs(SortIndex, ((ddo.FilterValue & TransferObject.FilterFloatingTransferredObject) > 0)));
             }
 
             // Uses the press point, not the current one, so the adorner starts where the item was
@@ -2734,7 +2733,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
             }
 
             // After a successful insert the cursor jumps to the new item's start.
-            m_CursorHandlingProvider.SetCursorPosition(newItem.Data.StartTime);
+            m_CursorHandlingProvider.SetCursorPosition(newItem.Data.StartTime, true);
         }
 
         public ItemResults AddItem(ItemData itemData, bool bReorganizeItems, bool bDisplayErrors, 

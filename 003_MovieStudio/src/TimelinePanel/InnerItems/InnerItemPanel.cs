@@ -8,7 +8,7 @@ using Common.Logging.Interfaces;
 using Common.Logging.Classes;
 
 using MovieStudio.Interop.ItemData;
-using MovieStudio.Interop.ThemeXml.ThemeItem;
+using static MovieStudio.Interop.ThemeXml.ThemeItem;
 using MovieStudio.Classes;
 
 namespace MovieStudio.TimelinePanel.InnerItems
@@ -61,7 +61,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
 
                 // make sure to set new index to all children
                 foreach (TimelineBaseItem item in this.Children)
-                    item.TimeLineTrackIndex = m_nTrackIndex;
+                    item.SortIndex = m_nTrackIndex;
             }
         }
 	    
@@ -195,7 +195,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
 				else
 				{
 					// added logic to determine correct insertion index
-					int nIndex = FindIndexToAddItemAtTimestamp(item, ThemePositionEnum.TP_BEFORE, false);
+					int nIndex = FindIndexToAddItemAtTimestamp(item, ThemePositionEnum.tp_begin, false);
 
                     ItemResults nAddItemResult = this.InsertItem(item, nIndex, GapCreationMode.GapCreationMode_MakeNoGap, false, true);
 					if (nAddItemResult != ItemResults.ir_ok)
@@ -219,7 +219,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
             if (!m_bBlockUpdate && !TimelineUtils.IsNewItemAllowedDetail(item, InternalChildren, nIndex, true, out itemsToDelete))
                 return ItemResults.ir_not_allowed;
 
-            item.TimeLineTrackIndex = this.TrackIndex;
+            item.SortIndex = this.TrackIndex;
 
             // An index past the end appends and a negative index puts the item first, so callers
             // can pass -1 from FindIndexToAddItemAtTimestamp.
@@ -380,16 +380,16 @@ namespace MovieStudio.TimelinePanel.InnerItems
 					foreach (ItemData idata in resultItemsToAdd)
 					{
 						TimelineBaseItem item = TimelineItemFactory.CreateItemFromItemData(idata, this.m_bActionControlsEnabled);
-						item.TimeLineTrackIndex = this.TrackIndex;
+						item.SortIndex = this.TrackIndex;
 
 						// items of the filter group behind items are appended to the child container,
 						// all other items are inserted at the position of their timestamp
-						if ((item.FilterValue & TimelineFilterValues.FilterGroupBehindItems) > 0)
+						if ((item.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
 						    Children.Add(item);
 						else
 						{
 						    // added logic to determine correct insertion index
-						    nIndex = FindIndexToAddItemAtTimestamp(item, ThemePositionEnum.TP_BEFORE, utils.IsTransitionItem(item.Data));
+						    nIndex = FindIndexToAddItemAtTimestamp(item, ThemePositionEnum.tp_begin, utils.IsTransitionItem(item.Data));
                             // A negative index means the panel is empty, so the item is added at
                             // the end.
                             if (nIndex < 0)
@@ -680,7 +680,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
             // The rebuilt item keeps the current start time, so re-creating it does not move it on
             // the timeline.
             newItem.Data.StartTime = ((TimelineBaseItem)Children[nIndex]).Data.StartTime;
-            newItem.TimeLineTrackIndex = this.TrackIndex;
+            newItem.SortIndex = this.TrackIndex;
 
             Children.RemoveAt(nIndex);
             Children.Insert(nIndex, newItem);
@@ -698,7 +698,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
         /// <returns>
         /// Index >= 0 for valid content and Index < 0 for empty content
         /// </returns>
-        protected int FindIndexToAddItemAtTimestamp(TimelineBaseItem itemToAdd, ThemePositionEnum pos = ThemePositionEnum.TP_BEFORE, bool bInsertBeforeOnSameStartTime = true)
+        protected int FindIndexToAddItemAtTimestamp(TimelineBaseItem itemToAdd, ThemePositionEnum pos = ThemePositionEnum.tp_begin, bool bInsertBeforeOnSameStartTime = true)
         {
             int nIndex = utils.FindIndexToAddItemAtTimestamp(TimelineUtils.CreateItemDataListFromTimeLineItems(InternalChildren), itemToAdd.Data.StartTime, bInsertBeforeOnSameStartTime);
 
@@ -708,7 +708,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                 return -1;
 
             // TP_AFTER steps back one slot but never below 0.
-            if (pos == ThemePositionEnum.TP_AFTER)
+            if (pos == ThemePositionEnum.tp_end)
                 nIndex = Math.Max(0, nIndex - 1);
             
             return nIndex;

@@ -197,7 +197,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
         }
         else
         {
-          int nIndex = this.FindBestFittingIndexToAddItemAtTimestamp(fromItemData, ThemeItem.ThemePositionEnum.tpAtTime).bestFitIndex;
+          int nIndex = this.FindBestFittingIndexToAddItemAtTimestamp(fromItemData, ThemeItem.ThemePositionEnum.tp_none).bestFitIndex;
           // Inserts without reorganizing; one reorganize at the end covers all new items.
           ItemResults itemResults = this.InsertItem(fromItemData, nIndex, GapCreationMode.GapCreationMode_MakeNoGap, false, true);
           if (itemResults != ItemResults.ir_ok)
@@ -483,13 +483,13 @@ namespace MovieStudio.TimelinePanel.InnerItems
             timelineBaseItem.SortIndex = this.SortIndex;
             // Items with the visible-visual-style flag are always appended. All others go to the
             // index that fits their timestamp, or to the end when no index fits (negative result).
-            if ((timelineBaseItem.FilterValue & TimelineFilterValues.FilterVisibleVisualStyle) > 0)
+            if ((timelineBaseItem.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
             {
               this.Children.Add((UIElement) timelineBaseItem);
             }
             else
             {
-              int num2 = this.FindBestFittingIndexToAddItemAtTimestamp(timelineBaseItem, ThemeItem.ThemePositionEnum.tpShortly).bestFitIndex;
+              int num2 = this.FindBestFittingIndexToAddItemAtTimestamp(timelineBaseItem, ThemeItem.ThemePositionEnum.tp_none).bestFitIndex;
               if (num2 < 0)
                 num2 = this.GetItemCount();
               this.Children.Insert(num2, (UIElement) timelineBaseItem);
@@ -509,9 +509,9 @@ namespace MovieStudio.TimelinePanel.InnerItems
           TimelineBaseItem timelineBaseItem = (TimelineBaseItem) this.Children[index1];
           long uniqueId = timelineBaseItem.UniqueId;
           if (powerpointMasteritemOrganizerResult.ItemsOldPositions.ContainsKey(uniqueId))
-            timelineBaseItem.move((Convert.ToDouble(powerpointMasteritemOrganizerResult.ItemsOldPositions[uniqueId]) - Convert.ToDouble(timelineBaseItem.Data.StartTime)) / this.m_fScale, 0.0);
+            timelineBaseItem.move((System.Convert.ToDouble(powerpointMasteritemOrganizerResult.ItemsOldPositions[uniqueId]) - System.Convert.ToDouble(timelineBaseItem.Data.StartTime)) / this.m_fScale, 0.0);
           if (powerpointMasteritemOrganizerResult.ItemsOverlayOffsets.ContainsKey(uniqueId))
-            timelineBaseItem.SetOverlayOffset(Convert.ToDouble(powerpointMasteritemOrganizerResult.ItemsOverlayOffsets[uniqueId]));
+            timelineBaseItem.SetOverlayOffset(System.Convert.ToDouble(powerpointMasteritemOrganizerResult.ItemsOverlayOffsets[uniqueId]));
           else
             timelineBaseItem.SetOverlayOffset(0.0);
           timelineBaseItem.SetOverlayOffsetScale(this.m_fScale);

@@ -1,10 +1,9 @@
-using Common.Classes;
 using Common.Logging.Classes;
 using Common.Logging.Interfaces;
 using MovieStudio.Classes;
 using MovieStudio.Interfaces;
 using MovieStudio.Interop.ItemData;
-using MovieStudio.Interop.ThemeXml.ThemeItem;
+using static MovieStudio.Interop.ThemeXml.ThemeItem;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -290,7 +289,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                     createdTrackItem.SortIndex = m_nTrackIndex;
                     // Drag-and-drop items are appended. All other items go to the index that fits
                     // their start time.
-                    if ((createdTrackItem.FilterValue & TimelineFilterValues.DragDropItems) > 0)
+                    if ((createdTrackItem.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
                         Children.Add(createdTrackItem);
                     else
                     {
@@ -396,7 +395,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
         {
             // Positions are computed against InternalChildren in the OVERLAY theme slot. A
             // negative bestFitIndex means no fit was found.
-            return utils.FindBestFittingIndexToAddItemAtTimestamp(TimelineUtils.CreateItemDataListFromTimeLineItems(InternalChildren), itemToAdd.Data.UniqueId, itemToAdd.Data.StartTime, ThemePositionEnum.OVERLAY);
+            return utils.FindBestFittingIndexToAddItemAtTimestamp(TimelineUtils.CreateItemDataListFromTimeLineItems(InternalChildren), itemToAdd.Data.UniqueId, itemToAdd.Data.StartTime, ThemePositionEnum.tp_none);
         }
         //---------------------------------------------------------------------------------
     }

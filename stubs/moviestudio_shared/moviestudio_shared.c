@@ -1,0 +1,201 @@
+/* Stand-in for the native engine moviestudio_shared.dll (built as libmoviestudio_shared.so).
+ * Objects are handles holding a class name, a unique id, named values and a list of child
+ * objects; getters return what setters stored. No pictures, sound or encoding. Edition
+ * features are all off. Strings are UTF-16, as the wrappers marshal them (LPWStr). */
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+
+typedef uint16_t wch;
+typedef struct Prop { char key[128]; double d; int64_t i; wch *s; unsigned char blob[64]; struct Prop *next; } Prop;
+typedef struct Obj { char cls[64]; int64_t uid; Prop *props; struct Obj *kids[64]; int nkids; } Obj;
+
+static int64_t g_nextId = 1;
+static Obj g_settings;
+static wch g_empty[1];
+
+static size_t wlen(const wch *s) { size_t n = 0; while (s && s[n]) ++n; return n; }
+static wch *wdup(const wch *s) { size_t n = wlen(s); wch *r = calloc(n + 1, sizeof(wch)); if (s) memcpy(r, s, n * sizeof(wch)); return r; }
+static void narrow(const wch *s, char *out, size_t max) { size_t i = 0; for (; s && s[i] && i + 1 < max; ++i) out[i] = (char)s[i]; out[i] = 0; }
+
+static Prop *prop(Obj *o, const char *key)
+{
+    Prop *p;
+    for (p = o->props; p; p = p->next) if (!strcmp(p->key, key)) return p;
+    p = calloc(1, sizeof(Prop));
+    strncpy(p->key, key, sizeof(p->key) - 1);
+    p->next = o->props; o->props = p;
+    return p;
+}
+static Prop *wprop(Obj *o, const wch *name) { char k[128]; narrow(name, k, sizeof k); return prop(o, k); }
+static wch *str(Prop *p) { return p->s ? p->s : g_empty; }
+static void setstr(Prop *p, const wch *s) { free(p->s); p->s = wdup(s); }
+
+static Obj *newobj(const char *cls) { Obj *o = calloc(1, sizeof(Obj)); strncpy(o->cls, cls, sizeof(o->cls) - 1); o->uid = g_nextId++; return o; }
+static Obj *cloneobj(const Obj *src)
+{
+    Obj *o = calloc(1, sizeof(Obj)); Prop *p; int i;
+    memcpy(o->cls, src->cls, sizeof o->cls); o->uid = src->uid;
+    for (p = src->props; p; p = p->next) { Prop *q = prop(o, p->key); q->d = p->d; q->i = p->i; memcpy(q->blob, p->blob, sizeof q->blob); if (p->s) q->s = wdup(p->s); }
+    for (i = 0; i < src->nkids; ++i) o->kids[i] = cloneobj(src->kids[i]);
+    o->nkids = src->nkids;
+    return o;
+}
+static void addkid(Obj *o, Obj *k) { if (o->nkids < 64) o->kids[o->nkids++] = k; }
+static void removekid(Obj *o, int i) { if (i < 0 || i >= o->nkids) return; memmove(o->kids + i, o->kids + i + 1, (o->nkids - i - 1) * sizeof(Obj *)); --o->nkids; }
+static Obj *kid(Obj *o, int i) { return (i >= 0 && i < o->nkids) ? o->kids[i] : NULL; }
+
+/* value accessors: moviestudio_<C>_get<N>/set<N> (or is<N>) stored under the key <N> */
+#define DBL(C, N) double moviestudio_##C##_get##N(Obj *o) { return prop(o, #N)->d; } \
+                  void moviestudio_##C##_set##N(Obj *o, double v) { prop(o, #N)->d = v; }
+#define INT(C, N) int32_t moviestudio_##C##_get##N(Obj *o) { return (int32_t)prop(o, #N)->i; } \
+                  void moviestudio_##C##_set##N(Obj *o, int32_t v) { prop(o, #N)->i = v; }
+#define BOOL(C, N) int32_t moviestudio_##C##_is##N(Obj *o) { return (int32_t)prop(o, #N)->i; } \
+                   void moviestudio_##C##_set##N(Obj *o, int32_t v) { prop(o, #N)->i = v; }
+#define STR(C, N) const wch *moviestudio_##C##_get##N(Obj *o) { return str(prop(o, #N)); } \
+                  void moviestudio_##C##_set##N(Obj *o, const wch *v) { setstr(prop(o, #N), v); }
+#define BLOB(C, N, T) void moviestudio_##C##_get##N(Obj *o, T *v) { memcpy(v, prop(o, #N)->blob, sizeof(T)); } \
+                      void moviestudio_##C##_set##N(Obj *o, const T *v) { memcpy(prop(o, #N)->blob, v, sizeof(T)); }
+#define KIDS(C, N) int32_t moviestudio_##C##_get##N##Count(Obj *o) { return o->nkids; } \
+                   Obj *moviestudio_##C##_get##N(Obj *o, int32_t i) { return kid(o, i); } \
+                   void moviestudio_##C##_add##N(Obj *o, Obj *k) { addkid(o, k); } \
+                   void moviestudio_##C##_remove##N(Obj *o, int32_t i) { removekid(o, i); }
+
+typedef struct { double a, r, g, b; } Color;
+typedef struct { double x, y, w, h; } Rect;
+typedef struct { double h, v; } Align;
+
+/* XmlSerializable */
+const wch *moviestudio_XmlSerializable_getClassName(Obj *o)
+{
+    Prop *p = prop(o, "<class>"); wch buf[64]; int i;
+    for (i = 0; o->cls[i]; ++i) buf[i] = (wch)o->cls[i];
+    buf[i] = 0; setstr(p, buf);
+    return p->s;
+}
+Obj *moviestudio_XmlSerializable_createClass(const wch *name) { char c[64]; narrow(name, c, sizeof c); return newobj(c); }
+Obj *moviestudio_XmlSerializable_clone(Obj *o) { return cloneobj(o); }
+int32_t moviestudio_XmlSerializable_compare(Obj *a, Obj *b)
+{
+    Prop *p; int i, c = strcmp(a->cls, b->cls);
+    if (c) return c < 0 ? -1 : 1;
+    for (p = a->props; p; p = p->next) prop(b, p->key);
+    for (p = b->props; p; p = p->next) prop(a, p->key);
+    for (p = a->props; p; p = p->next) {
+        Prop *q = prop(b, p->key);
+        if (p->key[0] == '<') continue;
+        if (p->d != q->d) return p->d < q->d ? -1 : 1;
+        if (p->i != q->i) return p->i < q->i ? -1 : 1;
+        if ((c = memcmp(p->blob, q->blob, sizeof p->blob))) return c < 0 ? -1 : 1;
+        if (wlen(p->s) != wlen(q->s) || memcmp(str(p), str(q), wlen(p->s) * sizeof(wch))) return 1;
+    }
+    if (a->nkids != b->nkids) return a->nkids < b->nkids ? -1 : 1;
+    for (i = 0; i < a->nkids; ++i) if ((c = moviestudio_XmlSerializable_compare(a->kids[i], b->kids[i]))) return c;
+    return 0;
+}
+
+/* items */
+DBL(CItemData, StartTime) DBL(CItemData, Duration) INT(CItemData, SortIndex) BOOL(CItemData, Enabled)
+int64_t moviestudio_CItemData_getUniqueId(Obj *o) { return o->uid; }
+Obj *moviestudio_CItemData_generateNewUniqueId(Obj *o) { o->uid = g_nextId++; return o; }
+const wch *moviestudio_CItemData_getUniqueIdAsString(Obj *o)
+{
+    char b[32]; wch w[32]; int i, n = 0; int64_t v = o->uid; Prop *p = prop(o, "<uid>");
+    do { b[n++] = (char)('0' + v % 10); v /= 10; } while (v);
+    for (i = 0; i < n; ++i) w[i] = (wch)b[n - 1 - i];
+    w[n] = 0; setstr(p, w);
+    return p->s;
+}
+int64_t moviestudio_IReferenceItemData_getReferenceId(Obj *o) { return prop(o, "ReferenceId")->i; }
+void moviestudio_IReferenceItemData_setReferenceId(Obj *o, int64_t v) { prop(o, "ReferenceId")->i = v; }
+
+void moviestudio_CVideoItemData_Init(Obj *o, const wch *uri, double fDur) { setstr(prop(o, "URI"), uri); prop(o, "SourceDuration")->d = fDur; }
+const wch *moviestudio_CVideoItemData_getURI(Obj *o) { return str(prop(o, "URI")); }
+double moviestudio_CVideoItemData_getVideoSourceDuration(Obj *o) { return prop(o, "SourceDuration")->d; }
+DBL(CVideoItemData, VideoStartTime) INT(CVideoItemData, ForcedPixelAspectNum) INT(CVideoItemData, ForcedPixelAspectDen)
+void moviestudio_CAudioItemData_Init(Obj *o, const wch *uri, double fDur) { setstr(prop(o, "URI"), uri); prop(o, "SourceDuration")->d = fDur; }
+const wch *moviestudio_CAudioItemData_getURI(Obj *o) { return str(prop(o, "URI")); }
+double moviestudio_CAudioItemData_getAudioSourceDuration(Obj *o) { return prop(o, "SourceDuration")->d; }
+DBL(CAudioItemData, AudioStartTime) KIDS(CAudioItemData, Effect)
+KIDS(CImageEffectItemData, Effect)
+STR(CPictureItemData, URI) STR(CThemeItemData, URI) DBL(CThemeItemData, MinimumDuration) STR(CTransitionItemData, URI)
+STR(CTextItemData, Text) STR(CTextItemData, FontFamily) INT(CTextItemData, FontStyles) INT(CTextItemData, FontSize)
+INT(CTextItemData, Effect) BLOB(CTextItemData, TargetRect, Rect) BLOB(CTextItemData, ContentAlign, Align) BLOB(CTextItemData, FontColor, Color)
+
+/* effects */
+DBL(CVideoSpeedEffect, SpeedFactor) DBL(CVideoSharpenEffect, Sharpness) STR(CSimpleShaderEffect, URI)
+BLOB(CKenBurnsVideoEffect, StartRect, Rect) BLOB(CKenBurnsVideoEffect, EndRect, Rect)
+BLOB(CKenBurnsVideoEffect, BackgroundColor, Color) BOOL(CKenBurnsVideoEffect, ShadowEnabled)
+int32_t moviestudio_CVideoEffectItemData_hasEffect(Obj *o) { return o->nkids > 0; }
+Obj *moviestudio_CVideoEffectItemData_getEffect(Obj *o) { return kid(o, 0); }
+void moviestudio_CVideoEffectItemData_setEffect(Obj *o, Obj *e) { o->nkids = 0; addkid(o, e); }
+void moviestudio_CVideoEffectItemData_removeEffect(Obj *o) { o->nkids = 0; }
+
+/* themes: no theme folders are read, so a manager lists no themes */
+Obj *moviestudio_CThemeManager_create(void) { return newobj("CThemeManager"); }
+void moviestudio_CThemeManager_scanPathes(Obj *o, const wch *p1, const wch *p2) { setstr(prop(o, "Primary"), p1); setstr(prop(o, "Secondary"), p2); }
+int32_t moviestudio_CThemeManager_getThemeCount(Obj *o) { return o->nkids; }
+Obj *moviestudio_CThemeManager_getTheme(Obj *o, int32_t i) { return kid(o, i); }
+
+/* engine and application start */
+enum { MS_ERROR = -1, MS_OK = 0 };
+int32_t moviestudio_init(void) { return MS_OK; }
+int32_t moviestudio_initGUI(const wch *app, const wch *prod, const wch *ver, int32_t beta, const wch *reg, const wch *lang) { setstr(prop(&g_settings, "<lang>"), lang); return MS_OK; }
+int32_t moviestudio_deinit(void) { return MS_OK; }
+int32_t moviestudio_onWindowShown(void *hwnd) { return MS_OK; }
+int32_t moviestudio_onBeforeStartup(int32_t bTrace) { return MS_OK; }
+int32_t moviestudio_onAddProxyLogManager(void *p) { return MS_OK; }
+int32_t moviestudio_onRemoveProxyLogManager(void *p) { return MS_OK; }
+void moviestudio_setCurrentLanguage(const wch *lang) { setstr(prop(&g_settings, "<lang>"), lang); }
+void moviestudio_addslavelogs(void) { }
+void moviestudio_DoAnalytics(const wch *module) { }
+int32_t moviestudio_ShowHelp(void *hwnd, const wch *lang, const wch *topic, int32_t mode) { return MS_ERROR; }
+/* edition features: the caller's struct size is kept, every flag stays 0 */
+int32_t moviestudio_fillFeatures(int32_t *pFeatures) { int32_t n = *pFeatures; memset(pFeatures, 0, (size_t)n); *pFeatures = n; return MS_OK; }
+int32_t moviestudio_check3dDevice(void) { return 1; }
+int32_t moviestudio_checkAudioDevice(void) { return 1; }
+int32_t moviestudio_isWmfPluginLoaded(void) { return 1; }
+int32_t moviestudio_guessAnyAudioEffectsInstalled(void) { return 0; }
+int32_t moviestudio_getNvEncSupport(void) { return 0; }
+int32_t moviestudio_getIntelEncSupport(void) { return 0; }
+void *moviestudio_loadMediaInfoDll(void) { return NULL; }
+void *moviestudio_getProjectData(void) { return NULL; }
+void *moviestudio_getExtensionsForType(int32_t type) { return NULL; }
+void moviestudio_startCancelAutoplay(void) { }
+void moviestudio_stopCancelAutoplay(void) { }
+void moviestudio_startBlockScreensaver(void) { }
+void moviestudio_stopBlockScreensaver(void) { }
+int32_t moviestudio_writeToDirectoryAllowed(const wch *uri) { return 1; }
+const wch *moviestudio_GetBackgroundText(int32_t n) { return g_empty; }
+
+/* settings: Load* return what Store* stored under the name, else the default */
+static const wch *load(const char *prefix, const wch *name, const wch *def)
+{
+    char k[128]; Prop *p; size_t n = strlen(prefix);
+    strcpy(k, prefix); narrow(name, k + n, sizeof k - n); p = prop(&g_settings, k);
+    if (!p->s) setstr(p, def);
+    return p->s;
+}
+static void store(const char *prefix, const wch *name, const wch *v)
+{
+    char k[128]; size_t n = strlen(prefix);
+    strcpy(k, prefix); narrow(name, k + n, sizeof k - n); setstr(prop(&g_settings, k), v);
+}
+void moviestudio_StoreString(const wch *name, const wch *v) { store("u:", name, v); }
+const wch *moviestudio_LoadString(const wch *name, const wch *def) { return load("u:", name, def); }
+void moviestudio_StoreSystemString(const wch *name, const wch *v) { store("s:", name, v); }
+const wch *moviestudio_LoadSystemString(const wch *name, const wch *def) { return load("s:", name, def); }
+const wch *moviestudio_LoadStaticString(const wch *name, const wch *def) { return def ? def : g_empty; }
+void moviestudio_StoreInt(const wch *name, int32_t v) { Prop *p = wprop(&g_settings, name); p->i = v; p->d = 1; /* d marks "stored" */ }
+int32_t moviestudio_LoadInt(const wch *name, int32_t def) { Prop *p = wprop(&g_settings, name); return p->d ? (int32_t)p->i : def; }
+
+/* folders: none is configured except the temp folder the application sets */
+const wch *moviestudio_getTempFolderURI(void) { return str(prop(&g_settings, "<temp>")); }
+const wch *moviestudio_setTempFolderURI(const wch *uri) { setstr(prop(&g_settings, "<temp>"), uri); return str(prop(&g_settings, "<temp>")); }
+const wch *moviestudio_getThemeURIByType(int32_t type) { return g_empty; }
+const wch *moviestudio_getVideoCacheFolderBaseURI(void) { return g_empty; }
+const wch *moviestudio_getProfileBaseURI(void) { return g_empty; }
+const wch *moviestudio_getPreviewSkinURI(void) { return g_empty; }
+const wch *moviestudio_getAutosaveURI(void) { return g_empty; }
+const wch *moviestudio_getSwitchToExpertUri(void) { return g_empty; }
+const wch *moviestudio_getLastProjectURI(void) { return g_empty; }

@@ -1,0 +1,39 @@
+using MovieStudio.Classes;
+using Xunit;
+
+namespace MovieStudio.Tests
+{
+	public class StartTests
+	{
+		// A failed graphics or sound check (App_AfterStartup) is an Error: MainWindow offers the
+		// problem report and then closes the program.
+		[Fact]
+		public void StartupErrorClosesTheProgramAndOffersAReport()
+		{
+			var check = new StartupErrorCheck(StartupErrorCheck.StartupErrorType.Error, "caption", "message", "No sound card detected");
+
+			Assert.True(check.ForceApplicationClose);
+			Assert.True(check.CanSendProblemReport);
+			Assert.False(check.IsIgnorable);
+			Assert.Equal("No sound card detected", check.ErrorDescription);
+		}
+
+		// The Windows Media Player check is a Warning: the program goes on to the start screen.
+		[Fact]
+		public void StartupWarningLetsTheProgramStart()
+		{
+			var check = new StartupErrorCheck(StartupErrorCheck.StartupErrorType.Warning, "caption", "message", "No WMP found");
+
+			Assert.False(check.ForceApplicationClose);
+		}
+
+		// The buy-now entries of the service menu stay offered: without a full licence the
+		// version is a trial, and the plain edition is no bundle (VNR) copy.
+		[Fact]
+		public void VersionIsATrialWithoutAFullLicence()
+		{
+			Assert.Equal(CMainMenuFactory.VersionFeatures.TRIAL, CMainMenuFactory.GetVersionFeatures());
+			Assert.False(CMainMenuFactory.IsVNR());
+		}
+	}
+}
