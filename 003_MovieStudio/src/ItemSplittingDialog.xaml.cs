@@ -207,7 +207,7 @@ namespace MovieStudio
 
         private void Button_HelpClick(object sender, RoutedEventArgs e)
         {
-            MainWindow.Instance.ShowHelp(MovieStudio.Classes.GlobalDefines.HelpIDItemSplittingDialog);
+            MainWindow.Instance.ShowHelp(IntPtr.Zero, MovieStudio.Classes.GlobalDefines.HelpIDItemSplittingDialog);
         }
 
         private void Button_OKClick(object sender, RoutedEventArgs e)

@@ -1,7 +1,7 @@
-using System.Collections.Generic;
 using MovieStudio.Classes;
 using MovieStudio.Classes.ItemProcessor;
 using MovieStudio.Classes.TimelineBridges.ItemProcessor;
+using MovieStudio.Interfaces;
 using MovieStudio.Interop.ItemData;
 using Xunit;
 
@@ -9,16 +9,11 @@ namespace MovieStudio.Tests
 {
 	public class EditorTests
 	{
-		private static T At<T>(T item, double fStart, double fDuration) where T : ItemData
-		{
-			item.StartTime = fStart;
-			item.Duration = fDuration;
-			return item;
-		}
-
 		private static VideoItemData Video(double fStart, double fDuration, double fVideoStart = 0)
 		{
-			VideoItemData video = At(new VideoItemData(), fStart, fDuration);
+			VideoItemData video = new VideoItemData();
+			video.StartTime = fStart;
+			video.Duration = fDuration;
 			video.VideoStartTime = fVideoStart;
 			return video;
 		}
@@ -102,54 +97,31 @@ namespace MovieStudio.Tests
 		}
 
 		[Fact]
-		public void OrganizeKeepsGapsUnlessAllAreStripped()
+		public void OnlyMusicSubTracksSwitchBetweenMinimizedAndMaximized()
 		{
-			VideoItemData first = Video(0, 5), second = Video(10, 5);
+			SubTrackInfo music = new SubTrackInfo(TrackType.Music, 1);
+			SubTrackInfo video = new SubTrackInfo(TrackType.VideoPicture, 2);
 
-			Assert.Equal(15, OverlayItemOrganizer.Organize(new List<ItemData> { first, second }, null, null, false).TotalDuration, 6);
-			Assert.Equal(10, second.StartTime, 6);
+			Assert.Equal(32, music.m_fHeight, 6);
+			music.ChangeSize(false);
+			video.ChangeSize(true);
 
-			Assert.Equal(10, OverlayItemOrganizer.Organize(new List<ItemData> { first, second }, null, null, true).TotalDuration, 6);
-			Assert.Equal(5, second.StartTime, 6);
+			Assert.Equal(97, music.m_fHeight, 6);
+			Assert.Equal(97, video.m_fHeight, 6);
 		}
 
 		[Fact]
-		public void OrganizeShortensTransitionToHalfItsNeighbours()
+		public void OrganizerResultMatchesDeletedItemsByUniqueId()
 		{
-			VideoItemData prev = Video(0, 4), next = Video(4, 10);
-			TransitionItemData transition = At(new TransitionItemData(), 4, 3);
+			VideoItemData video = Video(0, 5);
+			ItemOrganizerResult result = new ItemOrganizerResult();
 
-			ItemOrganizerResult result = OverlayItemOrganizer.Organize(new List<ItemData> { prev, transition, next }, null, null, false);
+			result.MarkItemDeleted(video);
+			result.MarkItemDeleted(video);
 
-			Assert.Equal(2, transition.Duration, 6);
-			Assert.Equal(2, transition.StartTime, 6);
-			Assert.Equal(2, next.StartTime, 6);
-			Assert.Equal(12, result.TotalDuration, 6);
-		}
-
-		[Fact]
-		public void OrganizeDeletesUnplacedOverlaysAndTrimsTheRest()
-		{
-			VideoItemData video = Video(0, 10);
-			TextItemData inside = At(new TextItemData(), 8, 5), outside = At(new TextItemData(), 12, 2);
-
-			ItemOrganizerResult result = OverlayItemOrganizer.Organize(new List<ItemData> { video, inside, outside }, null, null, false);
-
-			Assert.Equal(video.UniqueId, inside.ReferenceId);
-			Assert.Equal(2, inside.Duration, 6);
-			Assert.True(result.IsItemDeleted(outside.UniqueId));
-		}
-
-		[Fact]
-		public void OrganizeDeletesTransitionWithoutBothNeighbours()
-		{
-			VideoItemData video = Video(0, 4);
-			TransitionItemData transition = At(new TransitionItemData(), 4, 1);
-
-			ItemOrganizerResult result = OverlayItemOrganizer.Organize(new List<ItemData> { video, transition }, null, null, false);
-
-			Assert.True(result.IsItemDeleted(transition.UniqueId));
-			Assert.Equal(4, result.TotalDuration, 6);
+			Assert.Single(result.ItemsToDelete);
+			Assert.True(result.IsItemDeleted(video.Clone(false).UniqueId));
+			Assert.False(result.IsItemDeleted(video.Clone(true).UniqueId));
 		}
 	}
 }

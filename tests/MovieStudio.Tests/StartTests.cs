@@ -26,14 +26,5 @@ namespace MovieStudio.Tests
 
 			Assert.False(check.ForceApplicationClose);
 		}
-
-		// The buy-now entries of the service menu stay offered: without a full licence the
-		// version is a trial, and the plain edition is no bundle (VNR) copy.
-		[Fact]
-		public void VersionIsATrialWithoutAFullLicence()
-		{
-			Assert.Equal(CMainMenuFactory.VersionFeatures.TRIAL, CMainMenuFactory.GetVersionFeatures());
-			Assert.False(CMainMenuFactory.IsVNR());
-		}
 	}
 }

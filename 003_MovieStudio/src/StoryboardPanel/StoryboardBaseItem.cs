@@ -528,6 +528,8 @@ namespace MovieStudio.StoryboardPanel
                                 return sitem;
                             }
                         case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_subtitle:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_overlay:
+                        case MovieStudio.Interop.ThemeXml.ThemeItem.ThemeTypeEnum.tt_sticker:
                             {
                                 MovieStudio.ThemeSubtitleItem item = new ThemeSubtitleItem(theme.Item);
 

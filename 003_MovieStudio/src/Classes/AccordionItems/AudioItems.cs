@@ -477,7 +477,7 @@ namespace MovieStudio.Classes.AccordionItems
         /// <summary>
         /// Two stages: the item type must be enabled in the filter, then the search text must
         /// contain the caption. Intros and credits are split by ThemePosition (start means intro),
-        /// subtitles by fullscreen or not. Transitions and unlisted types always pass the type
+        /// subtitles by fullscreen or not. Overlays and unlisted types always pass the type
         /// stage.
         /// </summary>
         public void UpdateFilter(PreviewItemFilter filter)

@@ -426,7 +426,7 @@ namespace MovieStudio.Classes.AccordionItems
 			{
 			case ThemeXml.ThemeItem.ThemeTypeEnum.tt_background:
 				// A theme type is accepted when masking the allowed types with its flag leaves a
-				// value above noThemes.
+				// value above zero.
 				return (m_AllowedThemetypes & ThemeTypes.tt_IntrosCredits) > 0;
 			case ThemeXml.ThemeItem.ThemeTypeEnum.tt_subtitle:
 				return (m_AllowedThemetypes & ThemeTypes.tt_TextOverlay) > 0;

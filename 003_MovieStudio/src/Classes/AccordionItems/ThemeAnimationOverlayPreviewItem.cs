@@ -458,12 +458,12 @@ namespace MovieStudio.Classes.AccordionItems
             switch (m_ThemeItem.ThemeType)
             {
                 default:
-                // Unknown types and tt_None always pass the type stage.
+                // Unlisted types and tt_unknown always pass the type stage.
                 case ThemeItem.ThemeTypeEnum.tt_unknown:
                     m_bIsItemVisible = true;
                     break;
                 case ThemeItem.ThemeTypeEnum.tt_background:
-                    // Overlays at the start position count as intros, all other positions as
+                    // Backgrounds at the start position count as intros, all other positions as
                     // credits.
                     if (m_ThemeItem.ThemePosition == ThemeItem.ThemePositionEnum.tp_begin)
                     {
@@ -475,7 +475,7 @@ namespace MovieStudio.Classes.AccordionItems
                     }
                     break;
                 case ThemeItem.ThemeTypeEnum.tt_subtitle:
-                    // Animated subtitles are filed under fullscreen, all others under subtitle.
+                    // Fullscreen subtitles are filed under fullscreen, all others under subtitle.
                     if (m_ThemeItem.ThemeSubTitleType == ThemeItem.ThemeSubtitleTypeEnum.tst_FullScreen)
                     {
                         m_bIsItemVisible = filter.EnabledItemTypes[PreviewItemFilter.FilterItemTypes.it_Fullscreen];

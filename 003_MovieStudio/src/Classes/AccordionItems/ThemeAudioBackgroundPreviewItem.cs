@@ -292,7 +292,7 @@ namespace MovieStudio.Classes.AccordionItems
                     m_bIsItemVisible = true;
                     break;
                 case ThemeItem.ThemeTypeEnum.tt_background:
-                    // Overlays at the start position count as intros, all other positions as
+                    // Backgrounds at the start position count as intros, all other positions as
                     // credits.
                     if (m_ThemeItem.ThemePosition == ThemeItem.ThemePositionEnum.tp_begin)
                     {

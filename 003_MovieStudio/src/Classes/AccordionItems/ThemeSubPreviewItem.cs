@@ -253,7 +253,7 @@ namespace MovieStudio.Classes.AccordionItems
 		{
 			get
 			{
-				// Movie items show the theme name as the label and the item name as the sub-label.
+				// Background items show the theme name as the label and the item name as the sub-label.
 				// Every other type packs both into a two-line label.
 				if (m_ThemeItem.ThemeType == ThemeItem.ThemeTypeEnum.tt_background)
 					return m_sMainThemeName;

@@ -1336,7 +1336,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                 m_CuttingObject.Width = rc.Width;
                 if (CreatedGap != null)
                 {
-                    // Audio-gutter items record the gap under their own id. Chained items that
+                    // Reference items record the gap under their own id. Chained items that
                     // shrank record it starting at the end of the next chained item with content.
                     if ((m_CuttingObject.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
                     {

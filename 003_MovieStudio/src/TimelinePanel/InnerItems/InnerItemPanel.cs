@@ -382,7 +382,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
 						TimelineBaseItem item = TimelineItemFactory.CreateItemFromItemData(idata, this.m_bActionControlsEnabled);
 						item.SortIndex = this.TrackIndex;
 
-						// items of the filter group behind items are appended to the child container,
+						// reference items are appended to the child container,
 						// all other items are inserted at the position of their timestamp
 						if ((item.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
 						    Children.Add(item);

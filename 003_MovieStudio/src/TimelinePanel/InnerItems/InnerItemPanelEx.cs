@@ -481,7 +481,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
           {
             TimelineBaseItem timelineBaseItem = TimelineItemFactory.CreateItemFromItemData(itemData, true);
             timelineBaseItem.SortIndex = this.SortIndex;
-            // Items with the visible-visual-style flag are always appended. All others go to the
+            // Reference items are always appended. All others go to the
             // index that fits their timestamp, or to the end when no index fits (negative result).
             if ((timelineBaseItem.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
             {

@@ -287,7 +287,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                 {
                     TimelineBaseItem createdTrackItem = TimelineItemFactory.CreateItemFromItemData(itemToInsert, false);
                     createdTrackItem.SortIndex = m_nTrackIndex;
-                    // Drag-and-drop items are appended. All other items go to the index that fits
+                    // Reference items are appended. All other items go to the index that fits
                     // their start time.
                     if ((createdTrackItem.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
                         Children.Add(createdTrackItem);
