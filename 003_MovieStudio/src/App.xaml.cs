@@ -74,6 +74,7 @@ namespace MovieStudio
 
             ItemPreviewResolver.Instance.Deinit();
             ItemPreviewResolver.InstancePriority.Deinit();
+            ItemPreviewResolver.InstanceLibrary.Deinit();
 
             Interop.ThemeXml.ThemeManager.DeInit();
             Moviestudio.Instance.Deinit();

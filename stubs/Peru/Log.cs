@@ -1,4 +1,4 @@
-// Stand-in for the Peru library: text-file logs, the global log manager, debugger output.
+// Stand-in for the Peru library: text-file logs, the global log manager, crash file, debugger output.
 using IO = global::System.IO;
 using IntPtr = global::System.IntPtr;
 using DateTime = global::System.DateTime;

@@ -160,7 +160,26 @@ int32_t moviestudio_getNvEncSupport(void) { return 0; }
 int32_t moviestudio_getIntelEncSupport(void) { return 0; }
 void *moviestudio_loadMediaInfoDll(void) { return NULL; }
 void *moviestudio_getProjectData(void) { return NULL; }
-void *moviestudio_getExtensionsForType(int32_t type) { return NULL; }
+/* file extensions by Filetypes (movie, effects, overlays, audio, picture, main themes, theme items, filters), without the dot */
+static const char *g_ext[8] = { "mp4 m4v mov avi wmv mpg mpeg mts m2ts mkv flv 3gp vob", "xml", "xml", "mp3 wav wma m4a aac ogg flac",
+                                "jpg jpeg png bmp gif tif tiff", "xml", "xml", "xml" };
+static int32_t g_extTypes[8] = { 0, 1, 2, 3, 4, 5, 6, 7 };
+static wch g_extBuf[16];
+void *moviestudio_getExtensionsForType(int32_t type) { return (type >= 0 && type < 8) ? &g_extTypes[type] : NULL; }
+int32_t moviestudio_IFileExtensions_getFileExtensionCount(int32_t *t)
+{
+    const char *c = g_ext[*t]; int32_t n = 1;
+    for (; *c; ++c) n += (*c == ' ');
+    return n;
+}
+const wch *moviestudio_IFileExtensions_getFileExtension(int32_t *t, int32_t i)
+{
+    const char *c = g_ext[*t]; int k = 0;
+    for (; *c && i > 0; ++c) i -= (*c == ' ');
+    while (*c && *c != ' ' && k < 15) g_extBuf[k++] = (wch)*c++;
+    g_extBuf[k] = 0;
+    return g_extBuf;
+}
 void moviestudio_startCancelAutoplay(void) { }
 void moviestudio_stopCancelAutoplay(void) { }
 void moviestudio_startBlockScreensaver(void) { }
