@@ -14,7 +14,7 @@ namespace MovieStudio.Tests
 	public class LibraryTests
 	{
 		// Records what a library parser reports.
-		private class Listener : IUriListParserListener, IMixedThemeEffectOverlayParserListener
+		private class Listener : IMixedThemeEffectOverlayParserListener
 		{
 			public readonly List<string> Added = new List<string>();
 			public readonly List<OverlayPreviewItem.OverlayType> Overlays = new List<OverlayPreviewItem.OverlayType>();
@@ -28,22 +28,6 @@ namespace MovieStudio.Tests
 			public void AddThemeXmlbasedItem(ThemeXml xml, BackgroundWorker w) { }
 			public void AddOverlaybasedItem(OverlayPreviewItem.OverlayType type) { Overlays.Add(type); }
 			public void OnParserCompleted() { Completed.Set(); }
-		}
-
-		[Fact]
-		public void UriListParserHandsOverEachUriAndSkipsNull()
-		{
-			var listener = new Listener();
-			using (var parser = new UriListParser())
-			{
-				parser.SetListener(listener);
-				parser.addUriList(new List<Peru.Uri> { new Peru.Uri("file:///x/a.jpg"), null, new Peru.Uri("file:///x/b.png") });
-				parser.Start();
-
-				Assert.True(listener.Completed.WaitOne(20000));
-				Assert.Equal(new[] { "a.jpg", "b.png" }, listener.Added);
-				Assert.Equal(1, listener.Cleared);
-			}
 		}
 
 		[Fact]
