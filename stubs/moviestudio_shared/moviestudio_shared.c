@@ -2,23 +2,25 @@
  * Objects are handles holding a class name, a unique id, named values and a list of child
  * objects; getters return what setters stored. No pictures, sound or encoding. Edition
  * features are all off. Strings are UTF-16, as the wrappers marshal them (LPWStr). */
-#include <stdint.h>
-#include <stdlib.h>
-#include <string.h>
-
-typedef uint16_t wch;
-typedef struct Prop { char key[128]; double d; int64_t i; wch *s; unsigned char blob[64]; struct Prop *next; } Prop;
-typedef struct Obj { char cls[64]; int64_t uid; Prop *props; struct Obj *kids[64]; int nkids; } Obj;
+#define _GNU_SOURCE
+#include "ms.h"
+#include <sys/stat.h>
+#ifdef _WIN32
+#include <windows.h>
+#include <direct.h>
+#else
+#include <dlfcn.h>
+#endif
 
 static int64_t g_nextId = 1;
-static Obj g_settings;
-static wch g_empty[1];
+Obj g_settings;
+wch g_empty[1];
 
-static size_t wlen(const wch *s) { size_t n = 0; while (s && s[n]) ++n; return n; }
-static wch *wdup(const wch *s) { size_t n = wlen(s); wch *r = calloc(n + 1, sizeof(wch)); if (s) memcpy(r, s, n * sizeof(wch)); return r; }
-static void narrow(const wch *s, char *out, size_t max) { size_t i = 0; for (; s && s[i] && i + 1 < max; ++i) out[i] = (char)s[i]; out[i] = 0; }
+size_t wlen(const wch *s) { size_t n = 0; while (s && s[n]) ++n; return n; }
+wch *wdup(const wch *s) { size_t n = wlen(s); wch *r = calloc(n + 1, sizeof(wch)); if (s) memcpy(r, s, n * sizeof(wch)); return r; }
+void narrow(const wch *s, char *out, size_t max) { size_t i = 0; for (; s && s[i] && i + 1 < max; ++i) out[i] = (char)s[i]; out[i] = 0; }
 
-static Prop *prop(Obj *o, const char *key)
+Prop *prop(Obj *o, const char *key)
 {
     Prop *p;
     for (p = o->props; p; p = p->next) if (!strcmp(p->key, key)) return p;
@@ -27,43 +29,144 @@ static Prop *prop(Obj *o, const char *key)
     p->next = o->props; o->props = p;
     return p;
 }
-static Prop *wprop(Obj *o, const wch *name) { char k[128]; narrow(name, k, sizeof k); return prop(o, k); }
-static wch *str(Prop *p) { return p->s ? p->s : g_empty; }
-static void setstr(Prop *p, const wch *s) { free(p->s); p->s = wdup(s); }
+Prop *wprop(Obj *o, const wch *name) { char k[128]; narrow(name, k, sizeof k); return prop(o, k); }
+wch *str(Prop *p) { return p->s ? p->s : g_empty; }
+void setstr(Prop *p, const wch *s) { wch *old = p->s; p->s = wdup(s); free(old); }
+const wch *setcstr(Prop *p, const char *utf8)
+{
+    const unsigned char *c = (const unsigned char *)utf8; size_t n = 0;
+    wch *w = calloc(strlen(utf8) * 2 + 1, sizeof(wch));
+    while (*c) {
+        uint32_t u = *c++; int more = u >= 0xF0 ? 3 : u >= 0xE0 ? 2 : u >= 0xC0 ? 1 : 0;
+        if (more) u &= 0x3F >> more;
+        while (more-- && (*c & 0xC0) == 0x80) u = (u << 6) | (*c++ & 0x3F);
+        if (u >= 0x10000) { u -= 0x10000; w[n++] = (wch)(0xD800 + (u >> 10)); u = 0xDC00 + (u & 0x3FF); }
+        w[n++] = (wch)u;
+    }
+    free(p->s); p->s = w;
+    return w;
+}
 
-static Obj *newobj(const char *cls) { Obj *o = calloc(1, sizeof(Obj)); strncpy(o->cls, cls, sizeof(o->cls) - 1); o->uid = g_nextId++; return o; }
-static Obj *cloneobj(const Obj *src)
+Obj *newobj(const char *cls) { Obj *o = calloc(1, sizeof(Obj)); strncpy(o->cls, cls, sizeof(o->cls) - 1); o->uid = g_nextId++; return o; }
+Obj *cloneobj(const Obj *src)
 {
     Obj *o = calloc(1, sizeof(Obj)); Prop *p; int i;
     memcpy(o->cls, src->cls, sizeof o->cls); o->uid = src->uid;
     for (p = src->props; p; p = p->next) { Prop *q = prop(o, p->key); q->d = p->d; q->i = p->i; memcpy(q->blob, p->blob, sizeof q->blob); if (p->s) q->s = wdup(p->s); }
-    for (i = 0; i < src->nkids; ++i) o->kids[i] = cloneobj(src->kids[i]);
-    o->nkids = src->nkids;
+    for (i = 0; i < src->nkids; ++i) addkid(o, cloneobj(src->kids[i]));
     return o;
 }
-static void addkid(Obj *o, Obj *k) { if (o->nkids < 64) o->kids[o->nkids++] = k; }
-static void removekid(Obj *o, int i) { if (i < 0 || i >= o->nkids) return; memmove(o->kids + i, o->kids + i + 1, (o->nkids - i - 1) * sizeof(Obj *)); --o->nkids; }
-static Obj *kid(Obj *o, int i) { return (i >= 0 && i < o->nkids) ? o->kids[i] : NULL; }
+void addkid(Obj *o, Obj *k)
+{
+    if (o->nkids == o->cap) { o->cap = o->cap ? o->cap * 2 : 8; o->kids = realloc(o->kids, o->cap * sizeof(Obj *)); }
+    o->kids[o->nkids++] = k;
+}
+void removekid(Obj *o, int i) { if (i < 0 || i >= o->nkids) return; memmove(o->kids + i, o->kids + i + 1, (o->nkids - i - 1) * sizeof(Obj *)); --o->nkids; }
+Obj *kid(Obj *o, int i) { return (i >= 0 && i < o->nkids) ? o->kids[i] : NULL; }
 
-/* value accessors: moviestudio_<C>_get<N>/set<N> (or is<N>) stored under the key <N> */
-#define DBL(C, N) double moviestudio_##C##_get##N(Obj *o) { return prop(o, #N)->d; } \
-                  void moviestudio_##C##_set##N(Obj *o, double v) { prop(o, #N)->d = v; }
-#define INT(C, N) int32_t moviestudio_##C##_get##N(Obj *o) { return (int32_t)prop(o, #N)->i; } \
-                  void moviestudio_##C##_set##N(Obj *o, int32_t v) { prop(o, #N)->i = v; }
-#define BOOL(C, N) int32_t moviestudio_##C##_is##N(Obj *o) { return (int32_t)prop(o, #N)->i; } \
-                   void moviestudio_##C##_set##N(Obj *o, int32_t v) { prop(o, #N)->i = v; }
-#define STR(C, N) const wch *moviestudio_##C##_get##N(Obj *o) { return str(prop(o, #N)); } \
-                  void moviestudio_##C##_set##N(Obj *o, const wch *v) { setstr(prop(o, #N), v); }
-#define BLOB(C, N, T) void moviestudio_##C##_get##N(Obj *o, T *v) { memcpy(v, prop(o, #N)->blob, sizeof(T)); } \
-                      void moviestudio_##C##_set##N(Obj *o, const T *v) { memcpy(prop(o, #N)->blob, v, sizeof(T)); }
-#define KIDS(C, N) int32_t moviestudio_##C##_get##N##Count(Obj *o) { return o->nkids; } \
-                   Obj *moviestudio_##C##_get##N(Obj *o, int32_t i) { return kid(o, i); } \
-                   void moviestudio_##C##_add##N(Obj *o, Obj *k) { addkid(o, k); } \
-                   void moviestudio_##C##_remove##N(Obj *o, int32_t i) { removekid(o, i); }
-
-typedef struct { double a, r, g, b; } Color;
-typedef struct { double x, y, w, h; } Rect;
-typedef struct { double h, v; } Align;
+/* files */
+static size_t utf8(const wch *s, char *out, size_t max)
+{
+    size_t n = 0;
+    for (; s && *s && n + 4 < max; ++s) {
+        uint32_t u = *s;
+        if (u >= 0xD800 && u < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000) { u = 0x10000 + ((u - 0xD800) << 10) + (s[1] - 0xDC00); ++s; }
+        if (u < 0x80) out[n++] = (char)u;
+        else if (u < 0x800) { out[n++] = (char)(0xC0 | u >> 6); out[n++] = (char)(0x80 | (u & 0x3F)); }
+        else if (u < 0x10000) { out[n++] = (char)(0xE0 | u >> 12); out[n++] = (char)(0x80 | ((u >> 6) & 0x3F)); out[n++] = (char)(0x80 | (u & 0x3F)); }
+        else { out[n++] = (char)(0xF0 | u >> 18); out[n++] = (char)(0x80 | ((u >> 12) & 0x3F)); out[n++] = (char)(0x80 | ((u >> 6) & 0x3F)); out[n++] = (char)(0x80 | (u & 0x3F)); }
+    }
+    out[n] = 0;
+    return n;
+}
+int ms_path(const wch *uri, char *out, size_t max)
+{
+    char u[4096]; const char *p = u; char *h;
+    utf8(uri, u, sizeof u);
+    if ((h = strchr(u, '#'))) *h = 0;
+    if (strncmp(u, "file://", 7)) { out[0] = 0; return 0; }
+    p += 7;
+    if (p[0] == '/' && p[1] && p[2] == ':') ++p;   /* file:///C:/x gives C:/x */
+    else if (p[0] != '/') p -= 2;                  /* file://server/share gives //server/share */
+    snprintf(out, max, "%s", p);
+    return 1;
+}
+FILE *ms_fopen(const wch *uri, const char *mode)
+{
+    char path[4096];
+    if (!ms_path(uri, path, sizeof path)) return NULL;
+#ifdef _WIN32
+    {
+        wchar_t wp[4096], wm[8]; MultiByteToWideChar(CP_UTF8, 0, path, -1, wp, 4096); MultiByteToWideChar(CP_UTF8, 0, mode, -1, wm, 8);
+        return _wfopen(wp, wm);
+    }
+#else
+    return fopen(path, mode);
+#endif
+}
+int ms_mkdirs(const char *path)
+{
+    char p[4096]; char *c; struct stat st;
+    snprintf(p, sizeof p, "%s", path);
+    for (c = p + 1; ; ++c) {
+        if (*c == '/' || *c == '\\' || !*c) {
+            char end = *c; *c = 0;
+            if (stat(p, &st) && !(c == p + 2 && p[1] == ':'))
+#ifdef _WIN32
+                _mkdir(p);
+#else
+                mkdir(p, 0755);
+#endif
+            if (!(*c = end)) break;
+        }
+    }
+    return stat(p, &st) ? -1 : 0;
+}
+const char *ms_libdir(void)
+{
+    static char dir[4096]; char *s;
+    if (dir[0]) return dir;
+#ifdef _WIN32
+    {
+        HMODULE m; wchar_t w[4096];
+        GetModuleHandleExW(GET_MODULE_HANDLE_EX_FLAG_FROM_ADDRESS | GET_MODULE_HANDLE_EX_FLAG_UNCHANGED_REFCOUNT, (LPCWSTR)(void *)ms_libdir, &m);
+        GetModuleFileNameW(m, w, 4096);
+        WideCharToMultiByte(CP_UTF8, 0, w, -1, dir, sizeof dir, NULL, NULL);
+        for (s = dir; *s; ++s) if (*s == '\\') *s = '/';
+    }
+#else
+    {
+        Dl_info info;
+        if (dladdr((void *)ms_libdir, &info) && info.dli_fname) snprintf(dir, sizeof dir, "%s", info.dli_fname);
+    }
+#endif
+    if ((s = strrchr(dir, '/'))) *s = 0; else strcpy(dir, ".");
+    return dir;
+}
+const char *ms_userdir(void)
+{
+    static char dir[4096]; const char *base; char *s;
+    if (dir[0]) return dir;
+#ifdef _WIN32
+    base = getenv("APPDATA");
+    snprintf(dir, sizeof dir, "%s/MovieStudio", base ? base : ".");
+    for (s = dir; *s; ++s) if (*s == '\\') *s = '/';
+#else
+    (void)s;
+    if ((base = getenv("XDG_CONFIG_HOME")) && *base) snprintf(dir, sizeof dir, "%s/MovieStudio", base);
+    else snprintf(dir, sizeof dir, "%s/.config/MovieStudio", (base = getenv("HOME")) ? base : ".");
+#endif
+    ms_mkdirs(dir);
+    return dir;
+}
+const wch *ms_folderuri(Prop *p, const char *dir, const char *sub)
+{
+    char path[4096], uri[4200];
+    snprintf(path, sizeof path, "%s/%s", dir, sub);
+    ms_mkdirs(path);
+    snprintf(uri, sizeof uri, "file://%s%s%s", path[0] == '/' ? "" : "/", path, path[strlen(path) - 1] == '/' ? "" : "/");
+    return setcstr(p, uri);
+}
 
 /* XmlSerializable */
 const wch *moviestudio_XmlSerializable_getClassName(Obj *o)
@@ -138,7 +241,6 @@ int32_t moviestudio_CThemeManager_getThemeCount(Obj *o) { return o->nkids; }
 Obj *moviestudio_CThemeManager_getTheme(Obj *o, int32_t i) { return kid(o, i); }
 
 /* engine and application start */
-enum { MS_ERROR = -1, MS_OK = 0 };
 int32_t moviestudio_init(void) { return MS_OK; }
 int32_t moviestudio_initGUI(const wch *app, const wch *prod, const wch *ver, int32_t beta, const wch *reg, const wch *lang) { setstr(prop(&g_settings, "<lang>"), lang); return MS_OK; }
 int32_t moviestudio_deinit(void) { return MS_OK; }
@@ -208,12 +310,10 @@ const wch *moviestudio_LoadStaticString(const wch *name, const wch *def) { retur
 void moviestudio_StoreInt(const wch *name, int32_t v) { Prop *p = wprop(&g_settings, name); p->i = v; p->d = 1; /* d marks "stored" */ }
 int32_t moviestudio_LoadInt(const wch *name, int32_t def) { Prop *p = wprop(&g_settings, name); return p->d ? (int32_t)p->i : def; }
 
-/* folders: none is configured except the temp folder the application sets */
+/* folders: none is configured except the temp folder the application sets (themes: see the themes file; profiles: see the profiles file) */
 const wch *moviestudio_getTempFolderURI(void) { return str(prop(&g_settings, "<temp>")); }
 const wch *moviestudio_setTempFolderURI(const wch *uri) { setstr(prop(&g_settings, "<temp>"), uri); return str(prop(&g_settings, "<temp>")); }
-const wch *moviestudio_getThemeURIByType(int32_t type) { return g_empty; }
 const wch *moviestudio_getVideoCacheFolderBaseURI(void) { return g_empty; }
-const wch *moviestudio_getProfileBaseURI(void) { return g_empty; }
 const wch *moviestudio_getPreviewSkinURI(void) { return g_empty; }
 const wch *moviestudio_getAutosaveURI(void) { return g_empty; }
 const wch *moviestudio_getSwitchToExpertUri(void) { return g_empty; }
