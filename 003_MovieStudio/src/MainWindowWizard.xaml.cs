@@ -194,12 +194,12 @@ namespace MovieStudio
             SelectEncodeQualityPage selectEncodeQualityPage = new SelectEncodeQualityPage(m_outputPageData, title.Data, GlobalDefines.HelpIDSelectQualityPage + GlobalDefines.HelpIDPostfixMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(m_TimelineMode));
 
             SelectOutputFilePage selectOutputFilePage = new SelectOutputFilePage(m_outputPageData, title.Data, GlobalDefines.HelpIDSelectOutputFilePage + GlobalDefines.HelpIDPostfixMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(m_TimelineMode));
-            m_EncoderProgressPage = new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_mainWindowUserControl);
+            m_EncoderProgressPage = new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_mainWindowUserControl, GlobalDefines.HelpIDEncoderProgressPage + GlobalDefines.HelpIDPostfixMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(m_TimelineMode));
             // From drive selection the wizard goes straight to encoding, bypassing the quality and
             // output file pages.
             driveSelectionPage.Next = m_EncoderProgressPage;
 
-            FinishedOutputPage finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, m_wizard, m_mainWindowUserControl, "");
+            FinishedOutputPage finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, m_wizard, m_mainWindowUserControl, "", GlobalDefines.HelpIDFinishedEncoderPage + GlobalDefines.HelpIDPostfixMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(m_TimelineMode));
 
 
             // Register the pages with the wizard and register their sequence

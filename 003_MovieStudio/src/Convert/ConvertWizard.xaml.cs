@@ -78,7 +78,7 @@ namespace MovieStudio.Convert
             selectOutputFilePage.OnlyOutputFolder = true;
 
             m_ConverterProgressPage = new ConverterProgressPage(m_data, m_outputPageData, wizard, m_inputFilesPage, GlobalDefines.HelpIDConvertProgressPage + GlobalDefines.HelpIDPostfixTConvertWizard);
-            FinishedOutputPage finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, wizard, m_inputFilesPage, string.Empty);
+            FinishedOutputPage finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, wizard, m_inputFilesPage, string.Empty, GlobalDefines.HelpIDFinishedConvertPage + GlobalDefines.HelpIDPostfixTConvertWizard);
             finishedPage.ShowOpenProjectButton(false);
 
             // Page chain. The progress and finished pages get no Prev link.

@@ -159,13 +159,17 @@ namespace MovieStudio.CreateMovie
 #pragma warning restore 168
 
 			m_EncoderProgressPage =
-                new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_MainWindowUserControl);
+                new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_MainWindowUserControl,
+				GlobalDefines.HelpIDEncoderProgressPage +
+				GlobalDefines.HelpIDPostfixThemedMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(mode));
 
             // output page
 			FinishedOutputPage finishedOutputPage = new FinishedOutputPage(m_outputPageData,
 													 m_burningData,
 													 m_wizard,
-													 m_MainWindowUserControl, "");
+													 m_MainWindowUserControl, "",
+													 GlobalDefines.HelpIDFinishedEncoderPage +
+													 GlobalDefines.HelpIDPostfixThemedMovieWizard + GlobalDefines.TimelineModeToHelpTopicPostfix(mode));
 
 
 

@@ -98,9 +98,9 @@ namespace MovieStudio.CutCommercial
             driveSelectionPage.Prev = selectEncodeFormatPage;
             var selectEncodeQualityPage = new SelectEncodeQualityPage(m_outputPageData, title.Data, GlobalDefines.HelpIDSelectQualityPage + GlobalDefines.HelpIDPostfixTCutCommercialsWizard);
             var selectOutputFilePage = new SelectOutputFilePage(m_outputPageData, title.Data, GlobalDefines.HelpIDSelectOutputFilePage + GlobalDefines.HelpIDPostfixTCutCommercialsWizard);
-            m_EncoderProgressPage = new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_cutCommercialsPage);
+            m_EncoderProgressPage = new EncoderProgressPage(m_outputPageData, m_burningData, m_wizard, m_cutCommercialsPage, GlobalDefines.HelpIDEncoderProgressPage + GlobalDefines.HelpIDPostfixTCutCommercialsWizard);
             driveSelectionPage.Next = m_EncoderProgressPage;
-            var finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, m_wizard, m_cutCommercialsPage, "");
+            var finishedPage = new FinishedOutputPage(m_outputPageData, m_burningData, m_wizard, m_cutCommercialsPage, "", GlobalDefines.HelpIDFinishedEncoderPage + GlobalDefines.HelpIDPostfixTCutCommercialsWizard);
 
             // link pages
             selectInputFilePage.Next = m_cutCommercialsPage;                                    

@@ -31,10 +31,14 @@ namespace MovieStudio.Output
 
         private EncoderPageDataContext encoderPageDataContext = null;
 
-        public EncoderProgressPage(OutputPageData data, MovieStudio.Adav.classes.BurningData burningData, IWizard wizard, IWizardPage onAbortedPage)
+        private string m_sHelpTopic;
+
+        public EncoderProgressPage(OutputPageData data, MovieStudio.Adav.classes.BurningData burningData, IWizard wizard, IWizardPage onAbortedPage, string sHelpTopic)
             : base(null)
         {
             this.InitializeComponent();
+
+            m_sHelpTopic = sHelpTopic;
 
             this.encoderPageDataContext = new EncoderPageDataContext();
 
@@ -91,7 +95,7 @@ namespace MovieStudio.Output
         {
             get
             {
-                return GlobalDefines.HelpIDEncoderProgressPage;
+                return m_sHelpTopic;
             }
         }
 

@@ -29,10 +29,14 @@ namespace MovieStudio.Output
         private MovieStudio.Output.Classes.OutputPageData m_data = null;
         private MovieStudio.Adav.classes.BurningData m_burningData = null;
 
-        public FinishedOutputPage(OutputPageData data, MovieStudio.Adav.classes.BurningData burningData, IWizard wizard, IWizardPage onErrorReturnPage, string featureModuleId)
+        private string m_sHelpTopic;
+
+        public FinishedOutputPage(OutputPageData data, MovieStudio.Adav.classes.BurningData burningData, IWizard wizard, IWizardPage onErrorReturnPage, string featureModuleId, string sHelpTopic)
             : base(null)
         {
             InitializeComponent();
+
+            m_sHelpTopic = sHelpTopic;
 
             this.featureModuleId = featureModuleId;
 
@@ -127,7 +131,7 @@ namespace MovieStudio.Output
         {
             get
             {
-                return GlobalDefines.HelpIDFinishedEncoderPage;
+                return m_sHelpTopic;
             }
         }
 

@@ -66,8 +66,8 @@ namespace MovieStudio.Output
             SelectOutputFilePage outputFile = new SelectOutputFilePage(data, title.Data, MovieStudio.Classes.GlobalDefines.HelpIDSelectOutputFilePage);
             // Progress and finished pages get no return page and an empty BurningData, so abort
             // navigation relies on that null target.
-            EncoderProgressPage outputProgress = new EncoderProgressPage(data, null, wizard, null);
-            FinishedOutputPage finished = new FinishedOutputPage(data, new MovieStudio.Adav.classes.BurningData(), wizard, null, null);
+            EncoderProgressPage outputProgress = new EncoderProgressPage(data, null, wizard, null, MovieStudio.Classes.GlobalDefines.HelpIDEncoderProgressPage);
+            FinishedOutputPage finished = new FinishedOutputPage(data, new MovieStudio.Adav.classes.BurningData(), wizard, null, null, MovieStudio.Classes.GlobalDefines.HelpIDFinishedEncoderPage);
             selectMediaFormatPage.Next = selectEncodeQuality;
             selectEncodeQuality.Prev = selectMediaFormatPage;
             selectEncodeQuality.Next = outputFile;
