@@ -156,7 +156,7 @@ namespace MovieStudio.Classes
 				null,
 				null,
 				m_bIsPal,
-			    !m_bIs1080,
+			    m_bIs1080,
 				m_mediaSize);
             log.Info("ProjectEncoderBluray: End encoding: " + succeeded_encoding.ToString());
 

@@ -78,9 +78,9 @@ namespace MovieStudio.TimelinePanel
 			{
 				case InnerItems.ItemResults.ir_replaced:
 				{
-					// Shown only until the user ticks the ignore box, which stores 1 under that
-					// setting key.
-					if (MainWindow.Instance.LoadInt(GlobalDefines.REG_HIDE_DIALOG_TIMELINE_ITEM_REPLACED, 0) == 0)
+					// Shown while the setting holds -2 (the default), as SettingsDialog stores it;
+					// ticking the ignore box stores -1.
+					if (MainWindow.Instance.LoadInt(GlobalDefines.REG_HIDE_DIALOG_TIMELINE_ITEM_REPLACED, -2) < -1)
 					{
 						string sCaption = Lang._( "MovieStudio.Panelmessage.Replaced.Caption", "Item replaced" );
 						string sMessage = Lang._( "MovieStudio.Panelmessage.Replaced.Message", "The inserted item was replaced by an existing one." );
@@ -89,7 +89,7 @@ namespace MovieStudio.TimelinePanel
 						dlg.HandleShowModal( null, sMessage, sCaption, MessageBoxButton.OK, MessageBoxImage.Asterisk );
 						if (dlg.IsIgnoredChecked)
 						{
-							MainWindow.Instance.StoreInt(GlobalDefines.REG_HIDE_DIALOG_TIMELINE_ITEM_REPLACED, 1);
+							MainWindow.Instance.StoreInt(GlobalDefines.REG_HIDE_DIALOG_TIMELINE_ITEM_REPLACED, -1);
 							return;
 						}
 					}
