@@ -12,7 +12,7 @@
 #include <dlfcn.h>
 #endif
 
-static int64_t g_nextId = 1;
+int64_t g_nextId = 1;   /* the next unique id; project.c moves it past the ids it loads */
 Obj g_settings;
 wch g_empty[1];
 
@@ -104,23 +104,38 @@ FILE *ms_fopen(const wch *uri, const char *mode)
     return fopen(path, mode);
 #endif
 }
+/* a UTF-8 path: whether it exists, and making one folder */
+static int exists(const char *p)
+{
+#ifdef _WIN32
+    wchar_t w[4096]; MultiByteToWideChar(CP_UTF8, 0, p, -1, w, 4096);
+    return GetFileAttributesW(w) != INVALID_FILE_ATTRIBUTES;
+#else
+    struct stat st; return !stat(p, &st);
+#endif
+}
+static void makedir(const char *p)
+{
+#ifdef _WIN32
+    wchar_t w[4096]; MultiByteToWideChar(CP_UTF8, 0, p, -1, w, 4096);
+    CreateDirectoryW(w, NULL);
+#else
+    mkdir(p, 0755);
+#endif
+}
 int ms_mkdirs(const char *path)
 {
-    char p[4096]; char *c; struct stat st;
+    char p[4096]; char *c;
     snprintf(p, sizeof p, "%s", path);
     for (c = p + 1; ; ++c) {
         if (*c == '/' || *c == '\\' || !*c) {
             char end = *c; *c = 0;
-            if (stat(p, &st) && !(c == p + 2 && p[1] == ':'))
-#ifdef _WIN32
-                _mkdir(p);
-#else
-                mkdir(p, 0755);
-#endif
+            if (!exists(p) && !(c == p + 2 && p[1] == ':'))
+                makedir(p);
             if (!(*c = end)) break;
         }
     }
-    return stat(p, &st) ? -1 : 0;
+    return exists(p) ? 0 : -1;
 }
 const char *ms_libdir(void)
 {
@@ -148,8 +163,12 @@ const char *ms_userdir(void)
     static char dir[4096]; const char *base; char *s;
     if (dir[0]) return dir;
 #ifdef _WIN32
-    base = getenv("APPDATA");
-    snprintf(dir, sizeof dir, "%s/MovieStudio", base ? base : ".");
+    {
+        const wchar_t *w = _wgetenv(L"APPDATA"); char b[4096] = ".";
+        if (w) WideCharToMultiByte(CP_UTF8, 0, w, -1, b, sizeof b, NULL, NULL);
+        (void)base;
+        snprintf(dir, sizeof dir, "%s/MovieStudio", b);
+    }
     for (s = dir; *s; ++s) if (*s == '\\') *s = '/';
 #else
     (void)s;
@@ -220,7 +239,6 @@ void moviestudio_CAudioItemData_Init(Obj *o, const wch *uri, double fDur) { sets
 const wch *moviestudio_CAudioItemData_getURI(Obj *o) { return str(prop(o, "URI")); }
 double moviestudio_CAudioItemData_getAudioSourceDuration(Obj *o) { return prop(o, "SourceDuration")->d; }
 DBL(CAudioItemData, AudioStartTime) KIDS(CAudioItemData, Effect)
-KIDS(CImageEffectItemData, Effect)
 STR(CPictureItemData, URI) STR(CThemeItemData, URI) DBL(CThemeItemData, MinimumDuration) STR(CTransitionItemData, URI)
 STR(CTextItemData, Text) STR(CTextItemData, FontFamily) INT(CTextItemData, FontStyles) INT(CTextItemData, FontSize)
 INT(CTextItemData, Effect) BLOB(CTextItemData, TargetRect, Rect) BLOB(CTextItemData, ContentAlign, Align) BLOB(CTextItemData, FontColor, Color)
@@ -261,7 +279,6 @@ int32_t moviestudio_guessAnyAudioEffectsInstalled(void) { return 0; }
 int32_t moviestudio_getNvEncSupport(void) { return 0; }
 int32_t moviestudio_getIntelEncSupport(void) { return 0; }
 void *moviestudio_loadMediaInfoDll(void) { return NULL; }
-void *moviestudio_getProjectData(void) { return NULL; }
 /* file extensions by Filetypes (movie, effects, overlays, audio, picture, main themes, theme items, filters), without the dot */
 static const char *g_ext[8] = { "mp4 m4v mov avi wmv mpg mpeg mts m2ts mkv flv 3gp vob", "xml", "xml", "mp3 wav wma m4a aac ogg flac",
                                 "jpg jpeg png bmp gif tif tiff", "xml", "xml", "xml" };
@@ -288,33 +305,3 @@ void moviestudio_startBlockScreensaver(void) { }
 void moviestudio_stopBlockScreensaver(void) { }
 int32_t moviestudio_writeToDirectoryAllowed(const wch *uri) { return 1; }
 const wch *moviestudio_GetBackgroundText(int32_t n) { return g_empty; }
-
-/* settings: Load* return what Store* stored under the name, else the default */
-static const wch *load(const char *prefix, const wch *name, const wch *def)
-{
-    char k[128]; Prop *p; size_t n = strlen(prefix);
-    strcpy(k, prefix); narrow(name, k + n, sizeof k - n); p = prop(&g_settings, k);
-    if (!p->s) setstr(p, def);
-    return p->s;
-}
-static void store(const char *prefix, const wch *name, const wch *v)
-{
-    char k[128]; size_t n = strlen(prefix);
-    strcpy(k, prefix); narrow(name, k + n, sizeof k - n); setstr(prop(&g_settings, k), v);
-}
-void moviestudio_StoreString(const wch *name, const wch *v) { store("u:", name, v); }
-const wch *moviestudio_LoadString(const wch *name, const wch *def) { return load("u:", name, def); }
-void moviestudio_StoreSystemString(const wch *name, const wch *v) { store("s:", name, v); }
-const wch *moviestudio_LoadSystemString(const wch *name, const wch *def) { return load("s:", name, def); }
-const wch *moviestudio_LoadStaticString(const wch *name, const wch *def) { return def ? def : g_empty; }
-void moviestudio_StoreInt(const wch *name, int32_t v) { Prop *p = wprop(&g_settings, name); p->i = v; p->d = 1; /* d marks "stored" */ }
-int32_t moviestudio_LoadInt(const wch *name, int32_t def) { Prop *p = wprop(&g_settings, name); return p->d ? (int32_t)p->i : def; }
-
-/* folders: none is configured except the temp folder the application sets (themes: see the themes file; profiles: see the profiles file) */
-const wch *moviestudio_getTempFolderURI(void) { return str(prop(&g_settings, "<temp>")); }
-const wch *moviestudio_setTempFolderURI(const wch *uri) { setstr(prop(&g_settings, "<temp>"), uri); return str(prop(&g_settings, "<temp>")); }
-const wch *moviestudio_getVideoCacheFolderBaseURI(void) { return g_empty; }
-const wch *moviestudio_getPreviewSkinURI(void) { return g_empty; }
-const wch *moviestudio_getAutosaveURI(void) { return g_empty; }
-const wch *moviestudio_getSwitchToExpertUri(void) { return g_empty; }
-const wch *moviestudio_getLastProjectURI(void) { return g_empty; }
