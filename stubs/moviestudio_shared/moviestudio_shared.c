@@ -234,12 +234,6 @@ Obj *moviestudio_CVideoEffectItemData_getEffect(Obj *o) { return kid(o, 0); }
 void moviestudio_CVideoEffectItemData_setEffect(Obj *o, Obj *e) { o->nkids = 0; addkid(o, e); }
 void moviestudio_CVideoEffectItemData_removeEffect(Obj *o) { o->nkids = 0; }
 
-/* themes: no theme folders are read, so a manager lists no themes */
-Obj *moviestudio_CThemeManager_create(void) { return newobj("CThemeManager"); }
-void moviestudio_CThemeManager_scanPathes(Obj *o, const wch *p1, const wch *p2) { setstr(prop(o, "Primary"), p1); setstr(prop(o, "Secondary"), p2); }
-int32_t moviestudio_CThemeManager_getThemeCount(Obj *o) { return o->nkids; }
-Obj *moviestudio_CThemeManager_getTheme(Obj *o, int32_t i) { return kid(o, i); }
-
 /* engine and application start */
 int32_t moviestudio_init(void) { return MS_OK; }
 int32_t moviestudio_initGUI(const wch *app, const wch *prod, const wch *ver, int32_t beta, const wch *reg, const wch *lang) { setstr(prop(&g_settings, "<lang>"), lang); return MS_OK; }
