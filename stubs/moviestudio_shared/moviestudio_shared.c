@@ -65,7 +65,7 @@ void removekid(Obj *o, int i) { if (i < 0 || i >= o->nkids) return; memmove(o->k
 Obj *kid(Obj *o, int i) { return (i >= 0 && i < o->nkids) ? o->kids[i] : NULL; }
 
 /* files */
-static size_t utf8(const wch *s, char *out, size_t max)
+size_t ms_utf8(const wch *s, char *out, size_t max)
 {
     size_t n = 0;
     for (; s && *s && n + 4 < max; ++s) {
@@ -82,7 +82,7 @@ static size_t utf8(const wch *s, char *out, size_t max)
 int ms_path(const wch *uri, char *out, size_t max)
 {
     char u[4096]; const char *p = u; char *h;
-    utf8(uri, u, sizeof u);
+    ms_utf8(uri, u, sizeof u);
     if ((h = strchr(u, '#'))) *h = 0;
     if (strncmp(u, "file://", 7)) { out[0] = 0; return 0; }
     p += 7;
@@ -91,18 +91,72 @@ int ms_path(const wch *uri, char *out, size_t max)
     snprintf(out, max, "%s", p);
     return 1;
 }
-FILE *ms_fopen(const wch *uri, const char *mode)
+FILE *ms_fopenpath(const char *path, const char *mode)
 {
-    char path[4096];
-    if (!ms_path(uri, path, sizeof path)) return NULL;
 #ifdef _WIN32
-    {
-        wchar_t wp[4096], wm[8]; MultiByteToWideChar(CP_UTF8, 0, path, -1, wp, 4096); MultiByteToWideChar(CP_UTF8, 0, mode, -1, wm, 8);
-        return _wfopen(wp, wm);
-    }
+    wchar_t wp[4096], wm[8]; MultiByteToWideChar(CP_UTF8, 0, path, -1, wp, 4096); MultiByteToWideChar(CP_UTF8, 0, mode, -1, wm, 8);
+    return _wfopen(wp, wm);
 #else
     return fopen(path, mode);
 #endif
+}
+FILE *ms_fopen(const wch *uri, const char *mode)
+{
+    char path[4096];
+    return ms_path(uri, path, sizeof path) ? ms_fopenpath(path, mode) : NULL;
+}
+char *ms_readall(FILE *f)
+{
+    size_t n = 0, cap = 1 << 16, got; char *b;
+    if (!f) return NULL;
+    b = malloc(cap);
+    while ((got = fread(b + n, 1, cap - n - 1, f)) > 0) { n += got; if (n + 1 == cap) b = realloc(b, cap *= 2); }
+    fclose(f);
+    b[n] = 0;
+    return b;
+}
+/* XML: each element an object of its name, its attributes values (text, and the number it reads as),
+ * its child elements children that know their parent ("<parent>") */
+Obj *ms_xml(FILE *f)
+{
+    Obj *stack[32], *root = NULL; int depth = 0; char *text = ms_readall(f), *c = text;
+    while (c && (c = strchr(c, '<'))) {
+        char name[64], key[128], *val; const char *end; size_t n; Obj *e;
+        if (!strncmp(c, "<!--", 4)) { if (!(c = strstr(c, "-->"))) break; c += 3; continue; }
+        if (c[1] == '?' || c[1] == '!' || c[1] == '/') {
+            if (c[1] == '/' && depth) --depth;
+            if (!(c = strchr(c, '>'))) break;
+            ++c; continue;
+        }
+        if (!depth && root) break;
+        n = strcspn(++c, " \t\r\n/>"); if (n >= sizeof name) n = sizeof name - 1;
+        memcpy(name, c, n); name[n] = 0; c += strcspn(c, " \t\r\n/>");
+        e = newobj(name);
+        if (depth) { prop(e, "<parent>")->i = (intptr_t)stack[depth - 1]; addkid(stack[depth - 1], e); } else root = e;
+        for (;;) {
+            c += strspn(c, " \t\r\n");
+            if (*c == '/' || *c == '>' || !*c) break;
+            n = strcspn(c, "= \t\r\n/>"); if (n >= sizeof key) n = sizeof key - 1;
+            memcpy(key, c, n); key[n] = 0; c += strcspn(c, "= \t\r\n/>"); c += strspn(c, " \t\r\n");
+            if (*c != '=') continue;
+            c += 1 + strspn(c + 1, " \t\r\n");
+            if ((*c != '"' && *c != '\'') || !(end = strchr(c + 1, *c))) break;
+            val = calloc((size_t)(end - c), 1);
+            for (++c, n = 0; c < end; ++c) {   /* the five XML entities */
+                static const char *const ent[] = { "&amp;&", "&lt;<", "&gt;>", "&quot;\"", "&apos;'" }; int k;
+                for (k = 0; k < 5; ++k) { size_t l = strlen(ent[k]) - 1; if (!strncmp(c, ent[k], l)) { val[n++] = ent[k][l]; c += l - 1; break; } }
+                if (k == 5) val[n++] = *c;
+            }
+            ++c;
+            { Prop *p = prop(e, key); setcstr(p, val); p->d = strtod(val, NULL); p->i = (int64_t)p->d; }
+            free(val);
+        }
+        if (*c == '>' && depth < 32) stack[depth++] = e;
+        if (!(c = strchr(c, '>'))) break;
+        ++c;
+    }
+    free(text);
+    return root;
 }
 /* a UTF-8 path: whether it exists, and making one folder */
 static int exists(const char *p)

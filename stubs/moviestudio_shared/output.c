@@ -32,20 +32,7 @@ static Prop *out_find(Obj *o, const char *key)
     return NULL;
 }
 static double out_num(Obj *o, const char *key) { Prop *p = out_find(o, key); return p ? p->d : 0; }
-static void out_utf8(const wch *s, char *out, size_t max)
-{
-    size_t n = 0;
-    for (; s && *s && n + 4 < max; ++s) {
-        uint32_t u = *s;
-        if (u >= 0xD800 && u < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000) { u = 0x10000 + ((u - 0xD800) << 10) + (s[1] - 0xDC00); ++s; }
-        if (u < 0x80) out[n++] = (char)u;
-        else if (u < 0x800) { out[n++] = (char)(0xC0 | u >> 6); out[n++] = (char)(0x80 | (u & 0x3F)); }
-        else if (u < 0x10000) { out[n++] = (char)(0xE0 | u >> 12); out[n++] = (char)(0x80 | ((u >> 6) & 0x3F)); out[n++] = (char)(0x80 | (u & 0x3F)); }
-        else { out[n++] = (char)(0xF0 | u >> 18); out[n++] = (char)(0x80 | ((u >> 12) & 0x3F)); out[n++] = (char)(0x80 | ((u >> 6) & 0x3F)); out[n++] = (char)(0x80 | (u & 0x3F)); }
-    }
-    out[n] = 0;
-}
-static void out_text(Obj *o, const char *key, char *out, size_t max) { Prop *p = out_find(o, key); out_utf8(p ? str(p) : g_empty, out, max); }
+static void out_text(Obj *o, const char *key, char *out, size_t max) { Prop *p = out_find(o, key); ms_utf8(p ? str(p) : g_empty, out, max); }
 static int out_enum(Obj *o, const char *key, const char *const *names)
 {
     char t[64]; int i;
@@ -70,56 +57,10 @@ static wch *out_join(const wch *folder, const char *name)   /* folder URI + file
     return r;
 }
 
-/* profile.xml: elements become objects, attributes their values (text, and the number it reads as) */
-static Obj *out_parse(const char *c)
-{
-    Obj *stack[32]; int depth = 0;
-    stack[0] = newobj("<document>");
-    while ((c = strchr(c, '<'))) {
-        char name[64], key[128], *val; const char *end; size_t n; Obj *e;
-        if (!strncmp(c, "<!--", 4)) { if (!(c = strstr(c, "-->"))) break; c += 3; continue; }
-        if (c[1] == '?' || c[1] == '!' || c[1] == '/') {
-            if (c[1] == '/' && depth) --depth;
-            if (!(c = strchr(c, '>'))) break;
-            ++c; continue;
-        }
-        n = strcspn(++c, " \t\r\n/>"); if (n >= sizeof name) n = sizeof name - 1;
-        memcpy(name, c, n); name[n] = 0; c += strcspn(c, " \t\r\n/>");
-        e = newobj(name); prop(e, "<parent>")->i = (intptr_t)stack[depth]; addkid(stack[depth], e);
-        for (;;) {
-            c += strspn(c, " \t\r\n");
-            if (*c == '/' || *c == '>' || !*c) break;
-            n = strcspn(c, "= \t\r\n/>"); if (n >= sizeof key) n = sizeof key - 1;
-            memcpy(key, c, n); key[n] = 0; c += strcspn(c, "= \t\r\n/>"); c += strspn(c, " \t\r\n");
-            if (*c != '=') continue;
-            c += 1 + strspn(c + 1, " \t\r\n");
-            if ((*c != '"' && *c != '\'') || !(end = strchr(c + 1, *c))) break;
-            val = calloc((size_t)(end - c), 1);
-            for (++c, n = 0; c < end; ++c) {   /* the five XML entities */
-                static const char *const ent[] = { "&amp;&", "&lt;<", "&gt;>", "&quot;\"", "&apos;'" }; int k;
-                for (k = 0; k < 5; ++k) { size_t l = strlen(ent[k]) - 1; if (!strncmp(c, ent[k], l)) { val[n++] = ent[k][l]; c += l - 1; break; } }
-                if (k == 5) val[n++] = *c;
-            }
-            ++c;
-            { Prop *p = prop(e, key); setcstr(p, val); p->d = strtod(val, NULL); p->i = (int64_t)p->d; }
-            free(val);
-        }
-        if (*c == '>' && depth < 31) stack[++depth] = e;
-        if (!(c = strchr(c, '>'))) break;
-        ++c;
-    }
-    return stack[0];
-}
 static Obj *out_load(const wch *uri)   /* the <profiles> element of the file; NULL when it cannot be read */
 {
-    FILE *f = ms_fopen(uri, "rb"); char *text; long n; Obj *doc;
-    if (!f) return NULL;
-    fseek(f, 0, SEEK_END); n = ftell(f); fseek(f, 0, SEEK_SET);
-    text = calloc((size_t)(n > 0 ? n : 0) + 1, 1);
-    if (n > 0 && fread(text, 1, (size_t)n, f) != (size_t)n) n = 0;
-    fclose(f);
-    doc = out_parse(text); free(text);
-    return out_child(doc, "profiles", 0);
+    Obj *o = ms_xml(ms_fopen(uri, "rb"));
+    return (o && !strcmp(o->cls, "profiles")) ? o : NULL;
 }
 
 /* where the shipped profile.xml lies */
@@ -361,8 +302,8 @@ static int32_t out_encodeDisc(Obj **inputs, int n, const wch *folder, const wch 
     fprintf(r.f, "video: %s, %dx%d, %s, %d kbit/s, quality %.2f, medium %d (%.0f bytes)\n", text, (int)out_num(d.quality, "width"),
             (int)out_num(d.quality, "height"), bPal ? "PAL" : "NTSC", (int)(d.vb / 1000), d.q, size, d.capacity);
     out_audioLine(r.f, d.audio, d.aq);
-    out_utf8(title, text, sizeof text); fprintf(r.f, "disc title: %s\n", text);
-    out_utf8(menu, text, sizeof text); fprintf(r.f, "menu: %s\n", text);
+    ms_utf8(title, text, sizeof text); fprintf(r.f, "disc title: %s\n", text);
+    ms_utf8(menu, text, sizeof text); fprintf(r.f, "menu: %s\n", text);
     r.length = d.length;
     fprintf(r.f, "length: %.3f\ntitles: %d\n", d.length, n);
     for (i = 0; i < n; ++i) total += inputs[i]->nkids;

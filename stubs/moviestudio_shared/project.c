@@ -42,15 +42,6 @@ static void proj_putw(FILE *f, const wch *s)
     }
 }
 /* the whole file as lines (the buffer is changed in place); NULL when it cannot be read */
-static char *proj_read(FILE *f)
-{
-    size_t n = 0, cap = 1 << 16, got; char *b = malloc(cap);
-    if (!f) { free(b); return NULL; }
-    while ((got = fread(b + n, 1, cap - n - 1, f)) > 0) { n += got; if (n + 1 == cap) b = realloc(b, cap *= 2); }
-    fclose(f);
-    b[n] = 0;
-    return b;
-}
 static char *proj_line(char **p)
 {
     char *l = *p, *e;
@@ -63,12 +54,9 @@ static char *proj_line(char **p)
 /* a file in the user's engine folder, opened by path */
 static FILE *proj_open(const char *name, const char *mode)
 {
-    char uri[4200]; Prop p; FILE *f;
-    memset(&p, 0, sizeof p);
-    snprintf(uri, sizeof uri, "file://%s%s/%s", ms_userdir()[0] == '/' ? "" : "/", ms_userdir(), name);
-    f = ms_fopen(setcstr(&p, uri), mode);
-    free(p.s);
-    return f;
+    char path[4200];
+    snprintf(path, sizeof path, "%s/%s", ms_userdir(), name);
+    return ms_fopenpath(path, mode);
 }
 
 /* settings: kept in g_settings under "u:", "s:" and "i:" and the name; d != 0 marks a stored value */
@@ -77,7 +65,7 @@ static void proj_settings(void)
     static int read; char *all, *p, *l;
     if (read) return;
     read = 1;
-    if (!(p = all = proj_read(proj_open("settings.txt", "rb")))) return;
+    if (!(p = all = ms_readall(proj_open("settings.txt", "rb")))) return;
     while ((l = proj_line(&p))) {
         char kind[4], key[128], *v; Prop *q;
         if (sscanf(l, "%3s %120s", kind, key) != 2 || strlen(kind) != 1) continue;
@@ -201,7 +189,7 @@ int32_t moviestudio_loadProjectFromURI(const wch *uri, Obj ***pItems, int32_t *p
     char *all, *p, *l; Obj **objs = NULL, *cur = NULL, **items = NULL; int nobjs = -1, nitems = -1, got = 0, ok = 1, i;
     (void)logMode;
     if (!pItems || !pCount || !pXml) return MS_PARAMETERS;
-    if (!(p = all = proj_read(ms_fopen(uri, "rb")))) return MS_ERROR;
+    if (!(p = all = ms_readall(ms_fopen(uri, "rb")))) return MS_ERROR;
     if (!(l = proj_line(&p)) || strcmp(l, "msproject 1")) { free(all); return MS_ERROR; }
     setcstr(&proj_valuestore, "");
     while (ok && (l = proj_line(&p))) {

@@ -17,71 +17,10 @@ static const char *const g_thPositions[] = { "none", "begin", "end", NULL };
 static const char *const g_thSubtitleTypes[] = { "none", "fullscreen", "overlay", NULL };
 static const char *const g_thEffectTypes[] = { "unknown", "transition", "filter", NULL };
 
-/* reading */
-static FILE *th_fopen(const char *path)
-{
-#ifdef _WIN32
-    wchar_t w[4096];
-    MultiByteToWideChar(CP_UTF8, 0, path, -1, w, 4096);
-    return _wfopen(w, L"rb");
-#else
-    return fopen(path, "rb");
-#endif
-}
-static void th_unescape(char *s)
-{
-    static const char *const ent[5] = { "&amp;", "&lt;", "&gt;", "&quot;", "&apos;" };
-    char *d = s; int i;
-    while (*s) {
-        for (i = 0; i < 5 && strncmp(s, ent[i], strlen(ent[i])); ++i) ;
-        if (i < 5) { *d++ = "&<>\"'"[i]; s += strlen(ent[i]); } else *d++ = *s++;
-    }
-    *d = 0;
-}
-/* the first element of the text, with its attributes and child elements */
-static Obj *th_parse(char *s)
-{
-    Obj *stack[16], *root = NULL, *o; int depth = 0; char name[128];
-    while ((s = strchr(s, '<'))) {
-        if (!strncmp(s, "<!--", 4)) { if (!(s = strstr(s, "-->"))) break; continue; }
-        if (s[1] == '?' || s[1] == '!' || s[1] == '/') {
-            if (s[1] == '/' && depth) --depth;
-            if (!(s = strchr(s, '>'))) break;
-            continue;
-        }
-        ++s;
-        snprintf(name, sizeof name, "%.*s", (int)strcspn(s, " \t\r\n/>"), s);
-        o = newobj(name);
-        if (depth) addkid(stack[depth - 1], o); else if (!root) root = o;
-        s += strcspn(s, " \t\r\n/>");
-        for (;;) {
-            char *v, *e, q;
-            s += strspn(s, " \t\r\n");
-            if (!*s || *s == '/' || *s == '>') break;
-            snprintf(name, sizeof name, "%.*s", (int)strcspn(s, "= \t\r\n/>"), s);
-            if (!(v = strchr(s, '=')) || !(v = strpbrk(v, "\"'"))) return root;
-            q = *v++;
-            if (!(e = strchr(v, q))) return root;
-            *e = 0; th_unescape(v);
-            setcstr(prop(o, name), v);
-            s = e + 1;
-        }
-        if (*s == '/') { if (!(s = strchr(s, '>'))) break; }
-        else if (*s == '>' && depth < 16) stack[depth++] = o;
-    }
-    return root;
-}
-/* the file at path (UTF-8), when its first element is named root */
+/* reading: the file at path (UTF-8), when its first element is named root */
 static Obj *th_load(const char *path, const char *root)
 {
-    FILE *f = th_fopen(path); char *buf; long n; Obj *o;
-    if (!f) return NULL;
-    fseek(f, 0, SEEK_END); n = ftell(f); fseek(f, 0, SEEK_SET);
-    buf = malloc((size_t)(n > 0 ? n : 0) + 1);
-    n = (long)fread(buf, 1, (size_t)(n > 0 ? n : 0), f); buf[n] = 0;
-    fclose(f);
-    o = th_parse(buf);
-    free(buf);
+    Obj *o = ms_xml(ms_fopenpath(path, "rb"));
     return (o && !strcmp(o->cls, root)) ? o : NULL;
 }
 
