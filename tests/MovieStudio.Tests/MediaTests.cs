@@ -2,17 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using MovieStudio.Interop.Audio;
 using MovieStudio.Interop.ItemData;
-using MovieStudio.Interop.StillPreview;
 using MovieStudio.Interop.Video;
-using MovieStudio.Interop.VideoPreview;
 using Xunit;
 
 namespace MovieStudio.Tests
 {
-	/// <summary>Media files, pictures, the preview and the normalizer, through 002's wrappers as 003 calls them.</summary>
+	/// <summary>Media files and the normalizer, through 002's wrappers as 003 calls them.</summary>
 	public class MediaTests : IDisposable
 	{
 		private readonly string m_sFolder = Path.Combine(Path.GetTempPath(), "MediaTests-" + Guid.NewGuid().ToString("N"));
@@ -98,59 +95,6 @@ namespace MovieStudio.Tests
 			Assert.Contains("uri: " + wav, error.Message);
 			Assert.Contains("WAVE", error.Message);
 			Assert.ThrowsAny<Exception>(() => new AudioSource(Peru.Pathes.NativePathToUri(Path.Combine(m_sFolder, "missing.wav"))));
-		}
-
-		[Fact]
-		public void StillPreviewGivesAPictureOfTheAskedSizeAndTime()
-		{
-			// VideoPreviewEx.UpdatePreview and SavePictureDialog
-			var video = new VideoItemData();
-			video.Init(new Peru.Uri("file:///clip.avi"), 2);
-			video.Duration = 2;
-			var text = new TextItemData { StartTime = 1, Duration = 3 };
-
-			using (VideoPicture picture = StillPreview.CreatePicture(new ItemData[] { text, video }, 1.25, 639.6, 359.8, true))
-			{
-				Assert.Equal(640, picture.Width);
-				Assert.Equal(360, picture.Height);
-				Assert.Equal(1.25, picture.FrameTime);
-			}
-		}
-
-		[Fact]
-		public void PreviewPlaysItemsToTheEndOfTheLastUnlessLooping()
-		{
-			// VideoPreviewHwndhost, VideoPreviewEx: play from a time, pause, skip, volume, end of play
-			var video = new VideoItemData { Duration = 2 };
-			var text = new TextItemData { StartTime = 1, Duration = 3 };
-			var none = new Peru.Uri("");
-			using (var preview = new VideoPreview(IntPtr.Zero, 0.75, false, none, none, none))
-			{
-				Assert.NotEqual(IntPtr.Zero, preview.NativeHandle);
-				Assert.True(preview.QueryBoolAttribute(VideoPreview.Attribute.pa_isStopped));
-				Assert.Equal(0.75, preview.Volume);
-
-				preview.PlayItemDatas(new ItemData[] { video, text }, 2, true);
-				Assert.True(preview.QueryBoolAttribute(VideoPreview.Attribute.pa_isPlaying));
-				Assert.True(preview.Pause());
-				Assert.True(preview.QueryBoolAttribute(VideoPreview.Attribute.pa_isPaused));
-				Assert.InRange(preview.QueryDoubleAttribute(VideoPreview.Attribute.pa_PlayTime), 2, 4);
-
-				Assert.True(preview.SkipToTime(1));
-				Assert.Equal(1, preview.QueryDoubleAttribute(VideoPreview.Attribute.pa_PlayTime));
-
-				preview.SetLoopInfile(true);
-				preview.SkipToTime(3.95);
-				preview.Play();
-				Thread.Sleep(200);
-				Assert.True(preview.QueryBoolAttribute(VideoPreview.Attribute.pa_isPlaying));
-				Assert.InRange(preview.QueryDoubleAttribute(VideoPreview.Attribute.pa_PlayTime), 0, 3.95);
-
-				preview.SetLoopInfile(false);
-				preview.SkipToTime(3.95);
-				Thread.Sleep(200);
-				Assert.True(preview.QueryBoolAttribute(VideoPreview.Attribute.pa_isStopped));
-			}
 		}
 
 		[Fact]

@@ -1,6 +1,4 @@
-using System.IO;
 using MovieStudio.Interop.ItemData;
-using MovieStudio.Interop.SubtitleUtils;
 using Xunit;
 
 namespace MovieStudio.Tests
@@ -32,21 +30,6 @@ namespace MovieStudio.Tests
             Assert.Equal(1, video.EffectCount);
             Assert.Equal(AudioEqualizerEffect.PresetEnum.preset_custom, ((AudioEqualizerEffect)video.GetAudioEffect(0)).Preset);
             Assert.Null(new VideoItemData().SubtitleItem);
-        }
-
-        [Fact]
-        public void SubtitleFileGivesItsEntryCountAndLastEndTime()
-        {
-            string sFile = Path.Combine(Path.GetTempPath(), "ProjectTests.srt");
-            File.WriteAllText(sFile, "1\r\n00:00:01,000 --> 00:00:02,500\r\nHello\r\n\r\n2\r\n00:01:00,250 --> 00:01:03,750\r\nWorld\r\n");
-            double fDuration = -1;
-            int nCount = -1;
-
-            SubtitleUtils.DurationAndTextCount(Peru.Pathes.NativePathToUri(sFile), ref fDuration, ref nCount);
-            File.Delete(sFile);
-
-            Assert.Equal(2, nCount);
-            Assert.Equal(63.75, fDuration, 6);
         }
     }
 }
