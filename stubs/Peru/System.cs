@@ -36,9 +36,10 @@ namespace Peru
         /// <summary>Called while copying; returning false cancels the copy.</summary>
         public delegate bool CopyFileProgressCallback(long position, long maxBytes);
 
+        /// <summary>True for an existing file or folder: the dialogs ask it of the last folder used.</summary>
         public static bool FileExists(Uri uri)
         {
-            return uri != null && IO.File.Exists(Pathes.UriToNativePath(uri));
+            return uri != null && (IO.File.Exists(Pathes.UriToNativePath(uri)) || IO.Directory.Exists(Pathes.UriToNativePath(uri)));
         }
 
         public static bool FolderExists(Uri uri)
