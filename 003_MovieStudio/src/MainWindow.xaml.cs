@@ -424,7 +424,7 @@ namespace MovieStudio
                 saveProjectToURI(uri, ProjectSaveType.st_SwitchToExpertMode, false);
 
                 Dictionary<Uri, int> dict = new Dictionary<Uri, int>();
-                bool result = loadProjectFromURI(uri, ProjectSaveType.st_InitiatedByUser, ref dict, false);
+                bool result = loadProjectFromURI(uri, ProjectSaveType.st_SwitchToExpertMode, ref dict, false);
                 if (!result)
                 {
                     showMissingFilesDialog(dict);
@@ -1487,6 +1487,7 @@ namespace MovieStudio
                 // project path is then replaced with the path recorded when that copy was written,
                 // so a later Save goes to the user's project file and not to the copy. An empty
                 // record leaves no path, so the next Save falls back to Save As.
+                // The copy written for the switch to expert mode is handled the same way.
                 switch (projectSaveType)
                 {
                     case ProjectSaveType.st_AutoStore:
@@ -1502,6 +1503,13 @@ namespace MovieStudio
                             m_currentProjectURI = null;
                         else
                             m_currentProjectURI = new Uri(sLastProjectStoreName);
+                        break;
+                    case ProjectSaveType.st_SwitchToExpertMode:
+                        string sSwitchToExpertName = LoadString(GlobalDefines.REG_STORE_SWITCHTOEXPERT, "");
+                        if (sSwitchToExpertName.Length < 1)
+                            m_currentProjectURI = null;
+                        else
+                            m_currentProjectURI = new Uri(sSwitchToExpertName);
                         break;
                 }
 
