@@ -138,8 +138,8 @@ void moviestudio_ISource_skipToTime(Obj *o, double t)
 int32_t moviestudio_IVideoSource_getWidth(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Width")->i; }
 int32_t moviestudio_IVideoSource_getHeight(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Height")->i; }
 double moviestudio_IVideoSource_getFrameDuration(Obj *o) { return prop(o, "FrameDuration")->d; }
-int32_t moviestudio_IVideoSource_getFrameRateNum(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Rate")->i; }
-int32_t moviestudio_IVideoSource_getFrameRateDen(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Scale")->i; }
+int32_t moviestudio_IVideoSource_getFrameRateNum(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Scale")->i; }
+int32_t moviestudio_IVideoSource_getFrameRateDen(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Rate")->i; }
 /* the aspect a frame is shown at (the callers take display width = height * num / den); no vprp
    is read, so pixels are square and it is width : height, reduced */
 static int64_t media_gcd(int64_t a, int64_t b) { while (b) { int64_t t = a % b; a = b; b = t; } return a ? a : 1; }

@@ -80,7 +80,7 @@ namespace MovieStudio.Tests
 				if (!video.IsOpened)
 					video.Open();
 				Assert.Equal(2, video.Duration, 6);
-				Assert.Equal(new[] { 320, 240, 25, 1 }, new[] { video.Width, video.Height, video.FrameRateNum, video.FrameRateDen });
+				Assert.Equal(new[] { 320, 240, 1, 25 }, new[] { video.Width, video.Height, video.FrameRateNum, video.FrameRateDen });
 				// read as the display aspect (utils: display width = height * num / den)
 				Assert.Equal(new[] { 4, 3 }, new[] { video.PixelAspectNum, video.PixelAspectDen });
 				video.SkipToTime(video.Duration * 0.25);

@@ -80,8 +80,8 @@ namespace MovieStudio.Interop.Video
         public int PixelAspectDen { get { return moviestudio_IVideoSource_getPixelAspectDen(Instance); } }
 
         /// <summary>
-        /// The frame rate is the fraction FrameRateNum / FrameRateDen. For example, 25 and 1 give
-        /// 25 frames per second.
+        /// The time per frame is the fraction FrameRateNum / FrameRateDen seconds. For example, 1
+        /// and 25 give 25 frames per second.
         /// </summary>
         public int FrameRateNum { get { return moviestudio_IVideoSource_getFrameRateNum(Instance); } }
         public int FrameRateDen { get { return moviestudio_IVideoSource_getFrameRateDen(Instance); } }

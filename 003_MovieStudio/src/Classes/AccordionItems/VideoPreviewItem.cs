@@ -920,8 +920,8 @@ namespace MovieStudio.Classes.AccordionItems
 					    int nFrameRateDen, nFrameRateNum;
 					    double fNaturalFrameRate = (double)src.FrameRateNum/(double)src.FrameRateDen;
 
-						// Tries a rate within 0.001 of the natural rate, then one near twice that
-						// rate, so a natural 12.5 is also tried as 25. The last call, with -1, is
+						// Tries a frame time within 0.001 of the natural one, then one near twice
+						// that time, so a natural 50 fps is also tried as 25. The last call, with -1, is
 						// used whatever it returns.
 						if (!utils.GetOptimalFramerate(fNaturalFrameRate, 0.001, out nFrameRateNum, out nFrameRateDen))
 						{

@@ -41,12 +41,13 @@ namespace MovieStudio.Output.Classes
     }
 
     /// <summary>
-    /// Equality and hash come from the wrapped profile. obj is passed unchanged to the profile's
-    /// Equals, and a null profile throws here.
+    /// Equality and hash come from the wrapped profile. Another wrapper is compared by its
+    /// profile, any other obj is passed unchanged to the profile's Equals, and a null profile
+    /// throws here.
     /// </summary>
     public override bool Equals(object obj)
     {
-      return m_profile.Equals(obj);
+      return m_profile.Equals(obj is GroupedProfileWrapper ? ((GroupedProfileWrapper)obj).m_profile : obj);
     }
     public override int GetHashCode()
     {
