@@ -274,8 +274,8 @@ static int out_disc(OutDisc *d, Obj **inputs, int n, const wch *folder, int subt
     free(uri);
     memset(d, 0, sizeof *d);
     for (i = 0; (p = out_child(formats, "format", i)); ++i) if (out_enum(p, "subtype", out_subTypes) == subtype) d->format = p;
-    for (i = 0; (p = out_child(d->format, "profile", i)); ++i)   /* Blu-ray: 720 or 1080 lines */
-        if (!d->profile || (subtype == OUT_BURNBLURAY && out_enum(p, "type", out_profileTypes) == (bWide ? 2 : 3))) d->profile = p;
+    for (i = 0; (p = out_child(d->format, "profile", i)); ++i)   /* Blu-ray: 1080 lines when the flag is set, as the program passes it */
+        if (!d->profile || (subtype == OUT_BURNBLURAY && out_enum(p, "type", out_profileTypes) == (bWide ? 3 : 2))) d->profile = p;
     d->video = out_child(d->profile, "video", 0); d->audio = out_child(d->profile, "audio", 0);
     p = out_child(d->video, subtype == OUT_BURNBLURAY || bWide ? "aspect169" : "aspect43", 0);
     for (i = 0; out_child(p, "quality", i); ++i) {
@@ -323,19 +323,19 @@ int32_t moviestudio_amf2_videoencoder_encodeDVD(Obj **inputs, int32_t n, const w
     return out_encodeDisc(inputs, n, profiles, target, menu, title, OUT_BURNDVD, bPal, b169, size, cb, user);
 }
 int32_t moviestudio_amf2_videoencoder_encodeBluray(Obj **inputs, int32_t n, const wch *profiles, const wch *target, const wch *menu, const wch *title,
-                                                   int32_t bPal, int32_t b720, int32_t size, OutCallback cb, void *user)
+                                                   int32_t bPal, int32_t b1080, int32_t size, OutCallback cb, void *user)
 {
-    return out_encodeDisc(inputs, n, profiles, target, menu, title, OUT_BURNBLURAY, bPal, b720, size, cb, user);
+    return out_encodeDisc(inputs, n, profiles, target, menu, title, OUT_BURNBLURAY, bPal, b1080, size, cb, user);
 }
 double moviestudio_amf2_videoencoder_getDVDQuality(Obj **inputs, int32_t n, const wch *profiles, const wch *menu, int32_t bPal, int32_t b169, int32_t size)
 {
     OutDisc d;
     return out_disc(&d, inputs, n, profiles, OUT_BURNDVD, bPal, b169, size) ? d.q : 0;
 }
-double moviestudio_amf2_videoencoder_getBlurayQuality(Obj **inputs, int32_t n, const wch *profiles, const wch *menu, int32_t bPal, int32_t b720, int32_t size)
+double moviestudio_amf2_videoencoder_getBlurayQuality(Obj **inputs, int32_t n, const wch *profiles, const wch *menu, int32_t bPal, int32_t b1080, int32_t size)
 {
     OutDisc d;
-    return out_disc(&d, inputs, n, profiles, OUT_BURNBLURAY, bPal, b720, size) ? d.q : 0;
+    return out_disc(&d, inputs, n, profiles, OUT_BURNBLURAY, bPal, b1080, size) ? d.q : 0;
 }
 
 /* burning and erasing need a drive: the drive stand-in finds none, so there is nothing to write to */
