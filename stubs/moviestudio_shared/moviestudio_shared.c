@@ -249,7 +249,13 @@ const wch *moviestudio_XmlSerializable_getClassName(Obj *o)
     buf[i] = 0; setstr(p, buf);
     return p->s;
 }
-Obj *moviestudio_XmlSerializable_createClass(const wch *name) { char c[64]; narrow(name, c, sizeof c); return newobj(c); }
+Obj *moviestudio_XmlSerializable_createClass(const wch *name)
+{
+    char c[64]; Obj *o; narrow(name, c, sizeof c); o = newobj(c);
+    /* a new Ken Burns effect starts and ends on the whole picture (0,0 to 1,1) */
+    if (!strcmp(c, "CKenBurnsVideoEffect")) { Rect r = { 0, 0, 1, 1 }; memcpy(prop(o, "StartRect")->blob, &r, sizeof r); memcpy(prop(o, "EndRect")->blob, &r, sizeof r); }
+    return o;
+}
 Obj *moviestudio_XmlSerializable_clone(Obj *o) { return cloneobj(o); }
 int32_t moviestudio_XmlSerializable_compare(Obj *a, Obj *b)
 {

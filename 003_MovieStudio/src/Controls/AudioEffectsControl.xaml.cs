@@ -135,7 +135,6 @@ namespace MovieStudio.Controls
             }
 
             m_IsAutoSet = true;
-            InitSlider(VolumeSlider, idVolume, "Volume");
 
             List<string> slist = new List<string>();
             // Presets -1 through 18 give 20 entries. Entry n is preset n-1, which matches
@@ -148,8 +147,11 @@ namespace MovieStudio.Controls
             PresetComboBox.SelectionChanged += new SelectionChangedEventHandler(PresetComboBox_SelectionChanged);
 
             // Reading the item may change m_DummyEffekt.Preset. m_IsAutoSet is cleared first, so
-            // the handler can load that preset's bands into the sliders.
+            // the handler can load that preset's bands into the sliders. The volume slider and the
+            // normalize box are set after the read, so they show the item's values.
             InitEffectValuesFromItem();
+            InitSlider(VolumeSlider, idVolume, "Volume");
+            notifyPropertyChanged("NormalizeChecked");
             m_IsAutoSet = false;
             PresetComboBox.SelectedIndex = EqualizerPresetToComboIndex(m_DummyEffekt.Preset);
 
@@ -250,31 +252,36 @@ namespace MovieStudio.Controls
         }
 
         /// <summary>
-        /// Always removes index 0 until the list is empty, so shifting indexes cannot skip an
-        /// effect.
+        /// Removes the effects this control rebuilds (volume, normalize, equalizer), walking from
+        /// the end so shifting indexes cannot skip one. Speed and fade effects, which other editors
+        /// set, stay on the item.
         /// </summary>
         void CleanItemEffectData()
         {
             if (m_AudioItem != null)
             {
-                while (m_AudioItem.EffectCount > 0)
+                for (int i = m_AudioItem.EffectCount - 1; i >= 0; i--)
                 {
-                    m_AudioItem.RemoveEffect(0);
+                    MovieStudio.Interop.ItemData.AudioEffect effect = m_AudioItem.GetEffect(i);
+                    if (effect is MovieStudio.Interop.ItemData.AudioVolumeChangeEffect || effect is MovieStudio.Interop.ItemData.AudioEqualizerEffect)
+                        m_AudioItem.RemoveEffect(i);
                 }
             }
             if (m_VideoItem != null)
             {
-                while (m_VideoItem.AudioEffectCount > 0)
+                for (int i = m_VideoItem.AudioEffectCount - 1; i >= 0; i--)
                 {
-                    m_VideoItem.RemoveAudioEffect(0);
+                    MovieStudio.Interop.ItemData.AudioEffect effect = m_VideoItem.GetAudioEffect(i);
+                    if (effect is MovieStudio.Interop.ItemData.AudioVolumeChangeEffect || effect is MovieStudio.Interop.ItemData.AudioEqualizerEffect)
+                        m_VideoItem.RemoveAudioEffect(i);
                 }
             }
         }
 
         /// <summary>
-        /// Rebuilds the item's effect list from scratch in this order: volume, normalize,
-        /// equalizer. Volume is stored only when it differs from 0 by more than 0.00001, so a
-        /// factor of 1.0 adds no effect. The equalizer is added only when the working Preset is not
+        /// Rebuilds the item's volume, normalize and equalizer effects in this order, after any
+        /// speed and fade effects. Volume is stored only when it differs from 0 by more than
+        /// 0.00001, so a factor of 1.0 adds no effect. The equalizer is added only when the working Preset is not
         /// 0.
         /// </summary>
         void UpdateItemEffectData()
@@ -334,8 +341,9 @@ namespace MovieStudio.Controls
         /// <summary>
         /// Normalize starts as off and turns on if any normalize effect exists. Volume is clamped
         /// to the slider range, so a factor of 3.0 gives 200 and is stored as 100. An Unknown
-        /// preset copies the band values instead of setting a preset. At the end the item's effects
-        /// are cleared; UpdateItemEffectData adds them back from these values.
+        /// preset copies the band values instead of setting a preset. At the end the item's volume,
+        /// normalize and equalizer effects are cleared; UpdateItemEffectData adds them back from
+        /// these values.
         /// </summary>
         void InitEffectValuesFromItem()
         {

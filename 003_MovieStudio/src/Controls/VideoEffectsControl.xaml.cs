@@ -189,13 +189,18 @@ namespace MovieStudio.Controls
       }
 
       /// <summary>
-      /// Removes index 0 until the list is empty. Does nothing if there are no effects.
+      /// Removes index 0 until the list is empty. Does nothing if there are no effects. The audio
+      /// speed effects that go with the video speed are removed too, so each rebuild adds one
+      /// again rather than one more.
       /// </summary>
       private void CleanItemEffectData()
       {
          while (m_VideoItem.EffectCount > 0)
             m_VideoItem.RemoveEffect(0);
 
+         for (int i = m_VideoItem.AudioEffectCount - 1; i >= 0; i--)
+            if (m_VideoItem.GetAudioEffect(i) is MovieStudio.Interop.ItemData.AudioSpeedEffect)
+               m_VideoItem.RemoveAudioEffect(i);
       }
 
       /// <summary>
