@@ -1426,9 +1426,11 @@ namespace MovieStudio
             m_timelinePanel.BeginUpdate();
             m_timelinePanel.RemoveAllItems(bResetToAutoScale);
 
+            // The timeline gets copies, so later edits cannot change the stored state. Picture,
+            // text, transition, effect and theme items keep the object they are given.
             foreach (MovieStudio.Interop.ItemData.ItemData data in state)
             {
-                m_timelinePanel.AddItem(data, false);
+                m_timelinePanel.AddItem(data.Clone(false), false);
             }
             m_timelinePanel.EndUpdate();
             // Re-sets the cursor 0.01 past where it was, so every restore moves the cursor by that
