@@ -1280,6 +1280,8 @@ namespace MovieStudio.TimelinePanel
         public void AddTrack()
         {
             this.multipleTrackTimeline.AddTrack(this, m_HeaderScrollViewer);
+            // a new track starts at scale 1; it gets the current one like the others
+            this.multipleTrackTimeline.setScale(this.Scale);
         }
 
         public void SetDraggingAllowed(bool bAllowed)

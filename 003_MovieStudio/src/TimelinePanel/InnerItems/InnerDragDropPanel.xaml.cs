@@ -682,7 +682,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                 if (e.Data.GetDataPresent(TransferObject.DraggingId))
                 {
                     TransferObject ddo = (TransferObject)e.Data.GetData(TransferObject.DraggingId);
-                    if ((ddo.FilterValue & TransferObject.FilterChainedTransferredObject) > 0)
+                    if ((ddo.FilterValue & TransferObject.FilterTransitionTransferredObject) > 0)
                     {
                         // Transitions are positioned only by slot search (with hover preview). The
                         // drag counts as valid only when a slot time is found.
@@ -2450,8 +2450,8 @@ namespace MovieStudio.TimelinePanel.InnerItems
             // to load any files for this part
             if (ddo != null)
             {
-                // The started flag is true for everything except chained items.
-                OnDragDropState?.Invoke(this, new DragDropStartedEventArgs(SortIndex, (ddo.FilterValue & TransferObject.FilterChainedTransferredObject) == 0));
+                // The started flag is true for everything except transitions.
+                OnDragDropState?.Invoke(this, new DragDropStartedEventArgs(SortIndex, (ddo.FilterValue & TransferObject.FilterTransitionTransferredObject) == 0));
                 // create adorner for drawing things into
                 Point startPoint = e.GetPosition(this);
                 return InitializeDragAdorner(startPoint, ddo);
@@ -2706,7 +2706,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
 
             // for transitions, we have to check the snap position and if we can't snap,
             // don't execute the action
-            if((newItem.FilterValue & TimelineFilterValues.FilterChainedItemData) > 0)
+            if((newItem.FilterValue & TimelineFilterValues.FilterTransitionItemData) > 0)
             {
                 // Snap range is ignored here, and a slot at time 0 counts as failure.
                 double nDropTime = GetTransitionDropStartTime(
