@@ -20,10 +20,16 @@ size_t wlen(const wch *s) { size_t n = 0; while (s && s[n]) ++n; return n; }
 wch *wdup(const wch *s) { size_t n = wlen(s); wch *r = calloc(n + 1, sizeof(wch)); if (s) memcpy(r, s, n * sizeof(wch)); return r; }
 void narrow(const wch *s, char *out, size_t max) { size_t i = 0; for (; s && s[i] && i + 1 < max; ++i) out[i] = (char)s[i]; out[i] = 0; }
 
-Prop *prop(Obj *o, const char *key)
+Prop *findprop(Obj *o, const char *key)
 {
     Prop *p;
-    for (p = o->props; p; p = p->next) if (!strcmp(p->key, key)) return p;
+    for (p = o ? o->props : NULL; p; p = p->next) if (!strcmp(p->key, key)) return p;
+    return NULL;
+}
+Prop *prop(Obj *o, const char *key)
+{
+    Prop *p = findprop(o, key);
+    if (p) return p;
     p = calloc(1, sizeof(Prop));
     strncpy(p->key, key, sizeof(p->key) - 1);
     p->next = o->props; o->props = p;
@@ -115,6 +121,15 @@ char *ms_readall(FILE *f)
     b[n] = 0;
     return b;
 }
+/* the number a text starts with ("-12.5"), read the same in every locale */
+static double xmlnum(const char *s)
+{
+    double v = 0, f = 1; int neg;
+    if ((neg = (*s == '-'))) ++s;
+    for (; *s >= '0' && *s <= '9'; ++s) v = v * 10 + (*s - '0');
+    if (*s == '.') for (++s; *s >= '0' && *s <= '9'; ++s) v += (*s - '0') * (f /= 10);
+    return neg ? -v : v;
+}
 /* XML: each element an object of its name, its attributes values (text, and the number it reads as),
  * its child elements children that know their parent ("<parent>") */
 Obj *ms_xml(FILE *f)
@@ -148,7 +163,7 @@ Obj *ms_xml(FILE *f)
                 if (k == 5) val[n++] = *c;
             }
             ++c;
-            { Prop *p = prop(e, key); setcstr(p, val); p->d = strtod(val, NULL); p->i = (int64_t)p->d; }
+            { Prop *p = prop(e, key); setcstr(p, val); p->d = xmlnum(val); p->i = (int64_t)p->d; }
             free(val);
         }
         if (*c == '>' && depth < 32) stack[depth++] = e;

@@ -22,6 +22,7 @@ extern Obj g_settings;
 size_t wlen(const wch *s);
 wch *wdup(const wch *s);
 void narrow(const wch *s, char *out, size_t max);
+Prop *findprop(Obj *o, const char *key);           /* the named value; NULL when missing (or no object) */
 Prop *prop(Obj *o, const char *key);               /* the named value, made when missing */
 Prop *wprop(Obj *o, const wch *name);
 wch *str(Prop *p);                                 /* "" when nothing is stored */

@@ -25,14 +25,8 @@ enum { OUT_PICTURE = 1, OUT_START = 2, OUT_END = 3, OUT_PLUGINS = 7 };
 
 typedef int32_t (*OutCallback)(Obj *progress, void *user);
 
-static Prop *out_find(Obj *o, const char *key)
-{
-    Prop *p;
-    for (p = o ? o->props : NULL; p; p = p->next) if (!strcmp(p->key, key)) return p;
-    return NULL;
-}
-static double out_num(Obj *o, const char *key) { Prop *p = out_find(o, key); return p ? p->d : 0; }
-static void out_text(Obj *o, const char *key, char *out, size_t max) { Prop *p = out_find(o, key); ms_utf8(p ? str(p) : g_empty, out, max); }
+static double out_num(Obj *o, const char *key) { Prop *p = findprop(o, key); return p ? p->d : 0; }
+static void out_text(Obj *o, const char *key, char *out, size_t max) { Prop *p = findprop(o, key); ms_utf8(p ? str(p) : g_empty, out, max); }
 static int out_enum(Obj *o, const char *key, const char *const *names)
 {
     char t[64]; int i;
@@ -40,7 +34,7 @@ static int out_enum(Obj *o, const char *key, const char *const *names)
     for (i = 0; names[i]; ++i) if (!strcmp(names[i], t)) return i;
     return 0;
 }
-static Obj *out_parent(Obj *o) { Prop *p = out_find(o, "<parent>"); return p ? (Obj *)(intptr_t)p->i : NULL; }
+static Obj *out_parent(Obj *o) { Prop *p = findprop(o, "<parent>"); return p ? (Obj *)(intptr_t)p->i : NULL; }
 static Obj *out_child(Obj *o, const char *cls, int i)
 {
     int k;

@@ -31,15 +31,10 @@ static void proj_unescape(char *s)
 }
 static void proj_putw(FILE *f, const wch *s)
 {
-    for (; s && *s; ++s) {
-        uint32_t u = *s; char b[5] = { 0 };
-        if (u >= 0xD800 && u < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000) { u = 0x10000 + ((u - 0xD800) << 10) + (s[1] - 0xDC00); ++s; }
-        if (u < 0x80) b[0] = (char)u;
-        else if (u < 0x800) { b[0] = (char)(0xC0 | u >> 6); b[1] = (char)(0x80 | (u & 0x3F)); }
-        else if (u < 0x10000) { b[0] = (char)(0xE0 | u >> 12); b[1] = (char)(0x80 | ((u >> 6) & 0x3F)); b[2] = (char)(0x80 | (u & 0x3F)); }
-        else { b[0] = (char)(0xF0 | u >> 18); b[1] = (char)(0x80 | ((u >> 12) & 0x3F)); b[2] = (char)(0x80 | ((u >> 6) & 0x3F)); b[3] = (char)(0x80 | (u & 0x3F)); }
-        proj_put(f, b);
-    }
+    size_t max = wlen(s) * 4 + 5; char *b = malloc(max);
+    ms_utf8(s, b, max);
+    proj_put(f, b);
+    free(b);
 }
 /* the whole file as lines (the buffer is changed in place); NULL when it cannot be read */
 static char *proj_line(char **p)

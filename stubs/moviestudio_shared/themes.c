@@ -25,21 +25,8 @@ static Obj *th_load(const char *path, const char *root)
 }
 
 /* values: looked up without adding them, as the objects are shared between threads */
-static const wch *th_s(Obj *o, const char *key)
-{
-    Prop *p;
-    for (p = o->props; p; p = p->next) if (!strcmp(p->key, key)) return str(p);
-    return g_empty;
-}
-static double th_num(Obj *o, const char *key)
-{
-    char b[64]; const char *s = b; double v = 0, f = 1; int neg;
-    narrow(th_s(o, key), b, sizeof b);
-    if ((neg = (*s == '-'))) ++s;
-    for (; *s >= '0' && *s <= '9'; ++s) v = v * 10 + (*s - '0');
-    if (*s == '.') for (++s; *s >= '0' && *s <= '9'; ++s) v += (*s - '0') * (f /= 10);
-    return neg ? -v : v;
-}
+static const wch *th_s(Obj *o, const char *key) { Prop *p = findprop(o, key); return p ? str(p) : g_empty; }
+static double th_num(Obj *o, const char *key) { Prop *p = findprop(o, key); return p ? p->d : 0; }
 /* the index of the value among words; 0 when it is none of them */
 static int32_t th_word(Obj *o, const char *key, const char *const *words)
 {
