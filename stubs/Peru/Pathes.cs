@@ -3,7 +3,7 @@ namespace Peru
 {
     public static class Pathes
     {
-        /// <summary>"C:\a\b.txt" gives "file:///C:/a/b.txt", "\\srv\s\x" gives "file://srv/s/x", "/tmp/x" gives "file:///tmp/x".</summary>
+        /// <summary>"C:\a\b.txt" gives "file:///C:/a/b.txt", "\\srv\s\x" gives "file://srv/s/x", "/tmp/x" gives "file:///tmp/x"; a relative path is taken from the working folder.</summary>
         public static Uri NativePathToUri(string sPath)
         {
             if (string.IsNullOrEmpty(sPath))
@@ -17,7 +17,7 @@ namespace Peru
                 return new Uri("file:///" + (s.Length == 2 ? s + "/" : s));
             if (s.StartsWith("/"))
                 return new Uri("file://" + s);
-            return new Uri(s);
+            return NativePathToUri(global::System.IO.Path.GetFullPath(sPath));
         }
 
         /// <summary>The inverse of NativePathToUri; a URI that is not a file URI gives "".</summary>

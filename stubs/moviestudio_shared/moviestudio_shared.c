@@ -372,5 +372,19 @@ void moviestudio_startCancelAutoplay(void) { }
 void moviestudio_stopCancelAutoplay(void) { }
 void moviestudio_startBlockScreensaver(void) { }
 void moviestudio_stopBlockScreensaver(void) { }
-int32_t moviestudio_writeToDirectoryAllowed(const wch *uri) { return 1; }
+/* whether a file can be made in the URI's folder (a folder URI ends in '/'): one is made there and removed */
+int32_t moviestudio_writeToDirectoryAllowed(const wch *uri)
+{
+    char path[4096], *s; FILE *f;
+    if (!ms_path(uri, path, sizeof path - 32) || !(s = strrchr(path, '/'))) return 0;
+    strcpy(s + 1, "~moviestudio_write.tmp");
+    if (!(f = ms_fopenpath(path, "wb"))) return 0;
+    fclose(f);
+#ifdef _WIN32
+    { wchar_t wp[4096]; MultiByteToWideChar(CP_UTF8, 0, path, -1, wp, 4096); _wremove(wp); }
+#else
+    remove(path);
+#endif
+    return 1;
+}
 const wch *moviestudio_GetBackgroundText(int32_t n) { return g_empty; }
