@@ -308,6 +308,7 @@ namespace MovieStudio
                 TransitionsFilterControl.OnFilterChanged += new EventHandler<FilterChangedEventArgs>(m_TransitionListBox.OnFilterChanged);
                 IntrosCreditsFilterControl.OnFilterChanged += new EventHandler<FilterChangedEventArgs>(m_IntrosCreditsListBox.OnFilterChanged);
                 TextFilterControl.OnFilterChanged += new EventHandler<FilterChangedEventArgs>(m_TextListBox.OnFilterChanged);
+                VideoEffectFilterControl.OnFilterChanged += new EventHandler<FilterChangedEventArgs>(m_EffectListBox.OnFilterChanged);
                 AudioFilterControl.OnFilterChanged += new EventHandler<FilterChangedEventArgs>(m_AudioListBox.OnFilterChanged);
                 AnimationFilterControl.OnFilterChanged += new EventHandler<FilterChangedEventArgs>(m_AnimationListBox.OnFilterChanged);
                 StickerFilterControl.OnFilterChanged += new EventHandler<FilterChangedEventArgs>(m_StickerListBox.OnFilterChanged);
