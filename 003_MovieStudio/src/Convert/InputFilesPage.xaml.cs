@@ -243,6 +243,7 @@ namespace MovieStudio.Convert {
             // drag-and-drop hint again.
             int fileCount = m_data.Files.Count;
             this.Dispatcher.BeginInvoke((Action<int>)delegate(int _nFileCount) {
+                dragDropItemsInHere.IsHitTestVisible = (_nFileCount == 0);
                 if (_nFileCount == 0) {
                     this.BeginStoryboard((Storyboard)this.Resources["showDragDrop"]);
                 } else {
