@@ -60,6 +60,7 @@ namespace MovieStudio
 
             //hook into timeline panel and player
             m_TimelineBridge = new TimelinePreviewCuttingBridge(itemData, cuttingTimelinePanel, VideoPreview, playSkipCtrl, volumeSlider, zoomSlider);
+            m_TimelineBridge.OnPlayTimeChanged += new TimelinePreviewCuttingBridge.PlayTimeChanged(m_TimelineBridge_OnPlayTimeChanged);
 
 
             // With undo and redo disabled, the buttons are collapsed and take no layout space.
