@@ -106,6 +106,14 @@ FILE *ms_fopenpath(const char *path, const char *mode)
     return fopen(path, mode);
 #endif
 }
+void ms_remove(const char *path)
+{
+#ifdef _WIN32
+    wchar_t wp[4096]; MultiByteToWideChar(CP_UTF8, 0, path, -1, wp, 4096); _wremove(wp);
+#else
+    remove(path);
+#endif
+}
 FILE *ms_fopen(const wch *uri, const char *mode)
 {
     char path[4096];
@@ -380,11 +388,7 @@ int32_t moviestudio_writeToDirectoryAllowed(const wch *uri)
     strcpy(s + 1, "~moviestudio_write.tmp");
     if (!(f = ms_fopenpath(path, "wb"))) return 0;
     fclose(f);
-#ifdef _WIN32
-    { wchar_t wp[4096]; MultiByteToWideChar(CP_UTF8, 0, path, -1, wp, 4096); _wremove(wp); }
-#else
-    remove(path);
-#endif
+    ms_remove(path);
     return 1;
 }
 const wch *moviestudio_GetBackgroundText(int32_t n) { return g_empty; }

@@ -39,6 +39,7 @@ int ms_path(const wch *uri, char *out, size_t max);   /* UTF-8 native path of a 
 size_t ms_utf8(const wch *s, char *out, size_t max);   /* UTF-16 to UTF-8 */
 FILE *ms_fopen(const wch *uri, const char *mode);
 FILE *ms_fopenpath(const char *path, const char *mode); /* a UTF-8 path */
+void ms_remove(const char *path);                    /* removes the file of a UTF-8 path */
 char *ms_readall(FILE *f);                           /* the whole file as text (NULL for no file); closes it */
 Obj *ms_xml(FILE *f);                                /* the file's first XML element as an object tree; NULL when none; closes it */
 int ms_mkdirs(const char *path);                     /* makes the folder and its parents; 0 on success */

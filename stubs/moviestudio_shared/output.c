@@ -210,13 +210,8 @@ static int32_t out_finish(OutRun *r, const wch *uri, int ok)   /* an aborted tar
     char path[4096];
     if (ok) ok = out_report(r, OUT_END, 1, 0, r->length);
     fclose(r->f);
-    if (!ok && ms_path(uri, path, sizeof path)) {
-#ifdef _WIN32
-        wchar_t wp[4096]; MultiByteToWideChar(CP_UTF8, 0, path, -1, wp, 4096); _wremove(wp);
-#else
-        remove(path);
-#endif
-    }
+    if (!ok && ms_path(uri, path, sizeof path))
+        ms_remove(path);
     return ok ? 1 : 0;
 }
 static void out_profileLine(FILE *f, Obj *part)   /* format and profile a video or audio part belongs to */
