@@ -103,18 +103,11 @@ static Obj *media_read(const wch *uri, const char *cls)
     }
     return o;
 }
-static Obj *media_stream(Obj *o, const char *cls, int32_t n)
-{
-    int i;
-    for (i = 0; i < o->nkids; ++i) if (!strcmp(o->kids[i]->cls, cls) && n-- == 0) return o->kids[i];
-    return NULL;
-}
-static int32_t media_count(Obj *o, const char *cls) { int32_t n = 0; while (media_stream(o, cls, n)) ++n; return n; }
 
 /* sources: opened once the headers are read; the position advances by one frame per picture */
 static Obj *media_source(const wch *uri, const char *cls, const char *stream)
 {
-    Obj *o = media_read(uri, cls), *s = o ? media_stream(o, stream, 0) : NULL;
+    Obj *o = media_read(uri, cls), *s = o ? ms_child(o, stream, 0) : NULL;
     if (!s || prop(s, "Duration")->d <= 0 || (!strcmp(stream, "CVideoStream") && !prop(s, "Rate")->i)) return NULL;
     prop(o, "Duration")->d = prop(s, "Duration")->d;
     if (!strcmp(stream, "CVideoStream")) prop(o, "FrameDuration")->d = (double)prop(s, "Scale")->i / (double)prop(s, "Rate")->i;
@@ -135,17 +128,17 @@ void moviestudio_ISource_skipToTime(Obj *o, double t)
     if (t < 0) t = 0;
     prop(o, "Position")->d = fd > 0 ? (double)(int64_t)(t / fd + 1e-9) * fd : t;   /* the frame that shows at t */
 }
-int32_t moviestudio_IVideoSource_getWidth(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Width")->i; }
-int32_t moviestudio_IVideoSource_getHeight(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Height")->i; }
+int32_t moviestudio_IVideoSource_getWidth(Obj *o) { return (int32_t)prop(ms_child(o, "CVideoStream", 0), "Width")->i; }
+int32_t moviestudio_IVideoSource_getHeight(Obj *o) { return (int32_t)prop(ms_child(o, "CVideoStream", 0), "Height")->i; }
 double moviestudio_IVideoSource_getFrameDuration(Obj *o) { return prop(o, "FrameDuration")->d; }
-int32_t moviestudio_IVideoSource_getFrameRateNum(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Scale")->i; }
-int32_t moviestudio_IVideoSource_getFrameRateDen(Obj *o) { return (int32_t)prop(media_stream(o, "CVideoStream", 0), "Rate")->i; }
+int32_t moviestudio_IVideoSource_getFrameRateNum(Obj *o) { return (int32_t)prop(ms_child(o, "CVideoStream", 0), "Scale")->i; }
+int32_t moviestudio_IVideoSource_getFrameRateDen(Obj *o) { return (int32_t)prop(ms_child(o, "CVideoStream", 0), "Rate")->i; }
 /* the aspect a frame is shown at (the callers take display width = height * num / den); no vprp
    is read, so pixels are square and it is width : height, reduced */
 static int64_t media_gcd(int64_t a, int64_t b) { while (b) { int64_t t = a % b; a = b; b = t; } return a ? a : 1; }
 static int32_t media_aspect(Obj *s, const char *key) { return (int32_t)(prop(s, key)->i / media_gcd(prop(s, "Width")->i, prop(s, "Height")->i)); }
-int32_t moviestudio_IVideoSource_getPixelAspectNum(Obj *o) { return media_aspect(media_stream(o, "CVideoStream", 0), "Width"); }
-int32_t moviestudio_IVideoSource_getPixelAspectDen(Obj *o) { return media_aspect(media_stream(o, "CVideoStream", 0), "Height"); }
+int32_t moviestudio_IVideoSource_getPixelAspectNum(Obj *o) { return media_aspect(ms_child(o, "CVideoStream", 0), "Width"); }
+int32_t moviestudio_IVideoSource_getPixelAspectDen(Obj *o) { return media_aspect(ms_child(o, "CVideoStream", 0), "Height"); }
 
 /* pictures */
 static Obj *media_picture(double w, double h, double t)
@@ -186,12 +179,12 @@ void *moviestudio_Picture_getRGBImage(Obj *p, int32_t x, int32_t y, int32_t w, i
 Obj *moviestudio_stillpreview_createpicture(Obj **items, int32_t n, double t, double w, double h) { return media_picture(w, h, t); }
 
 /* media info: the same headers, streams in file order */
-Obj *moviestudio_amf2_mediainfo_createMediaFile(const wch *uri) { Obj *o = media_read(uri, "MediaFile"); return o && media_count(o, "CVideoStream") + media_count(o, "CAudioStream") ? o : NULL; }
+Obj *moviestudio_amf2_mediainfo_createMediaFile(const wch *uri) { Obj *o = media_read(uri, "MediaFile"); return o && ms_count(o, "CVideoStream") + ms_count(o, "CAudioStream") ? o : NULL; }
 double moviestudio_amf2_mediainfo_mediafile_getDuration(Obj *o) { return prop(o, "Duration")->d; }
-int32_t moviestudio_amf2_mediainfo_mediafile_getVideoStreamCount(Obj *o) { return media_count(o, "CVideoStream"); }
-int32_t moviestudio_amf2_mediainfo_mediafile_getAudioStreamCount(Obj *o) { return media_count(o, "CAudioStream"); }
-Obj *moviestudio_amf2_mediainfo_mediafile_getVideoStream(Obj *o, int32_t i) { return media_stream(o, "CVideoStream", i); }
-Obj *moviestudio_amf2_mediainfo_mediafile_getAudioStream(Obj *o, int32_t i) { return media_stream(o, "CAudioStream", i); }
+int32_t moviestudio_amf2_mediainfo_mediafile_getVideoStreamCount(Obj *o) { return ms_count(o, "CVideoStream"); }
+int32_t moviestudio_amf2_mediainfo_mediafile_getAudioStreamCount(Obj *o) { return ms_count(o, "CAudioStream"); }
+Obj *moviestudio_amf2_mediainfo_mediafile_getVideoStream(Obj *o, int32_t i) { return ms_child(o, "CVideoStream", i); }
+Obj *moviestudio_amf2_mediainfo_mediafile_getAudioStream(Obj *o, int32_t i) { return ms_child(o, "CAudioStream", i); }
 int32_t moviestudio_amf2_mediainfo_stream_getCodecID(Obj *s) { return (int32_t)prop(s, "CodecID")->i; }
 int32_t moviestudio_amf2_mediainfo_stream_getIndex(Obj *s) { return (int32_t)prop(s, "Index")->i; }
 double moviestudio_amf2_mediainfo_stream_getDuration(Obj *s) { return prop(s, "Duration")->d; }
@@ -276,9 +269,9 @@ static double media_length(Obj *o)
 /* the play time now; playing past the end loops or stops (back at the start) */
 static double media_playtime(Obj *o)
 {
-    double len = media_length(o), t = prop(o, "Position")->d;
+    double len, t = prop(o, "Position")->d;
     if (prop(o, "State")->i != MEDIA_PLAYING) return t;
-    t += media_clock() - prop(o, "Since")->d;
+    len = media_length(o); t += media_clock() - prop(o, "Since")->d;
     if (t < len) return t;
     if (prop(o, "Loop")->i && len > 0) return t - len * (double)(int64_t)(t / len);
     prop(o, "State")->i = MEDIA_STOPPED; prop(o, "Position")->d = 0;

@@ -4,6 +4,7 @@
  * features are all off. Strings are UTF-16, as the wrappers marshal them (LPWStr). */
 #define _GNU_SOURCE
 #include "ms.h"
+#include <inttypes.h>
 #include <sys/stat.h>
 #ifdef _WIN32
 #include <windows.h>
@@ -69,6 +70,15 @@ void addkid(Obj *o, Obj *k)
 }
 void removekid(Obj *o, int i) { if (i < 0 || i >= o->nkids) return; memmove(o->kids + i, o->kids + i + 1, (o->nkids - i - 1) * sizeof(Obj *)); --o->nkids; }
 Obj *kid(Obj *o, int i) { return (i >= 0 && i < o->nkids) ? o->kids[i] : NULL; }
+Obj *ms_child(Obj *o, const char *cls, int i)
+{
+    int k;
+    for (k = 0; o && k < o->nkids; ++k) if (!strcmp(o->kids[k]->cls, cls) && i-- == 0) return o->kids[k];
+    return NULL;
+}
+int32_t ms_count(Obj *o, const char *cls) { int k, n = 0; for (k = 0; o && k < o->nkids; ++k) n += !strcmp(o->kids[k]->cls, cls); return n; }
+const wch *ms_text(Obj *o, const char *key) { Prop *p = findprop(o, key); return p ? str(p) : g_empty; }
+double ms_num(Obj *o, const char *key) { Prop *p = findprop(o, key); return p ? p->d : 0; }
 
 /* files */
 size_t ms_utf8(const wch *s, char *out, size_t max)
@@ -84,6 +94,13 @@ size_t ms_utf8(const wch *s, char *out, size_t max)
     }
     out[n] = 0;
     return n;
+}
+int32_t ms_word(Obj *o, const char *key, const char *const *words)
+{
+    char t[64]; int32_t i;
+    ms_utf8(ms_text(o, key), t, sizeof t);
+    for (i = 0; words[i]; ++i) if (!strcmp(words[i], t)) return i;
+    return 0;
 }
 int ms_path(const wch *uri, char *out, size_t max)
 {
@@ -181,6 +198,7 @@ Obj *ms_xml(FILE *f)
     free(text);
     return root;
 }
+Obj *ms_xmlroot(FILE *f, const char *root) { Obj *o = ms_xml(f); return (o && !strcmp(o->cls, root)) ? o : NULL; }
 /* a UTF-8 path: whether it exists, and making one folder */
 static int exists(const char *p)
 {
@@ -255,23 +273,22 @@ const char *ms_userdir(void)
     ms_mkdirs(dir);
     return dir;
 }
+const wch *ms_fileuri(Prop *p, const char *path, const char *tail)
+{
+    char uri[4200];
+    snprintf(uri, sizeof uri, "file://%s%s%s", path[0] == '/' ? "" : "/", path, tail);
+    return setcstr(p, uri);
+}
 const wch *ms_folderuri(Prop *p, const char *dir, const char *sub)
 {
-    char path[4096], uri[4200];
+    char path[4096];
     snprintf(path, sizeof path, "%s/%s", dir, sub);
     ms_mkdirs(path);
-    snprintf(uri, sizeof uri, "file://%s%s%s", path[0] == '/' ? "" : "/", path, path[strlen(path) - 1] == '/' ? "" : "/");
-    return setcstr(p, uri);
+    return ms_fileuri(p, path, path[strlen(path) - 1] == '/' ? "" : "/");
 }
 
 /* XmlSerializable */
-const wch *moviestudio_XmlSerializable_getClassName(Obj *o)
-{
-    Prop *p = prop(o, "<class>"); wch buf[64]; int i;
-    for (i = 0; o->cls[i]; ++i) buf[i] = (wch)o->cls[i];
-    buf[i] = 0; setstr(p, buf);
-    return p->s;
-}
+const wch *moviestudio_XmlSerializable_getClassName(Obj *o) { return setcstr(prop(o, "<class>"), o->cls); }
 Obj *moviestudio_XmlSerializable_createClass(const wch *name)
 {
     char c[64]; Obj *o; narrow(name, c, sizeof c); o = newobj(c);
@@ -303,14 +320,7 @@ int32_t moviestudio_XmlSerializable_compare(Obj *a, Obj *b)
 DBL(CItemData, StartTime) DBL(CItemData, Duration) INT(CItemData, SortIndex) BOOL(CItemData, Enabled)
 int64_t moviestudio_CItemData_getUniqueId(Obj *o) { return o->uid; }
 Obj *moviestudio_CItemData_generateNewUniqueId(Obj *o) { o->uid = g_nextId++; return o; }
-const wch *moviestudio_CItemData_getUniqueIdAsString(Obj *o)
-{
-    char b[32]; wch w[32]; int i, n = 0; int64_t v = o->uid; Prop *p = prop(o, "<uid>");
-    do { b[n++] = (char)('0' + v % 10); v /= 10; } while (v);
-    for (i = 0; i < n; ++i) w[i] = (wch)b[n - 1 - i];
-    w[n] = 0; setstr(p, w);
-    return p->s;
-}
+const wch *moviestudio_CItemData_getUniqueIdAsString(Obj *o) { char b[32]; snprintf(b, sizeof b, "%" PRId64, o->uid); return setcstr(prop(o, "<uid>"), b); }
 int64_t moviestudio_IReferenceItemData_getReferenceId(Obj *o) { return prop(o, "ReferenceId")->i; }
 void moviestudio_IReferenceItemData_setReferenceId(Obj *o, int64_t v) { prop(o, "ReferenceId")->i = v; }
 

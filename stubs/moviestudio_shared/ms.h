@@ -33,6 +33,12 @@ Obj *cloneobj(const Obj *src);
 void addkid(Obj *o, Obj *k);
 void removekid(Obj *o, int i);
 Obj *kid(Obj *o, int i);
+Obj *ms_child(Obj *o, const char *cls, int i);     /* the i-th child of class cls; NULL when none (or no object) */
+int32_t ms_count(Obj *o, const char *cls);         /* the children of class cls; 0 for no object */
+/* values looked up without adding them (objects read from files are shared between threads) */
+const wch *ms_text(Obj *o, const char *key);       /* "" when missing */
+double ms_num(Obj *o, const char *key);            /* 0 when missing */
+int32_t ms_word(Obj *o, const char *key, const char *const *words); /* the index of the value among words (NULL-ended); 0 when none */
 
 /* files: URIs are "file:///C:/a/b" or "file:///home/a/b", not escaped */
 int ms_path(const wch *uri, char *out, size_t max);   /* UTF-8 native path of a file URI; 0 when it is none */
@@ -42,9 +48,11 @@ FILE *ms_fopenpath(const char *path, const char *mode); /* a UTF-8 path */
 void ms_remove(const char *path);                    /* removes the file of a UTF-8 path */
 char *ms_readall(FILE *f);                           /* the whole file as text (NULL for no file); closes it */
 Obj *ms_xml(FILE *f);                                /* the file's first XML element as an object tree; NULL when none; closes it */
+Obj *ms_xmlroot(FILE *f, const char *root);          /* the same when that element is named root, else NULL */
 int ms_mkdirs(const char *path);                     /* makes the folder and its parents; 0 on success */
 const char *ms_libdir(void);                         /* the folder that holds this library */
 const char *ms_userdir(void);                        /* the user's folder of the engine (settings, autosave), made when missing */
+const wch *ms_fileuri(Prop *p, const char *path, const char *tail); /* "file://" + path + tail kept in p, a '/' put before a path that has none */
 const wch *ms_folderuri(Prop *p, const char *dir, const char *sub); /* "file:///dir/sub/" kept in p; the folder is made */
 
 /* value accessors: moviestudio_<C>_get<N>/set<N> (or is<N>) stored under the key <N> */

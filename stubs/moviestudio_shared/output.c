@@ -25,23 +25,8 @@ enum { OUT_PICTURE = 1, OUT_START = 2, OUT_END = 3, OUT_PLUGINS = 7 };
 
 typedef int32_t (*OutCallback)(Obj *progress, void *user);
 
-static double out_num(Obj *o, const char *key) { Prop *p = findprop(o, key); return p ? p->d : 0; }
-static void out_text(Obj *o, const char *key, char *out, size_t max) { Prop *p = findprop(o, key); ms_utf8(p ? str(p) : g_empty, out, max); }
-static int out_enum(Obj *o, const char *key, const char *const *names)
-{
-    char t[64]; int i;
-    out_text(o, key, t, sizeof t);
-    for (i = 0; names[i]; ++i) if (!strcmp(names[i], t)) return i;
-    return 0;
-}
+static void out_text(Obj *o, const char *key, char *out, size_t max) { ms_utf8(ms_text(o, key), out, max); }
 static Obj *out_parent(Obj *o) { Prop *p = findprop(o, "<parent>"); return p ? (Obj *)(intptr_t)p->i : NULL; }
-static Obj *out_child(Obj *o, const char *cls, int i)
-{
-    int k;
-    for (k = 0; o && k < o->nkids; ++k) if (!strcmp(o->kids[k]->cls, cls) && i-- == 0) return o->kids[k];
-    return NULL;
-}
-static int32_t out_count(Obj *o, const char *cls) { int k, n = 0; for (k = 0; o && k < o->nkids; ++k) n += !strcmp(o->kids[k]->cls, cls); return n; }
 static wch *out_join(const wch *folder, const char *name)   /* folder URI + file name */
 {
     size_t n = wlen(folder), k = 0; wch *r = calloc(n + strlen(name) + 2, sizeof(wch));
@@ -49,12 +34,6 @@ static wch *out_join(const wch *folder, const char *name)   /* folder URI + file
     if (n && r[n - 1] != '/') r[n++] = '/';
     while (name[k]) { r[n + k] = (wch)name[k]; ++k; }
     return r;
-}
-
-static Obj *out_load(const wch *uri)   /* the <profiles> element of the file; NULL when it cannot be read */
-{
-    Obj *o = ms_xml(ms_fopen(uri, "rb"));
-    return (o && !strcmp(o->cls, "profiles")) ? o : NULL;
 }
 
 /* where the shipped profile.xml lies */
@@ -65,24 +44,24 @@ const wch *moviestudio_getProfileBaseURI(void)
 }
 
 /* formats: an unreadable file gives an empty list */
-Obj *moviestudio_amf2_profile_create(const wch *uri) { Obj *o = out_load(uri); return o ? o : newobj("profiles"); }
-int32_t moviestudio_amf2_profile_IMediaFormats_getFormatCount(Obj *o) { return out_count(o, "format"); }
-Obj *moviestudio_amf2_profile_IMediaFormats_getFormat(Obj *o, int32_t i) { return out_child(o, "format", i); }
-int32_t moviestudio_amf2_profile_IMediaFormat_getType(Obj *o) { return out_enum(o, "type", out_formatTypes); }
-int32_t moviestudio_amf2_profile_IMediaFormat_getSubType(Obj *o) { return out_enum(o, "subtype", out_subTypes); }
+Obj *moviestudio_amf2_profile_create(const wch *uri) { Obj *o = ms_xmlroot(ms_fopen(uri, "rb"), "profiles"); return o ? o : newobj("profiles"); }
+int32_t moviestudio_amf2_profile_IMediaFormats_getFormatCount(Obj *o) { return ms_count(o, "format"); }
+Obj *moviestudio_amf2_profile_IMediaFormats_getFormat(Obj *o, int32_t i) { return ms_child(o, "format", i); }
+int32_t moviestudio_amf2_profile_IMediaFormat_getType(Obj *o) { return ms_word(o, "type", out_formatTypes); }
+int32_t moviestudio_amf2_profile_IMediaFormat_getSubType(Obj *o) { return ms_word(o, "subtype", out_subTypes); }
 const wch *moviestudio_amf2_profile_IMediaFormat_getLocalizedSubType(Obj *o) { return str(prop(o, "subtypetext")); }
 const wch *moviestudio_amf2_profile_IMediaFormat_getTextId(Obj *o) { return str(prop(o, "textid")); }
 const wch *moviestudio_amf2_profile_IMediaFormat_getText(Obj *o) { return str(prop(o, "text")); }
 const wch *moviestudio_amf2_profile_IMediaFormat_getDescriptionTextId(Obj *o) { return str(prop(o, "descriptiontextid")); }
 const wch *moviestudio_amf2_profile_IMediaFormat_getDescriptionText(Obj *o) { return str(prop(o, "description")); }
 const wch *moviestudio_amf2_profile_IMediaFormat_getIconName(Obj *o) { return str(prop(o, "icon")); }
-int32_t moviestudio_amf2_profile_IMediaFormat_getProfileCount(Obj *o) { return out_count(o, "profile"); }
-Obj *moviestudio_amf2_profile_IMediaFormat_getProfile(Obj *o, int32_t i) { return out_child(o, "profile", i); }
+int32_t moviestudio_amf2_profile_IMediaFormat_getProfileCount(Obj *o) { return ms_count(o, "profile"); }
+Obj *moviestudio_amf2_profile_IMediaFormat_getProfile(Obj *o, int32_t i) { return ms_child(o, "profile", i); }
 const wch *moviestudio_amf2_profile_IMediaFormat_getParameter(Obj *o, const wch *name)
 {
     char want[128], have[128]; Obj *p; int i;
     narrow(name, want, sizeof want);
-    for (i = 0; (p = out_child(o, "parameter", i)); ++i) {
+    for (i = 0; (p = ms_child(o, "parameter", i)); ++i) {
         out_text(p, "name", have, sizeof have);
         if (!strcmp(have, want)) return str(prop(p, "value"));
     }
@@ -90,28 +69,28 @@ const wch *moviestudio_amf2_profile_IMediaFormat_getParameter(Obj *o, const wch 
 }
 
 /* profiles, their video and audio parts and qualities */
-int32_t moviestudio_amf2_profile_IProfile_getType(Obj *o) { return out_enum(o, "type", out_profileTypes); }
+int32_t moviestudio_amf2_profile_IProfile_getType(Obj *o) { return ms_word(o, "type", out_profileTypes); }
 const wch *moviestudio_amf2_profile_IProfile_getTextId(Obj *o) { return str(prop(o, "textid")); }
 const wch *moviestudio_amf2_profile_IProfile_getText(Obj *o) { return str(prop(o, "text")); }
 const wch *moviestudio_amf2_profile_IProfile_getDescriptionTextId(Obj *o) { return str(prop(o, "descriptiontextid")); }
 const wch *moviestudio_amf2_profile_IProfile_getDescriptionText(Obj *o) { return str(prop(o, "description")); }
 const wch *moviestudio_amf2_profile_IProfile_getExtension(Obj *o) { return str(prop(o, "extension")); }
-Obj *moviestudio_amf2_profile_IProfile_getVideo(Obj *o) { return out_child(o, "video", 0); }
-Obj *moviestudio_amf2_profile_IProfile_getAudio(Obj *o) { return out_child(o, "audio", 0); }
+Obj *moviestudio_amf2_profile_IProfile_getVideo(Obj *o) { return ms_child(o, "video", 0); }
+Obj *moviestudio_amf2_profile_IProfile_getAudio(Obj *o) { return ms_child(o, "audio", 0); }
 const wch *moviestudio_amf2_profile_IVideo_getExtension(Obj *o) { return str(prop(o, "extension")); }
-int32_t moviestudio_amf2_profile_IVideo_getType(Obj *o) { return out_enum(o, "type", out_videoTypes); }
-Obj *moviestudio_amf2_profile_IVideo_get43Aspect(Obj *o) { return out_child(o, "aspect43", 0); }
-Obj *moviestudio_amf2_profile_IVideo_get169Aspect(Obj *o) { return out_child(o, "aspect169", 0); }
-int32_t moviestudio_amf2_IVideoAspect_getQualityCount(Obj *o) { return out_count(o, "quality"); }
-Obj *moviestudio_amf2_IVideoAspect_getQuality(Obj *o, int32_t i) { return out_child(o, "quality", i); }
+int32_t moviestudio_amf2_profile_IVideo_getType(Obj *o) { return ms_word(o, "type", out_videoTypes); }
+Obj *moviestudio_amf2_profile_IVideo_get43Aspect(Obj *o) { return ms_child(o, "aspect43", 0); }
+Obj *moviestudio_amf2_profile_IVideo_get169Aspect(Obj *o) { return ms_child(o, "aspect169", 0); }
+int32_t moviestudio_amf2_IVideoAspect_getQualityCount(Obj *o) { return ms_count(o, "quality"); }
+Obj *moviestudio_amf2_IVideoAspect_getQuality(Obj *o, int32_t i) { return ms_child(o, "quality", i); }
 int32_t moviestudio_amf2_IVideoQuality_getWidth(Obj *o) { return (int32_t)prop(o, "width")->i; }
 int32_t moviestudio_amf2_IVideoQuality_getHeight(Obj *o) { return (int32_t)prop(o, "height")->i; }
 void moviestudio_amf2_IVideoQuality_setWidth(Obj *o, int32_t v) { Prop *p = prop(o, "width"); p->i = v; p->d = v; }
 void moviestudio_amf2_IVideoQuality_setHeight(Obj *o, int32_t v) { Prop *p = prop(o, "height"); p->i = v; p->d = v; }
 const wch *moviestudio_amf2_profile_IAudio_getExtension(Obj *o) { return str(prop(o, "extension")); }
-int32_t moviestudio_amf2_profile_IAudio_getType(Obj *o) { return out_enum(o, "type", out_audioTypes); }
-int32_t moviestudio_amf2_profile_IAudio_getQualityCount(Obj *o) { return out_count(o, "quality"); }
-Obj *moviestudio_amf2_profile_IAudio_getAudioQuality(Obj *o, int32_t i) { return out_child(o, "quality", i); }
+int32_t moviestudio_amf2_profile_IAudio_getType(Obj *o) { return ms_word(o, "type", out_audioTypes); }
+int32_t moviestudio_amf2_profile_IAudio_getQualityCount(Obj *o) { return ms_count(o, "quality"); }
+Obj *moviestudio_amf2_profile_IAudio_getAudioQuality(Obj *o, int32_t i) { return ms_child(o, "quality", i); }
 int32_t moviestudio_amf2_IAudioQuality_getSampleRate(Obj *o) { return (int32_t)prop(o, "samplerate")->i; }
 int32_t moviestudio_amf2_IAudioQuality_getChannel(Obj *o) { return (int32_t)prop(o, "channels")->i; }
 int32_t moviestudio_amf2_IAudioQuality_getBytesPerSample(Obj *o) { return (int32_t)prop(o, "bytespersample")->i; }
@@ -122,25 +101,25 @@ int32_t moviestudio_amf2_IAudioQuality_getBitrate(Obj *o) { return (int32_t)prop
  * the most channels the project allows */
 static Obj *out_audioQuality(Obj *audio, int maxChannels)
 {
-    Obj *q, *best = out_child(audio, "quality", 0); int i;
-    for (i = 0; (q = out_child(audio, "quality", i)); ++i)
-        if (out_num(q, "channels") <= maxChannels && (out_num(best, "channels") > maxChannels || out_num(q, "channels") > out_num(best, "channels"))) best = q;
+    Obj *q, *best = ms_child(audio, "quality", 0); int i;
+    for (i = 0; (q = ms_child(audio, "quality", i)); ++i)
+        if (ms_num(q, "channels") <= maxChannels && (ms_num(best, "channels") > maxChannels || ms_num(q, "channels") > ms_num(best, "channels"))) best = q;
     return best;
 }
 Obj *moviestudio_amf2_profile_IBitrateCalculator_create(Obj *aspect, Obj *audio, double fDuration, int32_t num, int32_t den, int32_t maxChannels)
 {
     Obj *c = newobj("CBitrateCalculator"), *video = out_parent(aspect);
-    double ab = out_num(out_audioQuality(audio, maxChannels), "bitrate");
+    double ab = ms_num(out_audioQuality(audio, maxChannels), "bitrate");
     prop(c, "Duration")->d = fDuration; prop(c, "Channels")->i = maxChannels;
-    prop(c, "MinSize")->d = fDuration * (out_num(video, "minbitrate") + ab) / 8 / 1048576;
-    prop(c, "MaxSize")->d = fDuration * (out_num(video, "maxbitrate") + ab) / 8 / 1048576;
+    prop(c, "MinSize")->d = fDuration * (ms_num(video, "minbitrate") + ab) / 8 / 1048576;
+    prop(c, "MaxSize")->d = fDuration * (ms_num(video, "maxbitrate") + ab) / 8 / 1048576;
     return c;
 }
 double moviestudio_amf2_IBitrateCalculator_getMinSize(Obj *o) { return prop(o, "MinSize")->d; }
 double moviestudio_amf2_IBitrateCalculator_getMaxSize(Obj *o) { return prop(o, "MaxSize")->d; }
 static double out_quality(Obj *video, double fLength, double fBits, double ab, double *vb)   /* quality of fBits for fLength seconds */
 {
-    double vmin = out_num(video, "minbitrate"), vmax = out_num(video, "maxbitrate"), q;
+    double vmin = ms_num(video, "minbitrate"), vmax = ms_num(video, "maxbitrate"), q;
     *vb = fLength > 0 ? fBits / fLength - ab : vmax;
     q = vmax > vmin ? (*vb - vmin) / (vmax - vmin) : 1;
     q = q < 0 ? 0 : q > 1 ? 1 : q;
@@ -150,10 +129,10 @@ static double out_quality(Obj *video, double fLength, double fBits, double ab, d
 Obj *moviestudio_amf2_IBitrateCalculator_getResultForSize(Obj *o, double fSizeMB, Obj *aspect, Obj *audio)
 {
     Obj *r = newobj("CBitrateCalculatorResult"), *aq = out_audioQuality(audio, (int)prop(o, "Channels")->i);
-    double vb, ab = out_num(aq, "bitrate");
+    double vb, ab = ms_num(aq, "bitrate");
     prop(r, "Quality")->d = out_quality(out_parent(aspect), prop(o, "Duration")->d, fSizeMB * 1048576 * 8, ab, &vb);
     prop(r, "VideoBitrate")->d = vb;
-    prop(r, "<quality>")->i = (intptr_t)out_child(aspect, "quality", 0);
+    prop(r, "<quality>")->i = (intptr_t)ms_child(aspect, "quality", 0);
     prop(r, "<audioquality>")->i = (intptr_t)aq;
     return r;
 }
@@ -177,7 +156,7 @@ static void out_start(OutRun *r, Obj *video, Obj *audio, Obj *quality, OutCallba
     r->progress = newobj("CVideoEncoderProgress"); r->cb = cb; r->user = user; r->length = 0;
     setstr(prop(r->progress, "VideoPluginName"), video ? str(prop(video, "type")) : g_empty);
     setstr(prop(r->progress, "AudioPluginName"), audio ? str(prop(audio, "type")) : g_empty);
-    prop(pic, "Width")->i = (int64_t)out_num(quality, "width"); prop(pic, "Height")->i = (int64_t)out_num(quality, "height");
+    prop(pic, "Width")->i = (int64_t)ms_num(quality, "width"); prop(pic, "Height")->i = (int64_t)ms_num(quality, "height");
     addkid(r->progress, pic);
 }
 static int out_report(OutRun *r, int type, double fProgress, int id, double fTime)   /* 0 when the caller aborts */
@@ -190,7 +169,7 @@ static int out_report(OutRun *r, int type, double fProgress, int id, double fTim
 static double out_length(Obj **items, int n)   /* the latest end time */
 {
     double l = 0; int i;
-    for (i = 0; i < n; ++i) { double e = out_num(items[i], "StartTime") + out_num(items[i], "Duration"); if (e > l) l = e; }
+    for (i = 0; i < n; ++i) { double e = ms_num(items[i], "StartTime") + ms_num(items[i], "Duration"); if (e > l) l = e; }
     return l;
 }
 static int out_items(OutRun *r, Obj **items, int n, int *done, int total)   /* lists and reports the items */
@@ -199,9 +178,9 @@ static int out_items(OutRun *r, Obj **items, int n, int *done, int total)   /* l
     for (i = 0; i < n; ++i) {
         char uri[4096];
         out_text(items[i], "URI", uri, sizeof uri);
-        fprintf(r->f, "%s start %.3f length %.3f source %s\n", items[i]->cls, out_num(items[i], "StartTime"),
-                out_num(items[i], "Duration"), uri);
-        if (!out_report(r, OUT_PICTURE, (double)++*done / total, i, out_num(items[i], "StartTime"))) return 0;
+        fprintf(r->f, "%s start %.3f length %.3f source %s\n", items[i]->cls, ms_num(items[i], "StartTime"),
+                ms_num(items[i], "Duration"), uri);
+        if (!out_report(r, OUT_PICTURE, (double)++*done / total, i, ms_num(items[i], "StartTime"))) return 0;
     }
     return 1;
 }
@@ -225,7 +204,7 @@ static void out_audioLine(FILE *f, Obj *audio, Obj *aq)
 {
     char type[64];
     out_text(audio, "type", type, sizeof type);
-    fprintf(f, "audio: %s, %d channels, %d Hz, %d kbit/s\n", type, (int)out_num(aq, "channels"), (int)out_num(aq, "samplerate"), (int)(out_num(aq, "bitrate") / 1000));
+    fprintf(f, "audio: %s, %d channels, %d Hz, %d kbit/s\n", type, (int)ms_num(aq, "channels"), (int)ms_num(aq, "samplerate"), (int)(ms_num(aq, "bitrate") / 1000));
 }
 
 int32_t moviestudio_amf2_videoencoder_encodeVideo(Obj **items, int32_t n, const wch *target, Obj *video, Obj *audio, Obj *result,
@@ -236,8 +215,8 @@ int32_t moviestudio_amf2_videoencoder_encodeVideo(Obj **items, int32_t n, const 
     if (!(r.f = ms_fopen(target, "w"))) return 0;
     r.length = out_length(items, n);
     out_profileLine(r.f, video ? video : audio); out_text(video, "type", type, sizeof type);
-    fprintf(r.f, "video: %s, %dx%d, %d kbit/s, %.3f frames/s, quality %.2f\n", type, (int)out_num(quality, "width"), (int)out_num(quality, "height"),
-            (int)(out_num(result, "VideoBitrate") / 1000), num ? (double)den / num : 0, out_num(result, "Quality"));
+    fprintf(r.f, "video: %s, %dx%d, %d kbit/s, %.3f frames/s, quality %.2f\n", type, (int)ms_num(quality, "width"), (int)ms_num(quality, "height"),
+            (int)(ms_num(result, "VideoBitrate") / 1000), num ? (double)den / num : 0, ms_num(result, "Quality"));
     out_audioLine(r.f, audio, (Obj *)(intptr_t)prop(result, "<audioquality>")->i);
     fprintf(r.f, "length: %.3f\nitems: %d\n", r.length, (int)n);
     return out_finish(&r, target, out_report(&r, OUT_PLUGINS, 0, 0, 0) && out_report(&r, OUT_START, 0, 0, 0) && out_items(&r, items, n, &done, n ? n : 1));
@@ -248,7 +227,7 @@ int32_t moviestudio_amf2_videoencoder_encodeAudio(Obj **items, int32_t n, const 
     out_start(&r, NULL, audio, NULL, cb, user);
     if (!(r.f = ms_fopen(target, "w"))) return 0;
     r.length = out_length(items, n);
-    out_profileLine(r.f, audio); out_audioLine(r.f, audio, out_child(audio, "quality", nQuality));
+    out_profileLine(r.f, audio); out_audioLine(r.f, audio, ms_child(audio, "quality", nQuality));
     fprintf(r.f, "length: %.3f\nitems: %d\n", r.length, (int)n);
     return out_finish(&r, target, out_report(&r, OUT_PLUGINS, 0, 0, 0) && out_report(&r, OUT_START, 0, 0, 0) && out_items(&r, items, n, &done, n ? n : 1));
 }
@@ -259,23 +238,23 @@ int32_t moviestudio_amf2_videoencoder_encodeAudio(Obj **items, int32_t n, const 
 typedef struct { Obj *format, *profile, *video, *quality, *audio, *aq; double length, capacity, vb, q; } OutDisc;
 static int out_disc(OutDisc *d, Obj **inputs, int n, const wch *folder, int subtype, int bPal, int bWide, int size)
 {
-    wch *uri = out_join(folder, "profile.xml"); Obj *formats = out_load(uri), *p; char key[32], s[16]; int i;
+    wch *uri = out_join(folder, "profile.xml"); Obj *formats = ms_xmlroot(ms_fopen(uri, "rb"), "profiles"), *p, *q; char key[32], s[16]; int i;
     free(uri);
     memset(d, 0, sizeof *d);
-    for (i = 0; (p = out_child(formats, "format", i)); ++i) if (out_enum(p, "subtype", out_subTypes) == subtype) d->format = p;
-    for (i = 0; (p = out_child(d->format, "profile", i)); ++i)   /* Blu-ray: 1080 lines when the flag is set, as the program passes it */
-        if (!d->profile || (subtype == OUT_BURNBLURAY && out_enum(p, "type", out_profileTypes) == (bWide ? 3 : 2))) d->profile = p;
-    d->video = out_child(d->profile, "video", 0); d->audio = out_child(d->profile, "audio", 0);
-    p = out_child(d->video, subtype == OUT_BURNBLURAY || bWide ? "aspect169" : "aspect43", 0);
-    for (i = 0; out_child(p, "quality", i); ++i) {
-        out_text(out_child(p, "quality", i), "standard", s, sizeof s);
-        if (!d->quality || !strcmp(s, bPal ? "pal" : "ntsc")) d->quality = out_child(p, "quality", i);
+    for (i = 0; (p = ms_child(formats, "format", i)); ++i) if (ms_word(p, "subtype", out_subTypes) == subtype) d->format = p;
+    for (i = 0; (p = ms_child(d->format, "profile", i)); ++i)   /* Blu-ray: 1080 lines when the flag is set, as the program passes it */
+        if (!d->profile || (subtype == OUT_BURNBLURAY && ms_word(p, "type", out_profileTypes) == (bWide ? 3 : 2))) d->profile = p;
+    d->video = ms_child(d->profile, "video", 0); d->audio = ms_child(d->profile, "audio", 0);
+    p = ms_child(d->video, subtype == OUT_BURNBLURAY || bWide ? "aspect169" : "aspect43", 0);
+    for (i = 0; (q = ms_child(p, "quality", i)); ++i) {
+        out_text(q, "standard", s, sizeof s);
+        if (!d->quality || !strcmp(s, bPal ? "pal" : "ntsc")) d->quality = q;
     }
-    d->aq = out_child(d->audio, "quality", 0);
+    d->aq = ms_child(d->audio, "quality", 0);
     snprintf(key, sizeof key, "mediasize%d", size);
-    for (i = 0; (p = out_child(d->format, "parameter", i)); ++i) { out_text(p, "name", s, sizeof s); if (!strcmp(s, key)) d->capacity = out_num(p, "value"); }
+    for (i = 0; (p = ms_child(d->format, "parameter", i)); ++i) { out_text(p, "name", s, sizeof s); if (!strcmp(s, key)) d->capacity = ms_num(p, "value"); }
     for (i = 0; i < n; ++i) d->length += out_length(inputs[i]->kids, inputs[i]->nkids);
-    d->q = out_quality(d->video, d->length, d->capacity * 8, out_num(d->aq, "bitrate"), &d->vb);
+    d->q = out_quality(d->video, d->length, d->capacity * 8, ms_num(d->aq, "bitrate"), &d->vb);
     return d->quality && d->capacity > 0;
 }
 static int32_t out_encodeDisc(Obj **inputs, int n, const wch *folder, const wch *target, const wch *menu, const wch *title, int subtype,
@@ -288,8 +267,8 @@ static int32_t out_encodeDisc(Obj **inputs, int n, const wch *folder, const wch 
     r.f = ms_fopen(uri, "w");
     if (!r.f) { free(uri); return 0; }
     out_profileLine(r.f, d.video); out_text(d.video, "type", text, sizeof text);
-    fprintf(r.f, "video: %s, %dx%d, %s, %d kbit/s, quality %.2f, medium %d (%.0f bytes)\n", text, (int)out_num(d.quality, "width"),
-            (int)out_num(d.quality, "height"), bPal ? "PAL" : "NTSC", (int)(d.vb / 1000), d.q, size, d.capacity);
+    fprintf(r.f, "video: %s, %dx%d, %s, %d kbit/s, quality %.2f, medium %d (%.0f bytes)\n", text, (int)ms_num(d.quality, "width"),
+            (int)ms_num(d.quality, "height"), bPal ? "PAL" : "NTSC", (int)(d.vb / 1000), d.q, size, d.capacity);
     out_audioLine(r.f, d.audio, d.aq);
     ms_utf8(title, text, sizeof text); fprintf(r.f, "disc title: %s\n", text);
     ms_utf8(menu, text, sizeof text); fprintf(r.f, "menu: %s\n", text);

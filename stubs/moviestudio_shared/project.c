@@ -112,11 +112,11 @@ int32_t moviestudio_LoadInt(const wch *name, int32_t def) { Prop *p = proj_setti
 /* folders (themes: see the themes file; profiles: see the profiles file) */
 static const wch *proj_file(const char *key, const char *name)
 {
-    char path[4096], uri[4200];
+    char path[4096], tail[256];
     snprintf(path, sizeof path, "%s/projects", ms_userdir());
     ms_mkdirs(path);
-    snprintf(uri, sizeof uri, "file://%s%s/%s", path[0] == '/' ? "" : "/", path, name);
-    return setcstr(prop(&g_settings, key), uri);
+    snprintf(tail, sizeof tail, "/%s", name);
+    return ms_fileuri(prop(&g_settings, key), path, tail);
 }
 const wch *moviestudio_getTempFolderURI(void)
 {

@@ -17,33 +17,9 @@ static const char *const g_thPositions[] = { "none", "begin", "end", NULL };
 static const char *const g_thSubtitleTypes[] = { "none", "fullscreen", "overlay", NULL };
 static const char *const g_thEffectTypes[] = { "unknown", "transition", "filter", NULL };
 
-/* reading: the file at path (UTF-8), when its first element is named root */
-static Obj *th_load(const char *path, const char *root)
-{
-    Obj *o = ms_xml(ms_fopenpath(path, "rb"));
-    return (o && !strcmp(o->cls, root)) ? o : NULL;
-}
-
-/* values: looked up without adding them, as the objects are shared between threads */
-static const wch *th_s(Obj *o, const char *key) { Prop *p = findprop(o, key); return p ? str(p) : g_empty; }
-static double th_num(Obj *o, const char *key) { Prop *p = findprop(o, key); return p ? p->d : 0; }
-/* the index of the value among words; 0 when it is none of them */
-static int32_t th_word(Obj *o, const char *key, const char *const *words)
-{
-    char b[64]; int32_t i;
-    narrow(th_s(o, key), b, sizeof b);
-    for (i = 0; words[i]; ++i) if (!strcmp(b, words[i])) return i;
-    return 0;
-}
-static int32_t th_is(Obj *o, const char *key, const char *word) { char b[64]; narrow(th_s(o, key), b, sizeof b); return !strcmp(b, word); }
-static int32_t th_count(Obj *o, const char *cls) { int32_t k, n = 0; for (k = 0; k < o->nkids; ++k) n += !strcmp(o->kids[k]->cls, cls); return n; }
-static Obj *th_nth(Obj *o, const char *cls, int32_t i)
-{
-    int32_t k;
-    for (k = 0; k < o->nkids; ++k) if (!strcmp(o->kids[k]->cls, cls) && i-- == 0) return o->kids[k];
-    return NULL;
-}
-/* keeps in p the file URI of path (UTF-8) followed by tail */
+/* values: looked up without adding them (ms_text, ms_num, ms_word), as the objects are shared between threads */
+static int32_t th_is(Obj *o, const char *key, const char *word) { char b[64]; narrow(ms_text(o, key), b, sizeof b); return !strcmp(b, word); }
+/* keeps in p the file URI of path (UTF-8) followed by tail; unlike ms_fileuri, "//server/share" gives "file://server/share" */
 static const wch *th_uri(Prop *p, const char *path, const wch *tail)
 {
     char u[4200]; size_t n, m = wlen(tail); wch *w;
@@ -123,13 +99,13 @@ const wch *moviestudio_getThemeURIByType(int32_t type)
  * (holding <layer kind font size color>, <sound uri>, <category textid text>) and <font name uri> */
 static Obj *th_loadTheme(const char *path, const char *sub)
 {
-    Obj *t = th_load(path, "theme"), *it; char dir[4096], uri[4200]; int32_t i;
+    Obj *t = ms_xmlroot(ms_fopenpath(path, "rb"), "theme"), *it; char dir[4096], uri[4200]; int32_t i;
     (void)sub;
     if (!t) return NULL;
     th_uri(prop(t, "<uri>"), path, NULL);
     snprintf(dir, sizeof dir, "%s", path); strrchr(dir, '/')[1] = 0;
-    if (th_s(t, "preview")[0]) th_uri(prop(t, "<preview>"), dir, th_s(t, "preview"));
-    for (i = 0; (it = th_nth(t, "item", i)); ++i) {
+    if (ms_text(t, "preview")[0]) th_uri(prop(t, "<preview>"), dir, ms_text(t, "preview"));
+    for (i = 0; (it = ms_child(t, "item", i)); ++i) {
         snprintf(uri, sizeof uri, "%s#%d", path, (int)i);
         th_uri(prop(it, "<uri>"), uri, NULL);
     }
@@ -146,60 +122,60 @@ int32_t moviestudio_CThemeManager_getThemeCount(Obj *o) { return o->nkids; }
 Obj *moviestudio_CThemeManager_getTheme(Obj *o, int32_t i) { return kid(o, i); }
 
 Obj *moviestudio_CThemeXml_createFromURI(const wch *uri) { char path[4096]; return ms_path(uri, path, sizeof path) ? th_loadTheme(path, NULL) : NULL; }
-int32_t moviestudio_CThemeXml_getThemeItemCount(Obj *o) { return th_count(o, "item"); }
-Obj *moviestudio_CThemeXml_getThemeItem(Obj *o, int32_t i) { return th_nth(o, "item", i); }
-int32_t moviestudio_CThemeXml_getThemeFontCount(Obj *o) { return th_count(o, "font"); }
-Obj *moviestudio_CThemeXml_getThemeFont(Obj *o, int32_t i) { return th_nth(o, "font", i); }
-const wch *moviestudio_CThemeXml_getTextID(Obj *o) { return th_s(o, "textid"); }
-const wch *moviestudio_CThemeXml_getDefaultText(Obj *o) { return th_s(o, "text"); }
-const wch *moviestudio_CThemeXml_getThemeURI(Obj *o) { return th_s(o, "<uri>"); }
-const wch *moviestudio_CThemeXml_getThemePreviewURI(Obj *o) { const wch *s = th_s(o, "<preview>"); return s[0] ? s : NULL; }
+int32_t moviestudio_CThemeXml_getThemeItemCount(Obj *o) { return ms_count(o, "item"); }
+Obj *moviestudio_CThemeXml_getThemeItem(Obj *o, int32_t i) { return ms_child(o, "item", i); }
+int32_t moviestudio_CThemeXml_getThemeFontCount(Obj *o) { return ms_count(o, "font"); }
+Obj *moviestudio_CThemeXml_getThemeFont(Obj *o, int32_t i) { return ms_child(o, "font", i); }
+const wch *moviestudio_CThemeXml_getTextID(Obj *o) { return ms_text(o, "textid"); }
+const wch *moviestudio_CThemeXml_getDefaultText(Obj *o) { return ms_text(o, "text"); }
+const wch *moviestudio_CThemeXml_getThemeURI(Obj *o) { return ms_text(o, "<uri>"); }
+const wch *moviestudio_CThemeXml_getThemePreviewURI(Obj *o) { const wch *s = ms_text(o, "<preview>"); return s[0] ? s : NULL; }
 
-const wch *moviestudio_CThemeItem_getTextID(Obj *o) { return th_s(o, "textid"); }
-const wch *moviestudio_CThemeItem_getDefaultText(Obj *o) { return th_s(o, "text"); }
-const wch *moviestudio_CThemeItem_getThemeItemURI(Obj *o) { return th_s(o, "<uri>"); }
-int32_t moviestudio_CThemeItem_getThemeType(Obj *o) { return th_word(o, "type", g_thThemeTypes); }
-int32_t moviestudio_CThemeItem_getThemePosition(Obj *o) { return th_word(o, "position", g_thPositions); }
-int32_t moviestudio_CThemeItem_getThemeSubtitleType(Obj *o) { return th_word(o, "subtitle", g_thSubtitleTypes); }
-double moviestudio_CThemeItem_getDefaultDuration(Obj *o) { return th_num(o, "duration"); }
-double moviestudio_CThemeItem_getMinimumDuration(Obj *o) { return th_num(o, "minimum"); }
-int32_t moviestudio_CThemeItem_getLayerCount(Obj *o) { return th_count(o, "layer"); }
-Obj *moviestudio_CThemeItem_getLayer(Obj *o, int32_t i) { return th_nth(o, "layer", i); }
-int32_t moviestudio_CThemeItem_getSoundLayerCount(Obj *o) { return th_count(o, "sound"); }
-Obj *moviestudio_CThemeItem_getSoundLayer(Obj *o, int32_t i) { return th_nth(o, "sound", i); }
-int32_t moviestudio_CThemeItem_getCategoryCount(Obj *o) { return th_count(o, "category"); }
-const wch *moviestudio_CThemeItem_getCategoryTextId(Obj *o, int32_t i) { Obj *c = th_nth(o, "category", i); return c ? th_s(c, "textid") : g_empty; }
-const wch *moviestudio_CThemeItem_getCategoryDefaultText(Obj *o, int32_t i) { Obj *c = th_nth(o, "category", i); return c ? th_s(c, "text") : g_empty; }
+const wch *moviestudio_CThemeItem_getTextID(Obj *o) { return ms_text(o, "textid"); }
+const wch *moviestudio_CThemeItem_getDefaultText(Obj *o) { return ms_text(o, "text"); }
+const wch *moviestudio_CThemeItem_getThemeItemURI(Obj *o) { return ms_text(o, "<uri>"); }
+int32_t moviestudio_CThemeItem_getThemeType(Obj *o) { return ms_word(o, "type", g_thThemeTypes); }
+int32_t moviestudio_CThemeItem_getThemePosition(Obj *o) { return ms_word(o, "position", g_thPositions); }
+int32_t moviestudio_CThemeItem_getThemeSubtitleType(Obj *o) { return ms_word(o, "subtitle", g_thSubtitleTypes); }
+double moviestudio_CThemeItem_getDefaultDuration(Obj *o) { return ms_num(o, "duration"); }
+double moviestudio_CThemeItem_getMinimumDuration(Obj *o) { return ms_num(o, "minimum"); }
+int32_t moviestudio_CThemeItem_getLayerCount(Obj *o) { return ms_count(o, "layer"); }
+Obj *moviestudio_CThemeItem_getLayer(Obj *o, int32_t i) { return ms_child(o, "layer", i); }
+int32_t moviestudio_CThemeItem_getSoundLayerCount(Obj *o) { return ms_count(o, "sound"); }
+Obj *moviestudio_CThemeItem_getSoundLayer(Obj *o, int32_t i) { return ms_child(o, "sound", i); }
+int32_t moviestudio_CThemeItem_getCategoryCount(Obj *o) { return ms_count(o, "category"); }
+const wch *moviestudio_CThemeItem_getCategoryTextId(Obj *o, int32_t i) { Obj *c = ms_child(o, "category", i); return c ? ms_text(c, "textid") : g_empty; }
+const wch *moviestudio_CThemeItem_getCategoryDefaultText(Obj *o, int32_t i) { Obj *c = ms_child(o, "category", i); return c ? ms_text(c, "text") : g_empty; }
 
 int32_t moviestudio_CThemeLayer_isTextLayer(Obj *o) { return th_is(o, "kind", "text"); }
 int32_t moviestudio_CThemeLayer_isVideoLayer(Obj *o) { return th_is(o, "kind", "video"); }
 /* the colour is written as hex AARRGGBB */
-uint32_t moviestudio_CThemeTextLayer_getFontColorARGB(Obj *o) { char b[64]; narrow(th_s(o, "color"), b, sizeof b); return (uint32_t)strtoul(b[0] == '#' ? b + 1 : b, NULL, 16); }
-int32_t moviestudio_CThemeTextLayer_getFontSize(Obj *o) { return (int32_t)th_num(o, "size"); }
-const wch *moviestudio_CThemeTextLayer_getFontName(Obj *o) { return th_s(o, "font"); }
+uint32_t moviestudio_CThemeTextLayer_getFontColorARGB(Obj *o) { char b[64]; narrow(ms_text(o, "color"), b, sizeof b); return (uint32_t)strtoul(b[0] == '#' ? b + 1 : b, NULL, 16); }
+int32_t moviestudio_CThemeTextLayer_getFontSize(Obj *o) { return (int32_t)ms_num(o, "size"); }
+const wch *moviestudio_CThemeTextLayer_getFontName(Obj *o) { return ms_text(o, "font"); }
 /* sound and font URIs as written: the program resolves them against the theme item and the theme */
-const wch *moviestudio_CThemeSoundLayer_getAudioSourceUri(Obj *o) { return th_s(o, "uri"); }
-const wch *moviestudio_CThemeFont_getFontName(Obj *o) { return th_s(o, "name"); }
-const wch *moviestudio_CThemeFont_getFontUri(Obj *o) { return th_s(o, "uri"); }
+const wch *moviestudio_CThemeSoundLayer_getAudioSourceUri(Obj *o) { return ms_text(o, "uri"); }
+const wch *moviestudio_CThemeFont_getFontName(Obj *o) { return ms_text(o, "name"); }
+const wch *moviestudio_CThemeFont_getFontUri(Obj *o) { return ms_text(o, "uri"); }
 
 /* effects: <effect textid text type> with <icon size uri>; the effect's URI is that of its effect.xml,
  * its relative URI "<folder>/effect.xml" within the scanned folder */
 static Obj *th_loadEffect(const char *path, const char *sub)
 {
-    Obj *e = th_load(path, "effect"), *ic; char dir[4096], rel[1100]; int32_t i;
+    Obj *e = ms_xmlroot(ms_fopenpath(path, "rb"), "effect"), *ic; char dir[4096], rel[1100]; int32_t i;
     if (!e) return NULL;
     th_uri(prop(e, "<uri>"), path, NULL);
     snprintf(rel, sizeof rel, "%s/effect.xml", sub);
     setcstr(prop(e, "<rel>"), rel);
     snprintf(dir, sizeof dir, "%s", path); strrchr(dir, '/')[1] = 0;
-    for (i = 0; (ic = th_nth(e, "icon", i)); ++i) th_uri(prop(ic, "<uri>"), dir, th_s(ic, "uri"));
+    for (i = 0; (ic = ms_child(e, "icon", i)); ++i) th_uri(prop(ic, "<uri>"), dir, ms_text(ic, "uri"));
     return e;
 }
-static int32_t th_countType(Obj *o, int32_t type) { int32_t k, n = 0; for (k = 0; k < o->nkids; ++k) n += th_word(o->kids[k], "type", g_thEffectTypes) == type; return n; }
+static int32_t th_countType(Obj *o, int32_t type) { int32_t k, n = 0; for (k = 0; k < o->nkids; ++k) n += ms_word(o->kids[k], "type", g_thEffectTypes) == type; return n; }
 static Obj *th_nthType(Obj *o, int32_t type, int32_t i)
 {
     int32_t k;
-    for (k = 0; k < o->nkids; ++k) if (th_word(o->kids[k], "type", g_thEffectTypes) == type && i-- == 0) return o->kids[k];
+    for (k = 0; k < o->nkids; ++k) if (ms_word(o->kids[k], "type", g_thEffectTypes) == type && i-- == 0) return o->kids[k];
     return NULL;
 }
 Obj *moviestudio_CEffectManager_create(void) { return newobj("CEffectManager"); }
@@ -218,18 +194,18 @@ Obj *moviestudio_CEffectManager_getFilter(Obj *o, int32_t i) { return th_nthType
 int32_t moviestudio_CEffectManager_getTransitionCount(Obj *o) { return th_countType(o, 1); }
 Obj *moviestudio_CEffectManager_getTransition(Obj *o, int32_t i) { return th_nthType(o, 1, i); }
 
-int32_t moviestudio_CEffectXml_getType(Obj *o) { return th_word(o, "type", g_thEffectTypes); }
-const wch *moviestudio_CEffectXml_getTextID(Obj *o) { return th_s(o, "textid"); }
-const wch *moviestudio_CEffectXml_getDefaultText(Obj *o) { return th_s(o, "text"); }
-const wch *moviestudio_CEffectXml_getEffectURI(Obj *o) { return th_s(o, "<uri>"); }
-const wch *moviestudio_CEffectXml_getEffectURIRelative(Obj *o) { return th_s(o, "<rel>"); }
+int32_t moviestudio_CEffectXml_getType(Obj *o) { return ms_word(o, "type", g_thEffectTypes); }
+const wch *moviestudio_CEffectXml_getTextID(Obj *o) { return ms_text(o, "textid"); }
+const wch *moviestudio_CEffectXml_getDefaultText(Obj *o) { return ms_text(o, "text"); }
+const wch *moviestudio_CEffectXml_getEffectURI(Obj *o) { return ms_text(o, "<uri>"); }
+const wch *moviestudio_CEffectXml_getEffectURIRelative(Obj *o) { return ms_text(o, "<rel>"); }
 /* the smallest icon not smaller than nSize, else the biggest; "" when there is none */
 const wch *moviestudio_CEffectXml_getIconURIForSize(Obj *o, int32_t nSize)
 {
     Obj *best = NULL, *ic; int32_t i;
-    for (i = 0; (ic = th_nth(o, "icon", i)); ++i) {
-        double s = th_num(ic, "size"), b = best ? th_num(best, "size") : 0;
+    for (i = 0; (ic = ms_child(o, "icon", i)); ++i) {
+        double s = ms_num(ic, "size"), b = best ? ms_num(best, "size") : 0;
         if (!best || (b < nSize ? s > b : (s >= nSize && s < b))) best = ic;
     }
-    return best ? th_s(best, "<uri>") : g_empty;
+    return best ? ms_text(best, "<uri>") : g_empty;
 }
