@@ -296,8 +296,8 @@ namespace Common
             //reinit log handler we moved it here since now we want to autoremove old logfiles etc
             string sModuleName = Util.GetFilenameFromUri(Peru.System.GetMainExecutableFile());
             // Uses the executable file name as module name and INFO level unless
-            // LogLevelOverrideForRelease is set; both overrides must be set before OnStartup
-            // (e.g. in BeforeStartup) to take effect.
+            // LogLevelOverrideForRelease is set; both overrides must be set before this runs in
+            // OnStartup (e.g. in BeforeStartup) to take effect.
             Common.Logging.Classes.LogfileManager.Instance.Initialize(sModuleName, "", LogLevelOverrideForRelease ?? Common.Logging.Interfaces.LogLevel.INFO, LogFolderOverridePath); 
         }
 

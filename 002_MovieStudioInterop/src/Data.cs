@@ -102,7 +102,7 @@ namespace MovieStudio.Interop
     #region static data
 
     /// <summary>
-    /// Members take implicit values 0 to 6 in declaration order; inserting or reordering members
+    /// Members take implicit values 0 to 7 in declaration order; inserting or reordering members
     /// changes the number of every member after it.
     /// </summary>
     public enum Filetypes
@@ -114,7 +114,7 @@ namespace MovieStudio.Interop
         ftPicture,
         ftMainThemes,
         fThemeItems,
-        fFilters = 7
+        fFilters
     };
 
     /// <summary>

@@ -591,73 +591,13 @@ namespace MovieStudio.Classes
 		}
 
 		/// <summary>
-		/// Loads any image FreeImage reads and returns a frozen Bgra32 bitmap at 96 DPI. The
-		/// original size is written to nRealWidth and nRealHeight before scaling. Every failure is
-		/// rethrown wrapped, with the URI text as its message.
+		/// Loads any image FreeImage reads and returns a frozen Bgra32 bitmap at 96 DPI, scaled to
+		/// the timeline item height. The original size is written to nRealWidth and nRealHeight
+		/// before scaling. Every failure is rethrown wrapped, with the URI text as its message.
 		/// </summary>
 		public static System.Windows.Media.Imaging.BitmapSource LoadImageWithFreeImage(Peru.Uri uri, bool scaleImage, ref int nRealWidth, ref int nRealHeight)
 		{
-			//! FreeImage needs object creation locked, else it fails...
-			lock (m_FreeImageLock)
-			{
-				System.Windows.Media.Imaging.BitmapSource result = null;
-				try
-				{
-					 if (uri == null )
-						 throw new Exception("LoadImageWithFreeImage - uri is null");
-
-					 string sUri = Peru.Pathes.UriToNativePath(uri);
-
-					 FreeImageAPI.FreeImageBitmap bmp = new FreeImageAPI.FreeImageBitmap(sUri);
-					 if (bmp == null)
-						 throw new Exception("LoadImageWithFreeImage - FreeImageBitmap is null");
-
-					 using (bmp)
-					 {
-						 nRealWidth = bmp.Width;
-						 nRealHeight = bmp.Height;
-
-						 if (scaleImage)
-						 {
-							 // Scales to the timeline item height while keeping the aspect ratio.
-							 // For example, a 4000x3000 image with a target height of 100 gives a
-							 // factor of 30 and a width of 133.
-							 double fScaleFactor = nRealHeight/(double)GlobalDefines.timeline_imageitem_height_double;
-							 bmp.Rescale(new System.Drawing.Size((int)(bmp.Width / fScaleFactor), (int)(GlobalDefines.timeline_imageitem_height_double)), FreeImageAPI.FREE_IMAGE_FILTER.FILTER_BICUBIC);
-						 }
-
-
-						 using (System.Drawing.Bitmap bitmap = bmp.ToBitmap())
-						 {
-							 // Locking the bits as 32bpp ARGB gives the same byte order as WPF
-							 // Bgra32, so the rows can be copied directly.
-							 System.Drawing.Imaging.BitmapData data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-							 System.Windows.Media.Imaging.WriteableBitmap source = new System.Windows.Media.Imaging.WriteableBitmap(data.Width, data.Height, 96.0, 96.0, System.Windows.Media.PixelFormats.Bgra32, null);
-							 source.Lock();
-							 source.WritePixels(new Int32Rect(0, 0, data.Width, data.Height), data.Scan0, data.Stride * data.Height, data.Stride, 0, 0);
-							 source.Unlock();
-							 bitmap.UnlockBits(data);
-							 data = null;
-							 if (source.CanFreeze)
-								 source.Freeze();
-							 result = source;
-						 }
-					 }
-				}
-				catch( Exception e)
-				{
-					result = null;
-					if (uri != null)
-						throw new Exception(uri.ToString(), e);
-					else
-						throw new Exception("uri is null", e);
-				}
-				// Forces collection inside the lock so the finalizers of the released native
-				// bitmaps run before the next load starts.
-				GC.Collect();
-				GC.WaitForPendingFinalizers();
-				return result;
-			}
+			return LoadImageWithFreeImageIntern(uri, scaleImage, GlobalDefines.timeline_imageitem_height_double, ref nRealWidth, ref nRealHeight);
 		}
 
 		/// <summary>

@@ -27,7 +27,7 @@ namespace MovieStudio.Dialogs
             foreach (Peru.Uri uri in aValidPictureUris)
             {
                 ListBoxItem entry = new ListBoxItem();
-                entry.Content = System.IO.Path.GetFileName(Peru.Pathes.UriToNativePath(uri));
+                entry.Content = uri.Filename;
                 entry.Tag = uri;
                 m_pictureList.Items.Add(entry);
             }

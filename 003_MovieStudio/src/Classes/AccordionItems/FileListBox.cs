@@ -16,12 +16,12 @@ using Peru;
 
 namespace MovieStudio.Classes.AccordionItems
 {
+    public delegate void ItemTransferHandler(TransferObject ddo);
+
     /// <summary>
     /// Operations the rest of the program uses to point the list at folders and receive transferred
     /// items.
     /// </summary>
-    public delegate void ItemTransferHandler(TransferObject ddo);
-
     public interface IFileListBox : IDisposable{
         bool SetCurrentFolderUri(Peru.Uri uri);
         void addUriPair(Peru.Uri primaryUri, Peru.Uri secondaryUri, ThemesEffectsOverlayParser.ParserType type);
