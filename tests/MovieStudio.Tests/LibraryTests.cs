@@ -1,39 +1,17 @@
 using System;
-using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using System.Threading;
 using MovieStudio.Classes.AccordionItems;
 using MovieStudio.Classes.TransferItems;
-using MovieStudio.Interop.EffectXml;
-using MovieStudio.Interop.ThemeXml;
 using Xunit;
 
 namespace MovieStudio.Tests
 {
 	public class LibraryTests
 	{
-		// Records what a library parser reports.
-		private class Listener : IMixedThemeEffectOverlayParserListener
-		{
-			public readonly List<string> Added = new List<string>();
-			public readonly List<OverlayPreviewItem.OverlayType> Overlays = new List<OverlayPreviewItem.OverlayType>();
-			public int Cleared;
-			public readonly ManualResetEvent Completed = new ManualResetEvent(false);
-
-			public void ClearFileList() { Cleared++; }
-			public bool GuessCanHandleFile(Peru.Uri uri) { return true; }
-			public void AddUribasedItem(Peru.Uri newUri, BackgroundWorker w) { lock (Added) Added.Add(newUri.Filename); }
-			public void AddEffectXmlbasedItem(EffectXml xml, BackgroundWorker w) { }
-			public void AddThemeXmlbasedItem(ThemeXml xml, BackgroundWorker w) { }
-			public void AddOverlaybasedItem(OverlayPreviewItem.OverlayType type) { Overlays.Add(type); }
-			public void OnParserCompleted() { Completed.Set(); }
-		}
-
 		[Fact]
 		public void TextListGetsOneOverlayPerTypeAndSkipsUnknownPairs()
 		{
-			var listener = new Listener();
+			var listener = new ThemeTests.Listener();
 			using (var parser = new ThemesEffectsOverlayParser())
 			{
 				parser.SetListener(listener);

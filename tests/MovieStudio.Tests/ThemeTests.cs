@@ -22,17 +22,19 @@ namespace MovieStudio.Tests
 	public class ThemeTests
 	{
 		// Records what a library parser reports.
-		private class Listener : IMixedThemeEffectOverlayParserListener
+		internal class Listener : IMixedThemeEffectOverlayParserListener
 		{
+			public readonly List<string> Added = new List<string>();
 			public readonly List<EffectXml> Effects = new List<EffectXml>();
+			public readonly List<OverlayPreviewItem.OverlayType> Overlays = new List<OverlayPreviewItem.OverlayType>();
 			public readonly ManualResetEvent Completed = new ManualResetEvent(false);
 
 			public void ClearFileList() { }
 			public bool GuessCanHandleFile(Peru.Uri uri) { return true; }
-			public void AddUribasedItem(Peru.Uri newUri, BackgroundWorker w) { }
+			public void AddUribasedItem(Peru.Uri newUri, BackgroundWorker w) { lock (Added) Added.Add(newUri.Filename); }
 			public void AddEffectXmlbasedItem(EffectXml xml, BackgroundWorker w) { lock (Effects) Effects.Add(xml); }
 			public void AddThemeXmlbasedItem(ThemeXml xml, BackgroundWorker w) { }
-			public void AddOverlaybasedItem(OverlayPreviewItem.OverlayType type) { }
+			public void AddOverlaybasedItem(OverlayPreviewItem.OverlayType type) { Overlays.Add(type); }
 			public void OnParserCompleted() { Completed.Set(); }
 		}
 
