@@ -154,8 +154,8 @@ namespace Common
         }
 
         /// <summary>
-        /// Any option other than JustExit runs a shutdown with a 30 second delay, whatever flag was
-        /// chosen.
+        /// Any option other than JustExit runs shutdown with the reboot, power off or log off
+        /// switch, plus force where chosen; reboot and power off wait 30 seconds.
         /// </summary>
         private void HandleExitOption()
         {
@@ -164,8 +164,13 @@ namespace Common
                 return;
             }
 
+            int flags = (int)m_doOnExit;
+            string sArgs = ((flags & 0x02) != 0) ? "/r /t 30" : (((flags & (0x01 | 0x08)) != 0) ? "/s /t 30" : "/l");
+            if ((flags & 0x04) != 0)
+                sArgs += " /f";
+
             ProcessStartInfo startInfo = new ProcessStartInfo("shutdown",
-                "/s" + " /t 30");
+                sArgs);
 
             startInfo.CreateNoWindow = true;
             startInfo.UseShellExecute = false;
