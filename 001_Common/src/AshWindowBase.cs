@@ -168,9 +168,9 @@ namespace Common
             {
                 if (parent.WindowState == WindowState.Maximized)
                 {
-                    // Left and Top of a maximized parent pick its screen; the primary screen is
-                    // used if that point is on none.
-                    var screen = findScreenForCoordinates((int)parent.Left, (int)parent.Top, true);
+                    // Left and Top of a maximized parent, scaled to pixels, pick its screen; the
+                    // primary screen is used if that point is on none.
+                    var screen = findScreenForCoordinates((int)(parent.Left * m_DpiX), (int)(parent.Top * m_DpiY), true);
 
 					Left = screen.WorkingArea.X / m_DpiX + (screen.WorkingArea.Width / m_DpiX - Width) / 2.0;
 					Top = screen.WorkingArea.Y / m_DpiX + (screen.WorkingArea.Height / m_DpiX - Height) / 2.0;
