@@ -36,8 +36,8 @@ namespace Common
 		{
 			StringBuilder st = new StringBuilder();
 
-			// Builds the trace from the exception's own frames. A frame may have no method or
-			// declaring type, and those members are dereferenced without a check.
+			// Builds the trace from the exception's own frames. A frame with no method is
+			// skipped, and a method with no declaring type is written by name alone.
 			StackTrace trace = new StackTrace(ex);
 
 			if (trace.GetFrames() != null)
@@ -45,8 +45,13 @@ namespace Common
 				foreach (StackFrame frame in trace.GetFrames())
 				{
 					MethodBase method = frame.GetMethod();
+					if (method == null)
+						continue;
 
-					st.Append("    at ").Append(method.DeclaringType.FullName).Append(".").Append(method.Name).Append("(");
+					st.Append("    at ");
+					if (method.DeclaringType != null)
+						st.Append(method.DeclaringType.FullName).Append(".");
+					st.Append(method.Name).Append("(");
 
 					// Despite its name, this flag is true once the first parameter has been
 					// written, so commas go only between parameters.
