@@ -405,6 +405,8 @@ namespace Common.FilesystemTreeview
 
 			if (m_rootItems != null)
 				m_rootItems.Clear();
+			else
+				m_rootItems = new ObservableCollection<TreeViewItemEx>();
 			InitRootEntries();
 
 			// Try to select previously selected folder. If there were no previously selected folder,
