@@ -231,31 +231,35 @@ namespace Common.FilesystemTreeview
 			// The display name is the last path segment, e.g. C:\Photos\Trip gives Trip.
 			string filename = e.FullPath.Substring(e.FullPath.LastIndexOf("\\") + 1);
 
+			TreeViewItemEx renamedChild = null;
 			lock (_childrenLock)
 			{
-				for (int i = 0; i < _children.Count; i++)
+				for (int i = 0; _children != null && i < _children.Count; i++)
 				{
 					// Children may hold shellid URIs, so they are converted before comparing.
 					Uri childUri = convertUri(_children[i].uri);
 					if (childUri != null && childUri.Equals(oldUri))
 					{
-						Application.Current.Dispatcher.Invoke(new Action<Uri, string>(
-						  delegate(Uri renamedUri, string renamedName)
-						  {
-							  // Invoke waits until the change is applied, and the loop breaks
-							  // right after, so i still points at the matched child.
-							  _children[i].uri = renamedUri;
-							  _children[i].Header = renamedName;
-
-							  // Neither setter raises change notification, so both are raised
-							  // here.
-							  _children[i].notifyPropertyChanged("uri");
-							  _children[i].notifyPropertyChanged("Header");
-						  }), newUri, filename);
-
+						renamedChild = _children[i];
 						break;
 					}
 				}
+			}
+
+			if (renamedChild != null)
+			{
+				Application.Current.Dispatcher.Invoke(new Action<Uri, string>(
+				  delegate(Uri renamedUri, string renamedName)
+				  {
+					  // The matched child is updated by reference, so index changes do not matter.
+					  renamedChild.uri = renamedUri;
+					  renamedChild.Header = renamedName;
+
+					  // Neither setter raises change notification, so both are raised
+					  // here.
+					  renamedChild.notifyPropertyChanged("uri");
+					  renamedChild.notifyPropertyChanged("Header");
+				  }), newUri, filename);
 			}
 		}
 
@@ -275,25 +279,34 @@ namespace Common.FilesystemTreeview
 			if (DeletedUri == null)
 				return;
 
+			TreeViewItemEx deletedChild = null;
 			lock (_childrenLock)
 			{
-				for (int i = 0; i < _children.Count; i++)
+				for (int i = 0; _children != null && i < _children.Count; i++)
 				{
 
 					Uri childUri = convertUri(_children[i].uri);
 					if (childUri != null && childUri.Equals(DeletedUri))
 					{
-						// Removal happens on the dispatcher while the lock is still held.
-						Application.Current.Dispatcher.Invoke(new Action<int>(
-						  delegate(int index)
-						  {
-							  _children.RemoveAt(index);
-						  }), i);
-
+						deletedChild = _children[i];
 						break;
 					}
 				}
 
+			}
+
+			if (deletedChild != null)
+			{
+				// Removal happens on the dispatcher, which takes the lock itself.
+				Application.Current.Dispatcher.Invoke(new Action<TreeViewItemEx>(
+				  delegate(TreeViewItemEx removed)
+				  {
+					  lock (_childrenLock)
+					  {
+						  if (_children != null)
+							  _children.Remove(removed);
+					  }
+				  }), deletedChild);
 			}
 		}
 
@@ -321,15 +334,16 @@ namespace Common.FilesystemTreeview
 					TreeViewItemEx item = new TreeViewItemEx(uri, iconUri, filename);
 					item.Parent = this;
 
-					lock (_childrenLock)
-					{
-						Application.Current.Dispatcher.Invoke(
-							  new Action<TreeViewItemEx>(
-							  delegate(TreeViewItemEx newItem)
+					Application.Current.Dispatcher.Invoke(
+						  new Action<TreeViewItemEx>(
+						  delegate(TreeViewItemEx newItem)
+						  {
+							  lock (_childrenLock)
 							  {
-								  _children.Add(newItem);
-							  }), item);
-					}
+								  if (_children != null)
+									  _children.Add(newItem);
+							  }
+						  }), item);
 				}
 			}
 		}
