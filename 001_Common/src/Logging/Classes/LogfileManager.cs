@@ -592,8 +592,8 @@ namespace Common.Logging.Classes
             m_nCrashLogCount = 0;
 
             DirectoryInfo di = new DirectoryInfo(m_sParentPath);
-            // "?????" matches any five-character folder name. Such names are expected to be
-            // numeric, because Convert.ToInt32 parses them below.
+            // "?????" matches any five-character folder name. Names that do not parse as
+            // numbers are skipped below.
             getLogdirectories(di, "?????");
 
             // sort by date
@@ -607,7 +607,9 @@ namespace Common.Logging.Classes
             foreach (DirectoryInfo di in aDirs)
             {
                 // get id
-                int nId = Convert.ToInt32(di.Name);
+                int nId;
+                if (!int.TryParse(di.Name, out nId))
+                    continue;
 
                 LogGeneration lg = new LogGeneration();
                 lg.creationTime = di.CreationTimeUtc;
