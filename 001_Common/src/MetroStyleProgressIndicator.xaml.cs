@@ -27,9 +27,9 @@ namespace Common
 
             // start/stop our animation
             if ((bool)e.NewValue)
-                this.BeginStoryboard(sb);
+                this.BeginStoryboard(sb, HandoffBehavior.SnapshotAndReplace, true);
             else
-                sb.Stop();
+                sb.Stop(this);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace Common
 
             // if we are visible (designer sets visibility after the loaded event)
             if (this.IsVisible)
-                this.BeginStoryboard(sb);
+                this.BeginStoryboard(sb, HandoffBehavior.SnapshotAndReplace, true);
         }
     }
 
