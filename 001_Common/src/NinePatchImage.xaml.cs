@@ -58,13 +58,15 @@ namespace Common
 		// This enables animation, styling, binding, etc...
 		public static readonly DependencyProperty SourceProperty =
 			DependencyProperty.Register("ImageSource", typeof(BitmapSource),
-				typeof(NinePatchImage), new PropertyMetadata(null, OnImageSourceChanged));
+				typeof(NinePatchImage), new FrameworkPropertyMetadata(null,
+					FrameworkPropertyMetadataOptions.AffectsRender, OnImageSourceChanged));
 
 		// Using a DependencyProperty as the backing store for ScaleSizes.
 		// This enables animation, styling, binding, etc...
 		public static readonly DependencyProperty ScaleSizesProperty =
 			DependencyProperty.Register("ScaleSizes", typeof(Thickness),
-				typeof(NinePatchImage), new PropertyMetadata(new Thickness(0), OnScaleSizesChanged));
+				typeof(NinePatchImage), new FrameworkPropertyMetadata(new Thickness(0),
+					FrameworkPropertyMetadataOptions.AffectsRender, OnScaleSizesChanged));
 
 		public static void OnScaleSizesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
