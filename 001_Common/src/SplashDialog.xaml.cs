@@ -174,7 +174,9 @@ namespace Common
 			}
 			get
 			{
-				return splashProgress.Value;
+				if (this.Dispatcher.CheckAccess())
+					return splashProgress.Value;
+				return (double)this.Dispatcher.Invoke(new Func<double>(() => splashProgress.Value));
 			}
 		}
 	}
