@@ -141,9 +141,8 @@ namespace Common.Wizard
 				m_navigationControl.NextButtonEnabled = b;
 			} else
 			{
-				// Without an override, Next is disabled on the last page because the current page
-				// has no Next.
-				m_navigationControl.NextButtonEnabled = m_WizardBase.CurrentPage.Next != null;
+				// Without an override, Next stays enabled; on the last page it acts as Finish.
+				m_navigationControl.NextButtonEnabled = true;
 			}
 			
 			b = true;
