@@ -80,7 +80,7 @@ namespace MovieStudio.Interop.ItemData
         {
             moviestudio_CAudioItemData_Init(instance, URI.ToString(), AudioSourceDuration);
             firePropertyChanged("URI");
-            firePropertyChanged("VideoSourceDuration");
+            firePropertyChanged("AudioSourceDuration");
             Duration = AudioSourceDuration;
         }
 
