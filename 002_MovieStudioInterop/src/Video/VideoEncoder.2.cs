@@ -264,6 +264,7 @@ namespace MovieStudio.Interop.Video
 
 
             Peru.System.CopyFileProgressCallback cb = null;
+            bool bCancelled = false;
 
             foreach (Peru.Uri relativeUri in relativeUris)
             {
@@ -284,16 +285,21 @@ namespace MovieStudio.Interop.Video
                         // in all gives 0.35.
                         double fProgress = (double)(nCurrentFileSize + position) / (double)nCompleteFileSize;
                         if(!VideoEncoderBurnCallback(this, fProgress))
+                        {
+                            bCancelled = true;
                             return false;
+                        }
                     } return true; };
                 }
                 Peru.System.CopyFileProgressCallback progressCb = cb;
                 Peru.System.CopyFile(src, dst, true, progressCb);
+                if (bCancelled)
+                    return false;
                 // The running total is updated only after the copy finishes, so during a copy the
                 // position is not counted twice.
                 nCurrentFileSize += Peru.System.GetFileSize(src);
             }
-            // Returns true in every case; the result of each CopyFile call is not checked.
+            // Returns true unless the progress handler asked to stop; the result of each CopyFile call is not checked.
             return true;
         }
     }
