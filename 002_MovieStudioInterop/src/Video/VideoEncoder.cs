@@ -368,7 +368,10 @@ namespace MovieStudio.Interop.Video
                     }
                     return true;
                 };
-                Peru.System.CopyFile(thisFromUri, thisToUri, true, copyFileCallback);
+                if (!Peru.System.CopyFile(thisFromUri, thisToUri, true, copyFileCallback))
+                {
+                    return false;
+                }
                 // Added only after the copy, so the current file counts through position alone
                 // while it copies.
                 nCurrentFileSize += Peru.System.GetFileSize(thisFromUri);
