@@ -145,8 +145,10 @@ namespace MovieStudio.Adav
         /// <returns></returns>
         private static MediumType[] GetBurnBlurayTypes()
         {
-            // Blu-ray output accepts only the two dual-layer types listed here.
+            // Blu-ray output accepts the single-layer and dual-layer types listed here.
             return new MediumType[] {
+                MediumType.BD_R,
+                MediumType.BD_RE,
                 MediumType.BD_R_DL,
                 MediumType.BD_RE_DL,
             };
