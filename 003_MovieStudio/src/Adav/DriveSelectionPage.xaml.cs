@@ -179,12 +179,14 @@ namespace MovieStudio.Adav
                     else
                     {
                         bool bIsWritable = false;
-                        // Reading the folder's access control list is the only test here; no file
-                        // is written. A missing folder raises DirectoryNotFoundException, an
+                        // A temporary file is created in the folder and removed on close. A missing
+                        // folder raises DirectoryNotFoundException, an
                         // IOException, so it is rejected as well.
                         try
                         {
-                            System.IO.Directory.GetAccessControl(sPath);
+                            using (System.IO.FileStream fs = System.IO.File.Create(System.IO.Path.Combine(sPath, System.IO.Path.GetRandomFileName()), 1, System.IO.FileOptions.DeleteOnClose))
+                            {
+                            }
                             bIsWritable = true;
                         }
                         catch (UnauthorizedAccessException)
