@@ -203,7 +203,7 @@ namespace MovieStudio.Adav.controls
         [Category("Appearance"), Description("Gets or sets the list of available drive speeds.")]
         public ObservableCollection<DriveSpeed> Speeds
         {
-            get { return (ObservableCollection<DriveSpeed>)GetValue(SpeedsProperty); }
+            get { return GetValue(SpeedsProperty) as ObservableCollection<DriveSpeed>; }
             set { SetValue(SpeedsProperty, value); }
         }
 
@@ -247,13 +247,14 @@ namespace MovieStudio.Adav.controls
         /// </summary>
         private void UpdateTickLabels()
         {
-            if (Speeds == null || Speeds.Count < 1)
+            var speeds = (GetValue(SpeedsProperty) as IEnumerable<DriveSpeed>)?.ToList();
+            if (speeds == null || speeds.Count < 1)
             {
                 slider.Maximum = 0;
             }
             else
             {
-                slider.Maximum = Speeds.Count - 1;
+                slider.Maximum = speeds.Count - 1;
             }
             bottomTicksCanvas.Children.Clear();
 
@@ -269,7 +270,7 @@ namespace MovieStudio.Adav.controls
 
                 for (int i = 0; i <= numberOfSpeeds; i++)
                 {
-                    var driveSpeed = Speeds[i];
+                    var driveSpeed = speeds[i];
                     if (driveSpeed != null)
                     {
 
