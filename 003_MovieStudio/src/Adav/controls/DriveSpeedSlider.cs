@@ -96,7 +96,7 @@ namespace MovieStudio.Adav.controls
         [Description("Gets or sets the list of available drive speeds."), Category("Appearance")]
         public System.Collections.ObjectModel.ObservableCollection<DriveSpeed> Speeds
         {
-            get { return (System.Collections.ObjectModel.ObservableCollection<DriveSpeed>)GetValue(SpeedsProperty); }
+            get { return GetValue(SpeedsProperty) as System.Collections.ObjectModel.ObservableCollection<DriveSpeed>; }
             set { SetValue(SpeedsProperty, value); }
         }
         public static readonly DependencyProperty SpeedsProperty =
@@ -202,13 +202,15 @@ namespace MovieStudio.Adav.controls
         /// </summary>
         private void UpdateTickLabels()
         {
-            if (Speeds == null || Speeds.Count < 1)
+            var speedsValue = GetValue(SpeedsProperty) as IEnumerable<DriveSpeed>;
+            var speeds = speedsValue == null ? null : new List<DriveSpeed>(speedsValue);
+            if (speeds == null || speeds.Count < 1)
             {
                 slider.Maximum = 0;
             }
             else
             {
-                slider.Maximum = Speeds.Count - 1;
+                slider.Maximum = speeds.Count - 1;
             }
             bottomTicksCanvas.Children.Clear();
 
@@ -225,7 +227,7 @@ namespace MovieStudio.Adav.controls
                 {
                     // A null speed gets no label. Later labels then sit at a lower child index
                     // than their speed index.
-                    DriveSpeed speed = Speeds[i];
+                    DriveSpeed speed = speeds[i];
                     if (speed == null)
                         continue;
 
