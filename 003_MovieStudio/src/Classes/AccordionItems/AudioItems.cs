@@ -97,8 +97,8 @@ namespace MovieStudio.Classes.AccordionItems
                             if (dispatcherData.Aborted == false)
                             {
                                 deliveredData.Data.updateLabels(deliveredData.LocalizedMainThemeName, deliveredData.LocalizedLabel, deliveredData.TextForSearch);
-                                deliveredData.Data.finishedWorker();
                             }
+                            deliveredData.Data.finishedWorker();
                         }), dispatcherData);
                     }
                 }
@@ -283,8 +283,8 @@ namespace MovieStudio.Classes.AccordionItems
             {
                 EnsureItemInitializedNoProgress();
             }, false);
-            // Pumps until the queued finishedWorker has cleared m_worker.
-            while (m_worker != null)
+            // Pumps until the queued finishedWorker has cleared m_worker, or the worker was aborted.
+            while ((m_worker != null) && !m_worker.Aborted)
             {
                 ((AshApplication)Application.Current).DoEvents();
             }
@@ -293,7 +293,7 @@ namespace MovieStudio.Classes.AccordionItems
         /// <summary>
         /// If DequeueItem does not hand the worker back, this waits for the resolver to finish it.
         /// If it does, doWork runs here on the calling thread. In both cases the dispatcher is then
-        /// pumped until finishedWorker has run.
+        /// pumped until finishedWorker has run or the worker is aborted.
         /// </summary>
         public void EnsureItemInitializedNoProgress()
         {
@@ -327,7 +327,7 @@ namespace MovieStudio.Classes.AccordionItems
                     m_worker.doWork();
                 }
             }
-            while ((m_worker != null) && (Application.Current != null))
+            while ((m_worker != null) && !m_worker.Aborted && (Application.Current != null))
             {
                 ((AshApplication)Application.Current).DoEvents();
             }
@@ -604,8 +604,8 @@ namespace MovieStudio.Classes.AccordionItems
                             if (dispatcherData.Aborted == false)
                             {
                                 deliveredData.Data.updateLabels(deliveredData.LocalizedMainThemeName, deliveredData.LocalizedLabel, deliveredData.TextForSearch);
-                                deliveredData.Data.finishedWorker();
                             }
+                            deliveredData.Data.finishedWorker();
                         }), dispatcherData);
                     }
                 }
