@@ -92,7 +92,10 @@ namespace MovieStudio.Classes.AccordionItems
             if (m_worker != null)
             {
                 m_worker.Aborted = true;
-                ItemPreviewResolver.Instance.DequeueItem(m_worker);
+                if (ItemPreviewResolver.Instance.DequeueItem(m_worker))
+                {
+                    finishedWorker();
+                }
             }
         }
 
@@ -398,7 +401,7 @@ namespace MovieStudio.Classes.AccordionItems
             m_fDuration = fDuration;
             m_nChannelCount = nChannelCount;
             firePropertyChanged("Duration");
-            firePropertyChanged("AudioChannelCountAsync");
+            firePropertyChanged("AudioChannelsStringAsync");
             firePropertyChanged("IsLoading");
         }
 
