@@ -116,7 +116,7 @@ namespace MovieStudio.Classes.AccordionItems
 
         /// <summary>
         /// Marks the worker aborted and takes it out of the queue if it has not started yet.
-        /// m_worker is not cleared here; it is cleared only by finishedWorker.
+        /// m_worker is not cleared here; it is cleared by finishedWorker or when a wait times out.
         /// </summary>
         public void CancelPendingThreads()
         {
@@ -202,7 +202,7 @@ namespace MovieStudio.Classes.AccordionItems
         {
             get
             {
-                // Stays true until finishedWorker clears m_worker.
+                // Stays true until m_worker is cleared.
                 return (this.m_worker != null);
             }
         }
@@ -475,6 +475,7 @@ namespace MovieStudio.Classes.AccordionItems
                     {
                         this.m_bError = true;
                         this.m_sErrorMessage = "";
+                        this.m_worker = null;
                         break;
                     }
 
@@ -529,7 +530,7 @@ namespace MovieStudio.Classes.AccordionItems
 
             this.firePropertyChanged("Duration");
             this.firePropertyChanged("DurationStringAsync");
-            this.firePropertyChanged("AudioChannelCountAsync");
+            this.firePropertyChanged("AudioChannelsStringAsync");
             this.firePropertyChanged("IsLoading");
             this.firePropertyChanged("CodecInformationStringAsync");
         }
