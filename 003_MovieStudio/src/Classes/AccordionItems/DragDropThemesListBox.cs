@@ -459,7 +459,7 @@ namespace MovieStudio.Classes.AccordionItems
 					// This action is queued and can run after Dispose or after the worker was
 					// cancelled. It re-checks both before touching the collection, which Dispose
 					// sets to null.
-					if (!m_bDisposed && ThemeListBoxItems != null && !w.CancellationPending)
+					if (!m_bDisposed && ThemeListBoxItems != null && !w.CancellationPending && effectXmlBasedPreviewItem != null)
 					{
 						effectXmlBasedPreviewItem.PropertyChanged += previewItem_PropertyChanged;
 						ThemeListBoxItems.Add((IPreviewItem)effectXmlBasedPreviewItem);
@@ -581,6 +581,10 @@ namespace MovieStudio.Classes.AccordionItems
 			{
 				m_ThemeItemListBox.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(delegate
 				{
+					if (m_bDisposed || ThemeListBoxItems == null)
+					{
+						return;
+					}
 					OverlayPreviewItem overlayPreviewItem = createOverlayPreviewItem(type);
 					overlayPreviewItem.PropertyChanged += previewItem_PropertyChanged;
 					ThemeListBoxItems.Add(overlayPreviewItem);
@@ -716,6 +720,7 @@ namespace MovieStudio.Classes.AccordionItems
 					m_ThemeItemListBox.PreviewDragLeave -= m_ListBox_PreviewDragLeave;
 					m_ThemeItemListBox.RemoveHandler(ListBoxItem.SelectedEvent, m_aListDelegates[0]);
 					m_ThemeItemListBox.RemoveHandler(ListBoxItem.UnselectedEvent, m_aListDelegates[1]);
+					m_ThemeItemListBox.RemoveHandler(Control.MouseDoubleClickEvent, m_aListDelegates[2]);
 					m_ThemeItemListBox.OnItemTransfer -= m_ListBox_OnItemTransfer;
 					// The finalizer can reach this on a non-UI thread, so ItemsSource is cleared
 					// through the list's dispatcher. It runs later, after the field below is
