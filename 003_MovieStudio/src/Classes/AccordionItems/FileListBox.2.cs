@@ -325,21 +325,20 @@ namespace MovieStudio.Classes.AccordionItems
         /// </summary>
         public void OnFileDeleted(Uri uri)
         {
-            foreach (IPreviewItem item in m_listBoxItems)
+            // The search and the removal both run on the UI thread, which owns the collection, and
+            // break leaves the loop right away, so it is never enumerated again after it changed.
+            m_ListBox.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
-                IUriBasedPreviewItem videoItem = item as IUriBasedPreviewItem;
-                if (videoItem != null && videoItem.Uri.Equals(uri))
+                foreach (IPreviewItem item in m_listBoxItems)
                 {
-                    // Invoke blocks until the removal has run on the UI thread, and break leaves
-                    // the loop right away, so the collection is never enumerated again after it
-                    // changed.
-                    m_ListBox.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+                    IUriBasedPreviewItem videoItem = item as IUriBasedPreviewItem;
+                    if (videoItem != null && videoItem.Uri.Equals(uri))
                     {
                         m_listBoxItems.Remove(videoItem);
-                    }));
-                    break;
+                        break;
+                    }
                 }
-            }
+            }));
         }
 
         private IEffectXmlBasedPreviewItem createEffectXmlBasedPreviewItem(MovieStudio.Interop.EffectXml.EffectXml xml)
@@ -547,7 +546,7 @@ namespace MovieStudio.Classes.AccordionItems
                 IEffectXmlBasedPreviewItem item = createEffectXmlBasedPreviewItem(xml);
                 // The item is created on the worker thread; only the add is marshalled to the UI
                 // thread.
-                if (worker.CancellationPending)
+                if (item == null || worker.CancellationPending)
                     return;
 
                 m_ListBox.Dispatcher.BeginInvoke(DispatcherPriority.Background, new System.Action(() =>
@@ -694,7 +693,12 @@ namespace MovieStudio.Classes.AccordionItems
         public void ClearFileList()
         {
             foreach (IPreviewItem item in m_listBoxItems)
+            {
+                INotifyPropertyChanged npc = item as INotifyPropertyChanged;
+                if (npc != null)
+                    npc.PropertyChanged -= this.previewItem_PropertyChanged;
                 item.CancelPendingThreads();
+            }
             m_listBoxItems.Clear();
         }
 
@@ -755,7 +759,12 @@ namespace MovieStudio.Classes.AccordionItems
                 {
                     m_listBoxItems.CollectionChanged -= this.listBoxItems_CollectionChanged;
                     foreach (IPreviewItem item in m_listBoxItems)
+                    {
+                        INotifyPropertyChanged npc = item as INotifyPropertyChanged;
+                        if (npc != null)
+                            npc.PropertyChanged -= this.previewItem_PropertyChanged;
                         item.CancelPendingThreads();
+                    }
                 }
                 m_listBoxItems = null;
 
