@@ -260,7 +260,10 @@ namespace MovieStudio.Classes.AccordionItems
                 {
                     // The indexer is used instead of Add, so a theme reported again replaces its
                     // entry rather than throwing on the duplicate key.
-                    m_ThemeNames[xml.ThemeURI.ToString()] = txName;
+                    lock (m_ThemeNames)
+                    {
+                        m_ThemeNames[xml.ThemeURI.ToString()] = txName;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -277,6 +280,10 @@ namespace MovieStudio.Classes.AccordionItems
                 // whose TextID matches is selected.
                 m_ListBox.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (Action)delegate()
                 {
+                    if (item == null)
+                    {
+                        return;
+                    }
                     item.PropertyChanged += new PropertyChangedEventHandler(previewItem_PropertyChanged);
 
                     listBoxItems.Add(item);
@@ -408,6 +415,8 @@ namespace MovieStudio.Classes.AccordionItems
                 {
                     nIndex = 0;
                 }
+                lock (m_ThemeNames)
+                {
                 if ((nIndex < 0) || (nIndex > m_ThemeNames[uriNoFragment].aThemeItemIDs.Count))
                 {
                     nIndex = 0;
@@ -426,6 +435,7 @@ namespace MovieStudio.Classes.AccordionItems
                             m_ThemeNames[uriNoFragment].aThemeItemTexts[nIndex]
                         );
                 }
+                }
 
 
             }
@@ -442,6 +452,7 @@ namespace MovieStudio.Classes.AccordionItems
         // fills the subitemlistbox from current theme.xml ("ThemeMainPreviewItem.Xml")
         private void FillSublistbox()
         {
+            m_LastSelectedItem = m_ListBox.SelectedItem;
             // Returns when there is neither a sub list nor a subscriber to notify.
             if ((m_SubItemListBox == null) && (OnItemSelected == null))
             {
