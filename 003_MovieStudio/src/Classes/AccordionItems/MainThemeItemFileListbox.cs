@@ -239,7 +239,7 @@ namespace MovieStudio.Classes.AccordionItems
                 // because we don't know wheter it's a transition or effect, etc
                 item = createThemeXmlBasedPreviewItem(xml);
 
-                if (w.CancellationPending)
+                if (item == null || w.CancellationPending)
                 {
                     return;
                 }
