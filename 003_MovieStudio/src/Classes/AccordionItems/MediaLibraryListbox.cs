@@ -147,6 +147,14 @@ namespace MovieStudio.Classes.AccordionItems
           m_ListBox.RemoveHandler(System.Windows.Controls.Control.MouseDoubleClickEvent, m_aListDelegates[2]);
           m_ListBox.OnItemTransfer -= m_ListBox_OnItemTransfer;
           m_ListBox.OnItemAction -= m_ListBox_OnItemAction;
+          m_ListBox.PreviewMouseMove -= m_ListBox_PreviewMouseMove;
+          m_ListBox.PreviewMouseLeftButtonDown -= m_ListBox_PreviewMouseLeftButtonDown;
+          m_ListBox.PreviewMouseLeftButtonUp -= m_ListBox_PreviewMouseLeftButtonUp;
+          m_ListBox.PreviewQueryContinueDrag -= m_ListBox_PreviewQueryContinueDrag;
+          m_ListBox.PreviewDragEnter -= m_ListBox_PreviewDragEnter;
+          m_ListBox.PreviewDragLeave -= m_ListBox_PreviewDragLeave;
+          m_ListBox.PreviewDrop -= m_ListBox_PreviewDrop;
+          m_ListBox.PreviewDragOver -= m_ListBox_PreviewDragOver;
 
           // remove binding (invoke on gui thread)
           m_ListBox.CheckAccess();
