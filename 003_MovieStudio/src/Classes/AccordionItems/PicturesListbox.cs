@@ -141,7 +141,11 @@ namespace MovieStudio.Classes.AccordionItems
                 m_PictureItemListBox.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action<IUriBasedPreviewItem>(
                 (uriItem2) =>
                 {
-                    PictureItems.Add((IPreviewItem)uriItem2);
+                    ObservableCollection<IPreviewItem> items = PictureItems;
+                    if (items != null)
+                    {
+                        items.Add((IPreviewItem)uriItem2);
+                    }
                 }),
                 uriItem);
             }
