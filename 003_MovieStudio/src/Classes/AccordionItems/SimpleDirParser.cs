@@ -230,7 +230,7 @@ namespace MovieStudio.Classes.AccordionItems
 
         void m_ListFillWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            m_ListFillWorker = null;
+            if (sender == m_ListFillWorker) m_ListFillWorker = null;
             // A cancelled fill leaves the watcher as it is.
             if (e == null || e.Cancelled) return;
 
