@@ -119,14 +119,14 @@ namespace MovieStudio.Classes.AccordionItems
                         bDispatchStarted = true;
                         Application.Current.Dispatcher.BeginInvoke((Action<DispatcherData>)(dispatched =>
                         {
-                            // Skipped when the worker was aborted before the callback was queued.
+                            // The update is skipped when the worker was aborted before the callback was queued.
                             if (!dispatched.Aborted)
                             {
                                 // Labels and preview come before finishedWorker, which decides
                                 // Error from whether a preview was stored.
                                 dispatched.Data.updatePreviewAndLabels(dispatched.PreviewImage, dispatched.LocalizedMainThemeName, dispatched.LocalizedLabel);
-                                dispatched.Data.finishedWorker();
                             }
+                            dispatched.Data.finishedWorker();
                         }), dispatcherData);
                     }
                     
@@ -213,7 +213,8 @@ namespace MovieStudio.Classes.AccordionItems
                 themeItemUri = new Peru.Uri(m_ThemeItem.ThemeItemURI.ParentFolderURI, new Peru.Uri(id + ".png"));
             }
             m_worker = new ThemeAnimationOverlayItemWorker(this, themeItemUri,m_ThemeItem.TextID, m_ThemeItem.DefaultText, mainThemeXml.TextID, mainThemeXml.DefaultText);
-            // IsLoading stays true from here until finishedWorker clears m_worker.
+            // IsLoading stays true from here until finishedWorker, or a wait that timed out,
+            // clears m_worker.
             ItemPreviewResolver.InstanceLibrary.EnqueueItem(m_worker, ItemPreviewResolver.ItemTypes.rt_Library);
             firePropertyChanged("IsLoadingActive");
         }
@@ -311,12 +312,13 @@ namespace MovieStudio.Classes.AccordionItems
                 while (m_worker != null)
                 {
                     count++;
-                    // 120 rounds of 250 ms: gives up after about 30 seconds and marks the item as
-                    // failed.
+                    // 120 rounds of 250 ms: gives up after about 30 seconds, marks the item as
+                    // failed and clears m_worker, so the wait in EnsureItemInitialized ends too.
                     if (count > 120)
                     {
                         m_bError = true;
-                        break;
+                        m_worker = null;
+                        return;
                     }
 
                     if (m_worker != null && Application.Current != null)
