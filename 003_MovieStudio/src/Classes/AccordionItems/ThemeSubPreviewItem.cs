@@ -140,7 +140,8 @@ namespace MovieStudio.Classes.AccordionItems
 
 		public bool IsLoading
 		{
-			// Stays true until finishedWorker clears the worker, whether loading succeeded or not.
+			// Stays true until finishedWorker, or a wait that timed out, clears the worker,
+			// whether loading succeeded or not.
 			get { return m_worker != null; }
 		}
 
@@ -159,7 +160,7 @@ namespace MovieStudio.Classes.AccordionItems
 				EnsureItemInitializedNoProgress();
 			}, false);
 
-			// Pumps UI events with no time limit until finishedWorker has run.
+			// Pumps UI events with no time limit until m_worker is cleared.
 			while (m_worker != null)
 				((AshApplication)(System.Windows.Application.Current)).DoEvents();
 
@@ -178,12 +179,13 @@ namespace MovieStudio.Classes.AccordionItems
 				while (m_worker != null)
 				{
 					nLoops++;
-					// 120 loops of 250 ms give up after about 30 seconds and flag an error;
-					// m_worker stays set.
+					// 120 loops of 250 ms give up after about 30 seconds, flag an error and
+					// clear m_worker, so the wait in EnsureItemInitialized ends too.
 					if (nLoops > 120)
 					{
 						m_bError = true;
-						break;
+						m_worker = null;
+						return;
 					}
 
 					if (m_worker != null && System.Windows.Application.Current != null)
