@@ -116,7 +116,8 @@ namespace MovieStudio.Classes.AccordionItems
 
 		private void m_ListFillWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			m_ListFillWorker = null;
+			if (m_ListFillWorker == sender)
+				m_ListFillWorker = null;
 		}
 
 		private bool Thread_CollectThemebasedItems(
