@@ -551,7 +551,10 @@ namespace MovieStudio.Classes.AccordionItems
 			{
 				m_uri = value;
 				m_sLabel = Peru.Pathes.GetFileNameWithoutExtension(m_uri);
+				m_sLabelWithExtension = Peru.Pathes.GetFilename(m_uri);
+				m_sLabelForSearch = m_sLabel.ToLower() + m_sUserComment.ToLower();
 				firePropertyChanged("Label");
+				firePropertyChanged("LabelWithExtension");
 				firePropertyChanged("Extension");
 				// Media data is reset to zeros and cdNone. A frame rate denominator of 1 keeps
 				// num/den defined (0/1). CorrectVideoTimes(0) sets both the start time and the
