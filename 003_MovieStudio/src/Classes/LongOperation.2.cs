@@ -18,6 +18,7 @@ namespace MovieStudio.Classes
     {
         private static readonly ILog log = LogfileManager.Instance.GetCurrentClassLogger();
         private Thread m_thread;
+        private bool m_bInFinishedHandler;
         protected Action<ManualResetEvent> m_actionToRun;
         public bool ShowAbortButton { get; protected set; }
 
@@ -105,7 +106,11 @@ namespace MovieStudio.Classes
                 App.Current.Dispatcher.Invoke(new Action<LongOperation>((_op) =>
                 {
                     if (_op.OnFinished != null)
-                        _op.OnFinished(_op);
+                    {
+                        _op.m_bInFinishedHandler = true;
+                        try { _op.OnFinished(_op); }
+                        finally { _op.m_bInFinishedHandler = false; }
+                    }
                 }), this);
             }
             else
@@ -120,13 +125,15 @@ namespace MovieStudio.Classes
             if (m_thread != null)
                 return;
 
+            FinishedSignal.Reset();
+            ManualResetEvent finishedSignal = FinishedSignal;
             m_thread = new Thread(() =>
                 {
                     run();
                     // The thread reference is cleared before FinishedSignal is set, so IsRunning
                     // can turn false just before IsFinished turns true.
                     m_thread = null;
-                    FinishedSignal.Set();
+                    finishedSignal.Set();
                 }
                 );
 
@@ -186,9 +193,10 @@ namespace MovieStudio.Classes
             if (m_bIsDisposed)
                 return;
 
-            // Waits for the thread before the signals are dropped, so the running thread still
-            // finds FinishedSignal to set.
-            WaitUntilFinished();
+            // Waits for the thread before the signals are dropped, unless called from OnFinished,
+            // where the thread cannot finish until the handler returns.
+            if (!m_bInFinishedHandler)
+                WaitUntilFinished();
 
             m_thread = null;
             m_actionToRun = null;
