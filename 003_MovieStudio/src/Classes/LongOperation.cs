@@ -116,6 +116,8 @@ namespace MovieStudio.Classes
             if (m_thread != null)
                 return; // there could be multiple startes, we have to ensure that only one thread gets started
 
+            FinishedSignal.Reset();
+
             m_thread = new Thread(() =>
             {
                 run();
