@@ -508,9 +508,10 @@ namespace MovieStudio.Classes
             List<ItemData> NewItems = new List<ItemData>();
 
             /*Cut Video/Text/Image/StillImage items*/
-            for (int i = 0; i < data.Count; i++)
+            // Clones appended to NewItems are checked against the later gaps as well.
+            for (int i = 0; i < data.Count + NewItems.Count; i++)
             {
-                ItemData item = data[i];
+                ItemData item = i < data.Count ? data[i] : NewItems[i - data.Count];
                 if (utils.IsVideoPictureOrThemeBackgroundItem(item))
                 {
                     if (!aInsertedUniqueId.Contains(item.UniqueId) && !aChangedItems.IsItemDeleted(item.UniqueId))
@@ -591,6 +592,8 @@ namespace MovieStudio.Classes
                                     {
                                         videoItem.VideoStartTime += duration;
                                     }
+                                    // The rest may reach a later gap, so the item is analyzed again.
+                                    i--;
                                 }
                             }
 
@@ -735,6 +738,9 @@ namespace MovieStudio.Classes
                         }
                     }
                 }
+
+                // Kept in start order, so Analyze matches the earliest intersecting gap.
+                m_aGaps.Sort((a, b) => a.StartTime.CompareTo(b.StartTime));
             }
 
             public TimeGapItemAnalyzer(TimeGap gap)
