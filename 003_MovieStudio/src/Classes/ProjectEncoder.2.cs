@@ -109,6 +109,7 @@ namespace MovieStudio.Classes
 
         private bool encoder_VideoEncoderCallback(VideoEncoder encoder, VideoEncoderProgress progress)
         {
+            if (m_bAbortEncoding) return false;
             if (VideoEncoderCallback == null) return true;
             // PluginNames updates carry no picture. They only record the plugin names and are not
             // forwarded to subscribers.
