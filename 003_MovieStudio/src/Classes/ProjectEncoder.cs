@@ -118,7 +118,7 @@ namespace MovieStudio.Classes
 
         private void work()
         {
-            // The abort flag is read only here, before the encoder is created.
+            // The abort flag is read here, before the encoder is created, and in every progress callback.
             if (m_bAbortEncoding) return;
             VideoEncoder encoder = new VideoEncoder();
             encoder .VideoEncoderCallback += new VideoEncoder.VideoEncoderCallbackEvent(encoder_VideoEncoderCallback);
@@ -132,6 +132,8 @@ namespace MovieStudio.Classes
 
         bool encoder_VideoEncoderCallback(VideoEncoder encoder, VideoEncoderProgress progress)
         {
+            if (m_bAbortEncoding) return false;
+
             // Without a subscriber, no bitmap is built and true is returned.
             if (VideoEncoderCallback == null) return true;
 
