@@ -35,7 +35,7 @@ namespace MovieStudio.Classes
 		private bool m_bIs1080;
         private Peru.Uri m_TempTargetFolderURI;
 
-        private bool m_bAbortEncoding;
+        private volatile bool m_bAbortEncoding;
         private Thread m_encoderThread;
 
 		public event ProjectEncoder.FinishedEncodingCallbackEvent FinishedEncodingCallback;
@@ -129,7 +129,7 @@ namespace MovieStudio.Classes
 
 		private void work()
 		{
-            // Within this class the abort flag is read only here, before encoding begins.
+            // The abort flag is read here before encoding begins, and again in the callbacks and before burning.
             if (m_bAbortEncoding) return;
 
             m_Phase = ProjectEncoder.EncoderPhase.Encoding;
@@ -159,6 +159,7 @@ namespace MovieStudio.Classes
 			    m_bIs1080,
 				m_mediaSize);
             log.Info("ProjectEncoderBluray: End encoding: " + succeeded_encoding.ToString());
+            if (m_bAbortEncoding) succeeded_encoding = false;
 
             if (succeeded_encoding)
             {
@@ -204,10 +205,11 @@ namespace MovieStudio.Classes
 
 		/// <summary>
 		/// Burn progress fills the range 0.7 to 1.0, so fProgress 0.5 reports 0.85. Updates are
-		/// throttled to at most one per second, and skipped updates return true.
+		/// throttled to at most one per second, and skipped updates return true unless an abort was requested.
 		/// </summary>
 		private bool encoder_VideoEncoderBurnCallback(VideoEncoder encoder, double fProgress)
 		{
+			if (m_bAbortEncoding) return false;
 			if (this.VideoEncoderCallback != null)
 			{
 				if (Peru.TimeManager.TimeMillis - m_nLastUpdateMillis > 1000)
@@ -226,6 +228,7 @@ namespace MovieStudio.Classes
 		/// </summary>
 		private bool encoder_VideoEncoderCallback(VideoEncoder encoder, VideoEncoderProgress progress)
 		{
+			if (m_bAbortEncoding) return false;
 			if (this.VideoEncoderCallback != null)
 			{
 				VideoPicture videoPicture = progress.Picture;
