@@ -167,6 +167,9 @@ namespace MovieStudio.Classes
 				m_mediaSize);
             log.Info("ProjectEncoderDVD: End encoding: " + succeeded_encoding.ToString());
 
+            if (m_bAbortEncoding)
+                succeeded_encoding = false;
+
             if (succeeded_encoding)
             {
                 try
@@ -214,6 +217,7 @@ namespace MovieStudio.Classes
 		/// </summary>
 		private bool encoder_VideoEncoderBurnCallback(VideoEncoder encoder, double fProgress)
 		{
+			if (m_bAbortEncoding) return false;
 			if (this.VideoEncoderCallback != null)
 			{
 				if (Peru.TimeManager.TimeMillis - m_nLastUpdateMillis > 1000)
@@ -231,6 +235,7 @@ namespace MovieStudio.Classes
 		/// </summary>
 		private bool encoder_VideoEncoderCallback(VideoEncoder encoder, VideoEncoderProgress progress)
 		{
+			if (m_bAbortEncoding) return false;
 			if (this.VideoEncoderCallback != null)
 			{
 				VideoPicture videoPicture = progress.Picture;
