@@ -229,7 +229,7 @@ namespace MovieStudio.Classes.TimelineBridges
 					return m_ActualPlayingItemDatas[i].VideoStartTime + fValue;
 				}
 
-				fCurrentTime += m_ActualPlayingItemDatas[i].Duration;
+				fCurrentTime = m_ActualPlayingItemDatas[i].VideoEndTime;
 				fValue -= m_ActualPlayingItemDatas[i].Duration;
 			}
 
