@@ -119,8 +119,8 @@ namespace MovieStudio.Classes.TimelineBridges
         }
 
         /// <summary>
-        /// Unhooks the slider and play control and drops the timer; any later call that uses
-        /// m_Timer without a null check will fail.
+        /// Unhooks the slider, play control, timeline and preview and drops the timer; any later
+        /// call that uses m_Timer without a null check will fail.
         /// </summary>
         public void ReleaseEvents()
         {
@@ -140,6 +140,23 @@ namespace MovieStudio.Classes.TimelineBridges
             {
                 m_playSkipCtrl.OnClicked -= new MovieStudio.Controls.PlaySkipControl.ClickedEventHandler(m_playSkipCtrl_OnClicked);
                 m_playSkipCtrl = null;
+            }
+
+            if (m_Timeline != null)
+            {
+                m_Timeline.OnCursorPositionChanged -= m_Timeline_OnCursorPositionChanged;
+                m_Timeline.OnUpdateChanged -= m_Timeline_OnUpdateChanged;
+                if (m_Timeline is IZoomableTimelinePanel)
+                {
+                    (m_Timeline as IZoomableTimelinePanel).OnZoomChanged -= m_Timeline_OnZoomChanged;
+                }
+            }
+
+            if (m_Preview != null)
+            {
+                m_Preview.OnItemChanged -= m_Preview_OnItemChanged;
+                m_Preview.OnItemEditorActivated -= m_Preview_OnItemEditorActivated;
+                m_Preview.OnPlayerStopped -= m_Preview_OnPlayerStopped;
             }
         }
 
@@ -362,9 +379,10 @@ namespace MovieStudio.Classes.TimelineBridges
                 if (!m_Preview.CheckItemSaved())
                 {
                     // If the user refuses to save, the cursor is put back at the last shown
-                    // timestamp; the flag is then overwritten to true further down.
+                    // timestamp and the shown items are kept.
                     m_Timeline.SetCursorPosition( m_fLastTimeStamp, false );
                     e.IsPositionOk = false;
+                    return;
                 }
 
                 m_Preview.SetEditorMode( VideoPreviewEx.VideoEditorMode.vem_Normal, null );	//	set mode back to standard mode or cancel for the saving dialog.
