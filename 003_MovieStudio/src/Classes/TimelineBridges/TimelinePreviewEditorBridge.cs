@@ -139,6 +139,22 @@ namespace MovieStudio.Classes.TimelineBridges
                 m_playSkipCtrl.OnClicked -= new PlaySkipControl.ClickedEventHandler(m_playSkipCtrl_OnClicked);
                 m_playSkipCtrl = null;
             }
+            if (m_Timeline != null)
+            {
+                m_Timeline.OnCursorPositionChanged -= new EventHandler<MovieStudio.TimelinePanel.Events.PositionChangedEventArgs>(m_Timeline_OnCursorPositionChanged);
+                m_Timeline.OnUpdateChanged -= new EventHandler<MovieStudio.TimelinePanel.Events.OnUpdateEventArgs>(m_Timeline_OnUpdateChanged);
+                m_Timeline.OnItemsChanged -= new EventHandler(m_Timeline_OnItemsChanged);
+                IZoomableTimelinePanel zoomPanel = m_Timeline as IZoomableTimelinePanel;
+                if (zoomPanel != null)
+                    zoomPanel.OnZoomChanged -= new EventHandler<MovieStudio.TimelinePanel.Events.ZoomChangedEventArgs>(m_Timeline_OnZoomChanged);
+            }
+            if (m_Preview != null)
+            {
+                m_Preview.OnItemChanged -= new VideoPreviewEx.ItemChangedHandler(m_Preview_OnItemChanged);
+                m_Preview.OnItemEditorActivated -= new VideoPreviewEx.ItemEditorActivated(m_Preview_OnItemEditorActivated);
+                m_Preview.OnPlayerStopped -= new VideoPreviewEx.PlayerStopped(m_Preview_OnPlayerStopped);
+                m_Preview.OnItemItemEditorClosed -= new VideoPreviewEx.ItemEditorClosed(m_Preview_OnItemItemEditorClosed);
+            }
         }
 
         void m_Preview_OnPlayerStopped()
@@ -271,6 +287,7 @@ namespace MovieStudio.Classes.TimelineBridges
             // cursor handler as a user move, so the timeline lands where playback was and that
             // frame is shown.
             double fCurrentTime = GetPlayTime();
+            m_Timeline.SetCursorPosition(fCurrentTime, false);
             m_Timeline_OnCursorPositionChanged(null, new MovieStudio.TimelinePanel.Events.PositionChangedEventArgs(fCurrentTime, true));
             m_Preview.Stop();
             UpdateButtonStates();
@@ -367,8 +384,8 @@ namespace MovieStudio.Classes.TimelineBridges
 
         /// <summary>
         /// Plays, in a loop, the items around fTimeStamp trimmed to the window [fTimeStamp - limit,
-        /// fTimeStamp + limit]. Each copy starts at 0, and m_fPlayOffset maps player time back to
-        /// the timeline.
+        /// fTimeStamp + limit]. Each copy starts at its offset in the window, and m_fPlayOffset maps
+        /// player time back to the timeline.
         /// </summary>
         private void PlayLoopAutoDelta(double fTimeStamp)
         {
@@ -396,7 +413,7 @@ namespace MovieStudio.Classes.TimelineBridges
                     double fEndTime = Math.Min(videoItem.VideoStartTime + videoItem.Duration, fTimeStamp - currentItem.StartTime + videoItem.VideoStartTime + fSecondsPlayingLimit);
                     videoItem.VideoStartTime = fStartTime;
                     videoItem.Duration = fEndTime - fStartTime;
-                    videoItem.StartTime = 0;
+                    videoItem.StartTime = Math.Max(currentItem.StartTime, fTimeStamp - fSecondsPlayingLimit) - Math.Max(0, fTimeStamp - fSecondsPlayingLimit);
                 }
                 else
                 {
@@ -404,7 +421,7 @@ namespace MovieStudio.Classes.TimelineBridges
                     // 52, duration 20.
                     double fStartTime = Math.Max(currentItem.StartTime, fTimeStamp - fSecondsPlayingLimit);
                     double fEndTime = Math.Min(currentItem.StartTime + currentItem.Duration, fTimeStamp + fSecondsPlayingLimit);
-                    currentItem.StartTime = 0;
+                    currentItem.StartTime = fStartTime - Math.Max(0, fTimeStamp - fSecondsPlayingLimit);
                     currentItem.Duration = fEndTime - fStartTime;
                 }
                 itemsToPlay.Add(currentItem);
