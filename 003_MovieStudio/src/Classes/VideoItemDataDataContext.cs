@@ -108,6 +108,7 @@ namespace MovieStudio.Classes
                 m_videoImages.Clear();
 
                 // These notifications are raised while the lock is held.
+                firePropertyChanged(VideoImagesPropertyName);
                 firePropertyChanged("DoDisplayInfoCaption");
                 firePropertyChanged("Caption");
             }
