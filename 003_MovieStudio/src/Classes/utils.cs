@@ -882,7 +882,7 @@ namespace MovieStudio.Classes
 		}
 
 		/// <summary>
-		/// Converts a position in the time-sorted list into a position in copyData by looking up
+		/// Converts a position in the time-sorted list into a position in the caller's list by looking up
 		/// nGuid. nHelperIndex only decides between none (-1), append (Count) and a real lookup.
 		/// </summary>
 		private static int getDataIndexFromInternalIds(List<MovieStudio.Interop.ItemData.ItemData> data, long nGuid, int nHelperIndex)
@@ -929,19 +929,19 @@ namespace MovieStudio.Classes
 
 		public static fittingResult FindBestFittingIndexToAddItemAtTimestamp(List<MovieStudio.Interop.ItemData.ItemData> data, long droppedItemId, double fTimestamp, MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum preferedInsertPosition)
 		{
-			// The internal search below sorts data in place by time, so the caller's list comes
-			// back reordered. This copy keeps the original order, and both returned indices are
-			// translated back into that order by UniqueId.
+			// The internal search below sorts its list in place by time, so it works on this
+			// copy and the caller's list keeps its order. Both returned indices are translated
+			// back into that order by UniqueId.
 			List<MovieStudio.Interop.ItemData.ItemData> copyData = new List<MovieStudio.Interop.ItemData.ItemData>();
 			for (int i = 0; i < data.Count; i++)
 				copyData.Add(data[i]);
 
-			fittingResultInternal fiConverted = FindBestFittingIndexToAddItemAtTimestampInternal(data, droppedItemId, fTimestamp, preferedInsertPosition);
+			fittingResultInternal fiConverted = FindBestFittingIndexToAddItemAtTimestampInternal(copyData, droppedItemId, fTimestamp, preferedInsertPosition);
 			// An index at or past the end means append and maps to the list length. A negative
 			// index stays -1. An index whose UniqueId is not found in the copy also maps to the
 			// length.
-			int bestFitIndex = getDataIndexFromInternalIds(copyData, fiConverted.bestFitId, fiConverted.bestFitIndex);
-			int referencedItemIndex = getDataIndexFromInternalIds(copyData, fiConverted.referencedItemId, fiConverted.referencedItemIndex);
+			int bestFitIndex = getDataIndexFromInternalIds(data, fiConverted.bestFitId, fiConverted.bestFitIndex);
+			int referencedItemIndex = getDataIndexFromInternalIds(data, fiConverted.referencedItemId, fiConverted.referencedItemIndex);
 
 			return new fittingResult(bestFitIndex, referencedItemIndex);
 		}
