@@ -41,7 +41,7 @@ namespace MovieStudio.Controls
         //
         private void DBSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            this.ValueSliderChanged();
+            this.ValueSliderChanged?.Invoke();
         }
       
         //
