@@ -35,10 +35,15 @@ namespace MovieStudio.Controls
             MaxValue = int.MaxValue;
             MaxDigits = int.MaxValue;
             // The handler is registered for every TextBox in the application, not only this type.
-            // Each construction adds another registration.
-            EventManager.RegisterClassHandler(typeof(TextBox), GotKeyboardFocusEvent, new System.Windows.Input.KeyboardFocusChangedEventHandler(OnGotKeyboardFocus));
+            // It is registered only once.
+            if (!s_bFocusHandlerRegistered)
+            {
+                s_bFocusHandlerRegistered = true;
+                EventManager.RegisterClassHandler(typeof(TextBox), GotKeyboardFocusEvent, new System.Windows.Input.KeyboardFocusChangedEventHandler(OnGotKeyboardFocus));
+            }
         }
-        private void OnGotKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
+        private static bool s_bFocusHandlerRegistered;
+        private static void OnGotKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
         {
             TextBox tb                  = sender as TextBox;
             if (null != tb && !tb.IsReadOnly)
@@ -75,11 +80,16 @@ namespace MovieStudio.Controls
                 else
                 {
                     int nNewValue = 0;
-                    // Text that does not parse as int yet, such as "+", is allowed; the range is
-                    // applied only to parsable text.
+                    // Text that does not parse as a number yet, such as "+", is allowed; the range is
+                    // applied to numeric text, including values beyond the int range.
+                    double dNewValue;
                     if (int.TryParse(sNewText, out nNewValue))
                     {
                         e.Handled = (nNewValue < MinValue || nNewValue > MaxValue);
+                    }
+                    else if (double.TryParse(sNewText, out dNewValue))
+                    {
+                        e.Handled = (dNewValue < MinValue || dNewValue > MaxValue);
                     }
                 }
             }
