@@ -157,8 +157,9 @@ namespace MovieStudio.Controls
           //while a call is the last in the queue, invoke it after the finishing the Storyboard
           if (m_nextOnLogoPositionChangedCallback != null)
           {
-              m_nextOnLogoPositionChangedCallback(this, null);
+              EventHandler callback = m_nextOnLogoPositionChangedCallback;
               m_nextOnLogoPositionChangedCallback = null;
+              callback(this, null);
           }
       }
       private IconTransformValues getUpdatedIconTransformValues()
