@@ -117,10 +117,10 @@ namespace MovieStudio.Controls
             else if (fMax < 0 && fMax >=-0.00001) { fMax = -0.00001;  }
             double fDiff = fMax-fMin;
 
-            // The ratio divides the raw value by the range, without subtracting Minimum; with Min
+            // The ratio divides the value's offset from Minimum by the range; with Min
             // 0 and Max 200, a value of 50 gives 0.25, "25 %" and a clip a quarter of the width
             // wide.
-            double fRatio = fCurrentValue / fDiff;
+            double fRatio = (fCurrentValue - fMin) / fDiff;
             PercentageText = (fRatio * 100).ToString("F0") + " %";
 
             // ActualWidth is 0 before layout, so the clip stays empty until a later value change.
