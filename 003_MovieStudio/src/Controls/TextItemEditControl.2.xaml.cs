@@ -224,6 +224,7 @@ namespace MovieStudio.Controls
                 {
                     m_TextItem.Effect = value;
                     notifyPropertyChanged("SelectedTextEffect");
+                    HandleItemChanged();
                 }
             }
         }
