@@ -314,11 +314,12 @@ namespace MovieStudio.Controls
             }
             set 
             {
-                // Ignored when the provider has no effects. It does not call HandleItemChanged.
+                // Ignored when the provider has no effects.
                 if (m_TextItem.FontEffectsAvailable)
                 {
                     m_TextItem.Effect = value;    
                     this.notifyPropertyChanged("SelectedTextEffect");
+                    HandleItemChanged(false);
                 }
             }
         }
