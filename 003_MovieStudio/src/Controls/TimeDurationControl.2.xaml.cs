@@ -329,7 +329,7 @@ namespace MovieStudio.Controls
                 m_fUnscaledHeight = childSize.Height;
             }
             double fAvailableHeight = MovieStudio.Classes.utils.EnsureDoubleVal(availableSize.Height);
-            if (Double.IsNaN(availableSize.Height) || Double.IsInfinity(availableSize.Height))
+            if (Double.IsNaN(availableSize.Height) || Double.IsInfinity(availableSize.Height) || childSize.Height <= 0)
             {
                 m_yScale = 1;
             }
