@@ -90,12 +90,12 @@ namespace MovieStudio.Controls
 				// flag set above makes that nested call return at once.
 				Timestamp = fTime;
 
-				int nFullSecs = (int)Math.Truncate(fTime);
+				int nFullSecs = (int)Math.Truncate(Math.Round(fTime, 3));
 
 				// Set frames if necessary
 				if (!edFrame.IsKeyboardFocused)
 				{
-					edFrame.Text = ((int)((fTime - nFullSecs) * 1000)).ToString();
+					edFrame.Text = ((int)Math.Round((fTime - nFullSecs) * 1000)).ToString();
 					while (edFrame.Text.Length < 3)
 					{
 						edFrame.Text = "0" + edFrame.Text;
