@@ -49,9 +49,9 @@ namespace MovieStudio.Controls
             }
 
             // The index is 1-based. With 2 pages before and 3 after, CurrentPageIndex is 3 and
-            // MaxPageIndex is (2 + 3) - 1 = 4. A page with no neighbours gives 1 and -1.
+            // MaxPageIndex is (2 + 3) + 1 = 6. A page with no neighbours gives 1 and 1.
             Data.CurrentPageIndex = nPreviousPageCount + 1;
-            Data.MaxPageIndex     = (nPreviousPageCount + nNextPageCount) - 1 ;
+            Data.MaxPageIndex     = (nPreviousPageCount + nNextPageCount) + 1 ;
         }
 
         #region Abort
