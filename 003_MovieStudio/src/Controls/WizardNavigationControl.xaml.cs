@@ -127,7 +127,7 @@ namespace MovieStudio.Controls
 
             // 1-based: on a page with two pages before it, this is 3.
             Data.CurrentPageIndex = nPageIndexBeforeCurrent + 1;
-            Data.MaxPageIndex = nPageIndexBeforeCurrent + nPageIndexBehindCurrent - 1;
+            Data.MaxPageIndex = nPageIndexBeforeCurrent + nPageIndexBehindCurrent + 1;
         }
 
         /// <summary>
