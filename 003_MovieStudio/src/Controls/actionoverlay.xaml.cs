@@ -56,7 +56,7 @@ namespace MovieStudio.Controls
                         firePropertyChanged("IsAudioItem");
                         // A command set before load had no preview item to register with, so it is
                         // added to the context menu here.
-                        if (m_ActionCommand != MainCommands.none)
+                        if (m_PreviewItem != null && m_ActionCommand != MainCommands.none)
                         {
                             m_PreviewItem.AddContextMenuEntry(m_ActionCommand);
                         }
