@@ -89,6 +89,11 @@ namespace MovieStudio.Convert
 
         private string m_sVideoPluginName;
         private string m_sAudioPluginName;
+
+        /// <summary>
+        /// Target file names already chosen in this run, shared by parallel encodes.
+        /// </summary>
+        private readonly HashSet<string> m_reservedTargets = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         #endregion
 
         #region ctors
@@ -343,6 +348,7 @@ namespace MovieStudio.Convert
             string sFileName2 = sFileName.Substring(0, sFileName.Length - videoItem.Uri.FileExtension.Length);
 
             Peru.Uri uri;
+            string sTargetName;
             int nExistCount = 0;
             // Tries "name.ext" first, then "name (1).ext", "name (2).ext" and so on, until no file
             // with that name exists in the target folder. The counter is increased after the name
@@ -361,10 +367,11 @@ namespace MovieStudio.Convert
                 // append the file extension
                 targetFilenameBuilder.Append(".").Append(m_outputPageData.SelectedMediaFormatProfile.Profile.Extension);
                 // concat uris
-                uri = new Peru.Uri(m_outputPageData.TargetDirectoryURI, Pathes.NativePathToUri(targetFilenameBuilder.ToString()));
+                sTargetName = targetFilenameBuilder.ToString();
+                uri = new Peru.Uri(m_outputPageData.TargetDirectoryURI, Pathes.NativePathToUri(sTargetName));
                 // count up
                 nExistCount++;
-            } while (Peru.System.FileExists(uri));
+            } while (Peru.System.FileExists(uri) || !reserveTarget(sTargetName));
 
             VideoItemData videoItemData = new VideoItemData();
             videoItemData.Init(videoItem.Uri, videoItem.Duration);
@@ -407,14 +414,22 @@ namespace MovieStudio.Convert
                 }
             }), progressItem);
 
-            // A failed file does not stop the batch. It only sets ErrorDuringEncode, which later
-            // decides between the abort path and the finish path.
+            // A failed file does not stop the batch. It only sets ErrorDuringEncode, which the
+            // finish path reports.
             if (bResult == false)
             {
                 log.Error("could not encode file " + videoItem.Uri);
                 m_outputPageData.ErrorDuringEncode = true;
             }
 
+        }
+
+        private bool reserveTarget(string sTargetName)
+        {
+            lock (m_reservedTargets)
+            {
+                return m_reservedTargets.Add(sTargetName);
+            }
         }
 
         private bool encoder_VideoEncoderCallback(VideoEncoder encoder, VideoEncoderProgress progress)
@@ -516,6 +531,7 @@ namespace MovieStudio.Convert
                 MainWindow.Instance.WindowMainMenu.IsEnabled = false;
             }
 
+            m_reservedTargets.Clear();
             this.m_worker = new AshBackgroundWorker();
             this.m_worker.WorkerSupportsCancellation = true;
             this.m_worker.DoWork += new DoWorkEventHandler(m_worker_DoWork);
@@ -560,9 +576,9 @@ namespace MovieStudio.Convert
 
             m_worker = null;
 
-            // The abort path runs only when no encode failed. An abort with an error goes to the
-            // else branch, which either moves to the next page or closes the application.
-            if (m_bAbort == true && m_outputPageData.ErrorDuringEncode == false)
+            // The abort path runs whenever an abort was requested, even if an encode failed
+            // because of it.
+            if (m_bAbort == true)
             {
                 // got aborted
                 m_bAbort = false;
