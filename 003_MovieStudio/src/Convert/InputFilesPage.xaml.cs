@@ -437,9 +437,12 @@ namespace MovieStudio.Convert {
 
             removeFluidBehavior();
 
-            // Going back passes nothing on; only moving forward hands the files to the output
+            // Going back hands no files on; only moving forward hands the files to the output
             // settings.
             if (!nextPage) {
+                if (OnEndLeavePage != null) {
+                    OnEndLeavePage(this, new LeavePageEventArgs(nextPage));
+                }
                 return;
             }
 
