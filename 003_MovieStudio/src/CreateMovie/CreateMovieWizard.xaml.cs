@@ -579,6 +579,8 @@ namespace MovieStudio.CreateMovie
 						{
 							m_ThemePageData.ThemeTextId = xml.TextID;
 							m_ThemePageData.Theme = xml;
+							m_ThemePageData.StartThemeData = null;
+							m_ThemePageData.EndThemeData = null;
 
 							foreach (ThemeItem item in xml)
 							{
