@@ -450,6 +450,10 @@ namespace MovieStudio.CreateMovie
         {
             // The preview is stopped while the modal dialog is open. Either result starts it
             // again, and only OK copies the fonts back and reloads the editor.
+            if (m_startThemeData == null || m_endThemeData == null)
+            {
+                return;
+            }
             stopVideoPreview();
             ThemeSettingsDialog dialog = new ThemeSettingsDialog();
             if (dialog.executeDialog(MainWindow.Instance,
