@@ -136,7 +136,7 @@ namespace MovieStudio.CutCommercial.Classes
           set
           {
              m_fDuration = value;
-             firePropertyChanged("Duration");
+             firePropertyChanged("SourceDuration");
           }
        }
 
