@@ -115,7 +115,7 @@ namespace MovieStudio.CutCommercial.Classes
 			set
 			{
 				m_fDuration = value;
-				firePropertyChanged( "Duration" );
+				firePropertyChanged( "SourceDuration" );
 			}
 		}
 
