@@ -474,7 +474,7 @@ namespace MovieStudio.CutCommercial
 
             AudioFadeEffect fadeInEffect = new AudioFadeEffect();
             fadeInEffect.FromVolume = 1.0;
-            fadeInEffect.ToVolume = 0.5;
+            fadeInEffect.ToVolume = 0.0;
             // Starts so that it ends exactly at the part's end.
             fadeInEffect.StartTime = data.Duration - GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
             fadeInEffect.Duration = GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
