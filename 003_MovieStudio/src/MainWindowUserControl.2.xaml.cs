@@ -233,6 +233,14 @@ namespace MovieStudio
         {
             if (!m_bHandlersRegistered)
             {
+                if (m_timelinePanel == null)
+                {
+                    if (TimelineMode == TimelineModes.TimelineMode_Storyboard)
+                        m_timelinePanel = new StoryboardPanel.StoryboardPanel();
+                    else
+                        m_timelinePanel = new TimelinePanel.TimelinePanel();
+                    m_timelinePanel.Background = Brushes.Transparent;
+                }
                 // Accordion items must exist before the preview items, because createPreviewItems
                 // builds the bridge on m_timelinePanel, and both attach handlers that CleanUp
                 // later disposes.
@@ -374,11 +382,11 @@ namespace MovieStudio
             if(m_ThemesMainItemsListBox != null)
                 m_ThemesMainItemsListBox.SelectedThemeTextId = PreSelectedThemeTextId;
 
-            m_aUndoStack.Clear();
-            m_aUndoStackPosition = null;
-
             if (m_bProjectLoaded == false)
             {
+                m_aUndoStack.Clear();
+                m_aUndoStackPosition = null;
+
                 if (m_data.ItemDatas != null && m_data.ItemDatas.Count > 0)
                 {
                     // Passing true resets the timeline to auto scale. setState raises item changes
