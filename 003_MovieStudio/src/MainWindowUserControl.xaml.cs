@@ -443,6 +443,10 @@ namespace MovieStudio
                     m_AnimationListBox.Dispose();
                 m_AnimationListBox = null;
 
+                if (m_IntrosCreditsListBox != null)
+                    m_IntrosCreditsListBox.Dispose();
+                m_IntrosCreditsListBox = null;
+
                 if (m_StickerListBox != null)
                     m_StickerListBox.Dispose();
                 m_StickerListBox = null;
@@ -472,13 +476,12 @@ namespace MovieStudio
         /// </summary>
         private void InitProjectState()
         {
-            // This Clear also runs after LoadProject, so a loaded project enters with an empty
-            // undo stack, and the next item change pushes its first state.
-            m_aUndoStack.Clear();
-            m_aUndoStackPosition = null;
-
             if (!m_bProjectLoaded)
             {
+                // A loaded project keeps the undo stack and the unsaved flag set by LoadProject.
+                m_aUndoStack.Clear();
+                m_aUndoStackPosition = null;
+
                 m_MediaLibraryListBox.LoadProject(m_data.ItemDatas, null);
                 // Any state pushed while setState refills the timeline is pushed with an empty
                 // stack. A null or empty ItemDatas list gives an empty timeline.
@@ -491,14 +494,14 @@ namespace MovieStudio
                 // nothing was pushed, First is null and the stack is empty, which Undo and Redo
                 // check before using the position.
                 m_aUndoStackPosition = m_aUndoStack.First;
+
+                // True as soon as any state is on the stack or the timeline holds items. Only an empty
+                // timeline with an empty stack counts as unchanged.
+                m_bHasUsavedChanges = (m_aUndoStack.Count > 0 || m_timelinePanel.GetItemCount() > 0);
             }
             // The flag is one-shot. It is cleared here so the next forward entry rebuilds the
             // timeline from m_data again.
             m_bProjectLoaded = false;
-
-            // True as soon as any state is on the stack or the timeline holds items. Only an empty
-            // timeline with an empty stack counts as unchanged.
-            m_bHasUsavedChanges = (m_aUndoStack.Count > 0 || m_timelinePanel.GetItemCount() > 0);
         }
 
         /// <summary>
