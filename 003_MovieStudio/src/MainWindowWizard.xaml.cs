@@ -156,6 +156,10 @@ namespace MovieStudio
         #region Private Methods
         private void MainWindowWizard_Loaded(object sender, RoutedEventArgs e)
         {
+            // The wizard is built once; later Loaded events keep the existing one.
+            if (m_wizard != null)
+                return;
+
             m_wizard = new DefaultWizard();
 
             // Register the PageChanged event handler.
