@@ -32,7 +32,7 @@ namespace MovieStudio.Output.Classes {
         /// <param name="obj"></param>
         /// <returns></returns>
         public override bool Equals(Object obj) {
-            return m_profile.Equals(obj);
+            return m_profile.Equals(obj is GroupedProfileWrapper ? ((GroupedProfileWrapper)obj).m_profile : obj);
         }
 
         /// <summary>
