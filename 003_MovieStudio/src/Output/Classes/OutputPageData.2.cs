@@ -443,8 +443,7 @@ namespace MovieStudio.Output.Classes
                 }
 
                 // Result is set only when every still succeeded. After a logged exception, the
-                // completion handler stores null, and the getters then fall back to their
-                // defaults.
+                // completion handler keeps the placeholder images.
                 e.Result = aNewSourceArray;
             }
             catch (Exception pie)
@@ -471,7 +470,10 @@ namespace MovieStudio.Output.Classes
             {
 
                 // Bilderarray setzen
-                m_aQualityPreviewImageSourceArray = (ImageSource[])e.Result;
+                if (e.Result != null)
+                {
+                    m_aQualityPreviewImageSourceArray = (ImageSource[])e.Result;
+                }
                 // Recalculates now that the file worker has filled in the durations, so the
                 // per-still sizes are available.
                 updateQualitySettings();
@@ -480,9 +482,12 @@ namespace MovieStudio.Output.Classes
                 firePropertyChanged("SelectedQualityFilename");
                 firePropertyChanged("SelectedQualityEstimatedFileSizeMB");
             }
-            // Clears the reference after every run, cancelled or not, so WorkerRunning reports
-            // false.
-            m_qualityPreviewImageWorker = null;
+            // Clears the reference after every run of the current worker, cancelled or not, so
+            // WorkerRunning reports false.
+            if (sender == m_qualityPreviewImageWorker)
+            {
+                m_qualityPreviewImageWorker = null;
+            }
 
             // Event auslösen
             firePropertyChanged("WorkerRunning");
@@ -557,7 +562,11 @@ namespace MovieStudio.Output.Classes
             // disposed before returning.
             using (MovieStudio.Interop.Profile.Video video = this.m_selectedMediaFormatProfile.Profile.Video)
             {
-                if (bIs169)
+                if (video == null)
+                {
+                    aspect = null;
+                }
+                else if (bIs169)
                 {
                     aspect = video.Aspect169;
                 }
@@ -577,7 +586,8 @@ namespace MovieStudio.Output.Classes
                     double estimatedFileSize = bitrateCalculator.MinSize + (bitrateCalculator.MaxSize - bitrateCalculator.MinSize) * fSelectedQuality / 100.0;
                     // The returned result is not disposed here; the caller owns it.
                     MovieStudio.Interop.Profile.BitrateCalculatorResult bitrateCalculatorResult = bitrateCalculator.GetResultForSize(estimatedFileSize, aspect, audio);
-                    aspect.Dispose();
+                    if (aspect != null)
+                        aspect.Dispose();
                     return bitrateCalculatorResult;
                 }
             }
