@@ -254,6 +254,8 @@ namespace MovieStudio.Output.Classes
     /// </summary>
     public int UpdateQualityImageIndex()
     {
+      if( m_aQualityPreviewImageSourceArray == null || m_aQualityPreviewImageSourceArray.Length == 0 )
+        return 0;
       m_nCurrentQualityIndex++;
       m_nCurrentQualityIndex %= m_aQualityPreviewImageSourceArray.Length;
 
@@ -500,6 +502,8 @@ namespace MovieStudio.Output.Classes
     /// </summary>
     void m_qualityPreviewImageWorker_RunWorkerCompleted( object sender, System.ComponentModel.RunWorkerCompletedEventArgs e )
     {
+      if( sender != m_qualityPreviewImageWorker )
+        return;
       if( !e.Cancelled )
       {
         m_aQualityPreviewImageSourceArray = (ImageSource[]) e.Result;
