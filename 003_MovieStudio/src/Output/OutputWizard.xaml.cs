@@ -39,6 +39,10 @@ namespace MovieStudio.Output
         private bool m_bHandlersRegistered = false;
         void OutputWizard_Loaded(object sender, RoutedEventArgs e)
         {
+            if (m_bHandlersRegistered)
+            {
+                return;
+            }
             DefaultWizard wizard = new DefaultWizard();
             MovieStudio.Controls.WizardTitle title = new MovieStudio.Controls.WizardTitle();
             MovieStudio.Controls.WizardNavigationControl navControl = new MovieStudio.Controls.WizardNavigationControl();
