@@ -58,13 +58,13 @@ namespace MovieStudio.Output
     {
       get
       {
-        return estimatedFileSizeGrid.Visibility == Visibility.Visible;
+        return multiQualityDisplayGrid.Visibility == Visibility.Visible;
       }
       set
       {
         // The estimated-size grid and the multi-quality grid are shown alternately, never
-        // together; the getter reads the estimated-size grid, so it returns true when multi-file
-        // display is off.
+        // together; the getter reads the multi-quality grid, so it returns true when multi-file
+        // display is on.
         estimatedFileSizeGrid.Visibility = value ? Visibility.Hidden : Visibility.Visible;
         multiQualityDisplayGrid.Visibility = value ? Visibility.Visible : Visibility.Hidden;
       }
