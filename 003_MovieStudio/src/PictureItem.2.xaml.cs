@@ -204,6 +204,11 @@ namespace MovieStudio
 
         private void UpdateImageSources()
         {
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.BeginInvoke((Action)UpdateImageSources);
+                return;
+            }
             if (m_ActualImage == null || this.IsVisible == false || Math.Abs(this.ActualWidth) < 0.01 || Math.Abs(this.ActualHeight) < 0.01)
                 return;
 
