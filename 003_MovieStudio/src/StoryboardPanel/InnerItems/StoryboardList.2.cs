@@ -566,7 +566,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems {
                     pItemAtMousePos = pNewSel;
                 }
             }
-            if (bShift) {
+            if (bShift && m_FirstSelectedItem != null && pItemAtMousePos != null) {
                 // The range runs from the earlier start to the later end of the anchor and the
                 // clicked clip. Bounds are strict: a clip is selected when its start or end lies
                 // inside. With an anchor at 10–15 s and a click on 30–35 s, a clip at 20–25 s and
