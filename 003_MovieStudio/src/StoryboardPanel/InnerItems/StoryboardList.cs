@@ -216,7 +216,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems
         }
 
         /// <summary>
-        /// Searches a band of SEARCH_DELTA on each side of x over the full height. An absolute x is
+        /// Searches a band of SEARCH_DELTA on each side of x over the full height. A relative x is
         /// first shifted by the scroll offset.
         /// </summary>
         public StoryboardListItem DoGetTopMostItemAtXPos(double fScreenXPos, bool bIsAbsoluteScreenPosGiven, TimelineFilterValues nFilter)
@@ -224,9 +224,9 @@ namespace MovieStudio.StoryboardPanel.InnerItems
             TemporarilyItemsList.Clear();
             m_nTempFilter = nFilter;
 
-            if (bIsAbsoluteScreenPosGiven)
+            if (!bIsAbsoluteScreenPosGiven)
             {
-                fScreenXPos -= CurrentHorizontalScrollOffset;
+                fScreenXPos += CurrentHorizontalScrollOffset;
             }
 
             RectangleGeometry r = new RectangleGeometry(new Rect(fScreenXPos - SEARCH_DELTA, 0, SEARCH_DELTA * 2, ActualHeight));
@@ -300,10 +300,10 @@ namespace MovieStudio.StoryboardPanel.InnerItems
             // Forces layout so the hit test sees current container positions.
             UpdateLayout();
 
-            double dScreenPosEnd = TimeToScreenPos(fTimestamp, true);
-            double dScreenPosStart = TimeToScreenPos(fTimestamp, true);
+            double dScreenPosEnd = TimeToScreenPos(fTimestamp + fDistance, true);
+            double dScreenPosStart = TimeToScreenPos(fTimestamp - fDistance, true);
 
-            List<StoryboardListItem> listItems = GetItemsAtXRange(dScreenPosStart, dScreenPosEnd, TimelineFilterValues.FilterBaseItem);
+            List<StoryboardListItem> listItems = GetItemsAtXRange((dScreenPosStart + dScreenPosEnd) / 2, (dScreenPosEnd - dScreenPosStart) / 2, TimelineFilterValues.FilterBaseItem);
             List<ItemData> ItemTypes = new List<ItemData>();
 
             for (int i = 0; i < listItems.Count; i++)
@@ -980,8 +980,8 @@ namespace MovieStudio.StoryboardPanel.InnerItems
                 fScreenXPos += CurrentHorizontalScrollOffset;
             }
 
-            // Searches a zero-width band at x.
-            foreach (StoryboardListItem s in GetItemsAtXRange(fScreenXPos, 0, nFilter))
+            // Searches a band of SEARCH_DELTA on each side of x.
+            foreach (StoryboardListItem s in GetItemsAtXRange(fScreenXPos, SEARCH_DELTA, nFilter))
             {
                 StoryboardBaseItem baseitm = s.Item;
                 if (baseitm != null)
