@@ -211,7 +211,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems {
 				ItemData data = item.Data;
 				// Each reference item starts at its time-based X and the fixed Y offset; the loop
 				// below pushes it down until it overlaps no earlier reference item.
-				Rect rv = new Rect(BasePanel.TimeToScreenPos(data.StartTime, true), GlobalDefines.timeline_item_y_offset, item.PreferredWidth, item.DesiredSize.Height);
+				Rect rv = new Rect(TimeToScreenPos(data.StartTime, true), GlobalDefines.timeline_item_y_offset, item.PreferredWidth, item.DesiredSize.Height);
 
 				// position ref items in row-style, so no other items is hovered by them
 				if (utils.IsReferenceItem(data)) {
@@ -378,7 +378,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems {
 			// Layout is forced first so the hit test sees current arrangement after recent item
 			// changes.
 			UpdateLayout();
-			List<ITimelineItem> items = GetItemsAtXRange(BasePanel.TimeToScreenPos(fTimestamp, false), SEARCH_DELTA, TimelineFilterValues.FilterBaseItem);
+			List<ITimelineItem> items = GetItemsAtXRange(TimeToScreenPos(fTimestamp, false), SEARCH_DELTA, TimelineFilterValues.FilterBaseItem);
 
 			List<ItemData> dataItems = new List<ItemData>();
 			for(int i = 0; i < items.Count; i++) {
