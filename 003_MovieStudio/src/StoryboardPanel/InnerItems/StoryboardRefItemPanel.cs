@@ -461,8 +461,8 @@ namespace MovieStudio.StoryboardPanel.InnerItems
       // reorganize.
       UpdateLayout();
       double fLeftPos                   = BasePanel.TimeToScreenPos(fTimestamp, true);
-      double fRightPos                  = BasePanel.TimeToScreenPos(fTimestamp, true);
-      List<ITimelineItem> ItemsAtLeftPos = GetItemsAtXRange(fLeftPos, fRightPos, TimelineFilterValues.FilterBaseItem);
+      double fRightPos                  = BasePanel.TimeToScreenPos(fTimestamp + fDistance, true);
+      List<ITimelineItem> ItemsAtLeftPos = GetItemsAtXRange(fLeftPos, fRightPos - fLeftPos, TimelineFilterValues.FilterBaseItem);
       List<ItemData> resultItems        = new List<ItemData>();
       for (int i = 0; i < ItemsAtLeftPos.Count; i++)
       {
