@@ -129,10 +129,12 @@ namespace MovieStudio.StoryboardPanel.InnerItems
                         }
                         else
                         {
-                            // Boundaries past the known clips are estimated as one default-length
-                            // clip after the previously labelled boundary.
-                            fTime = lastEndTime +
-                                GlobalDefines.storyboard_item_width / GlobalDefines.storyboard_default_pixel_per_seconds;
+                            // Boundaries past the known clips are estimated in default-length
+                            // clips after the last known boundary, or after time 0 if none is known.
+                            int nKnown = this.m_itemEndTimes.Count;
+                            double fBase = nKnown > 0 ? this.m_itemEndTimes[nKnown - 1] : 0;
+                            fTime = fBase + (divResult - Math.Max(nKnown - 1, 0)) *
+                                (GlobalDefines.storyboard_item_width / GlobalDefines.storyboard_default_pixel_per_seconds);
                         }
                         lastEndTime = fTime;
 
