@@ -1214,7 +1214,7 @@ namespace MovieStudio.StoryboardPanel
 
                 // new size calculation
                 double fNewEndPosTime = ScreenToTime(fItemCenterXoffset + rect.Width, false);
-                double fNewDurationTime = fNewEndPosTime - m_CuttingObject.Data.StartTime + fStartTimeDiff;
+                double fNewDurationTime = fNewEndPosTime - m_CuttingObject.Data.StartTime - fStartTimeDiff;
 
                 ItemResizer sizer = new ItemResizer(fStartTimeDiff, fNewDurationTime);
                 sizer.process(m_CuttingObject.Data);
@@ -1400,7 +1400,7 @@ namespace MovieStudio.StoryboardPanel
                     {
                         bIsTransitionDrop = true;
                     }
-                    else if ((ddo.FilterValue & (int)TimelineFilterValues.FilterReferenceItemData) == 0)
+                    else if ((ddo.FilterValue & TransferObject.FilterFloatingTransferredObject) > 0)
                     {
                         if (DoSnapToItemsOnDragDrop == true)
                         {
