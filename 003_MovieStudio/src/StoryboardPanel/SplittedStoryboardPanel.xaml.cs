@@ -1513,8 +1513,7 @@ namespace MovieStudio.StoryboardPanel
                 item.Data.StartTime = 0;
 
             ItemResults result = ItemResults.ir_ok;
-            // Internal drops are placed by the shifted start time. External drops are placed using
-            // the drop offset that was passed in.
+            // Internal and external drops are both placed by the shifted start time.
             if (dropOperation.IsInternalDragDrop)
             {
                 /* only pass fOffset as StartSeconds value! other times are ignored */
@@ -1523,7 +1522,7 @@ namespace MovieStudio.StoryboardPanel
             else
             {
                 /* is external dragdrop */
-                result = DoDropItem(item, fStartTimeDropOffset, false, false);
+                result = DoDropItem(item, item.Data.StartTime, false, false);
                 if (item.Data is MovieStudio.Interop.ItemData.VideoItemData)
                 {
                     MovieStudio.Interop.ItemData.VideoItemData currentE = item.Data as MovieStudio.Interop.ItemData.VideoItemData;
