@@ -133,6 +133,8 @@ namespace MovieStudio
       
         public MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum GetPreferredInsertPosition()
         {
+            if (null == m_themeItem)
+                return default(MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum);
             return m_themeItem.ThemePosition;
         }
     }
