@@ -120,7 +120,7 @@ namespace MovieStudio
 				}
 				catch (System.Exception ex)
 				{
-					// The error is only logged; m_themeItem remains null, and Caption dereferences
+					// The error is only logged; m_themeItem remains null, and Caption allows for
 					// it.
 					log.Exception(ex);
 				}
@@ -142,7 +142,7 @@ namespace MovieStudio
             get
             {
 				// Whitespace-only names count as missing and trigger a new lookup.
-				if (String.IsNullOrWhiteSpace(m_sDisplayName))
+				if (String.IsNullOrWhiteSpace(m_sDisplayName) && m_themeItem != null)
 				{
 					m_sDisplayName = MainWindow.Instance.m_mainWindowUserControl.GetThemeDisplayNameFromThemeItem(m_themeItem);
 					if (String.IsNullOrWhiteSpace(m_sDisplayName))
@@ -150,7 +150,7 @@ namespace MovieStudio
 						return m_themeItem.LocalizedName;
 					}
 				}
-				return m_sDisplayName;
+				return m_sDisplayName ?? string.Empty;
             }
         }
 
