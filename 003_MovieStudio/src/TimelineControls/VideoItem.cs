@@ -45,6 +45,9 @@ namespace MovieStudio.TimelineControls
             m_loadingItems = new List<FrameworkElement>();
             m_updateImageTimer = new DispatcherTimer();
             m_updateSizeImageTimer = new DispatcherTimer();
+            // The finalizer would run on the finalizer thread while a worker may still hold the data,
+            // so it is not run for this control.
+            GC.SuppressFinalize(this);
             // The PropertyChanged subscription is recorded in the flag. The visibility handler and
             // the finalizer use that flag so they add or remove the handler only once.
             if (IsVisible)
