@@ -275,6 +275,7 @@ namespace MovieStudio.TimelineControls
         private void m_updateSizeImageTimer_Tick(object sender, EventArgs e)
         {
             m_updateSizeImageTimer.Stop();
+            if (m_data == null || m_data.VideoItemData == null) { return; }
             Size size = m_UpdateSize;
             int iTargetItemCount = getNumberOfItemsNeeded(size.Width);
 
@@ -437,6 +438,7 @@ namespace MovieStudio.TimelineControls
             // Each column covers Duration / n seconds from VideoStartTime. For example, start 10,
             // duration 30 and 3 columns give 10–20, 20–30 and 30–40. Because the ranges are
             // inclusive, a key on a boundary goes to the earlier column.
+            if (m_data == null || m_data.VideoItemData == null) { return; }
             double fWidth = m_data.VideoItemData.Duration / getNumberOfItemsNeeded(size.Width); 
             double fStart = m_data.VideoItemData.VideoStartTime;
 
