@@ -541,7 +541,7 @@ namespace MovieStudio.TimelinePanel
 					double dmx = e.GetPosition(m_ItemPanel).X;
 
 					//Pruefung, ob wir uns bewegen.				
-					if (!m_bIsMoving && Math.Abs(dmx - m_XScreenStartPosition) > SystemParameters.MinimumHorizontalDragDistance)
+					if (!m_bIsMoving && Math.Abs(dmx - innerScrollViewer.HorizontalOffset - m_XScreenStartPosition) > SystemParameters.MinimumHorizontalDragDistance)
 					{
 						UpdatePositionControl(false, 0.0, true, false);
 						m_bIsMoving = true;
@@ -888,7 +888,7 @@ namespace MovieStudio.TimelinePanel
 				else
 				{
 					double fCenter = innerScrollViewer.ViewportWidth / 2 + innerScrollViewer.HorizontalOffset;
-					m_fWorldCenterOfZoom = ScreenPosToTime(fCenter, Scale, false);
+					m_fWorldCenterOfZoom = ScreenPosToTime(fCenter, fScale, false);
 				}
 			}
 		}
