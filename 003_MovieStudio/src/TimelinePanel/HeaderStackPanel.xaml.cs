@@ -53,7 +53,7 @@ namespace MovieStudio.TimelinePanel
             TrackInfo inf= m_TrackSynchronizer.GetTrackInfo(nTrackIndex);
             if (border != null && inf != null)
             {                
-                border.Height = inf.m_SubTracks[nTrackSubIndex].m_fHeight ;
+                border.Height = inf.m_SubTracks[nTrackSubIndex].m_fHeight - GlobalDefines.timeline_spacer_height;
             }            
         }
 
