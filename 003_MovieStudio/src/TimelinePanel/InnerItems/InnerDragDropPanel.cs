@@ -978,8 +978,8 @@ namespace MovieStudio.TimelinePanel.InnerItems
                         // and no later than its end.
                         if (fRelativePos <= 0 || fRelativePos > m_ItemsAtMousePos[0].Data.Duration)
                         {
-                            // This early return skips ResetState, so the drag state stays until
-                            // the next press or leave.
+                            // The drag state is reset before this early return.
+                            ResetState();
                             return;
                         }
 
