@@ -425,7 +425,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
 						// if an item is moved within timeline AND zoom is changed directly afterwards, the item may
 						// will ignore the excact pixel boundarys, and start at time.startmovedpos screen pos...
 						// The following is used to correct this error:
-                        item.move((organizerResult.ItemsOldPositions[nUniqueId] / this.m_fScale) - (item.Data.StartTime / this.m_fScale), 0);
+                        item.move((organizerResult.ItemsOldPositions[nUniqueId] * this.m_fScale) - (item.Data.StartTime * this.m_fScale), 0);
 					}
 
 					// any overlay offsets?							
