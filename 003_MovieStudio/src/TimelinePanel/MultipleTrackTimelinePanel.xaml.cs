@@ -481,7 +481,7 @@ namespace MovieStudio.TimelinePanel
             InnerItems.InnerDragDropPanel track = GetTrackByTrackIndex(pos.m_nTrackIndex);
             if (null != track)
             {
-                return track.IsAnyItemAtPos(pos.m_MousePosOnPanelOrTrack, TimelineFilterValues.FilterBaseItem);
+                return track.IsAnyItemAtPos(pos.m_MousePosOnPanelOrTrack, nFilter);
             }
 
             return false;
