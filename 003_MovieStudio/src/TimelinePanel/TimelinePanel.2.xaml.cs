@@ -135,7 +135,7 @@ namespace MovieStudio.TimelinePanel
             ChildContainer.Children.Add(positionControl);
 
             // Both markers ignore hit testing so that clicks fall through to the tracks
-            // underneath. Mouse capture during cursor dragging still targets positionControl.
+            // underneath. Mouse capture during cursor dragging targets the panel itself.
             mouseControl.IsHitTestVisible = false;
             positionControl.IsHitTestVisible = false;
 
@@ -502,7 +502,7 @@ namespace MovieStudio.TimelinePanel
                 m_fLastCursorPosition = dCursorScreenPos;
                 // Capturing the mouse keeps move and up events coming while the pointer leaves the
                 // panel during a drag.
-                Mouse.Capture(positionControl);
+                Mouse.Capture(this);
             }
             #endregion
         }
@@ -599,7 +599,7 @@ namespace MovieStudio.TimelinePanel
 
             // Zoom with center of timeline
             double dMiddle = viewportRect.Width / 2.0 + viewportRect.X;
-            m_fWorldCenterOfZoom = TimelineUtils.ScreenToTime(dMiddle, Scale);
+            m_fWorldCenterOfZoom = TimelineUtils.ScreenToTime(dMiddle, fScale);
         }
 
         private void PopCursorPosition(double fScale)
