@@ -767,7 +767,7 @@ namespace MovieStudio.TimelinePanel
                 {
                     // calc middle of current viewport
                     double fAbsoluteMidPos = rcViewPort.Width / 2 + rcViewPort.X;
-                    m_fWorldCenterOfZoom = multipleTrackTimeline.ScreenPosToTime(fAbsoluteMidPos, this.Scale, false);
+                    m_fWorldCenterOfZoom = multipleTrackTimeline.ScreenPosToTime(fAbsoluteMidPos, fScale, false);
                 }
             }
         }
