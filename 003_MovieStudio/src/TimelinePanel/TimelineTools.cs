@@ -937,9 +937,9 @@ namespace MovieStudio.TimelinePanel
 						
 						// The position lands in the first piece whose duration it does not reach.
 						// Example: durations 3 and 4 with position 5 give index 1 and offset 2. If
-						// it passes every piece, the index stays 0 while the offset keeps the
-						// whole remainder.
-						if (posInTarget - itemDur < 0)
+						// it passes every piece, the last piece takes it with the offset from that
+						// piece's start.
+						if (posInTarget - itemDur < 0 || i == NewItems.Count - 1)
 						{
 							nTargetIndex = i;
 							break;
