@@ -167,7 +167,10 @@ namespace MovieStudio
             }
             set
             {
-                Preview.Volume = value;
+                if (Preview != null)
+                {
+                    Preview.Volume = value;
+                }
             }
         }
 
