@@ -112,7 +112,17 @@ namespace MovieStudio
             //re-init deinited controls
             if (this.m_SkinPathUri != null)
             {
+                bool bWasInitialized = this.m_bInitialized;
                 initInternal(m_SkinPathUri, m_EffectBaseUri, m_ItemEditorParent);
+
+                if (!bWasInitialized)
+                {
+                    this.MouseUp += new System.Windows.Input.MouseButtonEventHandler(VideoPreviewEx_PreviewMouseUp);
+                    this.MouseMove += new System.Windows.Input.MouseEventHandler(VideoPreviewEx_PreviewMouseMove);
+                    this.MouseLeave += new MouseEventHandler(VideoPreviewEx_MouseLeave);
+
+                    this.SizeChanged += new System.Windows.SizeChangedEventHandler(VideoPreviewEx_SizeChanged);
+                }
             }
         }
 
@@ -810,11 +820,10 @@ namespace MovieStudio
             {
                 //now check if not same item or if an overlay was clicked => show/hide sizers if clicked on edit borders
                 object foundOverlay = null;
-                // Overlay indices equal clone indices only when every clone is a text title;
-                // otherwise this index can miss the overlay whose ItemId matches.
-                if (m_nSelectedItem >= 0 && m_nSelectedItem < m_aOverlays.Count)
+                // The overlay is found by its ItemId, which holds the clone index.
+                if (m_nSelectedItem >= 0)
                 {
-                    foundOverlay = m_aOverlays[m_nSelectedItem];
+                    foundOverlay = m_aOverlays.FirstOrDefault(o => o.ItemId == m_nSelectedItem);
                 }
 
                 foreach (EditableOverlay o in m_aOverlays)
