@@ -110,7 +110,15 @@ public partial class VideoPreviewEx : System.Windows.Controls.UserControl, Movie
 	void VideoPreviewEx_Loaded (object sender, RoutedEventArgs e)
 	{
 		if (this.m_SkinPathUri != null) {
+			bool bWasInitialized = this.m_bInitialized;
 			initInternal (m_SkinPathUri, m_EffectPrimaryUri, m_EffectSecondaryUri, m_ItemEditorParent);
+			if (!bWasInitialized) {
+				this.MouseUp += VideoPreviewEx_PreviewMouseUp;
+				this.MouseMove += VideoPreviewEx_PreviewMouseMove;
+				this.MouseLeave += VideoPreviewEx_MouseLeave;
+
+				this.SizeChanged += VideoPreviewEx_SizeChanged;
+			}
 		}
 	}
 
@@ -741,9 +749,9 @@ public partial class VideoPreviewEx : System.Windows.Controls.UserControl, Movie
 			}
 		}
 
-		if (this.m_nSelectedItem >= 0 && this.m_nSelectedItem < this.m_aOverlays.Count)
+		if (this.m_nSelectedItem >= 0)
 		{
-			overlay = this.m_aOverlays[this.m_nSelectedItem];
+			overlay = this.m_aOverlays.FirstOrDefault (o => o.ItemId == this.m_nSelectedItem);
 		}
 
 		foreach (MovieStudio.Controls.EditableOverlay element in m_aOverlays)
