@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
+using Common;
 using Common.Logging.Classes;
 using Common.Logging.Interfaces;
 using Common.Wizard;
@@ -47,6 +49,25 @@ namespace MovieStudio.Tests
 
 			Assert.Contains("debug-line", text);
 			Assert.Contains("info-line", text);
+		}
+
+		[Fact]
+		public void LogFolderThatIsNotARunIdDoesNotStopInitialize()
+		{
+			string parent = Path.Combine(Path.GetTempPath(), "commontests_" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(parent, "cache"));
+			LogfileManager.Instance.Initialize("CommonTests", "", LogLevel.WARNING, parent);
+
+			Assert.True(Directory.Exists(Path.Combine(parent, "00000")));
+		}
+
+		[Fact]
+		public void ExceptionFromCompiledExpressionIsLogged()
+		{
+			Action thrower = Expression.Lambda<Action>(Expression.Throw(Expression.New(typeof(InvalidOperationException)))).Compile();
+			Exception caught = Assert.ThrowsAny<InvalidOperationException>(thrower);
+
+			Assert.Contains("System.InvalidOperationException", ExceptionLogger.getExceptionStringForLogging(caught));
 		}
 
 		private class Page
