@@ -110,5 +110,17 @@ namespace MovieStudio.Tests
             Assert.Contains("title 1: Holiday, 2 items", lines);
             Assert.Contains("CPictureItemData start 8.000 length 4.000 source file:///pictures/sunset.jpg", lines);
         }
+
+        [Fact]
+        public void CopyFolderCancelledByTheBurnCallbackFails()
+        {
+            string temp = NewFolder() + "/", target = NewFolder();
+            File.WriteAllText(temp + "VTS_01_0.IFO", "ifo");
+            File.WriteAllText(temp + "VTS_01_1.VOB", "vob");
+            var encoder = new VideoEncoder();
+            encoder.VideoEncoderBurnCallback += (e, fProgress) => false;
+
+            Assert.False(encoder.CopyFolder(Peru.Pathes.NativePathToUri(temp), Peru.Pathes.NativePathToUri(target + "/VIDEO_TS/")));
+        }
     }
 }
