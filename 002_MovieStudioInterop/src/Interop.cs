@@ -255,7 +255,7 @@ namespace MovieStudio.Interop {
 					
 				{ moviestudio_CAudioItemData_Init(Instance,URI.ToString(),AudioSourceDuration);
 				firePropertyChanged("URI");
-				firePropertyChanged("VideoSourceDuration");
+				firePropertyChanged("AudioSourceDuration");
 				this.Duration = AudioSourceDuration; }
 				/// <summary>
 				/// Every read builds a new Peru.Uri from the native string, so two reads give
