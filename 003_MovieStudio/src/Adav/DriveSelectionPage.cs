@@ -84,14 +84,15 @@ namespace MovieStudio.Adav
                         return false;
                     }
 
-                    // The folder counts as writable when its access control list can be read.
-                    // Unauthorized-access and IO errors, including a missing folder, map to not
-                    // writable. Any other exception type propagates to the caller.
+                    // The folder counts as writable when a temporary file can be created in it
+                    // (removed on close). Unauthorized-access and IO errors, including a missing
+                    // folder, map to not writable. Any other exception type propagates to the caller.
                     bool isWritable = false;
                     try
                     {
-                        DirectoryInfo info = new DirectoryInfo(path);
-                        info.GetAccessControl();
+                        using (FileStream fs = File.Create(Path.Combine(path, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose))
+                        {
+                        }
                         isWritable = true;
                     }
                     catch (UnauthorizedAccessException)
