@@ -327,6 +327,9 @@ namespace MovieStudio.Classes
                     }
 
                 }
+
+                // Kept in start order, so Analyze matches the earliest intersecting gap.
+                m_aGaps.Sort((a, b) => a.StartTime.CompareTo(b.StartTime));
             }
 
             public TimeGapItemAnalyzer(TimeGap gap)
@@ -647,9 +650,10 @@ namespace MovieStudio.Classes
 
             // Now the Video and Picture items
             List<gMS.ItemData> itemDatasToAdd = new List<gMS.ItemData>();
-            for (int i = 0; i < data.Count; i++)
+            // Clones in itemDatasToAdd are checked against the later gaps as well.
+            for (int i = 0; i < data.Count + itemDatasToAdd.Count; i++)
             {
-                gMS.ItemData itemI = data[i];
+                gMS.ItemData itemI = i < data.Count ? data[i] : itemDatasToAdd[i - data.Count];
                 if (!utils.IsVideoPictureOrThemeBackgroundItem(itemI))
                 {
                     continue;
@@ -721,6 +725,8 @@ namespace MovieStudio.Classes
                             {
                                 aVideoChecker.VideoStartTime += delta;
                             }
+                            // The rest may reach a later gap, so the item is analyzed again.
+                            i--;
                         }
                     }
 
