@@ -17,6 +17,7 @@ namespace MovieStudio.Classes
         private static readonly ILog log = LogfileManager.Instance.GetCurrentClassLogger();
 
         Thread m_thread;
+        bool m_bInFinishedHandler;
         protected Action<ManualResetEvent> m_actionToRun;
         public bool ShowAbortButton { get; protected set; }
         public ManualResetEvent AbortSignal { get; protected set; }
@@ -92,7 +93,11 @@ namespace MovieStudio.Classes
                     Application.Current.Dispatcher.Invoke(new Action<LongOperation>((_op) =>
                     {
                         if (_op.OnFinished != null)
-                            _op.OnFinished(_op);
+                        {
+                            _op.m_bInFinishedHandler = true;
+                            try { _op.OnFinished(_op); }
+                            finally { _op.m_bInFinishedHandler = false; }
+                        }
                     }), this);
                 }
                 catch (Exception e)
@@ -117,6 +122,7 @@ namespace MovieStudio.Classes
                 return; // there could be multiple startes, we have to ensure that only one thread gets started
 
             FinishedSignal.Reset();
+            ManualResetEvent finishedSignal = FinishedSignal;
 
             m_thread = new Thread(() =>
             {
@@ -125,7 +131,7 @@ namespace MovieStudio.Classes
                 // Cleared before the signal, so IsRunning turns false slightly before IsFinished
                 // turns true.
                 m_thread = null;
-                FinishedSignal.Set();
+                finishedSignal.Set();
             });
             m_thread.SetApartmentState(ApartmentState.STA);
             m_thread.Priority = ThreadPriority.Normal;
@@ -175,8 +181,10 @@ namespace MovieStudio.Classes
             if (m_bIsDisposed)
                 return;
 
-            // Waits for the thread before the signals are dropped, because run still needs them.
-            WaitUntilFinished();
+            // Waits for the thread before the signals are dropped, unless called from OnFinished,
+            // where the thread cannot finish until the handler returns.
+            if (!m_bInFinishedHandler)
+                WaitUntilFinished();
             m_thread = null;
             m_actionToRun = null;
             AbortSignal = null;
