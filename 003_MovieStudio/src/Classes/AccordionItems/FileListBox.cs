@@ -374,18 +374,18 @@ namespace MovieStudio.Classes.AccordionItems
         }
 
         public void OnFileDeleted(Peru.Uri uri) {
-            foreach (IPreviewItem item in m_ListBoxItems) {
-                IUriBasedPreviewItem videoItem = item as IUriBasedPreviewItem;
-                if ((videoItem == null) || !videoItem.Uri.Equals(uri)) {
-                    continue;
-                }
-                // The bound collection is changed on the list box's dispatcher. Only the first
-                // item with a matching Uri is removed.
-                m_ListBox.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => {
+            // The bound collection is searched and changed on the list box's dispatcher. Only the
+            // first item with a matching Uri is removed.
+            m_ListBox.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => {
+                foreach (IPreviewItem item in m_ListBoxItems) {
+                    IUriBasedPreviewItem videoItem = item as IUriBasedPreviewItem;
+                    if ((videoItem == null) || !videoItem.Uri.Equals(uri)) {
+                        continue;
+                    }
                     m_ListBoxItems.Remove(videoItem);
-                }));
-                break;
-            }
+                    break;
+                }
+            }));
         }
 
         private IUriBasedPreviewItem createUriBasedPreviewItem(Peru.Uri uri)
