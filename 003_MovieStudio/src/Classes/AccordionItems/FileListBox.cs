@@ -454,7 +454,7 @@ namespace MovieStudio.Classes.AccordionItems
             try
             {
                 IEffectXmlBasedPreviewItem item = createEffectXmlBasedPreviewItem(xml);
-                if (worker.CancellationPending)
+                if (item == null || worker.CancellationPending)
                     return;
 
                 m_ListBox.Dispatcher.BeginInvoke(DispatcherPriority.Background, new System.Action(() =>
