@@ -742,6 +742,7 @@ namespace MovieStudio.Classes.AccordionItems
             {
                 // Pending work is cancelled before Clear. Clear raises Reset, which schedules the
                 // empty notice.
+                item.PropertyChanged -= previewItem_PropertyChanged;
                 item.CancelPendingThreads();
             }
             m_ListBoxItems.Clear();
@@ -801,6 +802,7 @@ namespace MovieStudio.Classes.AccordionItems
                     m_ListBoxItems.CollectionChanged -= listBoxItems_CollectionChanged;
                     foreach (IPreviewItem item in m_ListBoxItems)
                     {
+                        item.PropertyChanged -= previewItem_PropertyChanged;
                         item.CancelPendingThreads();
                     }
                 }
