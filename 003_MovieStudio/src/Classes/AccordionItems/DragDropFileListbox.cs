@@ -45,6 +45,21 @@ namespace MovieStudio.Classes.AccordionItems
             this.m_ListBox.PreviewDragEnter += new DragEventHandler(m_ListBox_PreviewDragEnter);
             this.m_ListBox.PreviewDragLeave += new DragEventHandler(m_ListBox_PreviewDragLeave);
         }
+
+        public override void Dispose()
+        {
+            // The base class drops m_ListBox, so the handlers added above are removed first.
+            if (this.m_ListBox != null)
+            {
+                this.m_ListBox.PreviewMouseMove -= new MouseEventHandler(m_ListBox_PreviewMouseMove);
+                this.m_ListBox.PreviewMouseLeftButtonDown -= new MouseButtonEventHandler(m_ListBox_PreviewMouseLeftButtonDown);
+                this.m_ListBox.PreviewMouseLeftButtonUp -= new MouseButtonEventHandler(m_ListBox_PreviewMouseLeftButtonUp);
+                this.m_ListBox.PreviewQueryContinueDrag -= new QueryContinueDragEventHandler(m_ListBox_PreviewQueryContinueDrag);
+                this.m_ListBox.PreviewDragEnter -= new DragEventHandler(m_ListBox_PreviewDragEnter);
+                this.m_ListBox.PreviewDragLeave -= new DragEventHandler(m_ListBox_PreviewDragLeave);
+            }
+            base.Dispose();
+        }
         #endregion
 
         #region methods
