@@ -96,7 +96,8 @@ namespace MovieStudio.Classes.AccordionItems
 
 		void m_ListFillWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			m_ListFillWorker = null;
+			if (m_ListFillWorker == sender)
+				m_ListFillWorker = null;
 		}
 
 		bool Thread_CollectThemebasedItems(
