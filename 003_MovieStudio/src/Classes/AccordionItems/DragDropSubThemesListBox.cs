@@ -112,11 +112,12 @@ namespace MovieStudio.Classes.AccordionItems
         private void m_ListFillWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // A cancelled worker has already been replaced by SetCurrentFolderUri, so only a run
-            // that was not cancelled clears the field; otherwise the replacement would be lost.
+            // that was not cancelled, and is still the current one, clears the field; otherwise
+            // the replacement would be lost.
             if (e.Cancelled)
             {
             }
-            else
+            else if (sender == this.m_ListFillWorker)
             {
                 this.m_ListFillWorker = null;
             }
