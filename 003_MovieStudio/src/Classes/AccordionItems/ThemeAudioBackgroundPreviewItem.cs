@@ -118,13 +118,13 @@ namespace MovieStudio.Classes.AccordionItems
             if (m_worker == null) return;
 
             // Blocks the caller: runs the load under the endless progress display, then pumps
-            // events until the worker is gone.
+            // events until the worker is gone or was aborted.
             MainWindow.Instance.RunLongOperationWithEndlessProgress((abortSignal =>
             {
                 EnsureItemInitializedNoProgress();
             }), false);
 
-            while (m_worker != null)
+            while (m_worker != null && !m_worker.Aborted)
             {
                 ((Common.AshApplication)Application.Current).DoEvents();
             }
@@ -167,8 +167,8 @@ namespace MovieStudio.Classes.AccordionItems
                 }
             }
             // finishedWorker runs through the dispatcher, so events are pumped until m_worker is
-            // cleared.
-            while (m_worker != null && Application.Current != null)
+            // cleared or the worker was aborted.
+            while (m_worker != null && !m_worker.Aborted && Application.Current != null)
             {
                 ((Common.AshApplication)Application.Current).DoEvents();
             }
