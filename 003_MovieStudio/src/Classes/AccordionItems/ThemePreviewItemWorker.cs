@@ -95,8 +95,8 @@ namespace MovieStudio.Classes.AccordionItems
                         {
                             if (dispatcherData.Aborted == false) { 
                                 deliveredData.Data.updatePreviewAndLabels(deliveredData.PreviewImage, deliveredData.LocalizedMainThemeName, deliveredData.LocalizedLabel);
-                                deliveredData.Data.finishedWorker();
                             }
+                            deliveredData.Data.finishedWorker();
                         }), dispatcherData);
                     }
                 }
