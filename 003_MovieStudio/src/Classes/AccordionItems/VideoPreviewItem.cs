@@ -444,9 +444,9 @@ namespace MovieStudio.Classes.AccordionItems
 		{
 			if (m_worker==null) return; // is already complete
 			
-			// m_worker is cleared only by finishedWorker, which the worker posts with
-			// Dispatcher.BeginInvoke. The caller therefore has to pump messages until it is
-			// cleared, or the posted callback would never run.
+			// m_worker is cleared by finishedWorker, which the worker posts with
+			// Dispatcher.BeginInvoke, or by a wait that timed out. The caller therefore has to
+			// pump messages until it is cleared, or the posted callback would never run.
 			MainWindow.Instance.RunLongOperationWithEndlessProgress(delegate (System.Threading.ManualResetEvent abortSignal)
 			{
 				EnsureItemInitializedNoProgress();
@@ -494,6 +494,7 @@ namespace MovieStudio.Classes.AccordionItems
 						// just force it..
 						m_bError = true;
 						m_sErrorMessage = "";
+						m_worker = null;
 						break;
 					}
 
