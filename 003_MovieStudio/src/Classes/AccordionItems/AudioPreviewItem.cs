@@ -341,10 +341,12 @@ namespace MovieStudio.Classes.AccordionItems
             }
             set
             {
-                // Only the two display labels are recomputed and notified.
+                // The two display labels and the search label are recomputed; the display labels
+                // are notified.
                 this.m_uri = value;
                 this.m_sLabel = Pathes.GetFileNameWithoutExtension(this.m_uri);
                 this.m_sLabelWithExtension = Pathes.GetFilename(this.m_uri);
+                this.m_sLabelForSearch = this.m_sLabel.ToLower();
                 this.firePropertyChanged("Label");
                 this.firePropertyChanged("LabelWithExtension");
             }
