@@ -456,7 +456,9 @@ namespace MovieStudio.Classes.AccordionItems
 			{
 				m_uri = value;
 				m_sLabel = Pathes.GetFileNameWithoutExtension(m_uri);
+				m_sLabelWithExtension = Pathes.GetFilename(m_uri);
 				firePropertyChanged("Label");
+				firePropertyChanged("LabelWithExtension");
 				firePropertyChanged("Extension");
 				// A new URI clears all loaded metadata: no preview, zero duration, a frame rate of
 				// 0/1 and invalid codecs.
