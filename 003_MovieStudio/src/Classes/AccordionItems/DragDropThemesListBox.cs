@@ -549,6 +549,10 @@ namespace MovieStudio.Classes.AccordionItems
 							int index = list[k];
 							ThemeXml.ThemeItem subThemeItem = xml.GetThemeItem(index);
 							IThemeItemBasedPreviewItem themeItemBasedPreviewItem = createThemeBasedPreviewItem(subThemeItem, xml);
+							if (themeItemBasedPreviewItem == null)
+							{
+								continue;
+							}
 							themeItemBasedPreviewItem.PropertyChanged += previewItem_PropertyChanged;
 							ObservableCollection<IPreviewItem> themeListBoxItems = ThemeListBoxItems;
 							if (themeListBoxItems != null)
@@ -586,6 +590,10 @@ namespace MovieStudio.Classes.AccordionItems
 						return;
 					}
 					OverlayPreviewItem overlayPreviewItem = createOverlayPreviewItem(type);
+					if (overlayPreviewItem == null)
+					{
+						return;
+					}
 					overlayPreviewItem.PropertyChanged += previewItem_PropertyChanged;
 					ThemeListBoxItems.Add(overlayPreviewItem);
 					if (m_ThemeItemListBox.Items.Count == 1)
