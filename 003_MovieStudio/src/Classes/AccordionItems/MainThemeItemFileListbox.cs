@@ -459,6 +459,7 @@ namespace MovieStudio.Classes.AccordionItems
         /// </summary>
         private void FillSublistbox()
         {
+            m_LastSelectedItem = m_ListBox.SelectedItem;
             if (m_SubItemListBox == null && OnItemSelected == null)
             {
                 return;
