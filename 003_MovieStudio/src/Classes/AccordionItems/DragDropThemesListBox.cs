@@ -365,17 +365,21 @@ namespace MovieStudio.Classes.AccordionItems
 				// If the fragment does not parse as an int, result stays 0, so the first sub-item
 				// name is used. An out-of-range index below also falls back to 0.
 				int.TryParse(ThemeItemUri.Fragment, out int result);
-				if (m_ThemeNames.ContainsKey(uriString))
+				// The parser's worker thread writes m_ThemeNames, so it is read under its lock.
+				lock (m_ThemeNames)
 				{
-					if (result < 0 || result >= m_ThemeNames[uriString].aThemeItemIDs.Count)
+					if (m_ThemeNames.ContainsKey(uriString))
 					{
-						result = 0;
+						if (result < 0 || result >= m_ThemeNames[uriString].aThemeItemIDs.Count)
+						{
+							result = 0;
+						}
+						string localString = AshLangManager.GetLocalString(m_ThemeNames[uriString].sID, m_ThemeNames[uriString].sText);
+						string localString2 = AshLangManager.GetLocalString(m_ThemeNames[uriString].aThemeItemIDs[result], m_ThemeNames[uriString].aThemeItemTexts[result]);
+						// For example, theme text "Summer" and sub-item text "Intro" give "Summer -
+						// Intro".
+						return localString + " - " + localString2;
 					}
-					string localString = AshLangManager.GetLocalString(m_ThemeNames[uriString].sID, m_ThemeNames[uriString].sText);
-					string localString2 = AshLangManager.GetLocalString(m_ThemeNames[uriString].aThemeItemIDs[result], m_ThemeNames[uriString].aThemeItemTexts[result]);
-					// For example, theme text "Summer" and sub-item text "Intro" give "Summer -
-					// Intro".
-					return localString + " - " + localString2;
 				}
 			}
 			catch (Exception e)
@@ -528,7 +532,10 @@ namespace MovieStudio.Classes.AccordionItems
 				{
 					// The indexer overwrites an earlier entry for the same theme URI instead of
 					// throwing on a duplicate.
-					m_ThemeNames[xml.ThemeURI.ToString()] = value;
+					lock (m_ThemeNames)
+					{
+						m_ThemeNames[xml.ThemeURI.ToString()] = value;
+					}
 				}
 				catch (Exception e)
 				{
