@@ -172,6 +172,7 @@ namespace MovieStudio.Classes.TimelineBridges
             double fTimeToSet = m_Preview.GetPlayTime();
             // Moves the timeline cursor to the place where playback stopped, passing null as the
             // sender, so the same path as a user cursor move reloads the preview there.
+            m_Timeline.SetCursorPosition( fTimeToSet, false );
             m_Timeline_OnCursorPositionChanged( null, new TimelinePanel.Events.PositionChangedEventArgs( fTimeToSet, true ) );
             
             m_Preview.Stop();
