@@ -21,7 +21,7 @@ namespace MovieStudio.Classes
         private bool m_bIs1080;
         private Peru.Uri m_TempTargetFolderURI;
 
-        private bool m_bAbortEncoding = false;
+        private volatile bool m_bAbortEncoding = false;
         private System.Threading.Thread m_encoderThread = null;
         private ProjectEncoder.EncoderPhase m_Phase = ProjectEncoder.EncoderPhase.Encoding;
         private bool m_bShouldBurn;
@@ -173,6 +173,7 @@ namespace MovieStudio.Classes
 
         private bool encoder_VideoEncoderBurnCallback(VideoEncoder encoder, double fProgress)
         {
+            if (m_bAbortEncoding) return false;
             // Throttles burn updates to at most one per second. Skipped updates return true.
             if (VideoEncoderCallback != null && Peru.TimeManager.TimeMillis - m_nLastUpdateMillis > 1000)
             {
@@ -186,6 +187,7 @@ namespace MovieStudio.Classes
 
         private bool encoder_VideoEncoderCallback(VideoEncoder encoder, VideoEncoderProgress progress)
         {
+            if (m_bAbortEncoding) return false;
             if (VideoEncoderCallback != null)
             {
                 VideoPicture picture = progress.Picture;
