@@ -177,6 +177,7 @@ namespace MovieStudio.Classes
 
         private bool encoder_VideoEncoderBurnCallback(VideoEncoder encoder, double fProgress)
         {
+            if (m_bAbortEncoding) return false;
             // Throttles burn updates to at most one per second. Skipped updates return true.
             if (VideoEncoderCallback != null && Peru.TimeManager.TimeMillis - m_nLastUpdateMillis > 1000)
             {
@@ -190,6 +191,7 @@ namespace MovieStudio.Classes
 
         private bool encoder_VideoEncoderCallback(VideoEncoder encoder, VideoEncoderProgress progress)
         {
+            if (m_bAbortEncoding) return false;
             if (VideoEncoderCallback != null)
             {
                 VideoPicture picture = progress.Picture;
