@@ -41,6 +41,7 @@ namespace MovieStudio.Classes
             {
                 m_videoImages.Clear();
             }
+            firePropertyChanged(VideoImagesPropertyName);
         }
         /// <summary>
         /// Returns a snapshot copy taken under the lock, so callers can enumerate it while other
