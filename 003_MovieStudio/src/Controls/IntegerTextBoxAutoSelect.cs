@@ -21,7 +21,7 @@ namespace MovieStudio.Controls
             {
                 decimal d;
                 if (Decimal.TryParse(Text, out d))
-                    return Decimal.ToInt32(d);
+                    return Decimal.ToInt32(Math.Max(int.MinValue, Math.Min(int.MaxValue, d)));
                 else
                     return 0;
             }
