@@ -67,9 +67,14 @@ namespace MovieStudio.Controls
                     // A partial entry like "-" fails to parse and is let through; the range is
                     // checked only once the text is a number. Example: MaxValue 100 and text "10",
                     // typing "5" gives "105", which is rejected.
+                    double dNewValue;
                     if (int.TryParse(sNewText, out nNewValue))
                     {
                         e.Handled = (nNewValue < MinValue || nNewValue > MaxValue);
+                    }
+                    else if (double.TryParse(sNewText, out dNewValue))
+                    {
+                        e.Handled = (dNewValue < MinValue || dNewValue > MaxValue);
                     }
                 }
             }
