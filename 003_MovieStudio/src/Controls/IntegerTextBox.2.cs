@@ -31,7 +31,7 @@ namespace MovieStudio.Controls
                 decimal retVal;
                 if (decimal.TryParse(Text, out retVal))
                 {
-                    return decimal.ToInt32(retVal);
+                    return decimal.ToInt32(Math.Max(int.MinValue, Math.Min(int.MaxValue, retVal)));
                 }
                 else
                 {
