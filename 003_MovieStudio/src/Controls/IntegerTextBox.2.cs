@@ -80,12 +80,17 @@ namespace MovieStudio.Controls
                 }
 
                 int nVal = 0;
+                double fVal;
 
                 // Partial text that does not parse, such as "-", is let through so that the user
                 // can go on typing. Range limits apply only to text that parses.
                 if (int.TryParse(sNewText, out nVal))
                 {
                     e.Handled = nVal < MinValue || nVal > MaxValue;
+                }
+                else if (double.TryParse(sNewText, out fVal))
+                {
+                    e.Handled = fVal < MinValue || fVal > MaxValue;
                 }
             }
 
