@@ -82,10 +82,10 @@ namespace MovieStudio.Controls
 
                 // Splits seconds into fields. For example, 3725.5 gives 500 in edFrame, then 1
                 // hour, 2 minutes and 5 seconds.
-                int iValue = (int)Math.Truncate(fTime);
-                // The fractional part is cut, not rounded, to whole milliseconds, so 1.9999 shows
-                // 999.
-                edFrame.Text = ((int)((fTime - iValue) * 1000)).ToString();
+                int iValue = (int)Math.Truncate(Math.Round(fTime, 3));
+                // The time is rounded to whole milliseconds, so 2.010 shows 10 and 2.9999 shows
+                // 3 seconds and 000.
+                edFrame.Text = ((int)Math.Round((fTime - iValue) * 1000)).ToString();
                 edHour.Text = (iValue / 3600).ToString();
                 iValue %= (3600);
                 edMinute.Text = (iValue / 60).ToString();
