@@ -63,16 +63,15 @@ namespace MovieStudio.Controls
 			// Get valid double value (some controls return e.g. double.NaN here)
 			double fAvailableHeight = utils.EnsureDoubleVal(availableSize.Height);
 
-			// With no finite height constraint, children are drawn unscaled.
-			if (Double.IsNaN(availableSize.Height) || Double.IsInfinity(availableSize.Height))
+			// With no finite height constraint, or children of no height, children are drawn unscaled.
+			if (Double.IsNaN(availableSize.Height) || Double.IsInfinity(availableSize.Height) || childSize.Height <= 0)
 			{
 				m_yScale = 1;
 			}
 			else
 			{
 				// Example: 300 available over 600 of children gives 0.5. With 600 available over
-				// 300, it gives 2 and children are stretched. If the children's height is 0, the
-				// result is Infinity, or NaN when the available height is 0 too.
+				// 300, it gives 2 and children are stretched.
 				m_yScale = fAvailableHeight / childSize.Height;
 			}
 
