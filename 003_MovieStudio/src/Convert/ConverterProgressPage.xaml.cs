@@ -62,6 +62,11 @@ namespace MovieStudio.Convert {
 		string m_sVideoPluginName;
 		string m_sAudioPluginName;
 
+		/// <summary>
+		/// Target file names already chosen in this run, shared by the parallel encodes.
+		/// </summary>
+		private readonly HashSet<string> m_reservedTargets = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+
 		private string m_sHelpTopic;
 
 		public event PropertyChangedEventHandler PropertyChanged;
@@ -224,6 +229,7 @@ namespace MovieStudio.Convert {
 			string sTargetFilenameWithoutExtension = item.Uri.Filename;
 			sTargetFilenameWithoutExtension = sTargetFilenameWithoutExtension.Substring(0, sTargetFilenameWithoutExtension.Length - item.Uri.FileExtension.Length);
 			Peru.Uri targetUri;
+			string sTargetFilename;
 			int index = 0; // Make sure not to overwrite another file.
 			// Appends " (1)", " (2)" and so on until the name is free, e.g. "clip.mp4", then "clip
 			// (1).mp4".
@@ -234,9 +240,10 @@ namespace MovieStudio.Convert {
 					targetFilenameBuilder.Append(" (").Append(index).Append(")");
 				}
 				targetFilenameBuilder.Append(".").Append(m_outputPageData.SelectedMediaFormatProfile.Profile.Extension);
-				targetUri = new Peru.Uri(m_outputPageData.TargetDirectoryURI, Pathes.NativePathToUri(targetFilenameBuilder.ToString()));
+				sTargetFilename = targetFilenameBuilder.ToString();
+				targetUri = new Peru.Uri(m_outputPageData.TargetDirectoryURI, Pathes.NativePathToUri(sTargetFilename));
 				index++;
-			} while (Peru.System.FileExists(targetUri));
+			} while (Peru.System.FileExists(targetUri) || !reserveTarget(sTargetFilename));
 			VideoItemData videoItemData = new VideoItemData();
 			videoItemData.Init(item.Uri, item.VideoSourceDuration, item.VideoStartTime, item.Duration);
 			List<ItemData> tmpList = new List<ItemData>();
@@ -270,6 +277,12 @@ namespace MovieStudio.Convert {
 			if (!bEncodeSuccessful) {
 				log.Error("could not encode file " + item.Uri.ToString());
 				m_outputPageData.ErrorDuringEncode = true;
+			}
+		}
+
+		private bool reserveTarget(string sTargetFilename) {
+			lock (m_reservedTargets) {
+				return m_reservedTargets.Add(sTargetFilename);
 			}
 		}
 
@@ -342,6 +355,7 @@ namespace MovieStudio.Convert {
 			if (MainWindow.Instance.WindowMainMenu != null) {
 				MainWindow.Instance.WindowMainMenu.IsEnabled = false;
 			}
+			m_reservedTargets.Clear();
 			m_worker = new AshBackgroundWorker();
 			m_worker.WorkerSupportsCancellation = true;
 			m_worker.DoWork += m_worker_DoWork;
