@@ -385,7 +385,7 @@ namespace MovieStudio.Convert {
 			}
 			m_worker = null;
 
-			if (m_bAbort && !m_outputPageData.ErrorDuringEncode) {
+			if (m_bAbort) {
 				m_bAbort = false;
 				firePropertyChanged("AbortButtonEnabled");
 				Progress = 0;
