@@ -362,10 +362,14 @@ namespace MovieStudio.Convert
             m_updateProgressTimer = null;
             removeFluidBehavior();
 
-            // Going back only stops the timer and the behavior; output settings are derived only
-            // when going forward.
+            // Going back only stops the timer and the behavior and raises OnEndLeavePage; output
+            // settings are derived only when going forward.
             if (!nextPage)
             {
+                if (null != OnEndLeavePage)
+                {
+                    OnEndLeavePage(this, new LeavePageEventArgs(nextPage));
+                }
                 return;
             }
             // The URIs are collected in the same order as Files.
