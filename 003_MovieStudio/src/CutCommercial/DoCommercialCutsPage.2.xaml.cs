@@ -506,7 +506,7 @@ namespace MovieStudio.CutCommercial
 
         /// <summary>
         /// Each part fades its audio in from silence over the cut fade duration. It fades out to
-        /// half volume over the same span, ending at the part's end.
+        /// silence over the same span, ending at the part's end.
         /// </summary>
         private void addFadeEffects(VideoItemData data)
         {
@@ -519,7 +519,7 @@ namespace MovieStudio.CutCommercial
             data.AddAudioEffect(startFade);
             AudioFadeEffect endFade = new AudioFadeEffect();
             endFade.FromVolume = 1.0;
-            endFade.ToVolume = 0.5;
+            endFade.ToVolume = 0.0;
             endFade.StartTime = data.Duration- GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
             endFade.Duration = GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
 
