@@ -371,7 +371,7 @@ namespace MovieStudio
         
 
         /// <summary>
-        /// Fades audio in from 0 to 1 at the start. At the end it fades from 1 to 0.5 over the same
+        /// Fades audio in from 0 to 1 at the start. At the end it fades from 1 to 0 over the same
         /// length, finishing at the part's end. With a duration of 100, the second fade starts at
         /// 100 minus the fade length.
         /// </summary>
@@ -386,7 +386,7 @@ namespace MovieStudio
 
             AudioFadeEffect effect2 = new AudioFadeEffect();
             effect2.FromVolume = 1;
-            effect2.ToVolume = 0.5;
+            effect2.ToVolume = 0;
             effect2.StartTime = data.Duration - MovieStudio.Classes.GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
             effect2.Duration = MovieStudio.Classes.GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
             data.AddAudioEffect(effect2);
