@@ -148,6 +148,10 @@ namespace MovieStudio.Output.Classes
         /// </summary>
         public int UpdateQualityImageIndex()
         {
+            if (m_aQualityPreviewImageSourceArray.Length == 0)
+            {
+                return 0;
+            }
             m_nCurrentQualityIndex++;
             // Cycles through the slots. With 4 slots, index 3 wraps to 0.
             m_nCurrentQualityIndex %= m_aQualityPreviewImageSourceArray.Length;
