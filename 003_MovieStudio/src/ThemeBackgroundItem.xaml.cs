@@ -112,6 +112,8 @@ namespace MovieStudio
                 if (string.IsNullOrWhiteSpace(m_sDisplayName))
                 {
                     // Need to retrieve - background created by recovery file session...
+                    if (null == m_themeItem)
+                        return "";
                     m_sDisplayName = MainWindow.Instance.m_mainWindowUserControl.GetThemeDisplayNameFromThemeBackgroundItem(m_themeItem);
                     if (string.IsNullOrWhiteSpace(m_sDisplayName))
                         return m_themeItem.LocalizedName;
