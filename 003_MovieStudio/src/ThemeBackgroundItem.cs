@@ -86,8 +86,8 @@ namespace MovieStudio
 				}
 				catch (System.Exception ex)
 				{
-					// On failure m_themeItem stays null, and Caption and
-					// GetPreferredInsertPosition then dereference it.
+					// On failure m_themeItem stays null; Caption allows for it, and
+					// GetPreferredInsertPosition then dereferences it.
 					log.Exception(ex);
 				}
 			}
@@ -102,7 +102,7 @@ namespace MovieStudio
             {
 				// The display name is looked up once and cached; an empty result is looked up
 				// again on the next read.
-				if (String.IsNullOrWhiteSpace(m_sDisplayName))
+				if (String.IsNullOrWhiteSpace(m_sDisplayName) && m_themeItem != null)
 				{
 					m_sDisplayName = MainWindow.Instance.m_mainWindowUserControl.GetThemeDisplayNameFromThemeItem(m_themeItem);
 					if (String.IsNullOrWhiteSpace(m_sDisplayName))
@@ -111,7 +111,7 @@ namespace MovieStudio
 						return m_themeItem.LocalizedName;
 					}
 				}
-				return m_sDisplayName;
+				return m_sDisplayName ?? string.Empty;
             }
         }
 
