@@ -86,8 +86,8 @@ namespace MovieStudio
 				}
 				catch (System.Exception ex)
 				{
-					// On failure m_themeItem stays null; Caption allows for it, and
-					// GetPreferredInsertPosition then dereferences it.
+					// On failure m_themeItem stays null; Caption and
+					// GetPreferredInsertPosition allow for it.
 					log.Exception(ex);
 				}
 			}
@@ -122,6 +122,8 @@ namespace MovieStudio
 
         public Interop.ThemeXml.ThemeItem.ThemePositionEnum GetPreferredInsertPosition()
         {
+            if (null == m_themeItem)
+                return default(Interop.ThemeXml.ThemeItem.ThemePositionEnum);
             return m_themeItem.ThemePosition;
         }
 
