@@ -119,6 +119,9 @@ namespace MovieStudio {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         void MainWindowWizard_Loaded(object sender, RoutedEventArgs e) {
+            // The wizard is built once; later Loaded events keep the existing one.
+            if (m_wizard != null)
+                return;
             m_wizard = new DefaultWizard();
             m_wizard.PageChanged += new Common.Wizard.PageController.PageChangedEventHandler(m_wizard_PageChanged);
             WizardNavigationControl navigationControl = new WizardNavigationControl();
