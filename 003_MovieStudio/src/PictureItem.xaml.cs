@@ -267,6 +267,11 @@ namespace MovieStudio
         /// </summary>
         private void UpdateImageSources()
         {
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.BeginInvoke((Action)UpdateImageSources);
+                return;
+            }
             // if we do not have images or the control is not visible, we do not want to do anything
             if (m_ActualImage == null || !IsVisible || Math.Abs(ActualWidth) < 0.01 || Math.Abs(ActualHeight) < 0.01)
                 return;
