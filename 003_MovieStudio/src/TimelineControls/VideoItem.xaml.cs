@@ -67,6 +67,10 @@ namespace MovieStudio.TimelineControls
 
 			m_updateSizeImageTimer = new System.Windows.Threading.DispatcherTimer();
 
+			// The finalizer would run on the finalizer thread while a worker may still hold the data,
+			// so it is not run for this control.
+			GC.SuppressFinalize(this);
+
 			// The property-changed listener is attached only while the control is visible.
 			// IsVisibleChanged adds and removes it later, and the flag records the current state
 			// so the handler is never attached twice.
@@ -89,8 +93,7 @@ namespace MovieStudio.TimelineControls
 
             if (data != null)
 			{
-				// Stores the result of Clone(false), not the passed object. The finalizer later
-				// disposes whatever is stored here.
+				// Stores the result of Clone(false), not the passed object.
 				m_data.VideoItemData = data.Clone(false) as MovieStudio.Interop.ItemData.VideoItemData;
                 if (m_data.VideoItemData != null && m_data.VideoItemData.URI != null)
                 {
