@@ -212,6 +212,10 @@ namespace MovieStudio.TimelineControls
         void m_updateSizeImageTimer_Tick(object sender, EventArgs e)
         {
             m_updateSizeImageTimer.Stop();
+            if (m_data == null || m_data.VideoItemData == null)
+            {
+                return;
+            }
             Size size = m_UpdateSize;
             int nNeededItems = getNumberOfItemsNeeded(size.Width);
             // Each thumbnail slot owns two grid children, an AnimatedImage and its placeholder
@@ -373,6 +377,10 @@ namespace MovieStudio.TimelineControls
         {
             // Each slot covers an equal share of the duration. If getNumberOfItemsNeeded returns
             // zero because the width is below one image width, fImageRange becomes infinity.
+            if (m_data == null || m_data.VideoItemData == null)
+            {
+                return;
+            }
             double fImageRange = m_data.VideoItemData.Duration / getNumberOfItemsNeeded(size.Width);
             double fCurentTime = m_data.VideoItemData.VideoStartTime;
             for(int i = 0; i < m_imageControls.Count; i++)
