@@ -312,7 +312,10 @@ namespace MovieStudio
             }
             set
             {
-                Preview.Volume = value;
+                if (Preview != null)
+                {
+                    Preview.Volume = value;
+                }
             }
         }
 
