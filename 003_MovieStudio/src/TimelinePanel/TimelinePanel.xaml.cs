@@ -607,7 +607,7 @@ namespace MovieStudio.TimelinePanel
         /// <summary>
         /// A press only starts cursor dragging on a track that allows it and within SNAP_DELTA of
         /// the cursor. The press x is stored for the mouse-up fallback, and capturing the mouse on
-        /// the position marker keeps moves and the release coming even outside the panel.
+        /// the panel itself keeps moves and the release coming even outside the panel.
         /// </summary>
         private void TimelinePanel_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
@@ -632,7 +632,7 @@ namespace MovieStudio.TimelinePanel
             {
                 m_bInCursorEditing = true;
                 m_fLastCursorPosition = fCursorXPosition;
-                System.Windows.Input.Mouse.Capture(positionControl);
+                System.Windows.Input.Mouse.Capture(this);
             }
         }
 
