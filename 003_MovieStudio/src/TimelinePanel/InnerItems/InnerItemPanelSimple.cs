@@ -323,7 +323,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
 
                 // Update starttime and overlay information:
                 if (result.ItemsOldPositions.ContainsKey(nUniqueIndex))
-                    childItem.move((result.ItemsOldPositions[nUniqueIndex] / m_fScale) - (childItem.Data.StartTime / m_fScale), 0);
+                    childItem.move((result.ItemsOldPositions[nUniqueIndex] * m_fScale) - (childItem.Data.StartTime * m_fScale), 0);
 
                 if (result.ItemsOverlayOffsets.ContainsKey(nUniqueIndex))
                     childItem.SetOverlayOffset(result.ItemsOverlayOffsets[nUniqueIndex]);
