@@ -509,7 +509,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
           TimelineBaseItem timelineBaseItem = (TimelineBaseItem) this.Children[index1];
           long uniqueId = timelineBaseItem.UniqueId;
           if (powerpointMasteritemOrganizerResult.ItemsOldPositions.ContainsKey(uniqueId))
-            timelineBaseItem.move((System.Convert.ToDouble(powerpointMasteritemOrganizerResult.ItemsOldPositions[uniqueId]) - System.Convert.ToDouble(timelineBaseItem.Data.StartTime)) / this.m_fScale, 0.0);
+            timelineBaseItem.move((System.Convert.ToDouble(powerpointMasteritemOrganizerResult.ItemsOldPositions[uniqueId]) - System.Convert.ToDouble(timelineBaseItem.Data.StartTime)) * this.m_fScale, 0.0);
           if (powerpointMasteritemOrganizerResult.ItemsOverlayOffsets.ContainsKey(uniqueId))
             timelineBaseItem.SetOverlayOffset(System.Convert.ToDouble(powerpointMasteritemOrganizerResult.ItemsOverlayOffsets[uniqueId]));
           else
