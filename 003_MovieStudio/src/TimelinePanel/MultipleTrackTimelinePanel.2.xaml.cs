@@ -365,8 +365,7 @@ namespace MovieStudio.TimelinePanel
             }
 
             InnerDragDropPanel dragDropPanel = GetTrackAt(trackPos);
-            // The nFilter argument is not used here. FilterBaseItem is always passed to the track.
-            return (dragDropPanel != null) && dragDropPanel.IsAnyItemAtPos(mousePosOnPanel, TimelineFilterValues.FilterBaseItem);
+            return (dragDropPanel != null) && dragDropPanel.IsAnyItemAtPos(mousePosOnPanel, nFilter);
         }
 
         public void UpdateItemData(Interop.ItemData.ItemData item)
