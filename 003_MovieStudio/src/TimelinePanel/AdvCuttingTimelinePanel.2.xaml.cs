@@ -424,7 +424,7 @@ namespace MovieStudio.TimelinePanel
                         // A press only counts as a drag after the mouse has moved past the system
                         // drag distance, so a plain click on a control still selects it and skips
                         // to it without moving it.
-                        if (Math.Abs(xScreenPos - m_XScreenStartPosition) > SystemParameters.MinimumHorizontalDragDistance)
+                        if (Math.Abs(xScreenPos - innerScrollViewer.HorizontalOffset - m_XScreenStartPosition) > SystemParameters.MinimumHorizontalDragDistance)
                         {
                             UpdatePositionControl(false, 0, true, false);
                             m_bIsMoving = true;
