@@ -664,7 +664,7 @@ namespace MovieStudio.TimelinePanel
             else
             {
                 double left2 = this.innerScrollViewer.ViewportWidth / 2 + this.innerScrollViewer.HorizontalOffset;
-                m_fWorldCenterOfZoom = TimelineUtils.ScreenToTime(left2, Scale);
+                m_fWorldCenterOfZoom = TimelineUtils.ScreenToTime(left2, fScale);
             }
         }
 
