@@ -338,8 +338,8 @@ namespace MovieStudio.TimelinePanel
                         {
                             // The first piece whose Duration is still larger than the remaining
                             // time contains the reference. A time exactly at a piece boundary
-                            // moves on to the next piece.
-                            if (time - NewItems[raw].Duration < 0)
+                            // moves on to the next piece. Past every piece, the last piece takes it.
+                            if (time - NewItems[raw].Duration < 0 || raw == NewItems.Count - 1)
                             {
                                 pos = raw;
                                 break;
