@@ -1605,15 +1605,14 @@ namespace MovieStudio.StoryboardPanel
 
 
             ItemResults res = ItemResults.ir_ok;
-            // Internal drops look up the insert slot from the item's shifted start. External drops
-            // use the drop offset itself as the lookup time.
+            // Internal and external drops both look up the insert slot from the shifted start.
             if (dropOperation.IsInternalDragDrop == true)
             {
                 res = DoDropItem(item, item.Data.StartTime, true, false);
             }
             else
             {
-                res = DoDropItem(item, fStartTimeDropOffset, false, false);
+                res = DoDropItem(item, item.Data.StartTime, false, false);
             }
 
             // at least one chained item was inserted, on operation finished we need a chain position/overlap check
