@@ -165,13 +165,13 @@ namespace MovieStudio.StoryboardPanel.InnerItems {
         }
 
         /// <summary>
-        /// An absolute position is shifted into control coordinates before hit testing.
+        /// A relative position is shifted into control coordinates before hit testing.
         /// </summary>
         public StoryboardListItem DoGetTopMostItemAtXPos(double fScreenXPos, bool bIsAbsoluteScreenPosGiven, TimelineFilterValues nFilter) {
             TemporarilyItemsList.Clear();
             m_nTempFilter = nFilter;
-            if (bIsAbsoluteScreenPosGiven) {
-                fScreenXPos -= CurrentHorizontalScrollOffset;
+            if (!bIsAbsoluteScreenPosGiven) {
+                fScreenXPos += CurrentHorizontalScrollOffset;
             }
             // The probe is 2 * SEARCH_DELTA wide and full height, centred on the position: x 100
             // tests 97 to 103.
