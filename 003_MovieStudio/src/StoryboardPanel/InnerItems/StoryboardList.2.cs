@@ -652,15 +652,15 @@ namespace MovieStudio.StoryboardPanel.InnerItems {
         }
 
         /// <summary>
-        /// A relative position is made absolute before GetItemsAtXRange, and with fDistance 0 the
-        /// probe has zero width.
+        /// A relative position is made absolute before GetItemsAtXRange, and the probe spans
+        /// SEARCH_DELTA on each side.
         /// </summary>
         public List<ITimelineItem> GetItemsAtXPos(double fScreenXPos, bool bIsAbsoluteScreenPosGiven, TimelineFilterValues nFilter) {
             var pItemsList = new List<ITimelineItem>();
             if (!bIsAbsoluteScreenPosGiven) {
                 fScreenXPos += CurrentHorizontalScrollOffset;
             }
-            List<StoryboardListItem> founditems = GetItemsAtXRange(fScreenXPos, 0, nFilter);
+            List<StoryboardListItem> founditems = GetItemsAtXRange(fScreenXPos, SEARCH_DELTA, nFilter);
             foreach (StoryboardListItem tmp in founditems) {
                 StoryboardBaseItem pItem = tmp.Item;
                 if (pItem != null) {
