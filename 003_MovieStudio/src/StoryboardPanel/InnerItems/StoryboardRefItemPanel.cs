@@ -390,11 +390,11 @@ namespace MovieStudio.StoryboardPanel.InnerItems
       TemporarilyItemsList.Clear();
       m_nTempFilter                     = nFilter;
       double fSearchDelta               = 3.0;
-      if (bIsAbsoluteScreenPosGiven)
+      if (!bIsAbsoluteScreenPosGiven)
       {
-        // This converts an absolute x to panel-relative. Example: x 650 with scroll offset 500
-        // gives 150.
-        fScreenXPos                    -= this.CurrentHorizontalScrollOffset;
+        // This converts a panel-relative x to absolute. Example: x 150 with scroll offset 500
+        // gives 650.
+        fScreenXPos                    += this.CurrentHorizontalScrollOffset;
       }
 
       // Perform the hit test using a RectangleGeometry and the CollectSingleItemCallback callback
@@ -849,9 +849,9 @@ namespace MovieStudio.StoryboardPanel.InnerItems
     /// <returns></returns>
     public List<ITimelineItem> GetItemsAtXPos(double fScreenXPos, bool bIsAbsoluteScreenPosGiven, TimelineFilterValues nFilter)
     {
-      if (bIsAbsoluteScreenPosGiven)
+      if (!bIsAbsoluteScreenPosGiven)
       {
-        fScreenXPos                    -= this.CurrentHorizontalScrollOffset;
+        fScreenXPos                    += this.CurrentHorizontalScrollOffset;
       }
       return GetItemsAtXRange(fScreenXPos, 0d, nFilter);
     }
