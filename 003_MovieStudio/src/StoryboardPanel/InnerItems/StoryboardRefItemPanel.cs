@@ -427,8 +427,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems
     {
       TemporarilyItemsList.Clear();
       m_nTempFilter                     = nFilter;
-      // The strip spans fXPos ± fDistance. GetItemsAtXPos passes 0, which makes a zero-width
-      // strip.
+      // The strip spans fXPos ± fDistance.
       RectangleGeometry HitArea         = new RectangleGeometry(new Rect(fXPos - fDistance, 0.0f, fDistance + fDistance , this.ActualHeight ) );
       VisualTreeHelper.HitTest(this, null, new HitTestResultCallback(CollectItemsCallback), new GeometryHitTestParameters(HitArea));
       List<ITimelineItem> itemsResult   = new List<ITimelineItem>(TemporarilyItemsList.Values);
@@ -853,7 +852,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems
       {
         fScreenXPos                    += this.CurrentHorizontalScrollOffset;
       }
-      return GetItemsAtXRange(fScreenXPos, 0d, nFilter);
+      return GetItemsAtXRange(fScreenXPos, SEARCH_DELTA, nFilter);
     }
     
     #endregion
