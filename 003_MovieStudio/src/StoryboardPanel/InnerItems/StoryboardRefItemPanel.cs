@@ -45,8 +45,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems
     /// </summary>
     public StoryboardRefItemPanel()
     {
-      // BasePanel stays null until the host sets it. TimeToScreenPos falls back and
-      // ArrangeOverride needs it set.
+      // BasePanel stays null until the host sets it. TimeToScreenPos falls back until then.
       this.BasePanel                    = null;
       this.ActionControlsEnabled        = true;
       this.AllowDrop                    = true;
@@ -269,9 +268,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems
       foreach (StoryboardBaseItem item in this.InternalChildren)
       {
         ItemData data                   = item.Data;
-        // BasePanel must be set before layout runs. Unlike TimeToScreenPos, this line has no
-        // fallback for a null BasePanel.
-        Rect ChildRect                  = new Rect(BasePanel.TimeToScreenPos(data.StartTime, true), GlobalDefines.timeline_item_y_offset, item.PreferredWidth, item.DesiredSize.Height);
+        Rect ChildRect                  = new Rect(TimeToScreenPos(data.StartTime, true), GlobalDefines.timeline_item_y_offset, item.PreferredWidth, item.DesiredSize.Height);
         if (utils.IsReferenceItem(data))
         {
           bool bOverlapping             = true;
@@ -478,7 +475,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems
     {
       UpdateLayout();
       // SEARCH_DELTA makes a 6-pixel strip around the scroll-relative cursor position.
-      List<ITimelineItem> ItemsAtTime   = GetItemsAtXRange(BasePanel.TimeToScreenPos(fTimestamp, false), SEARCH_DELTA, TimelineFilterValues.FilterBaseItem);
+      List<ITimelineItem> ItemsAtTime   = GetItemsAtXRange(TimeToScreenPos(fTimestamp, false), SEARCH_DELTA, TimelineFilterValues.FilterBaseItem);
       List<ItemData> resultItems        = new List<ItemData>();
       for (int i = 0; i < ItemsAtTime.Count; i++)
       {
