@@ -311,11 +311,11 @@ namespace MovieStudio.StoryboardPanel.InnerItems {
 			TemporarilyItemsList.Clear();
 			m_nTempFilter = nFilter;
 			
-			// translate to relative position (relative to baseCanvas)
-			if (bIsAbsoluteScreenPosGiven) {
-				// The absolute position includes scrolling; subtracting the offset gives
-				// panel-relative coordinates for the hit test.
-				fScreenXPos -= CurrentHorizontalScrollOffset;
+			// translate to absolute position (relative to baseCanvas)
+			if (!bIsAbsoluteScreenPosGiven) {
+				// The relative position lacks scrolling; adding the offset gives the
+				// panel coordinates for the hit test.
+				fScreenXPos += CurrentHorizontalScrollOffset;
 			}
 
 			// Search band is 2 * SEARCH_DELTA = 6 pixels wide, centred on the X position, covering
@@ -673,9 +673,9 @@ namespace MovieStudio.StoryboardPanel.InnerItems {
 
 		public List<ITimelineItem> GetItemsAtXPos(double fScreenXPos, bool bIsAbsoluteScreenPosGiven, TimelineFilterValues nFilter) {
 
-			// translate to relative position (relative to baseCanvas)
-			if (bIsAbsoluteScreenPosGiven) {
-				fScreenXPos -= CurrentHorizontalScrollOffset;
+			// translate to absolute position (relative to baseCanvas)
+			if (!bIsAbsoluteScreenPosGiven) {
+				fScreenXPos += CurrentHorizontalScrollOffset;
 			}
 			// A distance of 0 gives a zero-width band, so only items exactly at the X position are
 			// found.
