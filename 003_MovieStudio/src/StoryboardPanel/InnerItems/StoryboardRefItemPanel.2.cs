@@ -677,9 +677,8 @@ namespace MovieStudio.StoryboardPanel.InnerItems {
 			if (!bIsAbsoluteScreenPosGiven) {
 				fScreenXPos += CurrentHorizontalScrollOffset;
 			}
-			// A distance of 0 gives a zero-width band, so only items exactly at the X position are
-			// found.
-			return GetItemsAtXRange(fScreenXPos, 0, nFilter);
+			// The band spans SEARCH_DELTA on each side of the X position.
+			return GetItemsAtXRange(fScreenXPos, SEARCH_DELTA, nFilter);
 		}
 	}
 }
