@@ -138,7 +138,7 @@ namespace MovieStudio.Classes
                         log.Info("ProjectEncoderBluray: copy to target folder @ " + m_sTargetFolderNative);
                         // Copies the temp folder straight into the target folder, with no
                         // subfolder added.
-                        videoEncoder.CopyFolder(m_TempTargetFolderURI, Peru.Pathes.NativePathToUri(m_sTargetFolderNative));
+                        bSuccess = videoEncoder.CopyFolder(m_TempTargetFolderURI, Peru.Pathes.NativePathToUri(m_sTargetFolderNative));
                     }
                     else
                     {

@@ -173,7 +173,7 @@ namespace MovieStudio.Classes
                     if (m_bCopyToFolder)
                     {
                         log.Info("ProjectEncoderBluray: copy to target folder @ " + m_sTargetFolderNative);
-                        encoder.CopyFolder(m_TempTargetFolderURI, Peru.Pathes.NativePathToUri(m_sTargetFolderNative));
+                        succeeded_encoding = encoder.CopyFolder(m_TempTargetFolderURI, Peru.Pathes.NativePathToUri(m_sTargetFolderNative));
                     }
                     else
                     {

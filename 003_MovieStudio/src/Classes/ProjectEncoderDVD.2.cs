@@ -141,7 +141,7 @@ namespace MovieStudio.Classes
                     if (m_bCopyToFolder)
                     {
                         log.Info("ProjectEncoderDVD: copy to target folder @ " + m_sTargetFolderNative);
-                        videoEncoder.CopyFolder(m_TempTargetFolderURI, Peru.Pathes.NativePathToUri(m_sTargetFolderNative + "\\VIDEO_TS\\"));
+                        bSuccess = videoEncoder.CopyFolder(m_TempTargetFolderURI, Peru.Pathes.NativePathToUri(m_sTargetFolderNative + "\\VIDEO_TS\\"));
                         // An empty AUDIO_TS folder is created next to VIDEO_TS, matching the
                         // DVD-Video folder layout.
                         Peru.System.CreateFolder(Peru.Pathes.NativePathToUri(m_sTargetFolderNative + "\\AUDIO_TS\\"), false);

@@ -181,7 +181,7 @@ namespace MovieStudio.Classes
                         log.Info("ProjectEncoderDVD: copy to target folder @ " + m_sTargetFolderNative);
                         // Encoded files go into VIDEO_TS under the target, with an empty AUDIO_TS
                         // beside it, the DVD-Video folder layout.
-                        encoder.CopyFolder(m_TempTargetFolderURI, Peru.Pathes.NativePathToUri(m_sTargetFolderNative + "\\VIDEO_TS\\"));
+                        succeeded_encoding = encoder.CopyFolder(m_TempTargetFolderURI, Peru.Pathes.NativePathToUri(m_sTargetFolderNative + "\\VIDEO_TS\\"));
                         Peru.System.CreateFolder(Peru.Pathes.NativePathToUri(m_sTargetFolderNative + "\\AUDIO_TS\\"), false);
                     }
                     else
