@@ -612,8 +612,7 @@ namespace Common
             get
             {
                 Peru.Uri uri = Peru.System.GetMainExecutableFile();
-                Peru.Uri uriParent = Pathes.GetParentFolderUri(uri);
-                return uriParent;
+                return Pathes.GetParentFolderUri(uri);
             }
         }
 

@@ -231,8 +231,7 @@ namespace Common
             Vector moveDistanceWPF = Point.Subtract(PointToScreen(position), mouseDownPoint);
             Point newWindowPosWPF = Point.Add(startWindowPosition, moveDistanceWPF);  // for Left and Top props
 
-            CursorResizePosition tempPos =pos;
-            switch(tempPos)
+            switch(pos)
             {
                 case CursorResizePosition.Right:
                     Width = Math.Max(MinWidth * m_DpiX, startWidth + moveDistanceWPF.X) / m_DpiX;
@@ -308,13 +307,11 @@ namespace Common
         private Screen getScreenForMousePosition()
         {
             Point pos = Util.MousePosition;
-            Screen curScreen;
             foreach (Screen s in Screen.AllScreens)
             {
                 if (s.Bounds.Contains((int)pos.X, (int)pos.Y))
                 {
-                    curScreen = s;
-                    return curScreen;
+                    return s;
                 }
             }
             return Screen.PrimaryScreen;

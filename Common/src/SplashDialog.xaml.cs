@@ -152,8 +152,7 @@ namespace Common
 
 		public void HideSplash()
 		{
-			Storyboard fade = FadeOutStoryboard;
-			BeginStoryboard(fade);
+			BeginStoryboard(FadeOutStoryboard);
 		}
 
 		public double CurrentProgress

@@ -166,8 +166,7 @@ namespace Common
         public static string GetFilenameFromUri(Peru.Uri uri)
         {
             // get filename with extension
-            string uriFilename = uri.Filename;
-            return uriFilename;
+            return uri.Filename;
         }
 
         public static System.Windows.Point MousePosition
@@ -187,8 +186,7 @@ namespace Common
             // Finds the first ItemsPresenter depth-first; the template must already be applied,
             // otherwise presenter is null and GetChild throws.
             ItemsPresenter presenter = GetVisualChild<ItemsPresenter>(itemsControl);
-            Panel panel = VisualTreeHelper.GetChild(presenter, 0) as Panel;
-            return panel;
+            return VisualTreeHelper.GetChild(presenter, 0) as Panel;
         }
 
         /// <summary>

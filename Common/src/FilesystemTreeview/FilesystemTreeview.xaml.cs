@@ -231,8 +231,7 @@ namespace Common.FilesystemTreeview
 
 		public TreeViewItemEx FindItemWithUri(Peru.Uri uri, out TreeViewItem treeViewItem)
 		{
-			TreeViewItemEx item = FindItemWithUri(TreeView.ItemContainerGenerator, TreeView.Items, uri, true, out treeViewItem);
-			return item;
+			return FindItemWithUri(TreeView.ItemContainerGenerator, TreeView.Items, uri, true, out treeViewItem);
 		}
 
 

@@ -417,8 +417,7 @@ namespace Common.FilesystemTreeview
 			}
 			else
 			{
-				Uri defaultUri = Peru.System.GetUserFilesFolder(m_refreshDefaultFolder);
-				SelectFolder(defaultUri);
+				SelectFolder(Peru.System.GetUserFilesFolder(m_refreshDefaultFolder));
 			}
 
 			return 0;

@@ -531,8 +531,7 @@ namespace Common.FilesystemTreeview
 					_icon = Util.LoadIcon(this.iconUri, new System.Drawing.Size(16, 16));
 					if (_icon == null)
 					{
-						var i = this;
-						i._icon = BitmapSource.Create(2, 2, 96, 96, PixelFormats.Indexed1, new BitmapPalette(new List<System.Windows.Media.Color> { Colors.Transparent }), new byte[4], 1);
+						_icon = BitmapSource.Create(2, 2, 96, 96, PixelFormats.Indexed1, new BitmapPalette(new List<System.Windows.Media.Color> { Colors.Transparent }), new byte[4], 1);
 					}
           _icon.Freeze();
 				}

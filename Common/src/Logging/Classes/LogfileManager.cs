@@ -409,8 +409,7 @@ namespace Common.Logging.Classes
 
         public void LogException(System.Exception exception)
         {
-            string crashString = ExceptionLogger.getExceptionStringForLogging(exception);
-            LogException(crashString);
+            LogException(ExceptionLogger.getExceptionStringForLogging(exception));
         }
 
         public void LogException(string sText)
