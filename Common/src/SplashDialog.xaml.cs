@@ -175,7 +175,7 @@ namespace Common
 			{
 				if (this.Dispatcher.CheckAccess())
 					return splashProgress.Value;
-				return (double)this.Dispatcher.Invoke(new Func<double>(() => splashProgress.Value));
+				return this.Dispatcher.Invoke(new Func<double>(() => splashProgress.Value));
 			}
 		}
 	}
