@@ -194,11 +194,11 @@ namespace Common.Wizard
 						checkPageDefaultStoryboardDependencies(CurrentPage);
 					}
 
-					Storyboard sbNextDefault = AnnotationOverrideHandler.TryGetOverrideStoryboard(nextPage, true, true);
+					Storyboard sbNextOverride = AnnotationOverrideHandler.TryGetOverrideStoryboard(nextPage, true, true);
 					Storyboard sbNext = m_SbNextIn;
-					if (sbNextDefault != null)
+					if (sbNextOverride != null)
 					{
-						sbNext = sbNextDefault;
+						sbNext = sbNextOverride;
 					}
 					else
 					{
@@ -240,11 +240,11 @@ namespace Common.Wizard
 				checkPageDefaultStoryboardDependencies(m_CurrentPage);
 			}
 
-			Storyboard sbPrevDefault = AnnotationOverrideHandler.TryGetOverrideStoryboard(prevPage, true, false);
+			Storyboard sbPrevOverride = AnnotationOverrideHandler.TryGetOverrideStoryboard(prevPage, true, false);
 			Storyboard sbPrev = m_SbPrevIn;
-			if (sbPrevDefault != null)
+			if (sbPrevOverride != null)
 			{
-				sbPrev = sbPrevDefault;
+				sbPrev = sbPrevOverride;
 			}
 			else
 			{
