@@ -171,13 +171,13 @@ namespace Common.FilesystemTreeview
 											tvItem.GetBindingExpression(ItemsControl.ItemsSourceProperty).UpdateTarget();
 											tvItem.IsExpanded = true;
 											TreeView.UpdateLayout();
-											TreeViewItemEx sefoitem = FindItemWithUri(tvItem.ItemContainerGenerator, tvItem.Items, uri, true, out treeViewItem);
-											if (sefoitem != null)
+											TreeViewItemEx foundItem = FindItemWithUri(tvItem.ItemContainerGenerator, tvItem.Items, uri, true, out treeViewItem);
+											if (foundItem != null)
 											{
 												// Covers a deeper match found without a container.
 												if (treeViewItem == null)
-													treeViewItem = tvItem.ItemContainerGenerator.ContainerFromItem(sefoitem) as TreeViewItem;
-												return sefoitem;
+													treeViewItem = tvItem.ItemContainerGenerator.ContainerFromItem(foundItem) as TreeViewItem;
+												return foundItem;
 											}
 
 											// Collapses the branch again after a miss; this also
