@@ -53,14 +53,13 @@ namespace Common
 						st.Append(method.DeclaringType.FullName).Append(".");
 					st.Append(method.Name).Append("(");
 
-					// Despite its name, this flag is true once the first parameter has been
-					// written, so commas go only between parameters.
-					bool first = false;
+					// True once a parameter has been written, so commas go only between parameters.
+					bool notFirst = false;
 					foreach (ParameterInfo parm in method.GetParameters())
 					{
-						if (first)
+						if (notFirst)
 							st.Append(", ");
-						first = true;
+						notFirst = true;
 
 						st.Append(parm.ParameterType.FullName);
 					}
