@@ -67,7 +67,7 @@ namespace MovieStudio.Interop.Video
                 WriteableBitmap bmp = new WriteableBitmap(
                    w, h, 96, 96, PixelFormats.Bgra32, null);
 
-                if (moviestudio_Picture_putRGBImageInBuffer(Instance, bmp.BackBuffer, bmp.BackBufferStride, 0, 0, w, h) != 0)
+                if (moviestudio_Picture_putRGBImageInBuffer(Instance, bmp.BackBuffer, bmp.BackBufferStride, 0, 0, w, h) != Constants.MoviestudioCallResult.MS_OK)
                 {
                     return null;
                 }
