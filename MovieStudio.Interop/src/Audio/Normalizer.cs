@@ -69,13 +69,12 @@ namespace MovieStudio.Interop.Audio
             GCHandle callbackHandle = GCHandle.Alloc(listener);
             try
             {
-                double result = moviestudio_normalizer_analyzeURI(
+                return moviestudio_normalizer_analyzeURI(
                     uri.ToString(),
                     fTargetDB,
                     progress,
                     GCHandle.ToIntPtr(callbackHandle)
                  );
-                return result;
             }
             finally
             {

@@ -90,14 +90,12 @@ namespace MovieStudio.Interop.ItemData
         {
             get 
             {
-                uint numColor = moviestudio_CThemeItemDataBackgroundWithText_getFontColorARGB(Instance);
-                return Constants.Converter.ConvertFromARGB(numColor);
+                return Constants.Converter.ConvertFromARGB(moviestudio_CThemeItemDataBackgroundWithText_getFontColorARGB(Instance));
             }
 
             set
             {
-                uint numColor = Constants.Converter.ConvertToARGB(value);
-                moviestudio_CThemeItemDataBackgroundWithText_setFontColorARGB(Instance, numColor);
+                moviestudio_CThemeItemDataBackgroundWithText_setFontColorARGB(Instance, Constants.Converter.ConvertToARGB(value));
                 firePropertyChanged("FontColor");
             }
         }

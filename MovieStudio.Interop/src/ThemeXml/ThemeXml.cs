@@ -58,7 +58,6 @@ namespace MovieStudio.Interop.ThemeXml
             // IsDisposingThemeItems.
             m_bDisposeItemsOnCacheClear = false;
             instance = moviestudio_CThemeXml_createFromURI(uri.ToString());
-            var i = Instance;
             if (Instance == System.IntPtr.Zero)
                 throw new System.Exception("could not create ThemeXml object with uri: " + uri.ToString());
         }

@@ -32,8 +32,7 @@ namespace MovieStudio.Interop.Video
             get
             {
                 // The title is read from native on every get and is never cached here.
-                IntPtr pTitle = moviestudio_videoencoder_EncoderInput_getTitle(Instance);
-                return Peru.String.getString(pTitle);
+                return Peru.String.getString(moviestudio_videoencoder_EncoderInput_getTitle(Instance));
             }
             set
             {
