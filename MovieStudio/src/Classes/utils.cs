@@ -394,10 +394,10 @@ namespace MovieStudio.Classes
 				{
 					System.Windows.Media.Imaging.BitmapImage image = new System.Windows.Media.Imaging.BitmapImage();
 					image.BeginInit();
-					string assame = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
+					string assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
 					// sResourceName is appended directly after ";component", so it must start with
 					// "/", as in "/Images/a.png".
-					image.UriSource = new Uri("pack://application:,,,/" + assame + ";component" + sResourceName);
+					image.UriSource = new Uri("pack://application:,,,/" + assemblyName + ";component" + sResourceName);
 					image.EndInit();
 
 					// The cached instance is frozen because the same object is handed to every
