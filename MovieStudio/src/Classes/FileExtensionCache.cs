@@ -38,15 +38,15 @@ namespace MovieStudio.Classes {
                 return m_mapFileExtensions[ type ];
             } else {
                 // request it
-                using ( FileExtensions pad = Moviestudio.Instance.GetFileExtensions( type ) ) {
-                    if ( pad != null ) {
-                        List<string> listPad = new List<string>();
-                        foreach ( string ext in pad ) {
-                            listPad.Add( ext.ToLower() );
+                using ( FileExtensions fileExtensions = Moviestudio.Instance.GetFileExtensions( type ) ) {
+                    if ( fileExtensions != null ) {
+                        List<string> listExtensions = new List<string>();
+                        foreach ( string ext in fileExtensions ) {
+                            listExtensions.Add( ext.ToLower() );
                         }
 
-                        m_mapFileExtensions[ type ] = listPad;
-                        return listPad;
+                        m_mapFileExtensions[ type ] = listExtensions;
+                        return listExtensions;
                     }
                 }
             }

@@ -1408,9 +1408,9 @@ namespace MovieStudio.Classes
 
 			foreach (var filetype in filetypes)
 			{
-				using (MovieStudio.Interop.FileExtensions extent = MovieStudio.Interop.Moviestudio.Instance.GetFileExtensions(filetype))
+				using (MovieStudio.Interop.FileExtensions fileExtensions = MovieStudio.Interop.Moviestudio.Instance.GetFileExtensions(filetype))
 				{
-					foreach (String ext in extent)
+					foreach (String ext in fileExtensions)
 						extensions.Add(ext);
 				}
 			}
