@@ -1026,7 +1026,7 @@ namespace MovieStudio.Classes
 
 			for (int i = 0; i < data.Count; i++)
 			{
-				var dataIndex = data[i];
+				var item = data[i];
 
 				if (!IsTransitionItem(data[i]) && utils.IsVideoPictureOrThemeBackgroundItem(data[i]))
 				{
@@ -1037,16 +1037,16 @@ namespace MovieStudio.Classes
 					// The first content item starting after the timestamp ends the search, and the
 					// new item goes before it. The comparison works at 1e-5 resolution, so a start
 					// within that step of the timestamp does not count as after it.
-					if (CompareABiggerB(dataIndex.StartTime, fTimestamp))
+					if (CompareABiggerB(item.StartTime, fTimestamp))
 					{
 						// NOTE: This means that the item is just left to the selected Items - ignore it if it is the same item as dragged.
-						return new fittingResultInternal(i, dataIndex.UniqueId, -1, -1);
+						return new fittingResultInternal(i, item.UniqueId, -1, -1);
 					}
-					else if (CompareASmallerEqualB(dataIndex.StartTime, fTimestamp) && CompareABiggerB(dataIndex.EndTime, fTimestamp)) // hit exactly
+					else if (CompareASmallerEqualB(item.StartTime, fTimestamp) && CompareABiggerB(item.EndTime, fTimestamp)) // hit exactly
 					{
 						// Reached when StartTime <= timestamp < EndTime at 1e-5 resolution.
-						if (dataIndex.UniqueId == droppedItemId)
-							return new fittingResultInternal(i, dataIndex.UniqueId, -1, -1); // special case when the item has been dragged over itself
+						if (item.UniqueId == droppedItemId)
+							return new fittingResultInternal(i, item.UniqueId, -1, -1); // special case when the item has been dragged over itself
 						else
 						{
 							if (preferedInsertPosition == MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.tp_begin)
@@ -1055,9 +1055,9 @@ namespace MovieStudio.Classes
 								// duration 6 gives 13. A drop at 12.5 inserts before the item and
 								// references it; a drop at 13.5 goes before the next content item,
 								// or to the end if there is none.
-								double fHalfDuration = (dataIndex.Duration / 2) + dataIndex.StartTime;
+								double fHalfDuration = (item.Duration / 2) + item.StartTime;
 								if (utils.CompareASmallerEqualB(fTimestamp, fHalfDuration))
-									return new fittingResultInternal(i, dataIndex.UniqueId, i, dataIndex.UniqueId);
+									return new fittingResultInternal(i, item.UniqueId, i, item.UniqueId);
 								else
 								{
 									// insert before timecode, check if insert atrg place should be before or after
@@ -1071,7 +1071,7 @@ namespace MovieStudio.Classes
 							}
 							else if (preferedInsertPosition == MovieStudio.Interop.ThemeXml.ThemeItem.ThemePositionEnum.tp_end)
 							{
-                                return new fittingResultInternal(i, dataIndex.UniqueId, i, dataIndex.UniqueId);
+                                return new fittingResultInternal(i, item.UniqueId, i, item.UniqueId);
 							}
 
 							// ELSE: prefered insert position is: InsertToNextFreePosition
