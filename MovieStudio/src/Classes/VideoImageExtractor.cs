@@ -56,9 +56,9 @@ namespace MovieStudio.Classes
                 fFrameTime = 0;
                 return null;
             }
-            double dFPS = (double)m_VideoSource.FrameRateNum / (double)m_VideoSource.FrameRateDen;
-            double fHalfFrameTolerance = dFPS/2;
-			double fSkipTime = ((double)nFrameCount) * dFPS;
+            double fFrameInterval = (double)m_VideoSource.FrameRateNum / (double)m_VideoSource.FrameRateDen;
+            double fHalfFrameTolerance = fFrameInterval/2;
+			double fSkipTime = ((double)nFrameCount) * fFrameInterval;
             double fStartTime = m_fTime + fSkipTime;
 
 			if (fSkipTime > 0 && fSkipTime < 30)
