@@ -279,11 +279,11 @@ namespace MovieStudio.Classes.AccordionItems
 		private void onFileDeleted(object sender, System.IO.FileSystemEventArgs e)
 		{
 			string szFullPath = e.FullPath;
-			Uri urlu = Peru.Pathes.NativePathToUri(szFullPath);
+			Uri uri = Peru.Pathes.NativePathToUri(szFullPath);
 
 			if (m_ParserListener != null)
 			{
-				m_ParserListener.OnFileDeleted(urlu);
+				m_ParserListener.OnFileDeleted(uri);
 			}
 		}
 
@@ -304,11 +304,11 @@ namespace MovieStudio.Classes.AccordionItems
 		private void onFileCreated(object sender, System.IO.FileSystemEventArgs e)
 		{
 			string szFullPath = e.FullPath;
-			Uri urlu = Peru.Pathes.NativePathToUri(szFullPath);
+			Uri uri = Peru.Pathes.NativePathToUri(szFullPath);
 
 			if (m_ParserListener != null)
 			{
-				m_ParserListener.OnFileCreated(urlu);
+				m_ParserListener.OnFileCreated(uri);
 			}
 		}
 
