@@ -1738,9 +1738,9 @@ namespace MovieStudio.Classes
 			if(double.IsNaN(fValue))
 				return (double)0;
 			if(double.IsNegativeInfinity(fValue))
-				return (double)double.MinValue;
+				return double.MinValue;
 			if(double.IsPositiveInfinity(fValue))
-				return (double)double.MaxValue;
+				return double.MaxValue;
 			return fValue;
 		}
 

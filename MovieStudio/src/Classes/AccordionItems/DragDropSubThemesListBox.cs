@@ -363,8 +363,8 @@ namespace MovieStudio.Classes.AccordionItems
                     // A drag starts only when a move is strictly larger than the system drag
                     // distance on either axis. With a threshold of 4, going from (10,10) to
                     // (14,12) does not start it, but (15,12) does.
-                    double horizontalChange = Math.Abs((double)(mousePosition.X - this.m_ptEventStartPosition.X));
-                    double verticalChange = Math.Abs((double)(mousePosition.Y - this.m_ptEventStartPosition.Y));
+                    double horizontalChange = Math.Abs(mousePosition.X - this.m_ptEventStartPosition.X);
+                    double verticalChange = Math.Abs(mousePosition.Y - this.m_ptEventStartPosition.Y);
                     if ((horizontalChange > SystemParameters.MinimumHorizontalDragDistance) || (verticalChange > SystemParameters.MinimumVerticalDragDistance))
                     {
                         this.DragStarted();

@@ -466,7 +466,7 @@ namespace MovieStudio.Classes.AccordionItems
 					if (!m_bDisposed && ThemeListBoxItems != null && !w.CancellationPending && effectXmlBasedPreviewItem != null)
 					{
 						effectXmlBasedPreviewItem.PropertyChanged += previewItem_PropertyChanged;
-						ThemeListBoxItems.Add((IPreviewItem)effectXmlBasedPreviewItem);
+						ThemeListBoxItems.Add(effectXmlBasedPreviewItem);
 						if (m_ThemeItemListBox.Items.Count == 1)
 						{
 							SelectItem(0, bEnsureItemVisible: true);
@@ -564,7 +564,7 @@ namespace MovieStudio.Classes.AccordionItems
 							ObservableCollection<IPreviewItem> themeListBoxItems = ThemeListBoxItems;
 							if (themeListBoxItems != null)
 							{
-								themeListBoxItems.Add((IPreviewItem)themeItemBasedPreviewItem);
+								themeListBoxItems.Add(themeItemBasedPreviewItem);
 								// Only the very first item added to an empty list gets
 								// auto-selected and scrolled into view.
 								if (m_ThemeItemListBox.Items.Count == 1)

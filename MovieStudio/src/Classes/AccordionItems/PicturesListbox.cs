@@ -144,7 +144,7 @@ namespace MovieStudio.Classes.AccordionItems
                     ObservableCollection<IPreviewItem> items = PictureItems;
                     if (items != null)
                     {
-                        items.Add((IPreviewItem)uriItem2);
+                        items.Add(uriItem2);
                     }
                 }),
                 uriItem);
