@@ -18,8 +18,7 @@ namespace MovieStudio.Classes
                 sText = value.ToString();
             }
             int n;
-            bool bWasInt = Int32.TryParse(sText, out n);
-            if (bWasInt)
+            if (Int32.TryParse(sText, out n))
             {
                 return new ValidationResult(true, "");
             }

@@ -15,8 +15,7 @@ namespace MovieStudio.Classes
         {
             // Each channel is scaled by 255 and truncated, not rounded: 0.5 becomes 127, and a
             // channel converted to double and back can come out one lower.
-            System.Windows.Media.Color clr = System.Windows.Media.Color.FromArgb((byte)(col.a * 255.0), (byte)(col.r * 255.0), (byte)(col.g * 255.0), (byte)(col.b * 255.0));
-            return clr;
+            return System.Windows.Media.Color.FromArgb((byte)(col.a * 255.0), (byte)(col.r * 255.0), (byte)(col.g * 255.0), (byte)(col.b * 255.0));
         }
 
         public static System.Windows.Media.Color
@@ -35,9 +34,8 @@ namespace MovieStudio.Classes
         {
             // The byte cast truncates like the WPF versions, so both platform colours get the same
             // channel values.
-            System.Drawing.Color clr = System.Drawing.Color.FromArgb((int)(byte)(col.a *
+            return System.Drawing.Color.FromArgb((int)(byte)(col.a *
               255.0), (int)(byte)(col.r * 255.0), (int)(byte)(col.g * 255.0), (int)(byte)(col.b * 255.0));
-            return clr;
         }
 
         public static MovieStudioColor 

@@ -74,8 +74,7 @@ namespace MovieStudio.Classes
                         // start moves to 4 (duration 6), then the duration becomes 4.
                         if (effetModifier.StartTime < referenced_item.StartTime)
                         {
-                            double duration = effetModifier.EndTime - referenced_item.StartTime;
-                            effetModifier.Duration = duration;
+                            effetModifier.Duration = effetModifier.EndTime - referenced_item.StartTime;
                             effetModifier.StartTime = referenced_item.StartTime;
                         }
 

@@ -231,8 +231,7 @@ namespace MovieStudio.Classes
                     // computed over no data.
                     mem.Position = 0;
                     // Gives 32 lowercase hex characters, used as the file name without extension.
-                    string sHash = BitConverter.ToString(md5Hash.ComputeHash(mem)).Replace("-", "").ToLower();
-                    return sHash;
+                    return BitConverter.ToString(md5Hash.ComputeHash(mem)).Replace("-", "").ToLower();
                 }
             }
         }

@@ -1194,8 +1194,7 @@ namespace MovieStudio.Classes
 
 
 			// nSize is in points and 96/72 converts it to WPF units, so 12 pt becomes 16.
-			System.Windows.Media.FormattedText formattedText = new System.Windows.Media.FormattedText( sText, cultureInfo, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface("Verdana"), nSize * (96.0 / 72.0), TextColor);
-			return formattedText;
+			return new System.Windows.Media.FormattedText( sText, cultureInfo, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface("Verdana"), nSize * (96.0 / 72.0), TextColor);
 		}
 
 		/// <summary>
@@ -1357,8 +1356,7 @@ namespace MovieStudio.Classes
 			{
 				Type eventHandlersStoreType = eventHandlersStoreObject.GetType();
 				var getRoutedEventHandlers = eventHandlersStoreType.GetMethod("GetRoutedEventHandlers", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-				RoutedEventHandlerInfo[] routedEventHandlers = (RoutedEventHandlerInfo[])getRoutedEventHandlers.Invoke(eventHandlersStoreObject, new object[] { routedEvent });
-				return routedEventHandlers;
+				return (RoutedEventHandlerInfo[])getRoutedEventHandlers.Invoke(eventHandlersStoreObject, new object[] { routedEvent });
 			}
 			return null;
 		}
@@ -1470,8 +1468,7 @@ namespace MovieStudio.Classes
 			if (fTimestamp < nSnapDelta) //delta value cannot be 0 ever -> enforce at least one snap per sec
 				return nSnapDelta;
 
-			int nSnapTimestamp = ((int)(fTimestamp / nSnapDelta)) * nSnapDelta;
-			return nSnapTimestamp;
+			return ((int)(fTimestamp / nSnapDelta)) * nSnapDelta;
 		}
 
 		/// <summary>

@@ -364,8 +364,7 @@ namespace MovieStudio.Classes.AccordionItems
             get 
             { 
                 // The same resource icon is used for every audio entry.
-                ImageSource icon = utils.getImageSourceFromResourceFile("/Resources/folder_audioeffect.png", false);
-                return icon;
+                return utils.getImageSourceFromResourceFile("/Resources/folder_audioeffect.png", false);
             }
         }
 
