@@ -38,7 +38,7 @@ namespace MovieStudio.Controls
             m_Listener              = listener;
             // Keeps its own Clone(false) of the item; getModifiedItemData hands out a further
             // clone.
-            m_ItemData              = item != null ? (ItemData) item.Clone(false) : null;
+            m_ItemData              = item != null ? item.Clone(false) : null;
             m_Timer                 = new DispatcherTimer();
             m_Timer.Interval        = new TimeSpan(0, 0, 0, 0, nTimerIntervalMillis);
             m_Timer.Tick            += new EventHandler(dispatcherTimer_Tick);
@@ -50,7 +50,7 @@ namespace MovieStudio.Controls
         }
         public virtual ItemData getModifiedItemData()
         {
-            return (ItemData)m_ItemData.Clone(false);
+            return m_ItemData.Clone(false);
         }
         public virtual void Init()
         {

@@ -192,9 +192,9 @@ namespace MovieStudio.Controls
             // offset, so a stale offset is not kept.
             if (nItemCount <= 0)
             {
-                var title = (string)Lang._("MovieStudio.Subtitle.NoSubtitleFileSelected.Caption",
+                var title = Lang._("MovieStudio.Subtitle.NoSubtitleFileSelected.Caption",
                     "No valid subtitle file selected");
-                var message = (string)Lang._("MovieStudio.Subtitle.NoSubtitleFileSelected.Message",
+                var message = Lang._("MovieStudio.Subtitle.NoSubtitleFileSelected.Message",
                     "Please select a valid subtitle file.");
 
                 MessageDialog.Show(message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -286,9 +286,9 @@ namespace MovieStudio.Controls
                 // file is present, because without one the offset is not stored.
                 if ((m_nOffsetInteger < (-7200 * 1000)) || (m_nOffsetInteger > (7200 * 1000)) || (m_bOffsetError))
                 {
-                    var title = (string)Lang._("MovieStudio.MovieStudio.Subtitle.Caption",
+                    var title = Lang._("MovieStudio.MovieStudio.Subtitle.Caption",
                         "Invalid time value");
-                    var message = (string)Lang._(
+                    var message = Lang._(
                         "MovieStudioMovieStudio.Subtitle.Message", "Please select a valid value for the subtitle synchronization.");
 
                     MessageDialog.Show(message, title, MessageBoxButton.OK, MessageBoxImage.Hand);
