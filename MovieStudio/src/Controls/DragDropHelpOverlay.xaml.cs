@@ -9,8 +9,7 @@ namespace MovieStudio.Controls
         {
             InitializeComponent();
             // The text is set only here, once, when the control is constructed.
-            string res = Lang._("MovieStudio.DragDropHelpOverlay.DisableSnapCtrl.Description", "Press and hold Ctrl to disable item snapping.");
-            this.MessageBox.Text = res;
+            this.MessageBox.Text = Lang._("MovieStudio.DragDropHelpOverlay.DisableSnapCtrl.Description", "Press and hold Ctrl to disable item snapping.");
         }
     }
 }

@@ -65,8 +65,7 @@ namespace MovieStudio.Controls
                             {
                                 // These are not wrapped in using. Matching filters are kept in the
                                 // tables and used after the manager is disposed.
-                                EffectXml textPlate = manager.GetFilter(i);
-                                this.CheckXmlToFeatureList(textPlate);
+                                this.CheckXmlToFeatureList(manager.GetFilter(i));
                             }
                         }
                     }

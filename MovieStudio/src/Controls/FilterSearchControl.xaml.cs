@@ -243,8 +243,7 @@ namespace MovieStudio.Controls
         public static void OnViewModeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             FilterSearchControl control = (FilterSearchControl)d;
-            FilterSearchControl.Mode newMode = (FilterSearchControl.Mode)e.NewValue;
-            control.ViewMode = newMode;
+            control.ViewMode = (FilterSearchControl.Mode)e.NewValue;
         }
         /// <summary>
         /// Each checkbox group is visible in one tab only: video, picture and multimedia audio in

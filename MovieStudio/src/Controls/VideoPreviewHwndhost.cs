@@ -55,7 +55,6 @@ namespace MovieStudio.Controls
 
          m_VideoPreview = new VideoPreview(hwndParent.Handle, m_fDefaultVolume, m_bResetAudioDevices, m_SkinPathUri, m_EffectPrimaryUri, m_EffectSecondaryUri);
 
-         IntPtr hwnd = m_VideoPreview.NativeHandle;
          // HwndHost needs a real window handle, so a zero handle is turned into an exception.
          if (m_VideoPreview.NativeHandle == IntPtr.Zero)
             throw new System.InvalidOperationException("could not create preview window");

@@ -93,9 +93,7 @@ namespace MovieStudio.Controls
         {
             ActionButton item = (ActionButton)d;
 
-            MainCommands val = (MainCommands) (e.NewValue);
-
-            item.IconActionCommand = val;
+            item.IconActionCommand = (MainCommands) (e.NewValue);
             
         }
 

@@ -135,9 +135,7 @@ namespace MovieStudio.Controls
         {
             ActionOverlay item = (ActionOverlay)d;
 
-            MainCommands val = (MainCommands)(e.NewValue);
-
-            item.IconActionCommand = val;
+            item.IconActionCommand = (MainCommands)(e.NewValue);
 
         }
 
