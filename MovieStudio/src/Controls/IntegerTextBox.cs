@@ -88,13 +88,13 @@ namespace MovieStudio.Controls
         {
             // Builds the text the input would produce. Example: text "1234", caret 1, selection
             // "23", input "9" gives "194".
-            int newCursorPos              = this.SelectedText != null ? SelectedText.Length : 0;
+            int selLen                  = this.SelectedText != null ? SelectedText.Length : 0;
             int cursorPos               = Math.Max(0, this.CaretIndex);
             string sResult              = this.Text;
 
             //Remove marked text
-            if (newCursorPos > 0)
-                sResult                 = sResult.Remove(cursorPos, newCursorPos);
+            if (selLen > 0)
+                sResult                 = sResult.Remove(cursorPos, selLen);
             sResult                     = sResult.Insert(cursorPos, sNewText);
             return sResult;
         }

@@ -101,13 +101,13 @@ namespace MovieStudio.Controls
         }
         protected string GetModifiedTextResult(string sNewText)
         {
-            int newCursorPos = this.SelectedText != null ? SelectedText.Length : 0;
+            int selLen = this.SelectedText != null ? SelectedText.Length : 0;
             int cursorPos = Math.Max(0, this.CaretIndex);
             string sResult = this.Text;
 
             //Remove marked text
-            if (newCursorPos > 0)
-                sResult = sResult.Remove(cursorPos, newCursorPos);
+            if (selLen > 0)
+                sResult = sResult.Remove(cursorPos, selLen);
             sResult = sResult.Insert(cursorPos, sNewText);
             return sResult;
         }
