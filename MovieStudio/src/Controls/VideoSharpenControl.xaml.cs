@@ -212,13 +212,13 @@ namespace MovieStudio.Controls
             videoItem.RemoveEffect();
 
             {
-                VideoSharpenEffect sphericalFX = new VideoSharpenEffect();
+                VideoSharpenEffect sharpnessFX = new VideoSharpenEffect();
 
                 // Unlike UpdateItemEffectData, this always adds an effect, and slider 0 gives
                 // 0.001 rather than 0.
-                sphericalFX.Sharpness = Math.Max(0.001, SliderToSharpness(m_fValue));
+                sharpnessFX.Sharpness = Math.Max(0.001, SliderToSharpness(m_fValue));
 
-                videoItem.SetEffect(sphericalFX);
+                videoItem.SetEffect(sharpnessFX);
             }
         }
 
