@@ -130,9 +130,9 @@ namespace MovieStudio.Controls
                 // from the resource.
                 if (m_aStoryboards != null)
                 {
-                    foreach (var m_aStoryboard in m_aStoryboards)
+                    foreach (var storyboard in m_aStoryboards)
                     {
-                        m_aStoryboard.Stop();
+                        storyboard.Stop();
                     }
                     m_aStoryboards.Clear();
                     m_aStoryboards = null;
