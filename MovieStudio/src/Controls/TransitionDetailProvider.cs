@@ -48,13 +48,13 @@ namespace MovieStudio.Controls
 					{
 						using (EffectXml xEffectXml = xEffectManager.GetTransition(i))
 						{
-							DataElement handler = new DataElement();
-							handler.TextId = xEffectXml.GetTextID();
-							handler.DefaultText = xEffectXml.GetDefaultText();
-							handler.IconUIri96 = xEffectXml.GetIconURIForSize(96);
+							DataElement element = new DataElement();
+							element.TextId = xEffectXml.GetTextID();
+							element.DefaultText = xEffectXml.GetDefaultText();
+							element.IconUIri96 = xEffectXml.GetIconURIForSize(96);
 							// Dictionary.Add throws ArgumentException if two transitions share the
 							// same relative URI.
-							m_aEffects.Add(xEffectXml.GetEffectUriRelative(), handler);
+							m_aEffects.Add(xEffectXml.GetEffectUriRelative(), element);
 						}
 					}
 				}
@@ -67,26 +67,26 @@ namespace MovieStudio.Controls
 		/// </summary>
 		public string GetLocalizedName(Uri uri)
 		{
-			DataElement handler;
-			m_aEffects.TryGetValue(uri, out handler);
-			if (handler == null)
+			DataElement element;
+			m_aEffects.TryGetValue(uri, out element);
+			if (element == null)
 			{
 				return "";
 			}
 
-			return Ash_Lang2.AshLangManager.GetLocalString(handler.TextId, handler.DefaultText);
+			return Ash_Lang2.AshLangManager.GetLocalString(element.TextId, element.DefaultText);
 		}
 
 		public Uri GetIconUri96(Uri uri)
 		{
-			DataElement handler;
-			m_aEffects.TryGetValue(uri, out handler);
-			if (handler == null)
+			DataElement element;
+			m_aEffects.TryGetValue(uri, out element);
+			if (element == null)
 			{
 				return null;
 			}
 
-			return handler.IconUIri96;
+			return element.IconUIri96;
 		}
 
 		private Dictionary<Uri, DataElement> m_aEffects = new Dictionary<Uri, DataElement>();
