@@ -68,7 +68,7 @@ namespace MovieStudio.Controls
             m_EffectsProvider = EffectsProvider;
             m_AudioItem = m_ItemData as MovieStudio.Interop.ItemData.AudioItemData;
             m_VideoItem = m_ItemData as MovieStudio.Interop.ItemData.VideoItemData;
-            m_DummyEffekt.Preset = 0;
+            m_DummyEffekt.Preset = MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_linear;
             m_fNormalizeFactor = 1.0;
 
             if (m_AudioItem != null)
@@ -102,7 +102,7 @@ namespace MovieStudio.Controls
             m_IsAutoSet = true;
             createEqualizerControlGrid();
             m_Presets = Enum.GetValues(typeof(MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum)).Cast<MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum>().ToList();
-            m_DummyEffekt.Preset = 0;
+            m_DummyEffekt.Preset = MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_linear;
             PresetComboBox.SelectedIndex = EqualizerPresetToComboIndex(m_DummyEffekt.Preset);
             m_IsAutoSet = false;
         }
@@ -131,7 +131,7 @@ namespace MovieStudio.Controls
                     afValue[i] = afDefault[i];
                 }
 
-                m_DummyEffekt.Preset = 0;
+                m_DummyEffekt.Preset = MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_linear;
             }
 
             m_IsAutoSet = true;
@@ -143,7 +143,7 @@ namespace MovieStudio.Controls
                 slist.Add(utils.EqualizerPresetToString((MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum)i));
             
             PresetComboBox.ItemsSource = slist;               // slist is a List<string>
-            PresetComboBox.SelectedIndex = EqualizerPresetToComboIndex(0);
+            PresetComboBox.SelectedIndex = EqualizerPresetToComboIndex(MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_linear);
             PresetComboBox.SelectionChanged += new SelectionChangedEventHandler(PresetComboBox_SelectionChanged);
 
             // Reading the item may change m_DummyEffekt.Preset. m_IsAutoSet is cleared first, so
@@ -319,10 +319,10 @@ namespace MovieStudio.Controls
             }
 
             // Equalizer if active
-            if (m_DummyEffekt.Preset != 0)
+            if (m_DummyEffekt.Preset != MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_linear)
             {
                 MovieStudio.Interop.ItemData.AudioEqualizerEffect effekt = new MovieStudio.Interop.ItemData.AudioEqualizerEffect();
-                effekt.Preset = 0;
+                effekt.Preset = MovieStudio.Interop.ItemData.AudioEqualizerEffect.PresetEnum.preset_linear;
                 for (int j = 0; j < m_DummyEffekt.FilterCount; j++)
                 {
                     effekt.SetDB(j, m_DummyEffekt.GetDB(j));
