@@ -466,15 +466,15 @@ namespace MovieStudio.TimelinePanel.InnerItems
       // Reorganizes after any change: the organizer places the items, then reference items are
       // spread over sub-tracks. While BeginUpdate is active this returns early, so sub-track
       // assignment is also skipped until EndUpdate.
-      ItemOrganizerResult powerpointMasteritemOrganizerResult = OverlayItemOrganizer.Organize(TimelineUtils.CreateItemDataListFromTimeLineItems(this.Children), this.m_aInsertedItemsInfo, new OverlayItemOrganizer.CheckGetMaxDurationCallback(this.checkGetMaxDuration), false);
+      ItemOrganizerResult organizerResult = OverlayItemOrganizer.Organize(TimelineUtils.CreateItemDataListFromTimeLineItems(this.Children), this.m_aInsertedItemsInfo, new OverlayItemOrganizer.CheckGetMaxDurationCallback(this.checkGetMaxDuration), false);
       // Insert info applies to one organize pass only; items inserted later start with a fresh
       // dictionary.
       this.m_aInsertedItemsInfo.Clear();
       this.InvalidateArrange();
-      if (powerpointMasteritemOrganizerResult != null)
+      if (organizerResult != null)
       {
-        this.m_fTotalDuration = powerpointMasteritemOrganizerResult.TotalDuration;
-        List<ItemData> itemsToInsert = powerpointMasteritemOrganizerResult.ItemsToInsert;
+        this.m_fTotalDuration = organizerResult.TotalDuration;
+        List<ItemData> itemsToInsert = organizerResult.ItemsToInsert;
         if (itemsToInsert != null && itemsToInsert.Count > 0)
         {
           foreach (ItemData itemData in itemsToInsert)
@@ -498,7 +498,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
           // The result lists are emptied after use so the same result cannot apply them twice.
           itemsToInsert.Clear();
         }
-        List<ItemData> itemsToDelete = powerpointMasteritemOrganizerResult.ItemsToDelete;
+        List<ItemData> itemsToDelete = organizerResult.ItemsToDelete;
         if (itemsToDelete != null && itemsToDelete.Count > 0)
         {
           this.DeleteItems(itemsToDelete, false);
@@ -508,14 +508,14 @@ namespace MovieStudio.TimelinePanel.InnerItems
         {
           TimelineBaseItem timelineBaseItem = (TimelineBaseItem) this.Children[index1];
           long uniqueId = timelineBaseItem.UniqueId;
-          if (powerpointMasteritemOrganizerResult.ItemsOldPositions.ContainsKey(uniqueId))
-            timelineBaseItem.move((System.Convert.ToDouble(powerpointMasteritemOrganizerResult.ItemsOldPositions[uniqueId]) - System.Convert.ToDouble(timelineBaseItem.Data.StartTime)) * this.m_fScale, 0.0);
-          if (powerpointMasteritemOrganizerResult.ItemsOverlayOffsets.ContainsKey(uniqueId))
-            timelineBaseItem.SetOverlayOffset(System.Convert.ToDouble(powerpointMasteritemOrganizerResult.ItemsOverlayOffsets[uniqueId]));
+          if (organizerResult.ItemsOldPositions.ContainsKey(uniqueId))
+            timelineBaseItem.move((System.Convert.ToDouble(organizerResult.ItemsOldPositions[uniqueId]) - System.Convert.ToDouble(timelineBaseItem.Data.StartTime)) * this.m_fScale, 0.0);
+          if (organizerResult.ItemsOverlayOffsets.ContainsKey(uniqueId))
+            timelineBaseItem.SetOverlayOffset(System.Convert.ToDouble(organizerResult.ItemsOverlayOffsets[uniqueId]));
           else
             timelineBaseItem.SetOverlayOffset(0.0);
           timelineBaseItem.SetOverlayOffsetScale(this.m_fScale);
-          if (powerpointMasteritemOrganizerResult.ResizedItems.Contains(uniqueId))
+          if (organizerResult.ResizedItems.Contains(uniqueId))
             timelineBaseItem.Width = Math.Max(GlobalDefines.MinItemScreenWidth, this.m_TimeConverter.TimeToScreenPos((double) timelineBaseItem.Data.Duration, this.m_fScale, true));
           Panel.SetZIndex(this.Children[index1], timelineBaseItem.zOrder);
         }
