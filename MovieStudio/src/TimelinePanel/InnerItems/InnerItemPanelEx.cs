@@ -273,16 +273,16 @@ namespace MovieStudio.TimelinePanel.InnerItems
     /// </summary>
     protected override Size MeasureOverride(Size availableSize)
     {
-      double capacity = this.GetCalculatedPanelHeight();
+      double height = this.GetCalculatedPanelHeight();
       double num1 = 0.0;
       foreach (TimelineBaseItem timelineBaseItem in this.InternalChildren)
       {
         double width = Math.Max(GlobalDefines.MinItemScreenWidth, timelineBaseItem.Data.Duration * this.m_fScale);
-        timelineBaseItem.Measure(new Size(width, capacity));
+        timelineBaseItem.Measure(new Size(width, height));
         double num2 = width + (double) timelineBaseItem.Data.StartTime * this.m_fScale;
         num1 = Math.Max(num2, num1);
       }
-      return new Size(num1, capacity);
+      return new Size(num1, height);
     }
 
     /// <summary>
