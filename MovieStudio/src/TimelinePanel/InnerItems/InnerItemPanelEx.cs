@@ -190,16 +190,16 @@ namespace MovieStudio.TimelinePanel.InnerItems
       replaceItem.ChangeReferenceItemsFromOldToNewItems(this.InternalChildren);
       for (int index = 0; index < replaceItem.NewItems.Count; ++index)
       {
-        TimelineBaseItem fromItemData = TimelineItemFactory.CreateItemFromItemData(replaceItem.NewItems[index], true);
-        if (fromItemData == null)
+        TimelineBaseItem newItem = TimelineItemFactory.CreateItemFromItemData(replaceItem.NewItems[index], true);
+        if (newItem == null)
         {
           TimelineUtils.HandleTimelinePanelMessage(MainWindow.Instance, ItemResults.ir_not_supported);
         }
         else
         {
-          int nIndex = this.FindBestFittingIndexToAddItemAtTimestamp(fromItemData, ThemeItem.ThemePositionEnum.tp_none).bestFitIndex;
+          int nIndex = this.FindBestFittingIndexToAddItemAtTimestamp(newItem, ThemeItem.ThemePositionEnum.tp_none).bestFitIndex;
           // Inserts without reorganizing; one reorganize at the end covers all new items.
-          ItemResults itemResults = this.InsertItem(fromItemData, nIndex, GapCreationMode.GapCreationMode_MakeNoGap, false, true);
+          ItemResults itemResults = this.InsertItem(newItem, nIndex, GapCreationMode.GapCreationMode_MakeNoGap, false, true);
           if (itemResults != ItemResults.ir_ok)
             TimelineUtils.HandleTimelinePanelMessage(MainWindow.Instance, itemResults);
         }
@@ -748,11 +748,11 @@ namespace MovieStudio.TimelinePanel.InnerItems
       int childIndexByUniqueId = this.FindChildIndexByUniqueId(item.UniqueId, false, 0);
       if (childIndexByUniqueId < 0)
         return;
-      TimelineBaseItem fromItemData = TimelineItemFactory.CreateItemFromItemData(item, true);
-      fromItemData.Data.StartTime = ((TimelineBaseItem) this.Children[childIndexByUniqueId]).Data.StartTime;
-      fromItemData.SortIndex = this.SortIndex;
+      TimelineBaseItem newItem = TimelineItemFactory.CreateItemFromItemData(item, true);
+      newItem.Data.StartTime = ((TimelineBaseItem) this.Children[childIndexByUniqueId]).Data.StartTime;
+      newItem.SortIndex = this.SortIndex;
       this.Children.RemoveAt(childIndexByUniqueId);
-      this.Children.Insert(childIndexByUniqueId, (UIElement) fromItemData);
+      this.Children.Insert(childIndexByUniqueId, (UIElement) newItem);
       this.HandleOrganizeItems(true);
     }
 
