@@ -1800,7 +1800,7 @@ namespace MovieStudio.StoryboardPanel
                     m_dragAdorner = new DragAdorner(adornerLayer, m_CurrentDragObject, 
                         (Style)Application.Current.Resources["TimelinePanel.DragAdorner.RectStyle"], 
                         (Brush)Application.Current.Resources["TimelinePanel.DragAdorner.Fill.Brush"],
-                        (double)m_CurrentDragObject.Width, ptAdornerOffsetInternal.X, ptAdornerOffsetInternal.Y, 0.5, false);
+                        m_CurrentDragObject.Width, ptAdornerOffsetInternal.X, ptAdornerOffsetInternal.Y, 0.5, false);
                     UpdateDragAdorner(actualMousePos);
                     Mouse.Capture(m_dragAdorner);
                     return true;

@@ -151,7 +151,7 @@ namespace MovieStudio.TimelinePanel
 			ItemData itemData = listObject as ItemData;
 			// Casts to ItemData so the type's own equality operator is used for the null check, if
 			// it defines one.
-			if (itemData != (ItemData)null)
+			if (itemData != null)
 			{
 				return itemData;
 			}
@@ -170,7 +170,7 @@ namespace MovieStudio.TimelinePanel
 			for (int i=0; i<nItems; i++)
 			{
 				ItemData curdata = GetItemDataFromListObject(aTimelineItemList[i]);
-				if (curdata != (ItemData)null && curdata.UniqueId == nUniqueId)
+				if (curdata != null && curdata.UniqueId == nUniqueId)
 				{
 					return i;
 				}
@@ -220,7 +220,7 @@ namespace MovieStudio.TimelinePanel
 	            for (int i = aTimelineItemList.Count - 1; i >= 0; i--)
 	            {
 	                ItemData curdata = GetItemDataFromListObject(aTimelineItemList[i]);
-	                if (curdata != (ItemData)null && utils.IsReferenceItem(curdata))
+	                if (curdata != null && utils.IsReferenceItem(curdata))
 	                {
 	        	        IReferenceItemData refdata = (IReferenceItemData)curdata;
 
@@ -246,7 +246,7 @@ namespace MovieStudio.TimelinePanel
 			ItemsToDelete = new List<ItemData>();
 										
 			TransitionItemData itemData = item.Data as TransitionItemData;
-			if (itemData != (TransitionItemData)null)
+			if (itemData != null)
 			{
 				if (nIndex <= 0 || nIndex >= aTimelineItemList.Count)
 				{
@@ -390,7 +390,7 @@ namespace MovieStudio.TimelinePanel
 			{
 				nIndex--;
 				ItemData curdata = GetItemDataFromListObject(aItemList[nIndex]);
-				if (curdata != (ItemData)null)
+				if (curdata != null)
 				{
 					if (utils.IsVideoPictureOrThemeBackgroundItem(curdata))
 					{
@@ -414,7 +414,7 @@ namespace MovieStudio.TimelinePanel
 			{
 				nIndex++;
 				ItemData curdata = GetItemDataFromListObject(aItemList[nIndex]);
-				if (curdata != (ItemData)null)
+				if (curdata != null)
 				{
 					if (utils.IsVideoPictureOrThemeBackgroundItem(curdata))
 					{
@@ -443,7 +443,7 @@ namespace MovieStudio.TimelinePanel
 			// Get itemdata from listObject
 			ItemData itemData = GetItemDataFromListObject(aItemList[nIndex]);
 			TransitionItemData transItemData = itemData as TransitionItemData;
-			if (transItemData == (TransitionItemData)null)
+			if (transItemData == null)
 			{
 				return true;
 			}
@@ -468,7 +468,7 @@ namespace MovieStudio.TimelinePanel
 			for (int i=0; i<aItemList.Count; i++)
 			{
 				ItemData curdata = GetItemDataFromListObject(aItemList[i]);
-				if (curdata != (ItemData)null)
+				if (curdata != null)
 				{
 					aTimelineItemDataList.Add(curdata);
 				}
@@ -524,13 +524,13 @@ namespace MovieStudio.TimelinePanel
 			ItemData data1 = ConvertTimelineItemToType<ItemData>(o1);
 			ItemData data2 = ConvertTimelineItemToType<ItemData>(o2);
 
-			if (data1 == (ItemData)null || data2 == (ItemData)null)
+			if (data1 == null || data2 == null)
 			{
-				if (data1 != (ItemData)null)
+				if (data1 != null)
 				{
 					return -1;
 				}
-				else if (data2 != (ItemData)null)
+				else if (data2 != null)
 				{
 					return 1;
 				}
@@ -595,11 +595,11 @@ namespace MovieStudio.TimelinePanel
 
 		public static bool IsSameSelectionType(ItemData item1, ItemData item2)
 		{
-			if (item1 == (ItemData)null && item2 == (ItemData)null )
+			if (item1 == null && item2 == null )
 			{
 				return true;
 			}
-			else if (item1 == (ItemData)null || item2 == (ItemData)null )
+			else if (item1 == null || item2 == null )
 			{
 				return false;
 			}
@@ -630,7 +630,7 @@ namespace MovieStudio.TimelinePanel
 				
 		public static void MovePropertiesFromItemToItem(ItemData fromItem, ItemData toItem)
 		{
-			if ( fromItem == (ItemData)null || toItem == (ItemData)null )
+			if ( fromItem == null || toItem == null )
 			{
 				return;
 			}
@@ -640,7 +640,7 @@ namespace MovieStudio.TimelinePanel
 			
 			VideoItemData fromVItem = fromItem as VideoItemData;
 			VideoItemData toVItem = toItem as VideoItemData;
-			if (fromVItem != (VideoItemData)null)
+			if (fromVItem != null)
 			{
 				// This assumes toItem is also video whenever fromItem is. Otherwise toVItem is
 				// null and this throws.
@@ -711,7 +711,7 @@ namespace MovieStudio.TimelinePanel
 			{
 				ItemData curdata = GetItemDataFromListObject(aTimelineItemList[i]);
 				// Reference items never add jump positions.
-				if (curdata != (ItemData)null && !utils.IsReferenceItem(curdata))
+				if (curdata != null && !utils.IsReferenceItem(curdata))
 				{
 					if (removeTransitions && utils.IsTransitionItem(curdata))
 					{
@@ -860,7 +860,7 @@ namespace MovieStudio.TimelinePanel
 			/// </summary>
 			public void ChangeReferenceItemsFromOldToNewItems(IList aTimelineItemList)
 			{
-				if (OldItem == (ItemData)null || null == aTimelineItemList || aTimelineItemList.Count <= 0 )
+				if (OldItem == null || null == aTimelineItemList || aTimelineItemList.Count <= 0 )
 				{
 					// invalid
 					return;
@@ -874,7 +874,7 @@ namespace MovieStudio.TimelinePanel
 		        }
 
 				VideoItemData videoItem = OldItem as VideoItemData;
-				if (videoItem != (VideoItemData)null)
+				if (videoItem != null)
 				{
 	    	        for (int x = 0; x < referencedItems.Count; x++)
     	    	    {
@@ -891,7 +891,7 @@ namespace MovieStudio.TimelinePanel
 						for (int i = NewItems.Count - 1; i >= 0; i--)
 						{
 							VideoItemData curvItem = NewItems[i] as VideoItemData;
-							if (curvItem != (VideoItemData)null)
+							if (curvItem != null)
 							{
 								if (curvItem.VideoEndTime < posInTarget)
 								{
@@ -908,7 +908,7 @@ namespace MovieStudio.TimelinePanel
 
 						// check if the item was splitted, than we need to set the actual videotime
 						VideoItemData vItem = NewItems[nTargetIndex] as VideoItemData;
-						if (vItem != (VideoItemData)null)
+						if (vItem != null)
 						{
 							// Clamps the media position into the chosen piece's media range and
 							// makes it relative to that piece's start. Example: piece covering 5

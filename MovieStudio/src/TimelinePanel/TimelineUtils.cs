@@ -598,7 +598,7 @@ namespace MovieStudio.TimelinePanel
             // gives 200, log10 2.30, times 3 is 6.9, ceiling 7, so srcs[1] * 10^2 = 200; scale 1
             // gives dec 12 and a step of 10000. Max(1, ...) keeps dec at zero or above, so the
             // srcs index is never negative.
-            int dec = (int) Math.Ceiling((double)Math.Log10(Math.Max(1,10000 / m_fScale)) * 3);
+            int dec = (int) Math.Ceiling(Math.Log10(Math.Max(1,10000 / m_fScale)) * 3);
             m_fSteps = srcs[dec % 3] * Math.Pow(10, Math.Floor((double) dec / 3));
         }
 

@@ -529,7 +529,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems
       int nIndex              = FindChildIndexByUniqueId(nUniqueId, false, 0);
       if (nIndex >= 0)
       {
-        return TimelineUtils.ConvertTimelineItemToType<StoryboardBaseItem>((object)base.Children[nIndex]);
+        return TimelineUtils.ConvertTimelineItemToType<StoryboardBaseItem>(base.Children[nIndex]);
       }
       return null;
     }

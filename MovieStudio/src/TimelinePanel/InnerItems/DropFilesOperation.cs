@@ -57,7 +57,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
         CreateItemFromUriCallback m_OnCreateItemFromUriFunction;
 
         public DropFilesOperation(DoDropItemCallback doDropCallback, CreateItemFromUriCallback doCreateItemFromUriCallback) :
-            base(false, (object)null, ApartmentState.STA, ThreadPriority.Normal)
+            base(false, null, ApartmentState.STA, ThreadPriority.Normal)
         {
             init();
             m_OnDoDropFunction = doDropCallback;
@@ -121,7 +121,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                 return;
             }
             
-            Application.Current.Dispatcher.BeginInvoke((Delegate)new Action<DropFilesOperation>(
+            Application.Current.Dispatcher.BeginInvoke(new Action<DropFilesOperation>(
                 (DropFilesOperation _op) =>
                 {
                     if (_op.HasDroppedExternalFiles)
@@ -175,7 +175,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
                     }
                     else
                     {
-                        ITimelineItem item = (ITimelineItem)m_OnCreateItemFromUriFunction.Invoke(uri);
+                        ITimelineItem item = m_OnCreateItemFromUriFunction.Invoke(uri);
                         if (item != null)
                         {
                             // New items start at zero; their placement comes from the drop offset

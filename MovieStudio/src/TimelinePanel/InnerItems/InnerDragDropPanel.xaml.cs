@@ -2675,7 +2675,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
         {
             ItemResults res = 
                 InsertItem(item, GetItemCount(), nGapMode, bReorganizeItems, bJustAddedFromExtern);
-            if ((int)res != (int)ItemResults.ir_ok && bDisplayErrors)
+            if (res != ItemResults.ir_ok && bDisplayErrors)
             {
                 TimelineUtils.HandleTimelinePanelMessage(MainWindow.Instance, res);
             }
@@ -2726,7 +2726,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
             // is not used.
             ItemResults res = DoDropItem(newItem, false, GapCreationMode.GapCreationMode_MoveItems,
                 true, bReorganizeItems, newItem.GetPreferredInsertPosition(), new Point(0, -1));
-            if ((int)res != (int)ItemResults.ir_ok)
+            if (res != ItemResults.ir_ok)
             {
                 TimelineUtils.HandleTimelinePanelMessage(MainWindow.Instance, res);
                 return;

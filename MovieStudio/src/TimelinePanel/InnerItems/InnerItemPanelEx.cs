@@ -25,8 +25,8 @@ namespace MovieStudio.TimelinePanel.InnerItems
     private Dictionary<long, TimelineBaseItem> TemporarilyItemsList = new Dictionary<long, TimelineBaseItem>();
     protected Dictionary<long, InsertedItemInfo> m_aInsertedItemsInfo = new Dictionary<long, InsertedItemInfo>();
     protected double m_fScale;
-    protected ITimeConverter m_TimeConverter = (ITimeConverter) null;
-    protected ITrackSynchronizer m_TrackSynchronizer = (ITrackSynchronizer) null;
+    protected ITimeConverter m_TimeConverter = null;
+    protected ITrackSynchronizer m_TrackSynchronizer = null;
 
     public InnerItemPanelEx(int nTrackIndex, ITimeConverter timeConverter, ITrackSynchronizer trackSynchronizer)
     {
@@ -61,7 +61,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
         if (this.m_nSortIndex == value)
           return;
         this.m_nSortIndex = value;
-        foreach (TimelineBaseItem timelineBaseItem in (UIElementCollection) this.Children)
+        foreach (TimelineBaseItem timelineBaseItem in this.Children)
           timelineBaseItem.SortIndex = this.m_nSortIndex;
       }
     }
@@ -217,17 +217,17 @@ namespace MovieStudio.TimelinePanel.InnerItems
     /// </summary>
     public virtual ItemResults InsertItem(TimelineBaseItem item, int nIndex, GapCreationMode nGapMode, bool bReorganizeItems, bool bJustAddedFromExtern)
     {
-      List<ItemData> itemsToDelete = (List<ItemData>) null;
+      List<ItemData> itemsToDelete = null;
       if (!this.m_bBlockUpdate && !TimelineUtils.IsNewItemAllowedDetail(item, this.InternalChildren, nIndex, true, out itemsToDelete))
         return ItemResults.ir_not_allowed;
       item.SortIndex = this.SortIndex;
       // nIndex is clamped: at or past the end appends, negative inserts at the front.
       if (this.Children.Count <= nIndex)
-        this.Children.Add((UIElement) item);
+        this.Children.Add(item);
       else if (nIndex < 0)
-        this.Children.Insert(0, (UIElement) item);
+        this.Children.Insert(0, item);
       else
-        this.Children.Insert(nIndex, (UIElement) item);
+        this.Children.Insert(nIndex, item);
       // Recorded before any organize so the organizer sees the gap mode and origin of this item.
       this.m_aInsertedItemsInfo[item.UniqueId] = new InsertedItemInfo(item.UniqueId, nGapMode, bJustAddedFromExtern);
       if (itemsToDelete != null)
@@ -279,7 +279,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
       {
         double width = Math.Max(GlobalDefines.MinItemScreenWidth, timelineBaseItem.Data.Duration * this.m_fScale);
         timelineBaseItem.Measure(new Size(width, height));
-        double num2 = width + (double) timelineBaseItem.Data.StartTime * this.m_fScale;
+        double num2 = width + timelineBaseItem.Data.StartTime * this.m_fScale;
         num1 = Math.Max(num2, num1);
       }
       return new Size(num1, height);
@@ -352,7 +352,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
       foreach (TimelineBaseItem timelineBaseItem in this.InternalChildren)
       {
         ItemData data = timelineBaseItem.Data;
-        Rect rect1 = new Rect((double) data.StartTime, this.getItemYOffset(timelineBaseItem.Type, timelineBaseItem.SubTrack), data.Duration, timelineBaseItem.DesiredSize.Height);
+        Rect rect1 = new Rect(data.StartTime, this.getItemYOffset(timelineBaseItem.Type, timelineBaseItem.SubTrack), data.Duration, timelineBaseItem.DesiredSize.Height);
         // Time is scaled to x here; the same minimum width as in MeasureOverride keeps very short
         // items clickable.
         Rect finalRect = new Rect(new Point(rect1.Left * this.m_fScale, rect1.Top), new Size(Math.Max(GlobalDefines.MinItemScreenWidth, rect1.Width * this.m_fScale), rect1.Height));
@@ -369,7 +369,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
     private double checkGetMaxDuration(object sender, double fNewDuration)
     {
       if (this.OnCheckGetMaxDuration != null)
-        return this.OnCheckGetMaxDuration((object) this, fNewDuration);
+        return this.OnCheckGetMaxDuration(this, fNewDuration);
       return fNewDuration;
     }
 
@@ -390,7 +390,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
           }
         }
       }
-      return (SubTrackInfo) null;
+      return null;
     }
 
     /// <summary>
@@ -456,7 +456,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
         }
         num1 = num3;
       }
-      return this.m_TrackSynchronizer.CreateSubTrack(this.m_nSortIndex, num1 + 1, type, (object) this);
+      return this.m_TrackSynchronizer.CreateSubTrack(this.m_nSortIndex, num1 + 1, type, this);
     }
 
     public void HandleOrganizeItems(bool bNotifyHandlers)
@@ -485,14 +485,14 @@ namespace MovieStudio.TimelinePanel.InnerItems
             // index that fits their timestamp, or to the end when no index fits (negative result).
             if ((timelineBaseItem.FilterValue & TimelineFilterValues.FilterReferenceItemData) > 0)
             {
-              this.Children.Add((UIElement) timelineBaseItem);
+              this.Children.Add(timelineBaseItem);
             }
             else
             {
               int num2 = this.FindBestFittingIndexToAddItemAtTimestamp(timelineBaseItem, ThemeItem.ThemePositionEnum.tp_none).bestFitIndex;
               if (num2 < 0)
                 num2 = this.GetItemCount();
-              this.Children.Insert(num2, (UIElement) timelineBaseItem);
+              this.Children.Insert(num2, timelineBaseItem);
             }
           }
           // The result lists are emptied after use so the same result cannot apply them twice.
@@ -509,14 +509,14 @@ namespace MovieStudio.TimelinePanel.InnerItems
           TimelineBaseItem timelineBaseItem = (TimelineBaseItem) this.Children[index1];
           long uniqueId = timelineBaseItem.UniqueId;
           if (organizerResult.ItemsOldPositions.ContainsKey(uniqueId))
-            timelineBaseItem.move((System.Convert.ToDouble(organizerResult.ItemsOldPositions[uniqueId]) - System.Convert.ToDouble(timelineBaseItem.Data.StartTime)) * this.m_fScale, 0.0);
+            timelineBaseItem.move((organizerResult.ItemsOldPositions[uniqueId] - timelineBaseItem.Data.StartTime) * this.m_fScale, 0.0);
           if (organizerResult.ItemsOverlayOffsets.ContainsKey(uniqueId))
-            timelineBaseItem.SetOverlayOffset(System.Convert.ToDouble(organizerResult.ItemsOverlayOffsets[uniqueId]));
+            timelineBaseItem.SetOverlayOffset(organizerResult.ItemsOverlayOffsets[uniqueId]);
           else
             timelineBaseItem.SetOverlayOffset(0.0);
           timelineBaseItem.SetOverlayOffsetScale(this.m_fScale);
           if (organizerResult.ResizedItems.Contains(uniqueId))
-            timelineBaseItem.Width = Math.Max(GlobalDefines.MinItemScreenWidth, this.m_TimeConverter.TimeToScreenPos((double) timelineBaseItem.Data.Duration, this.m_fScale, true));
+            timelineBaseItem.Width = Math.Max(GlobalDefines.MinItemScreenWidth, this.m_TimeConverter.TimeToScreenPos(timelineBaseItem.Data.Duration, this.m_fScale, true));
           Panel.SetZIndex(this.Children[index1], timelineBaseItem.zOrder);
         }
       }
@@ -538,7 +538,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
           // All rects share y 0 and height 10, so the height test below always passes and only
           // time overlap decides. Items that merely touch (end == start) give a width of 0 and
           // share a sub-track.
-          Rect rect1 = new Rect((double) timelineBaseItem.Data.StartTime, 0.0, (double) timelineBaseItem.Data.Duration, 10.0);
+          Rect rect1 = new Rect(timelineBaseItem.Data.StartTime, 0.0, timelineBaseItem.Data.Duration, 10.0);
           bool flag = true;
           int index3 = 0;
           // Greedy first fit: index3 is the sub-track number within the item's type. Example: if
@@ -576,10 +576,10 @@ namespace MovieStudio.TimelinePanel.InnerItems
         }
       }
       // Runs after assignment so sub-tracks left without items are removed in the same pass.
-      this.m_TrackSynchronizer.CleanupEmptySubTracks((object) this);
+      this.m_TrackSynchronizer.CleanupEmptySubTracks(this);
       if (!bNotifyHandlers || this.OnItemOrganizedHandler == null)
         return;
-      this.OnItemOrganizedHandler((object) this, (EventArgs) null);
+      this.OnItemOrganizedHandler(this, null);
     }
 
     /// <summary>
@@ -587,9 +587,9 @@ namespace MovieStudio.TimelinePanel.InnerItems
     /// </summary>
     protected TimelineBaseItem GetTimeLineItemFromVisualItem(DependencyObject o, TimelineFilterValues nFilter)
     {
-      TimelineBaseItem timelineBaseItem = utils.FindParentItem<TimelineBaseItem>(o, (DependencyObject) this);
+      TimelineBaseItem timelineBaseItem = utils.FindParentItem<TimelineBaseItem>(o, this);
       if (timelineBaseItem != null && (timelineBaseItem.FilterValue & nFilter) == 0)
-        return (TimelineBaseItem) null;
+        return null;
       return timelineBaseItem;
     }
 
@@ -625,9 +625,9 @@ namespace MovieStudio.TimelinePanel.InnerItems
       this.m_nTempFilter = nFilter;
       // The probe is a band SEARCH_DELTA pixels to each side of the x position, across the full
       // panel height.
-      VisualTreeHelper.HitTest((Visual) this, (HitTestFilterCallback) null, new HitTestResultCallback(this.CollectSingleItemCallback), (HitTestParameters) new GeometryHitTestParameters((Geometry) new RectangleGeometry(new Rect(fScreenXPos - 3.0, 0.0, 6.0, this.ActualHeight))));
+      VisualTreeHelper.HitTest(this, null, new HitTestResultCallback(this.CollectSingleItemCallback), new GeometryHitTestParameters(new RectangleGeometry(new Rect(fScreenXPos - 3.0, 0.0, 6.0, this.ActualHeight))));
       if (this.TemporarilyItemsList.Count == 0)
-        return (TimelineBaseItem) null;
+        return null;
       return this.TemporarilyItemsList.Values.First<TimelineBaseItem>();
     }
 
@@ -635,35 +635,35 @@ namespace MovieStudio.TimelinePanel.InnerItems
     {
       this.TemporarilyItemsList.Clear();
       this.m_nTempFilter = nFilter;
-      VisualTreeHelper.HitTest((Visual) this, (HitTestFilterCallback) null, new HitTestResultCallback(this.CollectItemsCallback), (HitTestParameters) new PointHitTestParameters(pt));
+      VisualTreeHelper.HitTest(this, null, new HitTestResultCallback(this.CollectItemsCallback), new PointHitTestParameters(pt));
       if (this.TemporarilyItemsList.Count == 0)
         return new List<TimelineBaseItem>();
-      return new List<TimelineBaseItem>((IEnumerable<TimelineBaseItem>) this.TemporarilyItemsList.Values);
+      return new List<TimelineBaseItem>(this.TemporarilyItemsList.Values);
     }
 
     protected List<TimelineBaseItem> GetTimeLineItemsAtXRange(double fXPos, double fDistance, TimelineFilterValues nFilter)
     {
       this.TemporarilyItemsList.Clear();
       this.m_nTempFilter = nFilter;
-      VisualTreeHelper.HitTest((Visual) this, (HitTestFilterCallback) null, new HitTestResultCallback(this.CollectItemsCallback), (HitTestParameters) new GeometryHitTestParameters((Geometry) new RectangleGeometry(new Rect(fXPos - fDistance, 0.0, fDistance + fDistance, this.ActualHeight))));
-      return new List<TimelineBaseItem>((IEnumerable<TimelineBaseItem>) this.TemporarilyItemsList.Values);
+      VisualTreeHelper.HitTest(this, null, new HitTestResultCallback(this.CollectItemsCallback), new GeometryHitTestParameters(new RectangleGeometry(new Rect(fXPos - fDistance, 0.0, fDistance + fDistance, this.ActualHeight))));
+      return new List<TimelineBaseItem>(this.TemporarilyItemsList.Values);
     }
 
     public TimelineBaseItem GetTopMostTimeLineItemAtPoint(Point pt, TimelineFilterValues nFilter)
     {
       this.TemporarilyItemsList.Clear();
       this.m_nTempFilter = nFilter;
-      VisualTreeHelper.HitTest((Visual) this, (HitTestFilterCallback) null, new HitTestResultCallback(this.CollectSingleItemCallback), (HitTestParameters) new PointHitTestParameters(pt));
+      VisualTreeHelper.HitTest(this, null, new HitTestResultCallback(this.CollectSingleItemCallback), new PointHitTestParameters(pt));
       if (this.TemporarilyItemsList.Count == 0)
-        return (TimelineBaseItem) null;
+        return null;
       return this.TemporarilyItemsList.Values.First<TimelineBaseItem>();
     }
 
     protected Point GetItemStartPoint(TimelineBaseItem item)
     {
       // Items outside this panel's visual tree get (0, 0), and a warning is logged.
-      if (this.IsAncestorOf((DependencyObject) item))
-        return item.TransformToAncestor((Visual) this).Transform(new Point(0.0, 0.0));
+      if (this.IsAncestorOf(item))
+        return item.TransformToAncestor(this).Transform(new Point(0.0, 0.0));
       InnerItemPanelEx.log.Warning("item is not an ancestor if this, returning default value");
       return new Point(0.0, 0.0);
     }
@@ -673,7 +673,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
       int childIndexByUniqueId = this.FindChildIndexByUniqueId(item.UniqueId, false, 0);
       if (childIndexByUniqueId >= 0)
         return ((TimelineBaseItem) this.Children[childIndexByUniqueId]).DisplayElement.DataContext;
-      return (object) null;
+      return null;
     }
 
     public bool IsAnyItemAtPos(Point pt, TimelineFilterValues nFilter)
@@ -683,12 +683,12 @@ namespace MovieStudio.TimelinePanel.InnerItems
 
     protected double GetItemScreenStartPos(TimelineBaseItem item)
     {
-      return this.m_TimeConverter.TimeToScreenPos((double) item.Data.StartTime, this.m_fScale, true);
+      return this.m_TimeConverter.TimeToScreenPos(item.Data.StartTime, this.m_fScale, true);
     }
 
     protected double GetItemScreenEndPos(TimelineBaseItem item)
     {
-      return this.m_TimeConverter.TimeToScreenPos((double) (item.Data.StartTime + item.Data.Duration), this.m_fScale, true);
+      return this.m_TimeConverter.TimeToScreenPos(item.Data.StartTime + item.Data.Duration, this.m_fScale, true);
     }
 
     public List<ItemData> GetTimeLineItemsAtTimeRange(double fTimestamp, double fDistance)
@@ -752,7 +752,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
       newItem.Data.StartTime = ((TimelineBaseItem) this.Children[childIndexByUniqueId]).Data.StartTime;
       newItem.SortIndex = this.SortIndex;
       this.Children.RemoveAt(childIndexByUniqueId);
-      this.Children.Insert(childIndexByUniqueId, (UIElement) newItem);
+      this.Children.Insert(childIndexByUniqueId, newItem);
       this.HandleOrganizeItems(true);
     }
 
