@@ -386,7 +386,7 @@ namespace MovieStudio.StoryboardPanel.InnerItems
     {
       TemporarilyItemsList.Clear();
       m_nTempFilter                     = nFilter;
-      double fSearchDelta               = 3.0;
+      double fSearchDelta               = SEARCH_DELTA;
       if (!bIsAbsoluteScreenPosGiven)
       {
         // This converts a panel-relative x to absolute. Example: x 150 with scroll offset 500

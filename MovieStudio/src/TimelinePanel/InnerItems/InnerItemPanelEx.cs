@@ -625,7 +625,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
       this.m_nTempFilter = nFilter;
       // The probe is a band SEARCH_DELTA pixels to each side of the x position, across the full
       // panel height.
-      VisualTreeHelper.HitTest(this, null, new HitTestResultCallback(this.CollectSingleItemCallback), new GeometryHitTestParameters(new RectangleGeometry(new Rect(fScreenXPos - 3.0, 0.0, 6.0, this.ActualHeight))));
+      VisualTreeHelper.HitTest(this, null, new HitTestResultCallback(this.CollectSingleItemCallback), new GeometryHitTestParameters(new RectangleGeometry(new Rect(fScreenXPos - SEARCH_DELTA, 0.0, 2 * SEARCH_DELTA, this.ActualHeight))));
       if (this.TemporarilyItemsList.Count == 0)
         return null;
       return this.TemporarilyItemsList.Values.First<TimelineBaseItem>();
@@ -708,7 +708,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
     {
       this.UpdateLayout();
       // Matches items within SEARCH_DELTA pixels of the timestamp on either side.
-      List<TimelineBaseItem> itemsAtXrange = this.GetTimeLineItemsAtXRange(this.m_TimeConverter.TimeToScreenPos(fTimestamp, this.m_fScale, true), 3.0, TimelineFilterValues.FilterBaseItem);
+      List<TimelineBaseItem> itemsAtXrange = this.GetTimeLineItemsAtXRange(this.m_TimeConverter.TimeToScreenPos(fTimestamp, this.m_fScale, true), SEARCH_DELTA, TimelineFilterValues.FilterBaseItem);
       List<ItemData> itemDataList = new List<ItemData>();
       for (int index = 0; index < itemsAtXrange.Count; ++index)
         itemDataList.Add(itemsAtXrange[index].Data);
