@@ -52,72 +52,63 @@ namespace MovieStudio.TimelinePanel
             if (videoitemdata != null)
             {
                 VideoItem vItem = new VideoItem(videoitemdata);
-                TimelineBaseItem tbi = new TimelineBaseItem(vItem, vItem.Data);
-                return tbi;
+                return new TimelineBaseItem(vItem, vItem.Data);
             }
             // musicitem
             AudioItemData audioitemdata = item as AudioItemData;
             if (audioitemdata != null)
             {
                 MusicItem mItem = new MusicItem(audioitemdata);
-                TimelineBaseItem tbi = new TimelineBaseItem(mItem, mItem.Data);
-                return tbi;
+                return new TimelineBaseItem(mItem, mItem.Data);
             }
             // pictureitem
             PictureItemData pictureitemdata = item as PictureItemData;
             if (pictureitemdata != null)
             {
                 PictureItem pItem = new PictureItem(pictureitemdata);
-                TimelineBaseItem tbi = new TimelineBaseItem(pItem, pItem.Data);
-                return tbi;
+                return new TimelineBaseItem(pItem, pItem.Data);
             }
             // effectitem
             VideoEffectItemData effectitemdata = item as VideoEffectItemData;
             if (effectitemdata != null)
             {
                 VideoEffectsItem eItem = new VideoEffectsItem(effectitemdata);
-                TimelineBaseItem tbi = new TimelineBaseItem(eItem, eItem.Data);
-                return tbi;
+                return new TimelineBaseItem(eItem, eItem.Data);
             }
             // textitem / overlayitem
             TextItemData overlayitemdata = item as TextItemData;
             if (overlayitemdata != null)
             {
                 TextItem oItem = new TextItem(overlayitemdata);
-                TimelineBaseItem tbi = new TimelineBaseItem(oItem, oItem.Data);
-                return tbi;
+                return new TimelineBaseItem(oItem, oItem.Data);
             }
             // transitionitem
             TransitionItemData transitionitemdata = item as TransitionItemData;
             if (transitionitemdata != null)
             {
                 TransitionItem tItem = new TransitionItem(transitionitemdata);
-                TimelineBaseItem tbi = new TimelineBaseItem(tItem, tItem.Data);
-                return tbi;
+                return new TimelineBaseItem(tItem, tItem.Data);
             }
             // themebackgrounditem
             ThemeItemDataBackground themebackgrounditemdata = item as ThemeItemDataBackground;
             if (themebackgrounditemdata != null)
             {
                 ThemeBackgroundItem tbItem = new ThemeBackgroundItem(themebackgrounditemdata);
-                TimelineBaseItem tbi = new TimelineBaseItem(tbItem, tbItem.Data);
-                return tbi;
+                return new TimelineBaseItem(tbItem, tbItem.Data);
             }
             // thememusicitem
             ThemeItemDataMusic thememusicitemdata = item as ThemeItemDataMusic;
             if (thememusicitemdata != null)
             {
                 ThemeMusicItem tmItem = new ThemeMusicItem(thememusicitemdata);
-                TimelineBaseItem tbi = new TimelineBaseItem(tmItem, tmItem.Data);
-                return tbi;
+                return new TimelineBaseItem(tmItem, tmItem.Data);
             }
             // themesubtitleitem
             ThemeItemDataSubtitle themesubtitleitemdata = item as ThemeItemDataSubtitle;
             if (themesubtitleitemdata != null)
             {
                 ThemeSubtitleItem tsItem = new ThemeSubtitleItem(themesubtitleitemdata);
-                TimelineBaseItem tbi = new TimelineBaseItem(tsItem, tsItem.Data);
-                return tbi;
+                return new TimelineBaseItem(tsItem, tsItem.Data);
             }
 
             return null;

@@ -653,8 +653,7 @@ namespace MovieStudio.TimelinePanel.InnerItems
         /// <returns></returns>
         public List<ItemData> GetAllItems()
         {
-            List<ItemData> res = TimelineUtils.CreateItemDataListFromTimeLineItems(this.Children);
-            return res;
+            return TimelineUtils.CreateItemDataListFromTimeLineItems(this.Children);
         }
 
         /// <summary>
