@@ -591,7 +591,7 @@ namespace MovieStudio.TimelinePanel
                     // so we take the last position
                     realTopMostItem = m_CurrentActionDragDropPanel.GetTopMostItemAtXPos(m_fLastCursorPosition, true, TimelineFilterValues.FilterBaseItem);
                    
-                    m_CurrentActionDragDropPanel.ForceSingleItemSelection(realTopMostItem, true, true /* notify so that filter panels and so on are updated (SSP-2451)*/);
+                    m_CurrentActionDragDropPanel.ForceSingleItemSelection(realTopMostItem, true, true /* notify so that filter panels and so on are updated */);
 
                     SetCursorPosition(multipleTrackTimeline.ScreenPosToTime(m_fLastCursorPosition, Scale, false), true);
                 }
