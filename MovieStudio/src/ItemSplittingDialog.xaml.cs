@@ -18,7 +18,7 @@ namespace MovieStudio
     /// </summary>
     public partial class ItemSplittingDialog : MovieStudio.Dialogs.BaseWindow
     {
-        // (CID 13638): m_TimelineBridge.ReleaseEvents in
+        // m_TimelineBridge.ReleaseEvents in
         // HandleShowModal must be called _after_ CuttingTimelinePanel.SetItem, because otherwise will a crash happen within
         // RefreshTimelineControls (but the crash is an exception that happens using the multi-threaded decoding...)
         // this isn't a perfect solution: all components should keep a strong reference to the bridge but then the releasing
