@@ -233,8 +233,8 @@ namespace MovieStudio.Output
                         encoderPageDataContext.RemainingTimeSeconds = 0;
 
                         // show information message that process was aborted
-                        string sTitle = (string)Lang._("MovieStudio.Output.EncoderProgressPage.AbortedByUser.Title", "Process aborted");
-                        string sMessage = (string)Lang._("MovieStudio.Output.EncoderProgressPage.AbortedByUser.Message", "The process was aborted successfully.");
+                        string sTitle = Lang._("MovieStudio.Output.EncoderProgressPage.AbortedByUser.Title", "Process aborted");
+                        string sMessage = Lang._("MovieStudio.Output.EncoderProgressPage.AbortedByUser.Message", "The process was aborted successfully.");
                         MessageDialog.Show(sMessage, sTitle, MessageBoxButton.OK, MessageBoxImage.Information);
 
 
@@ -387,10 +387,10 @@ namespace MovieStudio.Output
             // callback, whose false return stops encoding.
             if (m_encoder != null)
             {
-                string sTitle =  (string)
+                string sTitle =
                     Lang._("MovieStudio.ConvertWizard.Abort.Title", "Abort the process?");
                 // ask user if he really wants to abort
-                string sMessage =  (string)
+                string sMessage =
                     Lang._("MovieStudio.EncoderProgressPage.Abort.Message", "Abort the process and go back to the video editing page?");
 
                 bool bAbort = (MessageDialog.Show(sMessage, sTitle, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes);
@@ -419,7 +419,7 @@ namespace MovieStudio.Output
         {
             get
             {
-                return (string)Lang._("MovieStudio.EncoderProgressPage.Title", "Produce project");
+                return Lang._("MovieStudio.EncoderProgressPage.Title", "Produce project");
             }
 
         }

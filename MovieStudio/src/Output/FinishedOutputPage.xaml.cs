@@ -198,8 +198,8 @@ namespace MovieStudio.Output
                     else
                     {
                         // show information message that no associated application was found
-                        string sTitle = (string)Lang._("MovieStudio.Message.NoAssociatedApplicationForFileTypeFound.Caption", "Could not open file");
-                        string sMessage = (string)Lang._("MovieStudio.Message.NoAssociatedApplicationForFileTypeFound.Message", "No associated application for the file type was found.");
+                        string sTitle = Lang._("MovieStudio.Message.NoAssociatedApplicationForFileTypeFound.Caption", "Could not open file");
+                        string sMessage = Lang._("MovieStudio.Message.NoAssociatedApplicationForFileTypeFound.Message", "No associated application for the file type was found.");
                         MessageDialog.Show(sMessage, sTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }
