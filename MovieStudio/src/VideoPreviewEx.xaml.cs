@@ -887,10 +887,10 @@ public partial class VideoPreviewEx : System.Windows.Controls.UserControl, Movie
         if (!this.saveToPictureBtn.IsEnabled)
             this.saveToPictureBtn.Visibility = System.Windows.Visibility.Collapsed;
 
-		double fWargVideoWidth, fWargVideoHeight;
-		getWidthAndHeight (new Size (this.ActualWidth, this.ActualHeight), out fWargVideoWidth, out fWargVideoHeight);
+		double fVideoWidth, fVideoHeight;
+		getWidthAndHeight (new Size (this.ActualWidth, this.ActualHeight), out fVideoWidth, out fVideoHeight);
 
-		using (MovieStudio.Interop.Video.VideoPicture pScreePict = MovieStudio.Interop.StillPreview.StillPreview.CreatePicture (list.ToArray (), this.m_fDeltaTime, fWargVideoWidth, fWargVideoHeight, true))
+		using (MovieStudio.Interop.Video.VideoPicture pScreePict = MovieStudio.Interop.StillPreview.StillPreview.CreatePicture (list.ToArray (), this.m_fDeltaTime, fVideoWidth, fVideoHeight, true))
 		{
 			if (pScreePict != null)
 			{
