@@ -465,20 +465,20 @@ namespace MovieStudio.CutCommercial
 
         private void addFadeEffects(VideoItemData data)
         {
-            AudioFadeEffect fadeOutEffect = new AudioFadeEffect();
-            fadeOutEffect.FromVolume = 0.0;
-            fadeOutEffect.ToVolume = 1.0;
-            fadeOutEffect.StartTime = 0.0;
-            fadeOutEffect.Duration = GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
-            data.AddAudioEffect(fadeOutEffect);
-
             AudioFadeEffect fadeInEffect = new AudioFadeEffect();
-            fadeInEffect.FromVolume = 1.0;
-            fadeInEffect.ToVolume = 0.0;
-            // Starts so that it ends exactly at the part's end.
-            fadeInEffect.StartTime = data.Duration - GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
+            fadeInEffect.FromVolume = 0.0;
+            fadeInEffect.ToVolume = 1.0;
+            fadeInEffect.StartTime = 0.0;
             fadeInEffect.Duration = GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
             data.AddAudioEffect(fadeInEffect);
+
+            AudioFadeEffect fadeOutEffect = new AudioFadeEffect();
+            fadeOutEffect.FromVolume = 1.0;
+            fadeOutEffect.ToVolume = 0.0;
+            // Starts so that it ends exactly at the part's end.
+            fadeOutEffect.StartTime = data.Duration - GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
+            fadeOutEffect.Duration = GlobalDefines.CutCommercialsAudioFadeDurationOnCut;
+            data.AddAudioEffect(fadeOutEffect);
         }
 
         public void NotifyProjectSave(Interfaces.ProjectSaveType projectSaveType)
