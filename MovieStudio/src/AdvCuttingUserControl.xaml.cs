@@ -292,8 +292,7 @@ namespace MovieStudio
         /// </summary>
         private void Goto_Click(object sender, EventArgs e)
         {
-            double d = this.TimestampStackPanel.Timestamp;
-            cuttingTimelinePanel.GotoTime(d);
+            cuttingTimelinePanel.GotoTime(this.TimestampStackPanel.Timestamp);
         }
 
         /// <summary>

@@ -216,8 +216,7 @@ namespace MovieStudio
             if (this.m_aUndoStackPosition.Next == null) return;
 
             this.m_aUndoStackPosition = this.m_aUndoStackPosition.Next;
-            double[] fState = this.m_aUndoStackPosition.Value;
-            this.setState(fState, false);
+            this.setState(this.m_aUndoStackPosition.Value, false);
         }
 
 
@@ -227,8 +226,7 @@ namespace MovieStudio
             if (this.m_aUndoStackPosition.Previous == null) return;
 
             this.m_aUndoStackPosition = this.m_aUndoStackPosition.Previous;
-            double[] fState = this.m_aUndoStackPosition.Value;
-            this.setState(fState, false);
+            this.setState(this.m_aUndoStackPosition.Value, false);
         }
 
 

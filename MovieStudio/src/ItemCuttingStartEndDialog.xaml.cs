@@ -209,8 +209,7 @@ namespace MovieStudio
 
 		private void Goto_Click(object sender, System.EventArgs e)
 		{
-			double fTimestamp = TimestampStackPanel.Timestamp;
-			CuttingTimelinePanel.GotoTime(fTimestamp);
+			CuttingTimelinePanel.GotoTime(TimestampStackPanel.Timestamp);
 		}
 
 		private void cuttingTimelinePanel_OnSkipToTime(object sender, SkipToTimeEventArgs e)

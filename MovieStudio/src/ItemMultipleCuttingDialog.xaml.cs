@@ -59,8 +59,7 @@ namespace MovieStudio
         //-----------------------------------------------------------------------
         public bool HandleShowModal( Interop.ItemData.ItemData _itemData, IPreviewItemList previewList)
         {
-            ItemData baseItem = _itemData.Clone(true);
-            m_BaseItem = baseItem as VideoItemData;
+            m_BaseItem = _itemData.Clone(true) as VideoItemData;
 
             // Only video items can be cut; for any other item the dialog is never shown and false
             // is returned.

@@ -195,14 +195,12 @@ namespace MovieStudio
 
         private void Textbox_PreviewKeyDown2(object sender, KeyEventArgs e)
         {
-            var textBox = (sender as TextBox);
-            MovieStudio.Classes.utils.CheckKeyDownTimeEdit(e, textBox, 2);
+            MovieStudio.Classes.utils.CheckKeyDownTimeEdit(e, sender as TextBox, 2);
         }
 
         private void Textbox_PreviewKeyDown3(object sender, KeyEventArgs e)
         {
-            var textBox = (sender as TextBox);
-            MovieStudio.Classes.utils.CheckKeyDownTimeEdit(e, textBox, 3);
+            MovieStudio.Classes.utils.CheckKeyDownTimeEdit(e, sender as TextBox, 3);
         }
 
         private void Button_HelpClick(object sender, RoutedEventArgs e)

@@ -259,8 +259,7 @@ namespace MovieStudio
                 {
                     if (picture != null)
                     {
-                        var bmpSource = picture.CreateBitmapSource();
-                        this.ImageContainer.Source = bmpSource;
+                        this.ImageContainer.Source = picture.CreateBitmapSource();
                     }
                 }
             }

@@ -898,8 +898,7 @@ public partial class VideoPreviewEx : System.Windows.Controls.UserControl, Movie
 				// size to the control.
 				this.m_ActualVideoImageSize = new Size(pScreePict.Width, pScreePict.Height);
 
-				BitmapSource pS = pScreePict.CreateBitmapSource ();
-				this.ImageContainer.Source = pS;
+				this.ImageContainer.Source = pScreePict.CreateBitmapSource ();
 			} else
 			{
 				this.ImageContainer.Source = null;

@@ -239,8 +239,7 @@ namespace MovieStudio.CutCommercial
             if (m_aUndoStackPosition.Next == null)
                 return;
             m_aUndoStackPosition = m_aUndoStackPosition.Next;
-            var undoEntry = m_aUndoStackPosition.Value;
-            setState(undoEntry, false);
+            setState(m_aUndoStackPosition.Value, false);
         }
 
         public void Undo()
@@ -250,8 +249,7 @@ namespace MovieStudio.CutCommercial
             if (m_aUndoStackPosition.Previous == null)
                 return;
             m_aUndoStackPosition = m_aUndoStackPosition.Previous;
-            var undoEntry = m_aUndoStackPosition.Value;
-            setState(undoEntry, false);
+            setState(m_aUndoStackPosition.Value, false);
         }
 
         private void setState(double[] state, bool bResetToAutoScale)

@@ -35,8 +35,7 @@ namespace MovieStudio.Adav.controls
         {
             var _ctrl = (EjectButton)d;
 
-            var newRef = (System.WeakReference)e.NewValue;
-            _ctrl.UpdateWeakReference(newRef);
+            _ctrl.UpdateWeakReference((System.WeakReference)e.NewValue);
         }
         #endregion
 
