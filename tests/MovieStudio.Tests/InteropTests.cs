@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MovieStudio.Tests
 {
-    /// <summary>002's engine wrappers, run against the engine stand-in (stubs/moviestudio_shared).</summary>
+    /// <summary>The MovieStudio.Interop engine wrappers, run against the engine stand-in (stubs/moviestudio_shared).</summary>
     public class InteropTests
     {
         [Fact]

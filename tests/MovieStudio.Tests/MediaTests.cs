@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MovieStudio.Tests
 {
-	/// <summary>Media files and the normalizer, through 002's wrappers as 003 calls them.</summary>
+	/// <summary>Media files and the normalizer, through the MovieStudio.Interop wrappers as MovieStudio calls them.</summary>
 	public class MediaTests : IDisposable
 	{
 		private readonly string m_sFolder = Path.Combine(Path.GetTempPath(), "MediaTests-" + Guid.NewGuid().ToString("N"));

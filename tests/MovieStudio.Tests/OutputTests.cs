@@ -10,7 +10,7 @@ using Xunit;
 namespace MovieStudio.Tests
 {
     /// <summary>
-    /// The output job through 002's profile and encoder wrappers, as the project encoders of 003 call
+    /// The output job through the MovieStudio.Interop profile and encoder wrappers, as the project encoders of MovieStudio call
     /// them, against the engine stand-in and the profile list it ships.
     /// </summary>
     public class OutputTests
