@@ -145,7 +145,6 @@ namespace MovieStudio.Output
 				// state is resynced to it.
 				if (!m_FolderTreeControl.SelectFolder(uri))
 				{
-					// fix #16
 					CreateFolderButton.IsEnabled = m_data.TargetDirectoryURI != null;
 				}
 			}
