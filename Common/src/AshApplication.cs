@@ -164,9 +164,8 @@ namespace Common
                 return;
             }
 
-            int flags = (int)m_doOnExit;
-            string sArgs = ((flags & 0x02) != 0) ? "/r /t 30" : (((flags & (0x01 | 0x08)) != 0) ? "/s /t 30" : "/l");
-            if ((flags & 0x04) != 0)
+            string sArgs = ((m_doOnExit & ExitOptions.Reboot) != 0) ? "/r /t 30" : (((m_doOnExit & (ExitOptions.Shutdown | ExitOptions.PowerOff)) != 0) ? "/s /t 30" : "/l");
+            if ((m_doOnExit & ExitOptions.ForcedLogOff) != 0)
                 sArgs += " /f";
 
             ProcessStartInfo startInfo = new ProcessStartInfo("shutdown",
