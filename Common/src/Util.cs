@@ -112,10 +112,9 @@ namespace Common
         {
             foreach (System.Diagnostics.Process clsProcess in System.Diagnostics.Process.GetProcesses())
             {
-                // StartsWith runs on name, not on the process name: a running "app" matches name
-                // "app.exe" and also "application", so every process whose name is a prefix of
-                // name is ended. The current process is always skipped.
-                if (clsProcess.Id != System.Diagnostics.Process.GetCurrentProcess().Id && name.StartsWith(clsProcess.ProcessName))
+                // name is a file name such as "app.exe"; a process matches when its name equals
+                // that name without the extension. The current process is always skipped.
+                if (clsProcess.Id != System.Diagnostics.Process.GetCurrentProcess().Id && string.Equals(clsProcess.ProcessName, System.IO.Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase))
                 {
                     clsProcess.Kill();
                 }

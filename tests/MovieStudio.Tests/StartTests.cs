@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.IO;
+using Common;
 using MovieStudio.Classes;
 using Xunit;
 
@@ -25,6 +28,32 @@ namespace MovieStudio.Tests
 			var check = new StartupErrorCheck(StartupErrorCheck.StartupErrorType.Warning, "caption", "message", "No WMP found");
 
 			Assert.False(check.ForceApplicationClose);
+		}
+
+		// "/exit" ends the running copies of the program by its file name (AshApplication.OnStartup):
+		// a process whose name is only a prefix of that name is left running.
+		[Fact]
+		public void ExitEndsOnlyTheProcessWithTheProgramsName()
+		{
+			string exe = Path.Combine(Path.GetTempPath(), "mskillprobe");
+			File.Copy("/bin/sleep", exe, true);
+			Process.Start("chmod", "+x " + exe).WaitForExit();
+			using (Process probe = Process.Start(exe, "30"))
+			{
+				try
+				{
+					Util.FindAndKillProcess("mskillprobes.exe");
+					Assert.False(probe.WaitForExit(500));
+
+					Util.FindAndKillProcess("mskillprobe.exe");
+					Assert.True(probe.WaitForExit(5000));
+				}
+				finally
+				{
+					if (!probe.HasExited)
+						probe.Kill();
+				}
+			}
 		}
 	}
 }
