@@ -170,9 +170,9 @@ namespace MovieStudio.Classes {
 
                     item.Icon = new Image { Source = src };
                     (item.Icon as Image).SetValue( RenderOptions.BitmapScalingModeProperty, BitmapScalingMode.HighQuality );
-                } catch ( UriFormatException e ) {
-                    // A malformed icon path only loses the icon, and the item is still added
-                    // below.
+                } catch ( Exception e ) {
+                    // A malformed icon path or a missing or unreadable image only loses the icon,
+                    // and the item is still added below.
                     log.Exception( e );
                 }
             }
