@@ -1582,10 +1582,11 @@ namespace MovieStudio
             List<ItemData> aItemDatas;
             m_activeModule.SaveProject(out aItemDatas, ExtPropStore, projectSaveType);
 
-            // When a project path is set it is always written, even for autosave and expert-mode
-            // saves. The secondary write then adds the copy at uriSecondarySave. Both writes share
-            // one item list and one property store, which are disposed only after both have run.
-            if (m_currentProjectURI != null)
+            // When a project path is set it is written for every save but the autosave, which
+            // writes only its own copy, so the user's file keeps what the user last saved. The
+            // secondary write then adds the copy at uriSecondarySave. Both writes share one item
+            // list and one property store, which are disposed only after both have run.
+            if (m_currentProjectURI != null && projectSaveType != ProjectSaveType.st_AutoStore)
                 Moviestudio.Instance.SaveProject(m_currentProjectURI, aItemDatas, ExtPropStore, bLogProject);
 
             if (uriSecondarySave != null)

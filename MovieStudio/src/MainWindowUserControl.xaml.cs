@@ -1983,9 +1983,10 @@ namespace MovieStudio
             aItemDatas = m_timelinePanel.GetAllItems();
             m_MediaLibraryListBox.SaveProject(valueStore, projectSaveType);
 
-            // The next OnItemsChanged sets the flag again, since the stack is non-empty after any
-            // push.
-            m_bHasUsavedChanges = false;
+            // An autosave leaves the flag set, as it does not write the user's project file. The
+            // next OnItemsChanged sets the flag again, since the stack is non-empty after any push.
+            if (projectSaveType != ProjectSaveType.st_AutoStore)
+                m_bHasUsavedChanges = false;
         }
 
         public override string WizardTitle
