@@ -547,9 +547,9 @@ namespace MovieStudio.TimelinePanel
             bool bInCutting = false;
             if (m_Mode == CuttingMode.md_Advertising)
             {
-                // Scans the kept pairs in order to see whether fTime falls inside a removed span
-                // and whether it lies at or after the final end. A time exactly on a boundary does
-                // not count as inside.
+                // Scans the kept pairs in order to see whether fTime falls inside a kept span, where
+                // a new cut can go, and whether it lies at or after the final end. A time exactly on
+                // a boundary does not count as inside.
                 int nMax = (m_aTimes.Count >> 1) - 1;
                 int i;
                 for (i = 0; i <= nMax; i++)
@@ -788,7 +788,7 @@ namespace MovieStudio.TimelinePanel
                 m_aTimes.Add(m_MovieObject.Data.Duration);
             }
             CorrectControlOverlayCounts();
-            if (m_Mode == CuttingMode.md_StartEnd)
+            if (m_Mode == CuttingMode.md_StartEnd && m_aTimes.Count > 1)
             {
                 double start = 0.0, end = 0.0;
                 if (m_MovieObject != null && m_MovieObject.Data != null)
@@ -872,7 +872,8 @@ namespace MovieStudio.TimelinePanel
                 // m_aTimes. CorrectControlOverlayCounts keeps the two in step.
                 UpdateControlPosition(m_aCuttingControls[i], m_aTimes[i]);
             }
-            if (m_aCutOverlays.Count > 0)
+            // Without an item m_aTimes is empty, and the first overlay is left where it is.
+            if (m_aCutOverlays.Count > 0 && m_aTimes.Count > 0)
             {
                 m_aCutOverlays[0].Margin = new Thickness(0, (double)fOverlayY, 0, 0);
                 m_aCutOverlays[0].Height = fOverlayHeight;
@@ -907,10 +908,13 @@ namespace MovieStudio.TimelinePanel
         }
 
         /// <summary>
-        /// Selection wraps around at both ends of the control list.
+        /// Selection wraps around at both ends of the control list. Without controls nothing is
+        /// selected.
         /// </summary>
         public void SelectPrevCursor()
         {
+            if (m_aCuttingControls.Count == 0)
+                return;
             m_nSelectedCtrl--;
             if (m_nSelectedCtrl < 0)
                 m_nSelectedCtrl = m_aCuttingControls.Count - 1;
@@ -920,6 +924,8 @@ namespace MovieStudio.TimelinePanel
 
         public void SelectNextCursor()
         {
+            if (m_aCuttingControls.Count == 0)
+                return;
             m_nSelectedCtrl++;
             if (m_nSelectedCtrl >= m_aCuttingControls.Count)
                 m_nSelectedCtrl = 0;

@@ -1042,7 +1042,7 @@ namespace MovieStudio.TimelinePanel
 
 			CorrectControlOverlayCounts();
 
-			if (m_Mode == CuttingMode.md_StartEnd || m_Mode == CuttingMode.md_MultipleCuts)
+			if ((m_Mode == CuttingMode.md_StartEnd || m_Mode == CuttingMode.md_MultipleCuts) && m_aTimes.Count > 1)
 			{
 				double fStart = 0;
 				double fEnd = 0;
@@ -1141,7 +1141,8 @@ namespace MovieStudio.TimelinePanel
 				UpdateControlPosition(m_aCuttingControls[i], m_aTimes[i]);
 			}
 
-			if (m_aCutOverlays.Count > 0)
+			// Without an item m_aTimes is empty, and the first overlay is left where it is.
+			if (m_aCutOverlays.Count > 0 && m_aTimes.Count > 0)
 			{
 				m_aCutOverlays[0].Margin = new Thickness(0, fY, 0, 0);
 				m_aCutOverlays[0].Height = fHeight;
@@ -1192,10 +1193,12 @@ namespace MovieStudio.TimelinePanel
 
 		#region extern Controls
 		/// <summary>
-		/// Wraps around. The marker index also indexes m_aTimes.
+		/// Wraps around. The marker index also indexes m_aTimes. Without markers nothing is
+		/// selected.
 		/// </summary>
 		public void SelectPrevCursor()
 		{
+			if (m_aCuttingControls.Count == 0) return;
 			m_nSelectedCtrl--;
 			if (m_nSelectedCtrl < 0) m_nSelectedCtrl = m_aCuttingControls.Count - 1;
 			UpdateSelectedControl();
@@ -1204,6 +1207,7 @@ namespace MovieStudio.TimelinePanel
 
 		public void SelectNextCursor()
 		{
+			if (m_aCuttingControls.Count == 0) return;
 			m_nSelectedCtrl++;
 			if (m_nSelectedCtrl >= m_aCuttingControls.Count) m_nSelectedCtrl = 0;
 			UpdateSelectedControl();
