@@ -226,8 +226,8 @@ namespace MovieStudio
 
         #region SkipXFrames
         /// <summary>
-        /// Returns the elapsed time reported by the extractor in seconds, or 0.0 when there is no
-        /// extractor or no frame came back. The still view is shown in every case.
+        /// Returns the elapsed time reported by the extractor in seconds (the last frame's when no
+        /// frame came back), or 0.0 when there is no extractor. The still view is shown in every case.
         /// </summary>
         public double SkipXFrames(int nFrameCount)    // skip specified number of frames and returns passed time in seconds
         {
@@ -257,7 +257,7 @@ namespace MovieStudio
                 return fTimeDeltaInS;
             }
 
-            return 0.0;
+            return fTimeDeltaInS;
         }
         #endregion
 

@@ -185,7 +185,7 @@ namespace MovieStudio
 
         /// <summary>
         /// Switches to the still view even when no frame can be decoded. Returns the time reached,
-        /// or 0 when there is no extractor or no frame.
+        /// the last frame's time when no further frame is decoded, or 0 when there is no extractor.
         /// </summary>
         public double SkipXFrames(int nFrameCount)
         {
@@ -214,7 +214,7 @@ namespace MovieStudio
                 this.ImageContainer.Source = bmpSource;
                 return rSetTime;
             }
-            return 0;
+            return rSetTime;
         }
 
         public double GetPlayTime()

@@ -153,7 +153,7 @@ namespace MovieStudio.Classes
                         }
 
                         log.Info("ProjectEncoderBluray: start burning disc @ " + m_selectedDrive.ToString() + " / Speed: " + m_fWriteSpeed.ToString("N2"));
-                        videoEncoder.BurnBluray(Adav2.Interop.ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject, m_TempTargetFolderURI, m_sTitle, m_fWriteSpeed);
+                        bSuccess = videoEncoder.BurnBluray(Adav2.Interop.ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject, m_TempTargetFolderURI, m_sTitle, m_fWriteSpeed);
                     }
                 } 
                 catch(Exception e)

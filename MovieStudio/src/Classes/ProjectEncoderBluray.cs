@@ -187,7 +187,7 @@ namespace MovieStudio.Classes
                             encoder.EraseDisc(ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject);
                         }
                         log.Info("ProjectEncoderBluray: start burning disc @ " + m_selectedDrive.ToString() + " / Speed: " + m_fWriteSpeed.ToString("N2"));
-                        encoder.BurnBluray(ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject, m_TempTargetFolderURI, m_sTitle, m_fWriteSpeed);
+                        succeeded_encoding = encoder.BurnBluray(ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject, m_TempTargetFolderURI, m_sTitle, m_fWriteSpeed);
                     }
                 }
                 catch (Exception e)

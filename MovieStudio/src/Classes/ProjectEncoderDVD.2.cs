@@ -159,7 +159,7 @@ namespace MovieStudio.Classes
                         }
 
                         log.Info("ProjectEncoderDVD: start burning disc @ " + m_selectedDrive.ToString() + " / Speed: " + m_fWriteSpeed.ToString("N2"));
-                        videoEncoder.BurnDVD(Adav2.Interop.ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject, m_TempTargetFolderURI, m_sTitle, m_fWriteSpeed);
+                        bSuccess = videoEncoder.BurnDVD(Adav2.Interop.ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject, m_TempTargetFolderURI, m_sTitle, m_fWriteSpeed);
                     }
                 } catch(Exception e)
                 {

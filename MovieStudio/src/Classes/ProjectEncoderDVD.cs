@@ -196,7 +196,7 @@ namespace MovieStudio.Classes
                             encoder.EraseDisc(ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject);
                         }
                         log.Info("ProjectEncoderDVD: start burning disc @ " + m_selectedDrive.ToString() + " / Speed: " + m_fWriteSpeed.ToString("N2"));
-                        encoder.BurnDVD(ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject, m_TempTargetFolderURI, m_sTitle, m_fWriteSpeed);
+                        succeeded_encoding = encoder.BurnDVD(ADAV.ADAVObject, m_selectedDrive.ADAVDriveObject, m_TempTargetFolderURI, m_sTitle, m_fWriteSpeed);
                     }
                 }
                 catch (Exception e)

@@ -66,7 +66,7 @@ namespace MovieStudio.Controls
             }
             animatedImage.image0.Source = newImageSource;
             if( bDoFade )
-                animatedImage.image0.BeginStoryboard(animatedImage.FadeStoryboard);
+                animatedImage.image0.BeginStoryboard(animatedImage.m_fadeStoryboard);
 
 
         }
