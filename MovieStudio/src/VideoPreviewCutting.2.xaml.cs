@@ -254,7 +254,6 @@ namespace MovieStudio
             if (bitmapSource != null)
             {
                 ImageContainer.Source = bitmapSource;
-                return fTimeDeltaInS;
             }
 
             return fTimeDeltaInS;

@@ -212,7 +212,6 @@ namespace MovieStudio
             if (bmpSource != null)
             {
                 this.ImageContainer.Source = bmpSource;
-                return rSetTime;
             }
             return rSetTime;
         }
